@@ -1,0 +1,11 @@
+using System;
+
+namespace Banshee.Brarodex
+{
+	internal class InvalidNameException : Exception
+	{
+		public InvalidNameException ()
+		{
+		}
+	}
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace Banshee.Brarodex
+{
+	internal class ServiceNotFoundException : Exception
+	{
+		public ServiceNotFoundException ()
+		{
+		}
+	}
+}

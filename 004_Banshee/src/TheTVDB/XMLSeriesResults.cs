@@ -1,0 +1,49 @@
+                              using System;
+using System.Collections;
+
+using ObvaTo.WebContentExtractor;
+
+using Banshee.VideoIdentifier;
+
+namespace Banshee.TheTVDB
+{
+    [SourceURL ("http://www.thetvdb.com/api/GetSeries.php?seriesname=@@SERIESNAME@@")]
+    public class XMLSeriesResults : Extractable
+    {
+        [XPath ("/Data/Series")]
+        public ExtractorDBSerieInfo [] series;
+
+        public ArrayList GetMatches (DatabaseVideosIdentified video)
+        {
+            ArrayList results = new ArrayList ();
+            
+            // CleanName and PossibleDate must be set before scoring, because ScoreOne and
+            // SeriesComparer read them.
+            foreach (DatabaseTVSerieInfo sr in series) {
+                sr.CleanName = video.CurrentString;
+                sr.PossibleDate = video.PossibleDate;
+                sr.Score = SeriesComparer.ScoreOne (sr);
+                results.Add (sr);
+            }
+            
+            if (results.Count == 0)
+                return results as ArrayList;
+                        
+            // Best match first, so GetBestMatch can take index 0.
+            results.Sort (new SeriesComparer ());
+            return results as ArrayList;
+        }
+        
+        public DatabaseTVSerieInfo GetBestMatch (DatabaseVideosIdentified video)
+        {            
+            ArrayList s = GetMatches (video);
+            
+            // Null means the service returned no series.
+            if (s == null || s.Count == 0)
+                return null;
+            
+            DatabaseTVSerieInfo result = s [0] as DatabaseTVSerieInfo;
+            return result;
+        }
+    }
+}

@@ -1,0 +1,11 @@
+namespace Banshee.AirPortExpress {
+	internal enum AirPortExpressStreamerState
+	{
+		/// <summary>
+		/// Streamer lifecycle stages.
+		/// </summary>
+		StreamerStopped = 0,
+		StreamerStarted = 1,
+		StreamerRunning = 2
+	}
+}

@@ -1,0 +1,22 @@
+using System;
+
+/// <summary>
+/// May be applied only to an assembly.
+/// </summary>
+[AttributeUsage(AttributeTargets.Assembly, Inherited = false)]
+internal sealed class ConsiderFileSizeWhenIdentifyingAttribute : Attribute
+{
+	private bool consider_file_size_when_identifying;
+
+	public bool ConsiderFileSizeWhenIdentifying {
+		get { return consider_file_size_when_identifying; }
+	}
+
+	/// <summary>
+	/// The argument is stored unchanged despite its name.
+	/// </summary>
+	public ConsiderFileSizeWhenIdentifyingAttribute (bool ignore)
+	{
+		consider_file_size_when_identifying = ignore;
+	}
+}

@@ -1,0 +1,11 @@
+namespace ObvaTo.WebContentExtractor
+{
+	/// <summary>
+	/// Tells which parser a source document needs.
+	/// </summary>
+	public enum SourceDocFormat
+	{
+		XML,
+		HTML
+	}
+}
