@@ -65,6 +65,16 @@ namespace Installer
 			string cabfile = Path.Combine(directory, filename);
 
 			extracted_files = new StreamWriter(Path.Combine(directory, "uninstall.config"));
+			CabLib.Extract extract = new CabLib.Extract();
+			extract.evBeforeCopyFile += new CabLib.Extract.delBeforeCopyFile(OnBeforeCopyFile);
+			extract.ExtractFile(cabfile, directory);
+			extracted_files.Close();
+		}
+
+		static bool OnBeforeCopyFile(CabLib.Extract.kCabinetFileInfo info)
+		{
+			extracted_files.WriteLine(info.s_RelPath);
+			return true;
 		}
 
 		static void CreateVersionFiles(string version, string directory)
