@@ -38,7 +38,7 @@ namespace Brarodex
 	public class Client : GtkBaseClient 
 	{
 		private CloseDialog close_dialog;
-		private static DateTime last_update_time = DateTime.Now;
+		private static DateTime last_update_time = DateTime.MinValue;
 
 
 		// System Calls //

@@ -6,6 +6,7 @@ namespace ObvaTo.WebContentExtractor
 	public enum SourceDocFormat
 	{
 		XML,
-		HTML
+		HTML,
+		HTMLDocFormat = HTML
 	}
 }

@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Text.RegularExpressions;
 
 using HtmlAgilityPack;
+using IHtmlBaseNode = HtmlAgilityPack.HtmlNode;
 
 
 namespace ObvaTo.WebContentExtractor
@@ -36,7 +37,7 @@ namespace ObvaTo.WebContentExtractor
 			string attr_path, attr_leaf;
 			if (IsAttribute (expression, out attr_path, out attr_leaf)) {
 				Hyena.Log.DebugFormat ("XPath attr. Expr:{0} Path:{1} Leaf:{2}", expression, attr_path, attr_leaf);
-				List<IHtmlBaseNode> nodes;
+				IList<IHtmlBaseNode> nodes;
 				if (attr_path != null) {
 					nodes = node.SelectNodes (attr_path);
 					if (nodes == null || nodes.Count == 0) {
@@ -84,7 +85,7 @@ namespace ObvaTo.WebContentExtractor
 	{
 		private System.Collections.Generic.IEnumerator<IHtmlBaseNode> data;
 		private int count;
-		public HtmlExtractorSelection (List<IHtmlBaseNode> d)
+		public HtmlExtractorSelection (IList<IHtmlBaseNode> d)
 		{
 			// A null node list yields an empty selection: Count is 0 and MoveNext returns false.
 			data = d == null ? null : (System.Collections.Generic.IEnumerator<IHtmlBaseNode>)d.GetEnumerator ();

@@ -1,0 +1,181 @@
+// Stand-in for the host framework's actions (Banshee.Gui.InterfaceActionService and its action
+// groups): one GTK UIManager with the host's menu and header toolbar, where the project merges
+// its UI files (embedded resources) and action groups.
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+
+using Gtk;
+using Mono.Unix;
+
+using Hyena;
+using Banshee.ServiceStack;
+using Banshee.Sources;
+
+namespace Banshee.Gui
+{
+	public class BansheeActionGroup : ActionGroup
+	{
+		public BansheeActionGroup (string name) : base (name)
+		{
+		}
+
+		public void AddImportant (params ActionEntry [] entries)
+		{
+			Add (entries);
+			foreach (ActionEntry entry in entries)
+				this[entry.name].IsImportant = true;
+		}
+
+		public void AddImportant (params ToggleActionEntry [] entries)
+		{
+			Add (entries);
+			foreach (ToggleActionEntry entry in entries)
+				this[entry.name].IsImportant = true;
+		}
+	}
+
+	public class GlobalActions : BansheeActionGroup
+	{
+		public GlobalActions () : base ("Global")
+		{
+			Add (new ActionEntry [] {
+				new ActionEntry ("MediaMenuAction", null, Catalog.GetString ("_Media"), null, null, null),
+				new ActionEntry ("EditMenuAction", null, Catalog.GetString ("_Edit"), null, null, null),
+				new ActionEntry ("PreferencesAction", Stock.Preferences, Catalog.GetString ("_Preferences"), "",
+					Catalog.GetString ("Modify your personal preferences"), OnPreferences),
+				new ActionEntry ("QuitAction", Stock.Quit, Catalog.GetString ("_Quit"), "<control>Q",
+					Catalog.GetString ("Quit Brarodex"), OnQuit)
+			});
+		}
+
+		private void OnPreferences (object o, EventArgs args)
+		{
+			Banshee.Preferences.Gui.PreferenceDialog dialog = new Banshee.Preferences.Gui.PreferenceDialog ();
+			dialog.Run ();
+			dialog.Destroy ();
+		}
+
+		private void OnQuit (object o, EventArgs args)
+		{
+			Banshee.ServiceStack.Application.Shutdown ();
+		}
+	}
+
+	// The actions that work on a source: ActionSource is the source they act on.
+	public class SourceActions : BansheeActionGroup
+	{
+		public SourceActions () : base ("Source")
+		{
+		}
+
+		public Source ActionSource {
+			get { return ServiceManager.SourceManager.ActiveSource; }
+		}
+	}
+
+	public class InterfaceActionService : IService
+	{
+		private const string CoreUI = @"<ui>
+  <menubar name='MainMenu'>
+    <menu name='MediaMenu' action='MediaMenuAction'>
+      <placeholder name='MediaActions'/>
+      <separator/>
+      <menuitem name='Quit' action='QuitAction'/>
+    </menu>
+    <menu name='EditMenu' action='EditMenuAction'>
+      <placeholder name='EditActions'/>
+      <menuitem name='Preferences' action='PreferencesAction'/>
+    </menu>
+  </menubar>
+  <toolbar name='HeaderToolbar'>
+    <placeholder name='SourceActions'/>
+  </toolbar>
+</ui>";
+
+		private ResourceUIManager ui_manager = new ResourceUIManager ();
+		private Dictionary<string, ActionGroup> groups = new Dictionary<string, ActionGroup> ();
+
+		public InterfaceActionService ()
+		{
+			GlobalActions = new GlobalActions ();
+			ViewActions = new BansheeActionGroup ("View");
+			SourceActions = new SourceActions ();
+			AddActionGroup (GlobalActions);
+			AddActionGroup (ViewActions);
+			AddActionGroup (SourceActions);
+			ui_manager.AddUiFromString (CoreUI);
+		}
+
+		public ResourceUIManager UIManager {
+			get { return ui_manager; }
+		}
+
+		public GlobalActions GlobalActions { get; private set; }
+		public BansheeActionGroup ViewActions { get; private set; }
+		public SourceActions SourceActions { get; private set; }
+
+		public void AddActionGroup (ActionGroup group)
+		{
+			groups[group.Name] = group;
+			ui_manager.InsertActionGroup (group, 0);
+		}
+
+		public void RemoveActionGroup (string name)
+		{
+			ActionGroup group;
+			if (groups.TryGetValue (name, out group)) {
+				ui_manager.RemoveActionGroup (group);
+				groups.Remove (name);
+			}
+		}
+
+		public ActionGroup FindActionGroup (string name)
+		{
+			ActionGroup group;
+			return groups.TryGetValue (name, out group) ? group : null;
+		}
+
+		// "Group.Action"
+		public Gtk.Action FindAction (string path)
+		{
+			int dot = path.IndexOf ('.');
+			ActionGroup group = dot < 0 ? null : FindActionGroup (path.Substring (0, dot));
+			return group == null ? null : group.GetAction (path.Substring (dot + 1));
+		}
+
+		public Gtk.Action this[string path] {
+			get { return FindAction (path); }
+		}
+
+		string IService.ServiceName {
+			get { return "InterfaceActionService"; }
+		}
+	}
+
+	// The host's UI manager. The parts embed their UI files under their namespace
+	// (NAMESPACE.FILE), since several name a file alike: the caller's namespace picks it.
+	public class ResourceUIManager : UIManager
+	{
+		[MethodImpl (MethodImplOptions.NoInlining)]
+		public new uint AddUiFromResource (string name)
+		{
+			Assembly assembly = Assembly.GetExecutingAssembly ();
+			Type caller = new StackFrame (1).GetMethod ().DeclaringType;
+			for (string ns = caller.Namespace; !String.IsNullOrEmpty (ns); ns = ns.Contains (".") ? ns.Substring (0, ns.LastIndexOf ('.')) : null) {
+				using (Stream stream = assembly.GetManifestResourceStream (ns + "." + name)) {
+					if (stream != null)
+						return AddUiFromString (new StreamReader (stream).ReadToEnd ());
+				}
+			}
+			using (Stream stream = assembly.GetManifestResourceStream (name)) {
+				if (stream == null)
+					throw new FileNotFoundException ("UI resource not found", name);
+				return AddUiFromString (new StreamReader (stream).ReadToEnd ());
+			}
+		}
+	}
+}

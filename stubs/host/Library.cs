@@ -1,0 +1,69 @@
+// Stand-in for the host framework's library import (Banshee.Library.LibraryImportManager): a file
+// path becomes a CoreTracks row of the music or video library with the tags that taglib-sharp reads.
+using System;
+using System.IO;
+
+using Hyena;
+
+using Banshee.Collection;
+using Banshee.Collection.Database;
+using Banshee.ServiceStack;
+using Banshee.Sources;
+
+namespace Banshee.Library
+{
+	public class LibraryImportManager : IService
+	{
+		public LibraryImportManager ()
+		{
+		}
+
+		// Imports one file now; an unreadable file throws, as the callers expect.
+		public DatabaseTrackInfo DirectImport (string path)
+		{
+			string full_path = Path.GetFullPath (path);
+			SafeUri uri = new SafeUri (full_path);
+			int existing = DatabaseTrackInfo.GetTrackIdForUri (uri.AbsoluteUri);
+			if (existing > 0)
+				return DatabaseTrackInfo.Provider.FetchSingle (existing);
+
+			DatabaseTrackInfo track = new DatabaseTrackInfo ();
+			track.Uri = uri;
+			using (TagLib.File file = TagLib.File.Create (full_path)) {
+				TagLib.Tag tag = file.Tag;
+				bool is_video = (file.Properties.MediaTypes & TagLib.MediaTypes.Video) != 0;
+				track.TrackTitle = String.IsNullOrEmpty (tag.Title) ? Path.GetFileNameWithoutExtension (full_path) : tag.Title;
+				track.ArtistName = tag.JoinedPerformers;
+				track.AlbumTitle = tag.Album;
+				track.Genre = tag.FirstGenre;
+				track.Year = (int) tag.Year;
+				track.TrackNumber = (int) tag.Track;
+				track.TrackCount = (int) tag.TrackCount;
+				track.Composer = tag.FirstComposer;
+				track.Conductor = tag.Conductor;
+				track.Comment = tag.Comment;
+				track.Duration = file.Properties.Duration;
+				track.BitRate = file.Properties.AudioBitrate;
+				track.MimeType = file.MimeType;
+				track.MediaAttributes = is_video ? TrackMediaAttributes.VideoStream : TrackMediaAttributes.Default;
+				SourceManager sources = ServiceManager.SourceManager;
+				PrimarySource library = is_video ? (PrimarySource) sources.VideoLibrary : sources.MusicLibrary;
+				track.PrimarySourceId = library.DbId;
+			}
+			track.FileSize = new FileInfo (full_path).Length;
+			track.Save ();
+			return track;
+		}
+
+		// Lets each library source reload what was imported.
+		public void NotifyAllSources ()
+		{
+			foreach (PrimarySource source in ServiceManager.SourceManager.FindSources<PrimarySource> ())
+				source.NotifyTracksAdded ();
+		}
+
+		string IService.ServiceName {
+			get { return "LibraryImportManager"; }
+		}
+	}
+}

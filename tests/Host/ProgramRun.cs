@@ -1,0 +1,145 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Runtime.InteropServices;
+using System.Text.RegularExpressions;
+using System.Threading;
+
+namespace Brarodex.Tests
+{
+	// Brarodex.exe started under Mono as a user starts it, with a home, config, cache and window
+	// folder of its own; its output is kept, line by line, for the test to wait on.
+	public class ProgramRun : IDisposable
+	{
+		public static readonly string Exe = Path.Combine (Run.Bin, "Brarodex", "Brarodex.exe");
+
+		[DllImport ("user32.dll", CharSet = CharSet.Ansi)]
+		static extern IntPtr FindWindowExA (IntPtr parent, IntPtr child_after, string class_name, string window_name);
+
+		[DllImport ("user32.dll")]
+		static extern bool PostMessageA (IntPtr hwnd, uint msg, IntPtr wParam, IntPtr lParam);
+
+		Process process;
+		List<string> lines = new List<string> ();
+
+		public ProgramRun (string home = null)
+		{
+			Home = home ?? Run.TempDir ();
+			Environment = new Dictionary<string, string> {
+				{ "HOME", Home },
+				{ "XDG_CONFIG_HOME", Path.Combine (Home, "config") },
+				{ "XDG_CACHE_HOME", Path.Combine (Home, "cache") },
+				{ "XDG_DATA_HOME", Path.Combine (Home, "data") },
+				{ "WIN32_STUB_DIR", Path.Combine (Home, "windows") }
+			};
+			Directory.CreateDirectory (Environment["WIN32_STUB_DIR"]);
+		}
+
+		public string Home { get; private set; }
+		public Dictionary<string, string> Environment { get; private set; }
+
+		public string DatabaseFile {
+			get { return Path.Combine (Home, "config", "brarodex", "brarodex.db"); }
+		}
+
+		public ProgramRun Start (params string [] args)
+		{
+			return StartProgram (Exe, args);
+		}
+
+		public ProgramRun StartProgram (string exe, params string [] args)
+		{
+			ProcessStartInfo start = new ProcessStartInfo ("mono", "\"" + exe + "\" " + String.Join (" ", Array.ConvertAll (args, a => "\"" + a + "\"")));
+			start.UseShellExecute = false;
+			start.RedirectStandardOutput = true;
+			start.RedirectStandardError = true;
+			start.WorkingDirectory = Home;
+			foreach (KeyValuePair<string, string> pair in Environment)
+				start.EnvironmentVariables[pair.Key] = pair.Value;
+			process = Process.Start (start);
+			process.OutputDataReceived += OnLine;
+			process.ErrorDataReceived += OnLine;
+			process.BeginOutputReadLine ();
+			process.BeginErrorReadLine ();
+			return this;
+		}
+
+		void OnLine (object o, DataReceivedEventArgs args)
+		{
+			if (args.Data == null)
+				return;
+			lock (lines) {
+				lines.Add (args.Data);
+				Monitor.PulseAll (lines);
+			}
+		}
+
+		public string Output {
+			get { lock (lines) { return String.Join ("\n", lines); } }
+		}
+
+		// The first output line that matches, waiting for it up to the timeout.
+		public string WaitFor (string pattern, int seconds = 30)
+		{
+			DateTime until = DateTime.Now.AddSeconds (seconds);
+			Regex regex = new Regex (pattern);
+			lock (lines) {
+				while (true) {
+					string found = lines.Find (l => regex.IsMatch (l));
+					if (found != null)
+						return found;
+					TimeSpan left = until - DateTime.Now;
+					if (left <= TimeSpan.Zero)
+						throw new TimeoutException ("No line matching " + pattern + " in:\n" + String.Join ("\n", lines));
+					Monitor.Wait (lines, left);
+				}
+			}
+		}
+
+		// Runs a native window call in this program's window folder.
+		T InWindowFolder<T> (Func<T> call)
+		{
+			string old = System.Environment.GetEnvironmentVariable ("WIN32_STUB_DIR");
+			System.Environment.SetEnvironmentVariable ("WIN32_STUB_DIR", Environment["WIN32_STUB_DIR"]);
+			try {
+				return call ();
+			} finally {
+				System.Environment.SetEnvironmentVariable ("WIN32_STUB_DIR", old);
+			}
+		}
+
+		// A window of the running program, found by class and title through the window stand-in.
+		public IntPtr FindWindow (string class_name, string title, int seconds = 30)
+		{
+			for (DateTime until = DateTime.Now.AddSeconds (seconds); DateTime.Now < until; Thread.Sleep (200)) {
+				IntPtr found = InWindowFolder (() => FindWindowExA (IntPtr.Zero, IntPtr.Zero, class_name, title));
+				if (found != IntPtr.Zero)
+					return found;
+			}
+			return IntPtr.Zero;
+		}
+
+		public void PostMessage (IntPtr hwnd, uint msg)
+		{
+			InWindowFolder (() => PostMessageA (hwnd, msg, IntPtr.Zero, IntPtr.Zero));
+		}
+
+		// The exit code, once the program ends by itself within the timeout.
+		public int WaitForExit (int seconds = 30)
+		{
+			if (!process.WaitForExit (seconds * 1000))
+				throw new TimeoutException ("The program did not end:\n" + Output);
+			process.WaitForExit ();
+			return process.ExitCode;
+		}
+
+		public void Dispose ()
+		{
+			if (process != null && !process.HasExited) {
+				process.Kill ();
+				process.WaitForExit ();
+			}
+		}
+	}
+}
