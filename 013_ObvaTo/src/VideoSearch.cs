@@ -4,6 +4,7 @@ using System.IO;
 using System.Net;
 using System.Text.RegularExpressions;
 using System.Web;
+using HttpUtility = System.Net.WebUtility; // Hyena.dll also defines a System.Web.HttpUtility
 using Mono.Unix;
 using Hyena;
 using Hyena.Data.Sqlite;

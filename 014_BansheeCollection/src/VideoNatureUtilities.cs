@@ -12,7 +12,11 @@ namespace Banshee.Collection
     {
         Uncategorized = 0,
         Film,
-        TVEpisode
+        TVEpisode,
+        // The names the identifiers use for the same three values.
+        Unknown = Uncategorized, Unidentified = Uncategorized,
+        Movie = Film, MOVIE = Film,
+        TVShow = TVEpisode, TV_SHOW = TVEpisode
     }
 
     public class VideoNatureUtilities

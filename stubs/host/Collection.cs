@@ -168,6 +168,13 @@ namespace Banshee.Collection
 			get { return selection; }
 		}
 
+		public IEnumerable<TrackInfo> SelectedItems {
+			get {
+				foreach (int index in selection)
+					yield return this[index];
+			}
+		}
+
 		public virtual int IndexOf (TrackInfo track)
 		{
 			lock (tracks) {

@@ -255,6 +255,12 @@ namespace Banshee.Collection.Database
 		[DatabaseColumn ("DateAddedStamp")]
 		private long DateAddedStamp { get; set; }
 
+		// A stream from the network, such as a radio station, rather than a file.
+		public override bool IsLive {
+			get { return base.IsLive || (Uri != null && !Uri.IsFile); }
+			set { base.IsLive = value; }
+		}
+
 		public DatabaseArtistInfo Artist {
 			get { return ArtistId == 0 ? null : DatabaseArtistInfo.Provider.FetchSingle (ArtistId); }
 			set {

@@ -23,6 +23,11 @@ namespace Banshee.Gui.Dialogs
 				TransientFor = elements.PrimaryWindow;
 		}
 
+		public new ResponseType Run ()
+		{
+			return (ResponseType) base.Run ();
+		}
+
 		public void AddStockButton (string stock, ResponseType response)
 		{
 			AddStockButton (stock, response, false);

@@ -15,6 +15,7 @@ namespace Banshee.Gui
 		{
 			Paths.ApplicationName = "brarodex";
 			Gtk.Application.Init ("brarodex", ref args);
+			Gtk.IconTheme.Default.AppendSearchPath (System.IO.Path.Combine (AppDomain.CurrentDomain.BaseDirectory, "icons"));
 			ThreadAssist.InitializeMainThread ();
 			ThreadAssist.ProxyToMainHandler = delegate (InvokeHandler handler) {
 				GLib.Idle.Add (delegate {

@@ -55,6 +55,45 @@ namespace Banshee.Library
 			return track;
 		}
 
+		// Imports a file, or a folder's files, in a job of the scheduler; files that can't be
+		// imported are skipped.
+		public void Enqueue (string path)
+		{
+			string local = path.StartsWith ("file://") ? new SafeUri (path).LocalPath : path;
+			ServiceManager.JobScheduler.Add (new ImportJob (this, local));
+		}
+
+		private class ImportJob : Hyena.Jobs.SimpleAsyncJob
+		{
+			private LibraryImportManager manager;
+			private string path;
+
+			public ImportJob (LibraryImportManager manager, string path) : base ("Importing media", Hyena.Jobs.PriorityHints.None)
+			{
+				this.manager = manager;
+				this.path = path;
+			}
+
+			protected override void Run ()
+			{
+				string [] files = Directory.Exists (path)
+					? Directory.GetFiles (path, "*", SearchOption.AllDirectories)
+					: new string [] { path };
+				Array.Sort (files);
+				for (int i = 0; i < files.Length; i++) {
+					Status = Path.GetFileName (files[i]);
+					Progress = (double) i / files.Length;
+					try {
+						manager.DirectImport (files[i]);
+					} catch (Exception e) {
+						Log.DebugFormat ("Not imported: {0}: {1}", files[i], e.Message);
+					}
+				}
+				ThreadAssist.ProxyToMain (manager.NotifyAllSources);
+				OnFinished ();
+			}
+		}
+
 		// Lets each library source reload what was imported.
 		public void NotifyAllSources ()
 		{

@@ -34,7 +34,7 @@ namespace Banshee.MediaEngine
 		Buffering = 16,
 		Seek = 32,
 		Error = 64,
-		Volume = 128,
+		VolumeChanged = 128,
 		Metadata = 256,
 		TrackInfoUpdated = 512,
 		RequestNextTrack = 1024,
@@ -205,7 +205,10 @@ namespace Banshee.MediaEngine
 
 		private List<Subscription> subscriptions = new List<Subscription> ();
 		private PlayerEngine engine;
-		private ushort volume = 80;
+		public static readonly Banshee.Configuration.SchemaEntry<int> VolumeSchema = new Banshee.Configuration.SchemaEntry<int> (
+			"player_engine", "volume", 80, 0, 100, "Volume", "Volume of playback relative to mixer output");
+
+		private ushort volume = (ushort) VolumeSchema.Get ();
 		private uint timer;
 
 		public event EventHandler TrackInfoUpdated;
@@ -248,7 +251,8 @@ namespace Banshee.MediaEngine
 			get { return volume; }
 			set {
 				volume = Math.Min (value, (ushort) 100);
-				RaiseEvent (new PlayerEventArgs (PlayerEvent.Volume));
+				VolumeSchema.Set (volume);
+				RaiseEvent (new PlayerEventArgs (PlayerEvent.VolumeChanged));
 			}
 		}
 
@@ -285,6 +289,11 @@ namespace Banshee.MediaEngine
 		}
 
 		public void Close ()
+		{
+			Close (false);
+		}
+
+		public void Close (bool full_shutdown)
 		{
 			engine.Close ();
 		}

@@ -151,6 +151,38 @@ namespace Banshee.Preferences
 		}
 	}
 
+	// A preference with no value of its own: a place for a widget.
+	public class VoidPreference : PreferenceBase
+	{
+		public VoidPreference (string id) : base (id, null, null)
+		{
+			ShowLabel = false;
+		}
+
+		public override object BoxedValue {
+			get { return null; }
+			set { }
+		}
+	}
+
+	// A source's own page, in the preferences while the source lives.
+	public class SourcePage : Page, IDisposable
+	{
+		public SourcePage (Banshee.Sources.Source source) : base (source.UniqueId, source.Name, 100)
+		{
+			PreferenceService service = ServiceManager.Get<PreferenceService> ();
+			if (service != null)
+				service.Add (this);
+		}
+
+		public void Dispose ()
+		{
+			PreferenceService service = ServiceManager.Get<PreferenceService> ();
+			if (service != null)
+				service.Remove (this);
+		}
+	}
+
 	public class PreferenceService : Collection<Page>, IService
 	{
 		public event EventHandler InstallWidgetAdapters;
@@ -194,10 +226,22 @@ namespace Banshee.Preferences.Gui
 						page_box.PackStart (BuildSection (section), false, false, 0);
 				}
 				notebook.AppendPage (page_box, new Label (page.Name));
+				page_ids.Add (page.Id);
 			}
+			this.notebook = notebook;
 			VBox.PackStart (notebook, true, true, 0);
 			AddStockButton (Stock.Close, ResponseType.Close, true);
 			ShowAll ();
+		}
+
+		private Notebook notebook;
+		private List<string> page_ids = new List<string> ();
+
+		public void ShowSourcePageId (string id)
+		{
+			int index = page_ids.IndexOf (id);
+			if (index >= 0)
+				notebook.CurrentPage = index;
 		}
 
 		private static Widget BuildSection (Section section)

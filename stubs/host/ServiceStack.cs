@@ -101,6 +101,7 @@ namespace Banshee.ServiceStack
 			}
 			foreach (IService service in to_start)
 				StartService (service);
+			Banshee.Addins.ExtensionLoader.LoadExtensionSources ();
 			lock (self_lock) {
 				has_run = true;
 			}

@@ -161,7 +161,7 @@ namespace Banshee.Sources
 		}
 	}
 
-	public class Source
+	public partial class Source
 	{
 		private List<Source> children = new List<Source> ();
 		private List<SourceMessage> messages = new List<SourceMessage> ();
@@ -209,6 +209,21 @@ namespace Banshee.Sources
 
 		public IList<Source> Children {
 			get { lock (children) { return new List<Source> (children).AsReadOnly (); } }
+		}
+
+		// A property of this source, else, when inherited, of the nearest parent that has it.
+		public T GetProperty<T> (string name, bool inherited)
+		{
+			for (Source source = this; source != null; source = inherited ? source.Parent : null) {
+				if (source.Properties.GetType (name) != null)
+					return source.Properties.Get<T> (name);
+			}
+			return default (T);
+		}
+
+		public T GetInheritedProperty<T> (string name)
+		{
+			return Parent == null ? default (T) : Parent.GetProperty<T> (name, true);
 		}
 
 		public virtual TrackListModel TrackModel {
@@ -299,7 +314,7 @@ namespace Banshee.Sources
 			OnMessageNotify ();
 		}
 
-		private SourceMessage status_message;
+		protected SourceMessage status_message;
 
 		// One status message per source, shown until HideStatus.
 		protected void SetStatus (string message, bool error)
@@ -437,6 +452,7 @@ namespace Banshee.Sources
 			AddSource (VideoLibrary);
 			AddSource (new Banshee.PlayQueue.PlayQueueSource ());
 			AddSource (new Banshee.NowPlaying.NowPlayingSource ());
+			AddSource (new Banshee.InternetRadio.InternetRadioSource ());
 			AddSource (DeviceList);
 			Banshee.Playlist.PlaylistSource.LoadAll (MusicLibrary);
 			Banshee.Playlist.PlaylistSource.LoadAll (VideoLibrary);
@@ -544,6 +560,11 @@ namespace Banshee.Library
 					? Path.Combine (Environment.GetFolderPath (Environment.SpecialFolder.Personal), default_folder)
 					: folder;
 			}
+		}
+
+		// The condition on CoreTracks that picks this library's tracks.
+		public string AttributesCondition {
+			get { return String.Format ("CoreTracks.PrimarySourceID = {0}", DbId); }
 		}
 
 		public string BaseDirectoryWithSeparator {
@@ -732,6 +753,17 @@ namespace Banshee.NowPlaying
 	public class NowPlayingSource : Source
 	{
 		public NowPlayingSource () : base ("Now Playing", "Now Playing", 10)
+		{
+		}
+	}
+}
+
+namespace Banshee.InternetRadio
+{
+	// The internet radio stations: tracks of their own primary source, each a live stream.
+	public class InternetRadioSource : PrimarySource
+	{
+		public InternetRadioSource () : base ("Radio", "Radio", "InternetRadioSource-internet-radio", 52)
 		{
 		}
 	}

@@ -14,7 +14,7 @@ namespace Brarodex.Tests
 		public void StartsWithItsSourcesAndClosingTheWindowEndsIt ()
 		{
 			using (ProgramRun run = new ProgramRun ().Start ()) {
-				run.WaitFor ("Main window shown with the sources: Now Playing, Play Queue, Music, Videos, Devices");
+				run.WaitFor ("Main window shown with the sources: Now Playing, Play Queue, Music, Videos, Radio, Devices");
 				IntPtr main_window = run.FindWindow ("gdkWindowToplevel", "Brarodex");
 				Assert.NotEqual (IntPtr.Zero, main_window);
 

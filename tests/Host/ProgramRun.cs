@@ -13,6 +13,8 @@ namespace Brarodex.Tests
 	public class ProgramRun : IDisposable
 	{
 		public static readonly string Exe = Path.Combine (Run.Bin, "Brarodex", "Brarodex.exe");
+		// The copy of Mono's launcher beside the program, as the README starts it.
+		public static readonly string Launcher = Path.Combine (Run.Bin, "Brarodex", "mono");
 
 		[DllImport ("user32.dll", CharSet = CharSet.Ansi)]
 		static extern IntPtr FindWindowExA (IntPtr parent, IntPtr child_after, string class_name, string window_name);
@@ -50,7 +52,7 @@ namespace Brarodex.Tests
 
 		public ProgramRun StartProgram (string exe, params string [] args)
 		{
-			ProcessStartInfo start = new ProcessStartInfo ("mono", "\"" + exe + "\" " + String.Join (" ", Array.ConvertAll (args, a => "\"" + a + "\"")));
+			ProcessStartInfo start = new ProcessStartInfo (Launcher, "\"" + exe + "\" " + String.Join (" ", Array.ConvertAll (args, a => "\"" + a + "\"")));
 			start.UseShellExecute = false;
 			start.RedirectStandardOutput = true;
 			start.RedirectStandardError = true;

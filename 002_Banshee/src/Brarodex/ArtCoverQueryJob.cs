@@ -3,6 +3,7 @@ namespace Banshee.Brarodex {
     using System.IO;
     using System.Net;
     using Gdk;
+    using Hyena;
     using Banshee.IO;
     using Banshee.Base;
     using Banshee.Metadata;

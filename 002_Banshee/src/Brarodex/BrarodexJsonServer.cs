@@ -1,8 +1,6 @@
 using System;
 using System.Reflection;
 using System.Threading;
-using Banshee.BrarodexAbstractSources;
-using Banshee.BrarodexFilmSource;
 using ObvaTo;
 using Hyena.Json;
 using Hyena;

@@ -79,6 +79,7 @@ namespace Banshee.Brarodex
 		void IExtensionService.Initialize ()
 		{
             json_server = new BrarodexJsonServer();
+            rpc_server = new XmlRpcServer();
 			art_covers = new ArtCoversServer();
 			audio_server = new AudioDatabaseServer();
 			playback_server = new PlaybackServer();
@@ -127,6 +128,7 @@ namespace Banshee.Brarodex
 		public void Dispose ()
 		{
 			json_server.Close ();
+			rpc_server.Close ();
 			Immersed.Close ();
 			art_covers.Close();
 			content_provider_server.Close();

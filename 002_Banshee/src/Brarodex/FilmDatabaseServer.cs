@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Collections;
-using Banshee.Plugins.Brarodex;
 using Banshee.ServiceStack;
 using ObvaTo;
 using Hyena.Data.Sqlite;
@@ -394,7 +393,7 @@ namespace Banshee.Brarodex
                         var track = GetJsonFromReader(trackreader);
                         var uri = track["Uri"].ToString();
                         // The track title shown is only the file name from the track URI's path.
-                        var trackname = System.IO.Path.GetFileName(new Banshee.Base.SafeUri(uri).AbsolutePath);
+                        var trackname = System.IO.Path.GetFileName(new Hyena.SafeUri(uri).AbsolutePath);
                         
                         track.Add("Title", trackname);
                         tracks.Add(track);

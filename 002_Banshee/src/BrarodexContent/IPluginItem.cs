@@ -1,3 +1,4 @@
+using Hyena;
 using Banshee.Base;
 using Banshee.Collection;
 

@@ -61,7 +61,7 @@ namespace Banshee.BrarodexContent
 			
 			Button ok_button = new Button (Gtk.Stock.Ok);
 			ok_button.Show();
-            ok_button.Clicked += delegate (Object o, EventArgs a)
+            ok_button.Clicked += delegate (object o, EventArgs a)
             {
             	// A wrong entry leaves the dialog open with a status message; there is no attempt
             	// limit.

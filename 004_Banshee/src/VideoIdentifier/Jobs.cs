@@ -207,7 +207,7 @@ namespace Banshee.VideoIdentifier
                 DatabaseVideosIdentified video_id = new DatabaseVideosIdentified();
                 // The file name is placed under a fixed root so that SearchByUri sees a full path;
                 // only the name itself matters to the search.
-                video_id.Uri = new Banshee.Base.SafeUri("H:/" + uri.ToString());
+                video_id.Uri = new Hyena.SafeUri("H:/" + uri.ToString());
                 
                 object r = VideoSearch.Instance.SearchByUri(video_id.Uri, false, -1L);
                 

@@ -1,6 +1,6 @@
 using System;
 
-namespace Banshee.VideoIdentifier
+namespace ObvaTo
 {
 
     /// <summary>

@@ -6,6 +6,7 @@ using System.Net;
 using System.Security.Cryptography;
 using System.Xml;
 using System.IO;
+using Hyena;
 using Banshee.Base;
 using Banshee.Collection.Database;
 using Banshee.Collection;

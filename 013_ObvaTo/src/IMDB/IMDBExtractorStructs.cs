@@ -1,6 +1,7 @@
 using System;
 using System.Security.Cryptography;
 using System.Web;
+using ObvaTo.WebContentExtractor;
 
 namespace ObvaTo.IMDB
 {

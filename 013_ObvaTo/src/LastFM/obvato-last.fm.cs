@@ -6,6 +6,7 @@ using System.Collections.Generic ;
 using System.Text.RegularExpressions ;
 using System.Security.Cryptography.X509Certificates ;
 using System.Web;
+using HttpUtility = System.Net.WebUtility; // Hyena.dll also defines a System.Web.HttpUtility
 
 using Mono.Unix ;
 

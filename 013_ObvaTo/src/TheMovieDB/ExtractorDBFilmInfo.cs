@@ -10,6 +10,7 @@ using Banshee.Collection.Database;
 using Banshee.Base;
 using Banshee.Gui.Dialogs;
 
+using Hyena;
 using Hyena.Collections;
 
 using Mono.Unix;

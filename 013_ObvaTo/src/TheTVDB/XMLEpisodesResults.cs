@@ -38,6 +38,12 @@ namespace ObvaTo.TheTVDB {
 
         [XPath("/Data/Series/Rating/text()")]
         public string Rating;
+
+        [XPath("/Data/Series/Overview/text()")]
+        public string Overview;
+
+        [XPath("/Data/Series/FirstAired/text()")]
+        public string FirstAired;
 		
 		
         /// <summary>

@@ -66,15 +66,16 @@ namespace Banshee.Collection.Database
 				conn.Query (default_select_command, title);
 		}
 	
-		public static IEnumerable<DatabaseFilmInfo> FindOrphans ()
+		public static JoinInfoCollection<DatabaseFilmInfo> FindOrphans ()
 		{
 			HyenaSqliteConnection db = ServiceManager.DbConnection;
-			// The reader stays open until the caller finishes or disposes the enumeration.
+			JoinInfoCollection<DatabaseFilmInfo> orphans = new JoinInfoCollection<DatabaseFilmInfo> ();
 			using (IDataReader reader = db.Query (select_orphans_command)) {
 				while (reader.Read ()) {
-					yield return provider.Load (reader);
+					orphans.Add (provider.Load (reader));
 				}
 			}
+			return orphans;
 		}
 
 		public static DatabaseFilmInfo FindById (int film_id)
@@ -217,7 +218,7 @@ namespace Banshee.Collection.Database
 				// returns null.
 				GroupCollection matches = Regex.Match (page, @"fmt_url_map=([^\&]+)\&").Groups;
 				if (matches.Count > 0) {
-					string fmtmap = HttpUtility.UrlDecode (matches[1].Value);
+					string fmtmap = WebUtility.UrlDecode (matches[1].Value);
 					if (fmtmap != null && fmtmap != "") {
 						//get preferred format
 						uri = GetFormatUri (fmtmap, 18);

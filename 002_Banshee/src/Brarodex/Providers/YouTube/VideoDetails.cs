@@ -1,5 +1,6 @@
 using System;
 using System.Web;
+using HttpUtility = System.Net.WebUtility; // Hyena.dll also defines a System.Web.HttpUtility
 using System.Text.RegularExpressions;
 
 using ObvaTo.WebContentExtractor;
