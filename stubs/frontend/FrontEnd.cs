@@ -3,7 +3,8 @@
 // ("gdkWindowToplevel" / "rpc_server_child_window") and talks to it with WM_COPYDATA window
 // messages holding UTF-8 JSON: first {"service_name":"Synchronize"}, then each JSON request line
 // read from standard input. Every message the program sends back is printed on standard output,
-// one line each. It ends when standard input closes, after waiting for late replies
+// one line each. Started by the program (with the real front end's "-level" arguments) it reads no requests
+// and runs until the program's window is gone. Otherwise it ends when standard input closes, after waiting for late replies
 // (--wait SECONDS, 1 by default). Exit code 1 when the program's window is not found.
 using System;
 using System.IO;
@@ -53,6 +54,7 @@ namespace Brarodex.FrontEnd
 		private static TextWriter output;
 		private static GLib.MainLoop loop;
 		private static int exit_code;
+		private static bool launched;
 
 		public static int Main (string [] args)
 		{
@@ -61,6 +63,10 @@ namespace Brarodex.FrontEnd
 			for (int i = 0; i < args.Length; i++) {
 				if (args [i] == "--wait" && i + 1 < args.Length)
 					wait = Double.Parse (args [++i], System.Globalization.CultureInfo.InvariantCulture);
+				// Started by the program, as the real front end is ("-level ..."): it reads no
+				// requests and runs until the program's window is gone.
+				else if (args [i] == "-level")
+					launched = true;
 			}
 
 			output = new StreamWriter (Console.OpenStandardOutput (), new UTF8Encoding (false));
@@ -102,6 +108,11 @@ namespace Brarodex.FrontEnd
 			}
 
 			Send (target, "{\"service_name\":\"Synchronize\"}");
+			if (launched) {
+				while (IsWindow (target))
+					Thread.Sleep (500);
+				return 0;
+			}
 			TextReader input = new StreamReader (Console.OpenStandardInput (), new UTF8Encoding (false));
 			string line;
 			while ((line = input.ReadLine ()) != null) {

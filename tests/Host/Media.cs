@@ -7,7 +7,7 @@ namespace Brarodex.Tests
 	// Small media files for the tests: silent PCM WAV files with their tags set through taglib.
 	public static class Media
 	{
-		public static string Wav (string dir, string name, int seconds, string title, string artist)
+		public static string Wav (string dir, string name, int seconds, string title, string artist, string album = null, string genre = null)
 		{
 			string path = Path.Combine (dir, name);
 			int rate = 8000;
@@ -30,6 +30,8 @@ namespace Brarodex.Tests
 			using (TagLib.File file = TagLib.File.Create (path)) {
 				file.Tag.Title = title;
 				file.Tag.Performers = new string[] { artist };
+				file.Tag.Album = album;
+				file.Tag.Genres = genre == null ? new string [0] : new string[] { genre };
 				file.Save ();
 			}
 			return path;

@@ -45,6 +45,10 @@ namespace Brarodex.Tests
 			get { return Path.Combine (Home, "config", "brarodex", "brarodex.db"); }
 		}
 
+		// Started through the launcher beside the program (as the README starts it), the program
+		// finds the front end beside itself and starts it; with plain mono it doesn't.
+		public bool UseLauncher { get; set; }
+
 		public ProgramRun Start (params string [] args)
 		{
 			return StartProgram (Exe, args);
@@ -52,10 +56,12 @@ namespace Brarodex.Tests
 
 		public ProgramRun StartProgram (string exe, params string [] args)
 		{
-			ProcessStartInfo start = new ProcessStartInfo (Launcher, "\"" + exe + "\" " + String.Join (" ", Array.ConvertAll (args, a => "\"" + a + "\"")));
+			ProcessStartInfo start = new ProcessStartInfo (UseLauncher ? Launcher : "mono", "\"" + exe + "\" " + String.Join (" ", Array.ConvertAll (args, a => "\"" + a + "\"")));
 			start.UseShellExecute = false;
 			start.RedirectStandardOutput = true;
 			start.RedirectStandardError = true;
+			start.RedirectStandardInput = true;
+			start.EnvironmentVariables.Remove ("http_proxy");
 			start.WorkingDirectory = Home;
 			foreach (KeyValuePair<string, string> pair in Environment)
 				start.EnvironmentVariables[pair.Key] = pair.Value;
@@ -65,6 +71,18 @@ namespace Brarodex.Tests
 			process.BeginOutputReadLine ();
 			process.BeginErrorReadLine ();
 			return this;
+		}
+
+		// The front end stand-in beside the program, sending what the test writes to it.
+		public ProgramRun StartFrontEnd ()
+		{
+			return StartProgram (Path.Combine (Run.Bin, "Brarodex", "brarodex_win32_release.exe"), "--wait", "5");
+		}
+
+		public void Send (string line)
+		{
+			process.StandardInput.WriteLine (line);
+			process.StandardInput.Flush ();
 		}
 
 		void OnLine (object o, DataReceivedEventArgs args)
@@ -81,16 +99,21 @@ namespace Brarodex.Tests
 			get { lock (lines) { return String.Join ("\n", lines); } }
 		}
 
-		// The first output line that matches, waiting for it up to the timeout.
+		int cursor;
+
+		// The next output line that matches, after the last one found, waiting for it up to the
+		// timeout.
 		public string WaitFor (string pattern, int seconds = 30)
 		{
 			DateTime until = DateTime.Now.AddSeconds (seconds);
 			Regex regex = new Regex (pattern);
 			lock (lines) {
 				while (true) {
-					string found = lines.Find (l => regex.IsMatch (l));
-					if (found != null)
-						return found;
+					int found = lines.FindIndex (cursor, l => regex.IsMatch (l));
+					if (found >= 0) {
+						cursor = found + 1;
+						return lines[found];
+					}
 					TimeSpan left = until - DateTime.Now;
 					if (left <= TimeSpan.Zero)
 						throw new TimeoutException ("No line matching " + pattern + " in:\n" + String.Join ("\n", lines));
@@ -140,7 +163,7 @@ namespace Brarodex.Tests
 		{
 			if (process != null && !process.HasExited) {
 				process.Kill ();
-				process.WaitForExit ();
+				process.WaitForExit (10000);
 			}
 		}
 	}

@@ -29,6 +29,13 @@ namespace Banshee.VideoIdentifier
 
 		void IExtensionService.Initialize ()
 		{
+			// The identification's tables, made by their models' providers.
+			object [] providers = { DatabaseFilmInfo.Provider, DatabaseFilm2GenreInfo.Provider,
+				DatabaseFilm2PersonInfo.Provider, DatabaseGenreInfo.Provider, DatabasePersonInfo.Provider,
+				DatabaseVideosIdentified.Provider, DatabaseTVSerieInfo.Provider, DatabaseTVSeasonInfo.Provider,
+				DatabaseTVEpisodeInfo.Provider, DatabaseTVEpisode2GenreInfo.Provider,
+				DatabaseTVEpisode2PersonInfo.Provider, DatabaseAlbumExt.Provider,
+				DatabaseAlbumGenre.Provider, DatabaseAlbumPerson.Provider };
 			ServiceManager.SourceManager.VideoLibrary.TracksAdded += OnVideoTracksAdded;
 		}
 
