@@ -1,6 +1,7 @@
 // Stand-in for the host framework's player engine (Banshee.MediaEngine). There is no sound device:
 // the engine opens a track, raises its state-change, iterate, volume and end-of-stream events, and
-// advances its position in time until the track's duration.
+// advances its position in time until the track's duration; a track that stops or ends raises
+// TrackInfo.PlaybackFinished.
 using System;
 using System.Collections.Generic;
 
@@ -168,6 +169,9 @@ namespace Banshee.MediaEngine
 		{
 			if (CurrentTrack == null && state == PlayerState.Idle)
 				return;
+			// The track stops or has ended: its playback is finished, with the part of it played.
+			if (CurrentTrack != null)
+				TrackInfo.OnPlaybackFinished (CurrentTrack, Length > TimeSpan.Zero ? Position / Length.TotalMilliseconds : 0);
 			position_at_start = TimeSpan.Zero;
 			SetState (PlayerState.Idle);
 			CurrentTrack = null;

@@ -22,7 +22,8 @@ namespace WebServices
 		// POST activity   {"activity":{"instance":{"iid":...},"version":...}}
 		//                 {"response":"OK","activity":{"id":N,"ip","version","activity_date","instance":{...}}},
 		//                 or 404 {"response":"NOK"} for an instance that was never registered
-		// POST statistics {"usages":[...],"playbacks":[...]}   {"response":"OK","usages":N,"playbacks":M}
+		// POST statistics {"usages":[...],"playbacks":[...]}   {"response":"OK","usages":N,"playbacks":M},
+		//                 or 404 {"response":"NOK"} when an entry's "instance" was never registered
 		// A body that is no such JSON object gets 400 {"response":"NOK"}.
 		public static Reply Handle (Request request)
 		{
@@ -138,6 +139,11 @@ namespace WebServices
 			object[] playbacks = body.ContainsKey ("playbacks") ? body["playbacks"] as object[] : null;
 			if (usages == null && playbacks == null)
 				return Nok (400, "Neither usages nor playbacks");
+			foreach (object entry in (usages ?? new object[0]).Concat (playbacks ?? new object[0])) {
+				string iid = Text (entry as Dictionary<string, object>, "instance");
+				if (FindInstance (iid) == null)
+					return Nok (404, "Unknown instance " + iid);
+			}
 			Store.Add ("statistics", new Dictionary<string, object> {
 				{ "received", DateTime.UtcNow.ToString ("o") },
 				{ "client_ip", request.ClientIp },

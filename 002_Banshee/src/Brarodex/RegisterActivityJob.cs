@@ -18,7 +18,8 @@ namespace Banshee.Brarodex
         }
         protected override void Run ()
         {
-            RegisterActivity();
+            if (RegisterActivity())
+                SendStatistics();
             OnFinished ();
         }
         private void OnCancelRequested (object o, EventArgs args)
