@@ -116,9 +116,13 @@ namespace Banshee.Configuration
 		{
 			if (value == null)
 				return "";
-			string [] list = value as string [];
-			if (list != null)
-				return String.Join ("\n", list);
+			Array list = value as Array;
+			if (list != null) {
+				string [] items = new string [list.Length];
+				for (int i = 0; i < items.Length; i++)
+					items[i] = Convert.ToString (list.GetValue (i), CultureInfo.InvariantCulture);
+				return String.Join ("\n", items);
+			}
 			return Convert.ToString (value, CultureInfo.InvariantCulture);
 		}
 
@@ -126,8 +130,13 @@ namespace Banshee.Configuration
 		{
 			if (type == typeof (string))
 				return text;
-			if (type == typeof (string []))
-				return text.Length == 0 ? new string [0] : text.Split ('\n');
+			if (type.IsArray) {
+				string [] items = text.Length == 0 ? new string [0] : text.Split ('\n');
+				Array list = Array.CreateInstance (type.GetElementType (), items.Length);
+				for (int i = 0; i < items.Length; i++)
+					list.SetValue (FromString (items[i], type.GetElementType ()), i);
+				return list;
+			}
 			if (type.IsEnum)
 				return Enum.Parse (type, text);
 			return Convert.ChangeType (text, type, CultureInfo.InvariantCulture);

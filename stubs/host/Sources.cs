@@ -316,13 +316,14 @@ namespace Banshee.Sources
 
 		protected SourceMessage status_message;
 
-		// One status message per source, shown until HideStatus.
+		// One status message per source, shown until HideStatus; each status comes without the
+		// last one's actions.
 		protected void SetStatus (string message, bool error)
 		{
-			if (status_message == null) {
-				status_message = new SourceMessage (this);
-				PushMessage (status_message);
-			}
+			if (status_message != null)
+				RemoveMessage (status_message);
+			status_message = new SourceMessage (this);
+			PushMessage (status_message);
 			status_message.FreezeNotify ();
 			status_message.Text = message;
 			status_message.SetIconName (error ? "dialog-error" : null);

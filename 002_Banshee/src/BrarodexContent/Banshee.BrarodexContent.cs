@@ -465,12 +465,13 @@ namespace Banshee.BrarodexContent
                     return;
 
                 // Only the name goes through the preference, so its ValueChanged updates the
-                // label. The codes and other names are written straight to the schemas.
-                home_location_pref.Value = config_dialog.HomeLocationName;
-
+                // label. The codes and other names are written straight to the schemas, first, so
+                // the label counts the new locations.
                 UserHomeLocationSchema.Set (config_dialog.HomeLocation);
                 UserLocationsNamesSchema.Set (config_dialog.LocationNames);
                 UserLocationsSchema.Set(config_dialog.Locations);
+
+                home_location_pref.Value = config_dialog.HomeLocationName;
 
             };
             Alignment location_button_align = new Alignment (0.0f, 0.0f, 1.0f, 0.5f);

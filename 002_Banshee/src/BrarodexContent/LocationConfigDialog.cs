@@ -77,9 +77,12 @@ namespace Banshee.BrarodexContent
 			
 			list_store = new NodeStore(typeof(SavedLocationTreeNode));
 			list_tree = new NodeView(list_store);
+			// gtk-sharp 2.12.40's NodeView(NodeStore) leaves the view without a model; this sets it.
+			list_tree.NodeStore = list_store;
 			
 			results_store = new NodeStore(typeof(LocationTreeNode));
 			results_tree = new NodeView(results_store);
+			results_tree.NodeStore = results_store;
 			
 			//setting up column
 			//results

@@ -11,11 +11,13 @@ using Banshee.Gui;
 using Banshee.MediaEngine;
 using Banshee.ServiceStack;
 using Banshee.Sources;
+using Banshee.Sources.Gui;
 
 namespace Brarodex
 {
-	// The main window: the program's sources, the active source's contents, and the track that
-	// plays with the player's state. Its compact mode keeps only the player's line.
+	// The main window: the program's sources, the active source's contents (its own view when it
+	// names one, else its tracks) under its message, and the track that plays with the player's
+	// state. Its compact mode keeps only the player's line.
 	public class PlayerInterface : IService, IDisposable
 	{
 		private Window window;
@@ -24,6 +26,12 @@ namespace Brarodex
 		private ListStore track_store = new ListStore (typeof (string), typeof (string), typeof (string), typeof (TrackInfo));
 		private TreeView source_view;
 		private TreeView track_view;
+		private ScrolledWindow track_scroll;
+		private VBox contents_box = new VBox (false, 6);
+		private ISourceContents shown_contents;
+		private HBox message_bar = new HBox (false, 6);
+		private Label message_label = new Label ();
+		private bool message_pending;
 		private Label now_playing = new Label ();
 		private MiniButton mini_button;
 		private Source shown_source;
@@ -49,7 +57,14 @@ namespace Brarodex
 			browser = new HPaned ();
 			browser.Position = 200;
 			browser.Pack1 (Scrolled (source_view), false, false);
-			browser.Pack2 (Scrolled (track_view), true, false);
+			track_scroll = Scrolled (track_view);
+			message_label.Xalign = 0;
+			message_label.LineWrap = true;
+			message_bar.PackStart (message_label, true, true, 0);
+			message_bar.NoShowAll = true;
+			contents_box.PackStart (message_bar, false, false, 0);
+			contents_box.PackStart (track_scroll, true, true, 0);
+			browser.Pack2 (contents_box, true, false);
 
 			mini_button = new MiniButton ();
 			mini_button.Clicked += delegate { SetMiniMode (!mini_mode); };
@@ -172,16 +187,93 @@ namespace Brarodex
 		{
 			Source source = ServiceManager.SourceManager.ActiveSource;
 			if (shown_source != source) {
-				if (shown_source != null)
+				if (shown_source != null) {
 					shown_source.Updated -= OnShownSourceUpdated;
+					shown_source.MessageNotify -= OnShownSourceMessage;
+				}
 				shown_source = source;
-				if (source != null)
+				if (source != null) {
 					source.Updated += OnShownSourceUpdated;
+					source.MessageNotify += OnShownSourceMessage;
+				}
+				ShowSourceContents ();
+				UpdateMessage ();
 				SelectActiveSource ();
 			}
 			RefreshTracks ();
 			if (source != null)
 				Log.InformationFormat ("Active source: {0} ({1} items)", source.Name, source.TrackModel.Count);
+		}
+
+		// The source's own view ("Nereid.SourceContents") in place of the track list, when it
+		// names one that takes it.
+		private void ShowSourceContents ()
+		{
+			if (shown_contents != null) {
+				contents_box.Remove (shown_contents.Widget);
+				shown_contents.ResetSource ();
+				shown_contents = null;
+			}
+			ISourceContents contents = shown_source == null ? null
+				: shown_source.GetProperty<ISourceContents> ("Nereid.SourceContents", false);
+			if (contents != null && contents.SetSource (shown_source)) {
+				shown_contents = contents;
+				track_scroll.Hide ();
+				contents_box.PackStart (contents.Widget, true, true, 0);
+				contents.Widget.Show ();
+			} else {
+				track_scroll.Show ();
+			}
+		}
+
+		// Once the source's messages settle: a status set and hidden again in one go never shows.
+		private void OnShownSourceMessage (object o, EventArgs args)
+		{
+			lock (message_bar) {
+				if (message_pending)
+					return;
+				message_pending = true;
+			}
+			GLib.Idle.Add (delegate {
+				lock (message_bar) {
+					message_pending = false;
+				}
+				UpdateMessage ();
+				return false;
+			});
+		}
+
+		// The source's first message that shows, with a button for each of its actions.
+		private void UpdateMessage ()
+		{
+			foreach (Widget child in message_bar.Children) {
+				if (child != message_label)
+					message_bar.Remove (child);
+			}
+			SourceMessage message = null;
+			if (shown_source != null) {
+				foreach (SourceMessage m in shown_source.Messages) {
+					if (!m.IsHidden) {
+						message = m;
+						break;
+					}
+				}
+			}
+			if (message == null) {
+				message_bar.Hide ();
+				return;
+			}
+			message_label.Text = message.Text ?? "";
+			foreach (MessageAction action in message.Actions) {
+				MessageAction act = action;
+				Button button = new Button (act.Label);
+				button.Clicked += delegate { act.Activated (button, EventArgs.Empty); };
+				message_bar.PackStart (button, false, false, 0);
+				button.Show ();
+			}
+			message_label.Show ();
+			message_bar.Show ();
+			Log.InformationFormat ("{0} says: {1}", shown_source.Name, message_label.Text);
 		}
 
 		private void OnShownSourceUpdated (object o, EventArgs args)
