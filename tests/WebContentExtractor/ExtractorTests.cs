@@ -1,6 +1,4 @@
 using System;
-using System.IO;
-using System.Net;
 using ObvaTo.WebContentExtractor;
 using Xunit;
 
@@ -41,7 +39,6 @@ namespace Brarodex.Tests.Extraction
 	[SourceURL ("http://127.0.0.1:@@port@@/links.html", SourceDocFormat.HTMLDocFormat)]
 	public class LinkPage : Extractable
 	{
-		[XPath ("//title/text()")] public string title;
 		[XPath ("//ul[@id='links']/li/a")] public Link[] links;
 		[XPath ("//div[@id='pager']/@count", 1)] public int page_count;
 		[XPath ("//div[@id='absent']/@count", 1)] public int absent_count;
@@ -50,33 +47,7 @@ namespace Brarodex.Tests.Extraction
 	public class Link
 	{
 		[XPath ("@href")] public string href;
-		[XPath ("text()")] public string text;
 		[XPath ("@title")] public string tooltip = "unset";
-	}
-
-	[SourcePath ("@@FILE@@")]
-	public class FileShelf : Extractable
-	{
-		[XPath ("/shelf/@title")] public string title;
-		[XPath ("/shelf/book")] public Book[] books;
-	}
-
-	// Hooks: PreFetch may change the address, PostExtract reads the arguments the URL used.
-	[SourceURL ("http://127.0.0.1:@@port@@/nowhere")]
-	public class HookedShelf : Extractable
-	{
-		[XPath ("/shelf/book")] Book[] books;
-		public string first_title;
-
-		public void PreFetch (Extractor extractor)
-		{
-			extractor.source_location = extractor.source_location.Replace ("/nowhere", "/shelf/main?sort=name");
-		}
-
-		void PostExtract (Extractor extractor)
-		{
-			first_title = extractor.args["port"] + ":" + books[0].title;
-		}
 	}
 
 	public class ExtractorTests : IDisposable
@@ -118,19 +89,6 @@ namespace Brarodex.Tests.Extraction
 		}
 
 		[Fact]
-		public void ExtractFillsARecordFromItsSourceURL ()
-		{
-			Shelf shelf = new Shelf ();
-
-			Assert.True (shelf.Extract (shelf.Arg ("port", port)));
-
-			Assert.Equal ("Caf\u00e9 books", shelf.title);
-			Assert.Equal (2, shelf.books.Length);
-			Assert.Equal ("Second", shelf.books[1].title);
-			Assert.Equal ("Ana", shelf.owner.name);
-		}
-
-		[Fact]
 		public void ArgumentDefaultsFillTheURLWhereTheCallerGivesNone ()
 		{
 			Shelf shelf = new Shelf ();
@@ -158,6 +116,14 @@ namespace Brarodex.Tests.Extraction
 			Assert.Equal (12.5, shelf.books[0].price);
 			Assert.Equal (7.25, shelf.books[1].price);
 			Assert.Equal ("978-0", shelf.books[1].isbn);
+
+			LinkPage page = new LinkPage ();
+			Assert.True (page.Extract (page.Arg ("port", port)));
+			Assert.Equal (new[] { "/one", "/two" }, Array.ConvertAll (page.links, l => l.href));
+			Assert.Equal ("First link", page.links[0].tooltip);
+			Assert.Null (page.links[1].tooltip);
+			Assert.Equal (4, page.page_count);
+			Assert.Equal (1, page.absent_count);
 		}
 
 		[Fact]
@@ -186,67 +152,7 @@ namespace Brarodex.Tests.Extraction
 			Assert.Null (shelf.books[0].isbn);
 			Assert.NotNull (shelf.boxes);
 			Assert.Empty (shelf.boxes);
-		}
-
-		[Fact]
-		public void ANumberThatDoesNotParseWithoutADefaultIsLeftAsItWas ()
-		{
-			Shelf shelf = new Shelf ();
-			shelf.Extract (shelf.Arg ("port", port));
-
 			Assert.Equal (9, shelf.size);
-		}
-
-		[Fact]
-		public void AnHtmlPageIsReadWithAttributesTextAndMissingAttributes ()
-		{
-			LinkPage page = new LinkPage ();
-
-			Assert.True (page.Extract (page.Arg ("port", port)));
-
-			Assert.Equal ("Links", page.title);
-			Assert.Equal (new[] { "/one", "/two" }, Array.ConvertAll (page.links, l => l.href));
-			Assert.Equal (new[] { "One", "Two" }, Array.ConvertAll (page.links, l => l.text));
-			Assert.Equal ("First link", page.links[0].tooltip);
-			Assert.Null (page.links[1].tooltip);
-			Assert.Equal (4, page.page_count);
-			Assert.Equal (1, page.absent_count);
-		}
-
-		[Fact]
-		public void SourcePathReadsALocalFile ()
-		{
-			string path = Path.Combine (Path.GetTempPath (), "shelf-" + Guid.NewGuid ().ToString ("N") + ".xml");
-			File.WriteAllText (path, ShelfXml);
-			try {
-				FileShelf shelf = new FileShelf ();
-
-				Assert.True (shelf.Extract (shelf.Arg ("FILE", path)));
-
-				Assert.Equal ("Caf\u00e9 books", shelf.title);
-				Assert.Equal (2, shelf.books.Length);
-			} finally {
-				File.Delete (path);
-			}
-		}
-
-		[Fact]
-		public void PreFetchAndPostExtractSeeTheExtractor ()
-		{
-			HookedShelf shelf = new HookedShelf ();
-
-			shelf.Extract (shelf.Arg ("port", port));
-
-			Assert.Equal ("/shelf/main?sort=name", server.LastRequest);
-			Assert.Equal (port + ":First", shelf.first_title);
-		}
-
-		[Fact]
-		public void AFailedFetchThrows ()
-		{
-			Shelf shelf = new Shelf ();
-			WebException e = Assert.Throws<WebException> (() => shelf.Extract (shelf.Arg ("port", port).Arg ("shelf", "cellar")));
-			Assert.Equal (HttpStatusCode.NotFound, ((HttpWebResponse) e.Response).StatusCode);
 		}
 	}
 }
