@@ -79,6 +79,7 @@ namespace Brarodex.Tests
 					front_end.Send ("{\"service_name\":\"MediaStats\",\"args\":{\"media_type\":\"video\",\"duration\":42,\"info\":{\"artist\":\"Cast\",\"collection\":\"Films\",\"entry\":\"Clip\",\"year\":1999,\"language\":\"en\",\"source\":\"Local\",\"tags\":[\"Drama\",\"Comedy\"]}}}");
 					front_end.Send ("{\"service_name\":\"NavigationStats\",\"args\":{\"path\":\"Music/Albums/\",\"event\":\"ENTER\",\"date\":\"2026-01-02 10:00:00\"}}");
 					run.WaitFor ("Recording NavigationEvent: Immersed/Music/Albums, start, 2026-01-02 10:00:00");
+					System.Threading.Thread.Sleep (1000);
 				}
 				run.Dispose ();
 				Assert.Empty (service.Stored ("statistics"));
@@ -97,6 +98,11 @@ namespace Brarodex.Tests
 				Assert.Equal (2, ((JsonArray) clip["tags"]).Count);
 				Assert.Equal (StatsService.GetConfig (run, InstanceKey), clip["instance"]);
 				Assert.Equal (0, Count (run, "SELECT COUNT(*) FROM PlaybackEvents"));
+				Assert.Contains (service.Stored ("statistics").Cast<JsonObject> ()
+					.SelectMany (p => ((JsonArray) p["usages"]).Cast<JsonObject> ())
+					.SelectMany (u => ((JsonArray) u["cases"]).Cast<JsonObject> ()),
+					c => (string) c["usage_args"] == "Immersed/Music/Albums");
+				Assert.Equal (0, Count (run, "SELECT COUNT(*) FROM NavigationEvents"));
 			}
 		}
 

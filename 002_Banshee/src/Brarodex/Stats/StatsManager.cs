@@ -314,10 +314,19 @@ namespace Banshee.Brarodex.Stats
 
         public void RegisterNavigation(Source source)
         {
+            RegisterNavigationEvent("Brarodex/" + ReverseTranslationLookup.getSourceNameOrType(source), StatEventValue.start, DateTime.Now);
         }
 
+        /// <summary>
+        /// Only entering a path is stored, under the current activity: when it was left follows
+        /// from the next events when the statistics are prepared.
+        /// </summary>
         public void RegisterNavigationEvent(string navigation_path, StatEventValue event_value, DateTime date)
         {
+            if(event_value != StatEventValue.start || BrarodexService.Activity == null)
+                return;
+            new DBNavigationEvent(navigation_path, date, BrarodexService.Activity.CurrentActivity,
+                                  BrarodexService.Activity.ActivityLocalTimestamp).Save();
         }
 
         /// <summary>
