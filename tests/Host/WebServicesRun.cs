@@ -1,0 +1,109 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text.RegularExpressions;
+using System.Threading;
+
+namespace Brarodex.Tests
+{
+	// The web services stand-in (bin/webservices/WebServices.exe) started on a free port, its
+	// output kept line by line ("GET host/path -> status" for each request).
+	public class WebServicesRun : IDisposable
+	{
+		public static readonly string Exe = Path.Combine (Run.Bin, "webservices", "WebServices.exe");
+
+		Process process;
+		List<string> lines = new List<string> ();
+
+		public int Port { get; private set; }
+
+		public string Url {
+			get { return "http://127.0.0.1:" + Port + "/"; }
+		}
+
+		// Starts it; with a data folder, what is posted is kept there too.
+		public WebServicesRun Start (string data_folder = null)
+		{
+			TcpListener probe = new TcpListener (IPAddress.Loopback, 0);
+			probe.Start ();
+			Port = ((IPEndPoint) probe.LocalEndpoint).Port;
+			probe.Stop ();
+
+			ProcessStartInfo start = new ProcessStartInfo ("mono", "\"" + Exe + "\" " + Port + (data_folder == null ? "" : " \"" + data_folder + "\""));
+			start.UseShellExecute = false;
+			start.RedirectStandardOutput = true;
+			start.RedirectStandardError = true;
+			process = Process.Start (start);
+			process.OutputDataReceived += OnLine;
+			process.ErrorDataReceived += OnLine;
+			process.BeginOutputReadLine ();
+			process.BeginErrorReadLine ();
+			WaitFor ("^Listening on " + Port);
+			return this;
+		}
+
+		// The program reaches plain http:// addresses through it.
+		public void ProxyFor (ProgramRun run)
+		{
+			run.Environment["http_proxy"] = "http://127.0.0.1:" + Port;
+			run.Environment["no_proxy"] = "127.0.0.1,localhost";
+		}
+
+		// GET /_stored/KIND: what was posted of that kind, as a JSON array.
+		public string Stored (string kind)
+		{
+			HttpWebRequest request = (HttpWebRequest) WebRequest.Create (Url + "_stored/" + kind);
+			request.Proxy = null;
+			using (WebResponse response = request.GetResponse ())
+				return new StreamReader (response.GetResponseStream ()).ReadToEnd ();
+		}
+
+		void OnLine (object o, DataReceivedEventArgs args)
+		{
+			if (args.Data == null)
+				return;
+			lock (lines) {
+				lines.Add (args.Data);
+				Monitor.PulseAll (lines);
+			}
+		}
+
+		public string Output {
+			get { lock (lines) { return String.Join ("\n", lines); } }
+		}
+
+		// The first output line that matches, waiting for it up to the timeout.
+		public string WaitFor (string pattern, int seconds = 30)
+		{
+			DateTime until = DateTime.Now.AddSeconds (seconds);
+			Regex regex = new Regex (pattern);
+			lock (lines) {
+				while (true) {
+					string found = lines.Find (l => regex.IsMatch (l));
+					if (found != null)
+						return found;
+					TimeSpan left = until - DateTime.Now;
+					if (left <= TimeSpan.Zero || process.HasExited)
+						throw new TimeoutException ("No line matching " + pattern + " in:\n" + String.Join ("\n", lines));
+					Monitor.Wait (lines, TimeSpan.FromMilliseconds (Math.Min (left.TotalMilliseconds, 500)));
+				}
+			}
+		}
+
+		public void Stop ()
+		{
+			if (process != null && !process.HasExited) {
+				process.Kill ();
+				process.WaitForExit (10000);
+			}
+		}
+
+		public void Dispose ()
+		{
+			Stop ();
+		}
+	}
+}

@@ -1,0 +1,180 @@
+using System;
+using System.IO;
+using System.Text.RegularExpressions;
+using Hyena.Data.Sqlite;
+using Xunit;
+
+namespace Brarodex.Tests
+{
+	// The program with the web services stand-in as its network, a film, a TV episode and a file
+	// that no service knows imported into the video library through StartScanningDir, and their
+	// identification done.
+	public class VideoLibrary : IDisposable
+	{
+		public const string Source = "VideoLibrarySource-VideoLibrary";
+
+		public readonly WebServicesRun Services;
+		public readonly ProgramRun Program;
+
+		public VideoLibrary ()
+		{
+			Services = new WebServicesRun ().Start ();
+			Program = new ProgramRun ();
+			Services.ProxyFor (Program);
+			string videos = Path.Combine (Program.Home, "videos");
+			Directory.CreateDirectory (videos);
+			Videos.Avi (videos, "The.Silent.Harbor.2004.DVDRip.XviD.avi", 700000000);
+			Videos.Avi (videos, "Copper.Street.S02E02.HDTV.XviD.avi", 350000000);
+			Videos.Avi (videos, "Quiet.Glacier.Tales.2001.DVDRip.avi", 700000000);
+
+			Program.Start ("--debug");
+			Program.WaitFor ("Starting - Brarodex Account");
+			using (ProgramRun front_end = FrontEnd ()) {
+				front_end.Send ("{\"service_name\":\"StartScanningDir\",\"args\":{\"uri\":\"" + videos + "\"}}");
+				Program.WaitFor ("Finished - Identifying videos", 120);
+			}
+		}
+
+		// A front end stand-in synced with the program.
+		public ProgramRun FrontEnd ()
+		{
+			return new ProgramRun (Program.Home).StartFrontEnd ();
+		}
+
+		public void Dispose ()
+		{
+			Program.Dispose ();
+			Services.Dispose ();
+		}
+	}
+
+	public class VideoLibraryTests : IClassFixture<VideoLibrary>
+	{
+		VideoLibrary library;
+
+		public VideoLibraryTests (VideoLibrary library)
+		{
+			this.library = library;
+		}
+
+		static string Value (string message, string pattern)
+		{
+			Match match = Regex.Match (message, pattern);
+			Assert.True (match.Success, pattern + " in " + message);
+			return match.Groups[1].Value;
+		}
+
+		[Fact]
+		public void VideosBecomeAFilmAndATVEpisodeAndTheUnknownOneStaysUnidentified ()
+		{
+			using (HyenaSqliteConnection db = new HyenaSqliteConnection (library.Program.DatabaseFile)) {
+				Assert.Equal ("The Silent Harbor|2004-10-08|tt9000001", db.Query<string> (
+					"SELECT Title || '|' || ReleaseDate || '|' || ImdbID FROM Films"));
+				Assert.Equal ("Drama,Mystery", db.Query<string> ("SELECT GROUP_CONCAT(Name) FROM (SELECT Genres.Name FROM Film2Genre " +
+					"JOIN Genres USING (GenreID) JOIN Films USING (FilmID) WHERE Films.Title = 'The Silent Harbor' ORDER BY Genres.Name)"));
+				Assert.Equal ("Actor Helen Marsh,Actor Mateo Lorca,Director Ines Valderrama", db.Query<string> (
+					"SELECT GROUP_CONCAT(Person) FROM (SELECT Role || ' ' || Name AS Person FROM Film2Person " +
+					"JOIN Persons USING (PersonID) ORDER BY Role, Name)"));
+				Assert.Equal ("The Silent Harbor|2004|Movie", db.Query<string> (
+					"SELECT Title || '|' || Year || '|' || Genre FROM CoreTracks WHERE Uri LIKE '%Silent.Harbor%'"));
+
+				Assert.Equal ("Copper Street|2005-09-13|2", db.Query<string> ("SELECT TVSeries.Name || '|' || TVSeries.ReleaseDate || '|' || " +
+					"TVSeasons.SeasonNumber FROM TVSeasons JOIN TVSeries ON (TVSeries.id = TVSeasons.SeriesID)"));
+				Assert.Equal ("Crime,Drama", db.Query<string> ("SELECT GROUP_CONCAT(Name) FROM (SELECT Genres.Name FROM TVEpisode2Genre " +
+					"JOIN Genres USING (GenreID) ORDER BY Genres.Name)"));
+				Assert.Equal ("Felix Arden,Nora Quill,Rhea Santos", db.Query<string> ("SELECT GROUP_CONCAT(Name) FROM (SELECT Persons.Name " +
+					"FROM TVEpisode2Person JOIN Persons USING (PersonID) ORDER BY Persons.Name)"));
+				Assert.Equal ("Copper Street - Season 2 - Episode 2|TV Episode|2|2", db.Query<string> (
+					"SELECT CoreTracks.Title || '|' || Genre || '|' || SeasonNo || '|' || EpisodeNo FROM CoreTracks " +
+					"JOIN VideosIdentified USING (TrackID) JOIN TVSeasons ON (TVSeasons.id = VideosIdentified.FilmID) WHERE Type = 2"));
+
+				// Tried once and left as it was: its own title, no film or season.
+				Assert.Equal ("Quiet.Glacier.Tales.2001.DVDRip|0|0", db.Query<string> ("SELECT Title || '|' || FilmID || '|' || Type " +
+					"FROM CoreTracks JOIN VideosIdentified USING (TrackID) WHERE CoreTracks.Uri LIKE '%Quiet.Glacier%'"));
+			}
+		}
+
+		[Fact]
+		public void FilmsAreListedFilteredAndDetailedThroughTheJsonApi ()
+		{
+			using (ProgramRun front_end = library.FrontEnd ()) {
+				front_end.Send ("{\"service_name\":\"GetFilmFilters\",\"args\":{}}");
+				Assert.Contains ("{\"id\":\"2\",\"label\":\"GENRE\"}", front_end.WaitFor ("\"FilmFilters\""));
+
+				front_end.Send ("{\"service_name\":\"GetFilmsFiltered\",\"args\":{\"filters\":[],\"columns\":[],\"query_id\":21," +
+					"\"category\":\"Movie\",\"source_id\":\"" + VideoLibrary.Source + "\"}}");
+				string films = front_end.WaitFor ("\"FilmsFiltered\".*\"query_id\":21,\"elements\"");
+				Assert.Contains ("\"Title\":\"The Silent Harbor\",\"ArtistName\":\"Ines Valderrama\",\"Director\":\"Ines Valderrama\"", films);
+				Assert.Contains ("\"Year\":\"2004\",\"Runtime\":\"112\"", films);
+				front_end.WaitFor ("\"FilmsFiltered\",\"args\":{\"query_id\":21,\"id\":\"\"}");
+				string genres = front_end.WaitFor ("\"FilmFilterElements\".*\"query_id\":21,\"elements\".*\"id\":\"2\"");
+				front_end.WaitFor ("\"FilmFilterElements\".*\"query_id\":21,\"elements\".*\"label\":\"2004\".*\"id\":\"3\"");
+				front_end.WaitFor ("\"FilmFilterElements\".*\"query_id\":21,\"elements\".*\"label\":\"Ines Valderrama\".*\"id\":\"1\"");
+				front_end.WaitFor ("\"FilmFilterElements\".*\"query_id\":21,\"elements\".*\"label\":\"Mateo Lorca\".*\"id\":\"0\"");
+
+				string mystery = Value (genres, "\"id\":\"(\\d+)\",\"label\":\"Mystery\"");
+				front_end.Send ("{\"service_name\":\"GetFilmsFiltered\",\"args\":{\"filters\":[{\"id\":\"2\",\"value\":\"" + mystery + "\"}]," +
+					"\"columns\":[],\"query_id\":22,\"category\":\"Movie\",\"source_id\":\"" + VideoLibrary.Source + "\"}}");
+				string mysteries = front_end.WaitFor ("\"FilmsFiltered\".*\"query_id\":22,\"elements\"");
+				Assert.Contains ("The Silent Harbor", mysteries);
+				Assert.DoesNotContain ("Copper Street", mysteries);
+
+				string film_id = Value (mysteries, "\"FilmID\":\"(\\d+)\"");
+				front_end.Send ("{\"service_name\":\"GetFilmExtendedInformation\",\"args\":{\"query_id\":23,\"element_id\":\"" + film_id + "\",\"category\":\"Movie\"}}");
+				string film = front_end.WaitFor ("\"FilmExtendedInformation\".*\"TrailerField\"");
+				Assert.Contains ("\"Synopsis\":\"A lighthouse keeper finds a ship", film);
+				Assert.Contains ("\"Genres\":[\"Drama\",\"Mystery\"],\"Actors\":[\"Helen Marsh\",\"Mateo Lorca\"]", film);
+				Assert.Contains ("\"Title\":\"The.Silent.Harbor.2004.DVDRip.XviD.avi\"", film);
+				Assert.Contains ("\"TrailerField\":\"http://www.youtube.com/videoplayback?v=SilentHrbr1&itag=18\"", film);
+
+				front_end.Send ("{\"service_name\":\"ClearFilmQueries\",\"args\":{}}");
+				front_end.Send ("{\"service_name\":\"GetFilmsFiltered\",\"args\":{\"filters\":[],\"columns\":[],\"query_id\":24," +
+					"\"category\":\"Movie\",\"source_id\":\"" + VideoLibrary.Source + "\"}}");
+				front_end.WaitFor ("\"FilmsFiltered\".*\"query_id\":24,\"elements\"");
+			}
+		}
+
+		[Fact]
+		public void TVSeasonsAreListedThroughTheJsonApi ()
+		{
+			using (ProgramRun front_end = library.FrontEnd ()) {
+				front_end.Send ("{\"service_name\":\"GetTVSeriesFilters\",\"args\":{}}");
+				Assert.Contains ("{\"id\":\"0\",\"label\":\"SERIE\"}", front_end.WaitFor ("\"TVSeriesFilters\""));
+
+				front_end.Send ("{\"service_name\":\"GetTVSeasonsFiltered\",\"args\":{\"filters\":[],\"columns\":[],\"query_id\":31}}");
+				string seasons = front_end.WaitFor ("\"TVSeasonsFiltered\".*\"query_id\":31,\"elements\"");
+				Assert.Contains ("\"PosterUri\":\"http://www.thetvdb.com/banners/seasons/80001-2-400x578.png\",\"Title\":\"Copper Street\",\"ArtistName\":\"2\"", seasons);
+				Assert.Contains ("\"CoverName\":\"copperstreettvshow-season2.jpg\"", seasons);
+
+				// These join TVEpisodes, which the identification (TVShowsIdentifier) does not fill:
+				// they answer with no elements.
+				front_end.Send ("{\"service_name\":\"GetTVSeriesFilterElements\",\"args\":{\"category\":\"0\",\"filters\":[],\"query_id\":32}}");
+				Assert.DoesNotContain ("elements", front_end.WaitFor ("\"TVSeriesFilterElements\".*\"query_id\":32"));
+				string season_id = Value (seasons, "\"FilmID\":\"(\\d+)\"");
+				front_end.Send ("{\"service_name\":\"GetTVSeasonExtendedInformation\",\"args\":{\"query_id\":33,\"season_id\":" + season_id + "}}");
+				Assert.DoesNotContain ("elements", front_end.WaitFor ("\"TVSeriesExtendedInformation\".*\"query_id\":33"));
+			}
+		}
+
+		[Fact]
+		public void CoversAreDownloadedResizedAndCached ()
+		{
+			string poster = "http://www.thetvdb.com/banners/seasons/80001-2-400x578.png";
+			string request = "{\"service_name\":\"GetCover\",\"args\":{\"images\":[{\"url\":\"" + poster + "\",\"resize\":true,\"max_width\":200}]}}";
+			using (ProgramRun front_end = library.FrontEnd ()) {
+				front_end.Send (request);
+				string cover = front_end.WaitFor ("\"ArtCover\".*\"result\":true");
+				string file = Value (cover, "\"filename\":\"([^\"]+)\"");
+				Assert.StartsWith (Path.Combine (library.Program.Home, "cache", "media-art"), file);
+				using (Gdk.Pixbuf picture = new Gdk.Pixbuf (file)) {
+					Assert.Equal (200, picture.Width);
+					Assert.Equal (289, picture.Height);
+				}
+
+				front_end.Send (request);
+				Assert.Contains (file, front_end.WaitFor ("\"ArtCover\".*\"result\":true"));
+				Assert.Single (Regex.Matches (library.Services.Output, "GET www.thetvdb.com/banners/seasons/80001-2-400x578.png"));
+			}
+		}
+	}
+}
