@@ -430,12 +430,12 @@ namespace ObvaTo {
             string ret = filename;
             ret = ret.Substring (Path.GetPathRoot (ret).Length);
             ret = ret.Substring (0, ret.Length - (Path.GetFileName (ret).Length - Path.GetFileNameWithoutExtension (ret).Length));
-            var filename_splits = ret.Split ('\\');
+            var filename_splits = ret.Split (Path.DirectorySeparatorChar);
             if (filename_splits.Length == 0)
                 return null;
             ret = filename_splits [filename_splits.Length - 1];
             for (int i = filename_splits.Length - 1; i > Math.Max (filename_splits.Length - 3, 0); i--) {
-                ret = filename_splits [i - 1] + "\\" + ret;
+                ret = filename_splits [i - 1] + Path.DirectorySeparatorChar + ret;
             }
             return ret;
         }
