@@ -94,5 +94,36 @@ namespace Banshee.Database
 			string where = String.IsNullOrEmpty (Where) ? condition : Where + " AND " + condition;
 			return Connection.Query<int> (String.Format ("SELECT COUNT(*) FROM {0} WHERE {1}", From, where), vals);
 		}
+
+		// Hyena's provider runs its insert, update, delete and fetch by id as one command object
+		// each, whose values and result a second thread would overwrite; models are saved from
+		// job threads, so these run one thread at a time.
+		public override void Save (T target, bool force_insert)
+		{
+			lock (this) {
+				base.Save (target, force_insert);
+			}
+		}
+
+		public override void Save (T target)
+		{
+			lock (this) {
+				base.Save (target);
+			}
+		}
+
+		public override T FetchSingle (long id)
+		{
+			lock (this) {
+				return base.FetchSingle (id);
+			}
+		}
+
+		public override void Delete (long id)
+		{
+			lock (this) {
+				base.Delete (id);
+			}
+		}
 	}
 }
