@@ -21,7 +21,9 @@ namespace Brarodex.Tests
 			Services = new WebServicesRun ().Start ();
 			Program = new ProgramRun ();
 			Services.ProxyFor (Program);
-			string videos = Path.Combine (Program.Home, "videos");
+			// Two folders of plain names: the identification reads the two folders above a file
+			// too (a "cd2" in the home's random name would make the film its second part).
+			string videos = Path.Combine (Program.Home, "library", "videos");
 			Directory.CreateDirectory (videos);
 			Videos.Avi (videos, "The.Silent.Harbor.2004.DVDRip.XviD.avi", 700000000);
 			Videos.Avi (videos, "Copper.Street.S02E02.HDTV.XviD.avi", 350000000);
