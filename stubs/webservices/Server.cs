@@ -232,7 +232,13 @@ namespace WebServices
 					http.InputStream.CopyTo (body);
 				request.Body = body.ToArray ();
 			}
-			request.ClientIp = http.RemoteEndPoint == null ? "" : http.RemoteEndPoint.Address.ToString ();
+			// A client that has gone (the identification post aborts right after sending) has no
+			// address any more.
+			try {
+				request.ClientIp = http.RemoteEndPoint == null ? "" : http.RemoteEndPoint.Address.ToString ();
+			} catch (System.Net.Sockets.SocketException) {
+				request.ClientIp = "";
+			}
 
 			string auth = http.Headers["Authorization"];
 			if (auth != null && auth.StartsWith ("Basic ", StringComparison.OrdinalIgnoreCase)) {
