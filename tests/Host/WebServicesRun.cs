@@ -41,7 +41,12 @@ namespace Brarodex.Tests
 			process.ErrorDataReceived += OnLine;
 			process.BeginOutputReadLine ();
 			process.BeginErrorReadLine ();
-			WaitFor ("^Listening on " + Port);
+			try {
+				WaitFor ("^Listening on " + Port);
+			} catch {
+				Stop ();
+				throw;
+			}
 			return this;
 		}
 
@@ -59,6 +64,20 @@ namespace Brarodex.Tests
 			request.Proxy = null;
 			using (WebResponse response = request.GetResponse ())
 				return new StreamReader (response.GetResponseStream ()).ReadToEnd ();
+		}
+
+		// What was posted of that kind, once it holds the text, waiting for it up to the timeout
+		// (a program posts from its own threads).
+		public string WaitForStored (string kind, string text, int seconds = 10)
+		{
+			DateTime until = DateTime.Now.AddSeconds (seconds);
+			string stored;
+			while (!(stored = Stored (kind)).Contains (text)) {
+				if (DateTime.Now > until)
+					throw new TimeoutException ("No " + text + " in the stored " + kind + ": " + stored);
+				Thread.Sleep (100);
+			}
+			return stored;
 		}
 
 		void OnLine (object o, DataReceivedEventArgs args)

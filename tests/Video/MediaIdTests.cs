@@ -19,12 +19,12 @@ namespace Brarodex.Tests
 		public MediaIdTests ()
 		{
 			string home = Run.TempDir ();
-			services = new WebServicesRun ().Start (Path.Combine (home, "stored"));
 			// The films found are the database's models: they need its connection. No settings
 			// are read under this application name.
 			Hyena.Paths.ApplicationName = "brarodex-tests";
 			if (!ServiceManager.Contains ("DbConnection"))
 				ServiceManager.RegisterService (new BansheeDbConnection (Path.Combine (home, "brarodex.db")));
+			services = new WebServicesRun ().Start (Path.Combine (home, "stored"));
 			proxy = WebRequest.DefaultWebProxy;
 			WebRequest.DefaultWebProxy = new WebProxy (services.Url);
 		}
@@ -47,8 +47,7 @@ namespace Brarodex.Tests
 
 			VideoSearch.Instance.PostMediaIdIdentification ("DVD-0BADF00D", "SILENT_HARBOR", film,
 				VideoSearch.IdentificationMethod.Manual, VideoSearch.MediaSupport.DVD);
-			string stored = services.Stored ("identifications");
-			Assert.Contains ("\"id\":\"DVD-0BADF00D\"", stored);
+			string stored = services.WaitForStored ("identifications", "\"id\":\"DVD-0BADF00D\"");
 			Assert.Contains ("\"path\":\"SILENT_HARBOR\",\"filename\":\"SILENT_HARBOR\",\"media\":\"0\",\"method\":\"1\"," +
 				"\"imdb\":\"tt9000001\",\"internal_id\":\"90001\",\"version\":\"1\",\"support\":\"1\"", stored);
 			Assert.Equal ("The Silent Harbor", (VideoSearch.Instance.SearchById ("DVD-0BADF00D") as DatabaseFilmInfo).Title);

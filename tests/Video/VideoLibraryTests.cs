@@ -29,11 +29,16 @@ namespace Brarodex.Tests
 			Videos.Avi (videos, "Copper.Street.S02E02.HDTV.XviD.avi", 350000000);
 			Videos.Avi (videos, "Quiet.Glacier.Tales.2001.DVDRip.avi", 700000000);
 
-			Program.Start ("--debug");
-			Program.WaitFor ("Starting - Brarodex Account");
-			using (ProgramRun front_end = FrontEnd ()) {
-				front_end.Send ("{\"service_name\":\"StartScanningDir\",\"args\":{\"uri\":\"" + videos + "\"}}");
-				Program.WaitFor ("Finished - Identifying videos", 120);
+			try {
+				Program.Start ("--debug");
+				Program.WaitFor ("Starting - Brarodex Account");
+				using (ProgramRun front_end = FrontEnd ()) {
+					front_end.Send ("{\"service_name\":\"StartScanningDir\",\"args\":{\"uri\":\"" + videos + "\"}}");
+					Program.WaitFor ("Finished - Identifying videos", 120);
+				}
+			} catch {
+				Dispose ();
+				throw;
 			}
 		}
 
