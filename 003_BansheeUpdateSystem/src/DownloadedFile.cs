@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using Mono.Unix;
 using Banshee.ServiceStack;
+using Banshee.Gui;
 using Gtk;
 using GLib;
 using CabLib;

@@ -7,6 +7,7 @@ using Banshee.ServiceStack;
 using Banshee.Web;
 using Banshee.IO;
 using Banshee.Base;
+using Hyena;
 using Hyena.Data.Sqlite;
 using Hyena.Jobs;
 using Mono.Unix;
@@ -46,7 +47,7 @@ namespace Banshee.UpdateSystem
 			InstallDownloadedFiles();
 			BrarodexService brarodexservice = ServiceManager.Get<BrarodexService> ();
 			if (brarodexservice != null)
-		    	brarodexservice.ShowImmersedButton ();
+		    	BrarodexService.Immersed.UpdateButton (ServiceManager.SourceManager.ActiveSource);
 			OnFinished ();
 		}
 		
@@ -140,7 +141,7 @@ namespace Banshee.UpdateSystem
 					return result;
 				}
 			}
-			return 0;
+			return downloaded_files.Count;
 		}
 		
 		protected int DownloadIfNewer (string url, string module, string file_to_download, string current_version_filename, string new_version) {
@@ -179,6 +180,7 @@ namespace Banshee.UpdateSystem
 				
 					if (request.Response != null) {
 						if (Banshee.IO.File.Exists(destination_uri) && Banshee.IO.File.GetSize(destination_uri) == request.Response.ContentLength) {
+							request.Response.Close ();
 							downloaded_file = destination_url;
 							result = 1;
 						} else {

@@ -86,7 +86,7 @@ namespace Banshee.UpdateSystem
   				if (import_dialog_delegate == null) {
 					import_dialog_delegate = OnImportDialog;
 				}
-           		Application.Invoke (import_dialog_delegate);			
+           		Gtk.Application.Invoke (import_dialog_delegate);			
 			}
 		}
 

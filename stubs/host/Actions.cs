@@ -45,11 +45,23 @@ namespace Banshee.Gui
 			Add (new ActionEntry [] {
 				new ActionEntry ("MediaMenuAction", null, Catalog.GetString ("_Media"), null, null, null),
 				new ActionEntry ("EditMenuAction", null, Catalog.GetString ("_Edit"), null, null, null),
+				new ActionEntry ("ImportAction", "gtk-open", Catalog.GetString ("_Import Media..."), "<control>I",
+					Catalog.GetString ("Import media from a folder"), OnImport),
 				new ActionEntry ("PreferencesAction", Stock.Preferences, Catalog.GetString ("_Preferences"), "",
 					Catalog.GetString ("Modify your personal preferences"), OnPreferences),
 				new ActionEntry ("QuitAction", Stock.Quit, Catalog.GetString ("_Quit"), "<control>Q",
 					Catalog.GetString ("Quit Brarodex"), OnQuit)
 			});
+		}
+
+		private void OnImport (object o, EventArgs args)
+		{
+			Banshee.Library.Gui.ImportDialog dialog = new Banshee.Library.Gui.ImportDialog ();
+			ResponseType response = dialog.Run ();
+			Banshee.Library.IImportSource source = dialog.ActiveSource;
+			dialog.Destroy ();
+			if (response == ResponseType.Ok && source != null)
+				source.Import ();
 		}
 
 		private void OnPreferences (object o, EventArgs args)
@@ -82,6 +94,7 @@ namespace Banshee.Gui
 		private const string CoreUI = @"<ui>
   <menubar name='MainMenu'>
     <menu name='MediaMenu' action='MediaMenuAction'>
+      <menuitem name='Import' action='ImportAction'/>
       <placeholder name='MediaActions'/>
       <separator/>
       <menuitem name='Quit' action='QuitAction'/>

@@ -41,6 +41,11 @@ namespace Brarodex.Tests
 		public string Home { get; private set; }
 		public Dictionary<string, string> Environment { get; private set; }
 
+		// The process of the program started last, to find its windows by.
+		public int Pid {
+			get { return process.Id; }
+		}
+
 		public string DatabaseFile {
 			get { return Path.Combine (Home, "config", "brarodex", "brarodex.db"); }
 		}

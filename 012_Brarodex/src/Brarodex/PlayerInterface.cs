@@ -80,6 +80,7 @@ namespace Brarodex
 			UpdateNowPlaying ();
 			ServiceManager.Get<GtkElementsService> ().PrimaryWindow = window;
 			window.ShowAll ();
+			window.Present ();
 			Log.InformationFormat ("Main window shown with the sources: {0}", SourceNames ());
 		}
 

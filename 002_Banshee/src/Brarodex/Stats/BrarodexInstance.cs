@@ -138,9 +138,7 @@ namespace Banshee.Brarodex.Stats
     
       try 
       {            
-	  StreamReader sr = new StreamReader(path);
-	  
-	  if (sr != null)
+	  using (StreamReader sr = new StreamReader(path))
 	      return sr.ReadToEnd();
 
       }
