@@ -16,12 +16,6 @@ using Mono.Unix;
 
 namespace Banshee.DVD
 {
-/// <summary>
-/// Receives the result of dvdbackup_start. Run ignores the returned bool.
-/// </summary>
-public delegate bool OnBackupFinishedCallback (bool successful);
-
-
 	/// <summary>
 	/// Copies a disc to an image file through the native library as a cancellable foreground job,
 	/// and keeps the screensaver from starting while it runs.

@@ -1,6 +1,7 @@
 using Banshee.Collection;
 using Banshee.Hardware;
 using Banshee.Base;
+using Hyena;
 
 namespace Banshee.DVD
 {

@@ -212,9 +212,9 @@ namespace Banshee.DVD
 			// Play expects the selected action source to be a DVDSource.
 			DVDSource source = action_service.SourceActions.ActionSource as DVDSource;
 
-			// Play is allowed while the source is idle (Default) or already playing. Any other
+			// Play is allowed while the source is idle or already playing. Any other
 			// status shows the busy dialog.
-			if(source.status != DVDSource.Status.Default && source.status != DVDSource.Status.Playing){
+			if(source.status != DVDSource.Status.Idle && source.status != DVDSource.Status.Playing){
 				ErrorDialog.Show (Catalog.GetString ("The device is busy"), 
 				  string.Format (Catalog.GetString ("The device {0} is currently {1}. Please wait or abort the operation."), source.Volume.DeviceNode, source.GetStatusString ()));
 				return;
@@ -270,7 +270,7 @@ namespace Banshee.DVD
 				ServiceManager.PlayerEngine.Close ();
 			}
 			// verify that we are ready to rip
-			if (source.status != DVDSource.Status.Default) {
+			if (source.status != DVDSource.Status.Idle) {
 				ErrorDialog.Show (Catalog.GetString ("The device is busy"), 
 				  string.Format (Catalog.GetString ("The device {0} is currently {1}. Please wait or abort the operation."), source.Volume.DeviceNode, source.GetStatusString ()));
 				return;

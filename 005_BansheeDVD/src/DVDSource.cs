@@ -21,12 +21,6 @@ using Banshee.MediaEngine;
 
 namespace Banshee.DVD
 {
-    /// <summary>
-    /// Receives "" when no id could be read.
-    /// </summary>
-    public delegate void OnIDRetrievedCallback(string id);
-	public delegate void OnBackupFinishedCallback(bool success);
-	
 	public class DVDSource : Banshee.Sources.Source, ITrackModelSource, IUnmapableSource, IDisposable
 	{
 	   	DVDService service;

@@ -15,6 +15,7 @@ using Banshee.Base;
 using Gtk;
 using Gdk;
 using Hyena.Widgets;
+using ScrolledWindow = Gtk.ScrolledWindow;
 
 using Mono.Unix;
 using Hyena;

@@ -65,15 +65,65 @@ namespace Banshee.Gui
 		}
 	}
 
-	// The actions that work on a source: ActionSource is the source they act on.
+	// The actions that work on a source: ActionSource is the source they act on. While a source
+	// is active, the UI file it names (ActiveSourceUIResource, embedded beside its class) is
+	// merged, and its unmap action (eject, disconnect) is offered when it can be unmapped.
 	public class SourceActions : BansheeActionGroup
 	{
+		private uint active_source_ui;
+
 		public SourceActions () : base ("Source")
 		{
+			Add (new ActionEntry [] {
+				new ActionEntry ("UnmapSourceAction", Stock.Disconnect, Catalog.GetString ("Disconnect"), "<shift>Delete",
+					null, OnUnmapSource)
+			});
+			this["UnmapSourceAction"].Visible = false;
+			ServiceManager.ServiceStarted += delegate (ServiceStartedArgs args) {
+				SourceManager sources = args.Service as SourceManager;
+				if (sources != null)
+					sources.ActiveSourceChanged += delegate { ThreadAssist.ProxyToMain (OnActiveSourceChanged); };
+			};
 		}
 
 		public Source ActionSource {
 			get { return ServiceManager.SourceManager.ActiveSource; }
+		}
+
+		private void OnActiveSourceChanged ()
+		{
+			Source source = ActionSource;
+			ResourceUIManager ui = ServiceManager.Get<InterfaceActionService> ().UIManager;
+			if (active_source_ui != 0)
+				ui.RemoveUi (active_source_ui);
+			active_source_ui = 0;
+			string resource = source == null ? null : source.Properties.GetString ("ActiveSourceUIResource");
+			if (resource != null)
+				active_source_ui = ui.AddUiFromResource (resource, source.GetType ());
+
+			IUnmapableSource unmapable = source as IUnmapableSource;
+			Gtk.Action unmap = this["UnmapSourceAction"];
+			unmap.Visible = unmapable != null && unmapable.CanUnmap;
+			unmap.Label = source == null ? null : source.Properties.GetString ("UnmapSourceActionLabel") ?? Catalog.GetString ("Disconnect");
+			unmap.IconName = source == null ? null : source.Properties.GetString ("UnmapSourceActionIconName");
+		}
+
+		private void OnUnmapSource (object o, EventArgs args)
+		{
+			IUnmapableSource source = ActionSource as IUnmapableSource;
+			if (source == null || !source.CanUnmap)
+				return;
+			if (source.ConfirmBeforeUnmap) {
+				Hyena.Widgets.HigMessageDialog dialog = new Hyena.Widgets.HigMessageDialog (
+					ServiceManager.Get<GtkElementsService> ().PrimaryWindow, DialogFlags.Modal, MessageType.Question,
+					ButtonsType.OkCancel, String.Format (Catalog.GetString ("{0}?"), this["UnmapSourceAction"].Label), null);
+				ResponseType response = (ResponseType) dialog.Run ();
+				dialog.Destroy ();
+				if (response != ResponseType.Ok)
+					return;
+			}
+			Log.InformationFormat ("Unmapping {0}", ActionSource.Name);
+			source.Unmap ();
 		}
 	}
 
@@ -163,8 +213,13 @@ namespace Banshee.Gui
 		[MethodImpl (MethodImplOptions.NoInlining)]
 		public new uint AddUiFromResource (string name)
 		{
+			return AddUiFromResource (name, new StackFrame (1).GetMethod ().DeclaringType);
+		}
+
+		// The UI file of a class's namespace (or an outer one), else the plain name.
+		internal uint AddUiFromResource (string name, Type caller)
+		{
 			Assembly assembly = Assembly.GetExecutingAssembly ();
-			Type caller = new StackFrame (1).GetMethod ().DeclaringType;
 			for (string ns = caller.Namespace; !String.IsNullOrEmpty (ns); ns = ns.Contains (".") ? ns.Substring (0, ns.LastIndexOf ('.')) : null) {
 				using (Stream stream = assembly.GetManifestResourceStream (ns + "." + name)) {
 					if (stream != null)

@@ -21,6 +21,8 @@ namespace Banshee.Collection
 		Podcast = 1 << 6,
 		AudioBook = 1 << 7,
 		VideoPodcast = 1 << 8,
+		ExternalResource = 1 << 9,
+		CanSaveToDatabase = 1 << 10,
 		Default = AudioStream | Music
 	}
 

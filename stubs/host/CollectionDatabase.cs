@@ -302,6 +302,18 @@ namespace Banshee.Collection.Database
 			return GetTrackIdForUri (uri.AbsoluteUri);
 		}
 
+		// Whether one of the primary sources holds a track of that URI.
+		public static bool ContainsUri (SafeUri uri, int [] primary_sources)
+		{
+			object [] args = new object [primary_sources.Length + 1];
+			args[0] = uri.AbsoluteUri;
+			for (int i = 0; i < primary_sources.Length; i++)
+				args[i + 1] = primary_sources[i];
+			string places = String.Join (", ", Array.ConvertAll (primary_sources, id => "?"));
+			return ServiceManager.DbConnection.Query<int> (String.Format (
+				"SELECT COUNT(*) FROM CoreTracks WHERE Uri = ? AND PrimarySourceID IN ({0})", places), args) > 0;
+		}
+
 		// Saves the row, creating its artist and album rows first.
 		public void Save ()
 		{

@@ -57,6 +57,19 @@ namespace Banshee.IO
 			return new FileInfo (uri.LocalPath).Length;
 		}
 
+		// Renames the file, replacing a file of the new name.
+		public static void Move (SafeUri from, SafeUri to)
+		{
+			if (System.IO.File.Exists (to.LocalPath))
+				System.IO.File.Delete (to.LocalPath);
+			System.IO.File.Move (from.LocalPath, to.LocalPath);
+		}
+
+		public static void Delete (SafeUri uri)
+		{
+			System.IO.File.Delete (uri.LocalPath);
+		}
+
 		public static Stream OpenWrite (SafeUri uri, bool overwrite)
 		{
 			return overwrite ? System.IO.File.Create (uri.LocalPath) : System.IO.File.Open (uri.LocalPath, FileMode.CreateNew);

@@ -89,6 +89,7 @@ namespace Banshee.ServiceStack
 			RegisterService (new PlayerEngineService ());
 			RegisterService (new Banshee.PlaybackController.PlaybackControllerService ());
 			RegisterService (new LibraryImportManager ());
+			RegisterService (new Banshee.Hardware.HardwareManager ());
 		}
 
 		// Initializes the registered services, loads the extensions, and ends the startup.
@@ -200,6 +201,10 @@ namespace Banshee.ServiceStack
 
 		public static Banshee.PlaybackController.PlaybackControllerService PlaybackController {
 			get { return Get<Banshee.PlaybackController.PlaybackControllerService> (); }
+		}
+
+		public static Banshee.Hardware.HardwareManager HardwareManager {
+			get { return Get<Banshee.Hardware.HardwareManager> (); }
 		}
 
 		public static Hyena.Jobs.Scheduler JobScheduler {

@@ -480,9 +480,29 @@ namespace Banshee.Sources
 				sources.Add (source);
 				sources.Sort (delegate (Source a, Source b) { return a.Order.CompareTo (b.Order); });
 			}
+			source.ChildSourceAdded += OnChildSourceAdded;
+			source.ChildSourceRemoved += OnChildSourceRemoved;
 			SourceAddedHandler handler = SourceAdded;
 			if (handler != null)
 				handler (new SourceAddedArgs (source));
+		}
+
+		// A source's children come and go as sources too; a removed active one hands over to the
+		// music library.
+		private void OnChildSourceAdded (SourceEventArgs args)
+		{
+			SourceAddedHandler handler = SourceAdded;
+			if (handler != null)
+				handler (new SourceAddedArgs (args.Source));
+		}
+
+		private void OnChildSourceRemoved (SourceEventArgs args)
+		{
+			if (active_source == args.Source)
+				SetActiveSource (MusicLibrary);
+			SourceEventHandler handler = SourceRemoved;
+			if (handler != null)
+				handler (new SourceEventArgs (args.Source));
 		}
 
 		public void RemoveSource (Source source)
@@ -491,6 +511,8 @@ namespace Banshee.Sources
 				if (!sources.Remove (source))
 					return;
 			}
+			source.ChildSourceAdded -= OnChildSourceAdded;
+			source.ChildSourceRemoved -= OnChildSourceRemoved;
 			if (active_source == source)
 				SetActiveSource (MusicLibrary);
 			SourceEventHandler handler = SourceRemoved;

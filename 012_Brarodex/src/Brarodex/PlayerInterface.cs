@@ -11,6 +11,7 @@ using Banshee.Gui;
 using Banshee.MediaEngine;
 using Banshee.ServiceStack;
 using Banshee.Sources;
+using Banshee.Sources.Gui;
 
 namespace Brarodex
 {
@@ -24,6 +25,9 @@ namespace Brarodex
 		private ListStore track_store = new ListStore (typeof (string), typeof (string), typeof (string), typeof (TrackInfo));
 		private TreeView source_view;
 		private TreeView track_view;
+		private ScrolledWindow track_scroller;
+		private VBox contents_box = new VBox ();
+		private ISourceContents shown_contents;
 		private Label now_playing = new Label ();
 		private MiniButton mini_button;
 		private Source shown_source;
@@ -39,6 +43,8 @@ namespace Brarodex
 			source_view.HeadersVisible = false;
 			source_view.AppendColumn (Catalog.GetString ("Sources"), new CellRendererText (), "text", 0);
 			source_view.Selection.Changed += OnSourceSelectionChanged;
+			source_view.RowActivated += delegate { ServiceManager.SourceManager.ActiveSource.DoubleClick (); };
+			source_view.ButtonPressEvent += OnSourceButtonPress;
 
 			track_view = new TreeView (track_store);
 			track_view.AppendColumn (Catalog.GetString ("Title"), new CellRendererText (), "text", 0);
@@ -48,8 +54,13 @@ namespace Brarodex
 
 			browser = new HPaned ();
 			browser.Position = 200;
-			browser.Pack1 (Scrolled (source_view), false, false);
-			browser.Pack2 (Scrolled (track_view), true, false);
+			VBox sources_box = new VBox (false, 6);
+			sources_box.PackStart (Scrolled (source_view), true, true, 0);
+			sources_box.PackStart (new JobsDisplay (), false, false, 0);
+			browser.Pack1 (sources_box, false, false);
+			track_scroller = Scrolled (track_view);
+			contents_box.PackStart (track_scroller, true, true, 0);
+			browser.Pack2 (contents_box, true, false);
 
 			mini_button = new MiniButton ();
 			mini_button.Clicked += delegate { SetMiniMode (!mini_mode); };
@@ -80,6 +91,8 @@ namespace Brarodex
 			UpdateNowPlaying ();
 			ServiceManager.Get<GtkElementsService> ().PrimaryWindow = window;
 			window.ShowAll ();
+			if (shown_contents != null)
+				track_scroller.Hide ();
 			Log.InformationFormat ("Main window shown with the sources: {0}", SourceNames ());
 		}
 
@@ -180,8 +193,47 @@ namespace Brarodex
 				SelectActiveSource ();
 			}
 			RefreshTracks ();
+			ShowSourceContents (source);
 			if (source != null)
 				Log.InformationFormat ("Active source: {0} ({1} items)", source.Name, source.TrackModel.Count);
+		}
+
+		// A source's own view, when it names one, in place of the track list.
+		private void ShowSourceContents (Source source)
+		{
+			ISourceContents contents = source == null ? null : source.Properties.Get<ISourceContents> ("Nereid.SourceContents");
+			if (shown_contents != null && shown_contents != contents) {
+				contents_box.Remove (shown_contents.Widget);
+				shown_contents.ResetSource ();
+			}
+			if (contents != null && contents.SetSource (source)) {
+				if (shown_contents != contents)
+					contents_box.PackStart (contents.Widget, true, true, 0);
+				contents.Widget.Show ();
+				track_scroller.Hide ();
+			} else {
+				contents = null;
+				track_scroller.Show ();
+			}
+			shown_contents = contents;
+		}
+
+		// A right click on a source opens its menu (its GtkActionPath).
+		[GLib.ConnectBefore]
+		private void OnSourceButtonPress (object o, ButtonPressEventArgs args)
+		{
+			TreePath path;
+			TreeIter iter;
+			if (args.Event.Button != 3 || !source_view.GetPathAtPos ((int) args.Event.X, (int) args.Event.Y, out path) || !source_store.GetIter (out iter, path))
+				return;
+			Source source = (Source) source_store.GetValue (iter, 1);
+			Menu menu = source.Properties.GetString ("GtkActionPath") == null ? null
+				: ServiceManager.Get<InterfaceActionService> ().UIManager.GetWidget (source.Properties.GetString ("GtkActionPath")) as Menu;
+			if (menu == null)
+				return;
+			ServiceManager.SourceManager.SetActiveSource (source);
+			menu.Popup (null, null, null, args.Event.Button, args.Event.Time);
+			args.RetVal = true;
 		}
 
 		private void OnShownSourceUpdated (object o, EventArgs args)
