@@ -213,7 +213,7 @@ namespace Banshee.DVD
 		/// <summary>
 		/// Inserts "(n)" before the last four characters, so the name must end with ".tmp". For
 		/// example, "/v/Film.iso.tmp" gives "/v/Film.iso(1).tmp", then "(2)", and so on until no
-		/// such file exists.
+		/// backup of that name (without ".tmp") exists.
 		/// </summary>
 		string FindNextAvailableFilename(string filename)
 		{
@@ -223,7 +223,7 @@ namespace Banshee.DVD
 			{
 				count++;
                                 output = filename.Insert(filename.Length - 4, String.Format("({0})",count));	
-			} while (File.Exists(new SafeUri(output)));
+			} while (File.Exists(new SafeUri(output.Remove(output.Length - 4))));
 			return output;
 		}
 
@@ -275,7 +275,7 @@ namespace Banshee.DVD
 			}
 			target_dir += base_filename;
 
-			if(File.Exists(new SafeUri(target_dir)))
+			if(File.Exists(new SafeUri(target_dir.Remove(target_dir.Length - 4))))
 			{
 				// Computed before asking, so the dialog can name the alternative file.
 				string new_filename = FindNextAvailableFilename(target_dir);
@@ -287,7 +287,7 @@ namespace Banshee.DVD
 						ButtonsType.YesNo,
 						Catalog.GetString("Overwrite file?"),
 						String.Format(Catalog.GetString("File {0} already exists. Do you want to overwrite it?\n\nIf you click 'no', the backup will be saved as {1}"),
-							target_dir, new_filename));
+							target_dir.Remove(target_dir.Length - 4), new_filename.Remove(new_filename.Length - 4)));
 
 				replace_file.AddButton (Gtk.Stock.Cancel, Gtk.ResponseType.Cancel, false);
 

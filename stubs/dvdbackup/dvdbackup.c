@@ -28,7 +28,7 @@
 #include <time.h>
 
 #define SECTOR 2048
-#define BLOCK (1024 * 1024)
+#define BLOCK (256 * 1024)
 
 typedef void (*dvdbackup_error_cb) (void *context, const char *error);
 typedef void (*dvdbackup_progress_cb) (void *context, const char *status, double progress);

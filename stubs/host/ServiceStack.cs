@@ -140,10 +140,9 @@ namespace Banshee.ServiceStack
 			lock (self_lock) {
 				to_stop = new List<IService> (ordered);
 				to_stop.Reverse ();
-				ordered.Clear ();
-				services.Clear ();
 				has_run = false;
 			}
+			// Each is disposed while the others can still be reached.
 			foreach (IService service in to_stop) {
 				IDisposable disposable = service as IDisposable;
 				if (disposable == null)
@@ -153,6 +152,10 @@ namespace Banshee.ServiceStack
 				} catch (Exception e) {
 					Log.Exception (e);
 				}
+			}
+			lock (self_lock) {
+				ordered.Clear ();
+				services.Clear ();
 			}
 		}
 

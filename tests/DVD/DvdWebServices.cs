@@ -51,15 +51,6 @@ namespace Brarodex.Tests.DVD
 			get { return "http://127.0.0.1:" + Port; }
 		}
 
-		// What was posted of a kind (GET /_stored/KIND), as JSON.
-		public string Stored (string kind)
-		{
-			using (WebClient client = new WebClient ()) {
-				client.Proxy = null;
-				return client.DownloadString (Proxy + "/_stored/" + kind);
-			}
-		}
-
 		public void Dispose ()
 		{
 			if (!process.HasExited) {
