@@ -26,11 +26,12 @@ namespace Brarodex.Tests.DVD
 	// actions and answer its dialogs, on the program's main loop.
 	public class DvdProgram : IDisposable
 	{
-		static readonly string [] Variables = { "HOME", "XDG_CONFIG_HOME", "XDG_CACHE_HOME", "XDG_DATA_HOME", "WIN32_STUB_DIR", "http_proxy", "no_proxy" };
+		static readonly string [] Variables = { "HOME", "XDG_CONFIG_HOME", "XDG_CACHE_HOME", "XDG_DATA_HOME", "http_proxy", "no_proxy" };
 
 		readonly Dictionary<string, string> saved = new Dictionary<string, string> ();
 		readonly Thread thread;
 		readonly TextWriter saved_out;
+		readonly System.Net.IWebProxy saved_proxy;
 
 		public DvdProgram ()
 		{
@@ -42,9 +43,15 @@ namespace Brarodex.Tests.DVD
 			Environment.SetEnvironmentVariable ("XDG_CONFIG_HOME", Path.Combine (Home, "config"));
 			Environment.SetEnvironmentVariable ("XDG_CACHE_HOME", Path.Combine (Home, "cache"));
 			Environment.SetEnvironmentVariable ("XDG_DATA_HOME", Path.Combine (Home, "data"));
-			Environment.SetEnvironmentVariable ("WIN32_STUB_DIR", Directory.CreateDirectory (Path.Combine (Home, "windows")).FullName);
+			// The windows of this process stay in one folder for its whole life: its own, unless
+			// it has one already.
+			if (String.IsNullOrEmpty (Environment.GetEnvironmentVariable ("WIN32_STUB_DIR")))
+				Environment.SetEnvironmentVariable ("WIN32_STUB_DIR", Directory.CreateDirectory (Path.Combine (Home, "windows")).FullName);
 			Environment.SetEnvironmentVariable ("http_proxy", Web.Proxy);
 			Environment.SetEnvironmentVariable ("no_proxy", "127.0.0.1,localhost");
+			// The process reads http_proxy once, maybe before: the same proxy, set for it.
+			saved_proxy = System.Net.WebRequest.DefaultWebProxy;
+			System.Net.WebRequest.DefaultWebProxy = new System.Net.WebProxy (Web.Proxy, false, new [] { @"127\.0\.0\.1", "localhost" });
 
 			// The program's log goes to a file of its home.
 			saved_out = Console.Out;
@@ -65,10 +72,11 @@ namespace Brarodex.Tests.DVD
 			get { return Path.Combine (Home, "Videos"); }
 		}
 
-		// A disc in FOLDER/LABEL: its VIDEO_TS with a menu, one title set of VOB_SIZE bytes, and
-		// their backups; SEED makes a disc of other contents (so of another disc id). It is made
-		// aside and then moved in place, so that the drive sees it whole.
-		public static string MakeDisc (string folder, string label, byte seed = 0, int vob_size = 3 * 1024 * 1024)
+		// A disc in FOLDER/LABEL: its VIDEO_TS with a menu, one title set of VOB_SIZE bytes (past
+		// 3 MB, zeros that take no room), and their backups; SEED makes a disc of other contents
+		// (so of another disc id). It is made aside and then moved in place, so that the drive sees
+		// it whole.
+		public static string MakeDisc (string folder, string label, byte seed = 0, long vob_size = 3 * 1024 * 1024)
 		{
 			string aside = Path.Combine (folder, "." + label);
 			string video_ts = Directory.CreateDirectory (Path.Combine (aside, "VIDEO_TS")).FullName;
@@ -81,17 +89,20 @@ namespace Brarodex.Tests.DVD
 			File.WriteAllBytes (Path.Combine (video_ts, "VIDEO_TS.BUP"), vmg);
 			File.WriteAllBytes (Path.Combine (video_ts, "VTS_01_0.IFO"), vts);
 			File.WriteAllBytes (Path.Combine (video_ts, "VTS_01_0.BUP"), vts);
-			byte [] vob = new byte [vob_size];
+			byte [] vob = new byte [Math.Min (vob_size, 3 * 1024 * 1024)];
 			for (int i = 0; i < vob.Length; i++)
 				vob[i] = (byte) (i * 7 % 251);
-			File.WriteAllBytes (Path.Combine (video_ts, "VTS_01_1.VOB"), vob);
+			using (FileStream file = File.Create (Path.Combine (video_ts, "VTS_01_1.VOB"))) {
+				file.Write (vob, 0, vob.Length);
+				file.SetLength (vob_size);
+			}
 			Directory.Move (aside, Path.Combine (folder, label));
 			return Path.Combine (folder, label);
 		}
 
-		public string MakeDisc (string label, byte seed = 0)
+		public string MakeDisc (string label, byte seed = 0, long vob_size = 3 * 1024 * 1024)
 		{
-			return MakeDisc (Path.Combine (Home, "discs"), label, seed);
+			return MakeDisc (Path.Combine (Home, "discs"), label, seed, vob_size);
 		}
 
 		public IEnumerable<DVDSource> DvdSources {
@@ -218,6 +229,7 @@ namespace Brarodex.Tests.DVD
 				thread.Join (30000);
 			} finally {
 				Console.SetOut (saved_out);
+				System.Net.WebRequest.DefaultWebProxy = saved_proxy;
 				foreach (KeyValuePair<string, string> pair in saved)
 					Environment.SetEnvironmentVariable (pair.Key, pair.Value);
 				Web.Dispose ();

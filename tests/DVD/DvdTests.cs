@@ -46,30 +46,42 @@ namespace Brarodex.Tests.DVD
 			return source;
 		}
 
-		// The backup jobs that the scheduler gets, with the progress each reported.
-		Dictionary<Job, List<double>> WatchBackups (Action<Job> on_progress = null)
+		// Runs a backup of the source: START clicks Backup (and answers what it asks), then the
+		// backup is waited for until the source is idle again. ON_UPDATE sees the job's reports
+		// from the time the scheduler lists it. The job, or null when none ran.
+		BackupJob RunBackup (DVDSource source, System.Action start, Action<Job> on_update = null)
 		{
-			Dictionary<Job, List<double>> jobs = new Dictionary<Job, List<double>> ();
-			ServiceManager.JobScheduler.JobAdded += delegate (Job job) {
+			BackupJob backup = null;
+			List<string> statuses = new List<string> ();
+			EventHandler on_status = delegate { lock (statuses) statuses.Add (source.GetStatusString ()); };
+			Action<Job> on_added = job => {
 				if (!(job is BackupJob))
 					return;
-				List<double> progress = new List<double> ();
-				lock (jobs)
-					jobs[job] = progress;
-				job.Updated += delegate {
-					lock (jobs)
-						progress.Add (job.Progress);
-					if (on_progress != null)
-						on_progress (job);
-				};
+				backup = (BackupJob) job;
+				if (on_update != null)
+					job.Updated += delegate { on_update (job); };
 			};
-			return jobs;
+			source.DVDStatusChanged += on_status;
+			ServiceManager.JobScheduler.JobAdded += on_added;
+			try {
+				start ();
+				DvdProgram.WaitUntil (() => { lock (statuses) return statuses.SkipWhile (s => s != "backing up").Contains ("idle"); });
+			} finally {
+				source.DVDStatusChanged -= on_status;
+				ServiceManager.JobScheduler.JobAdded -= on_added;
+			}
+			return backup;
 		}
 
-		void WaitForBackupEnd (DVDSource source)
+		// Clicks Backup and answers the question about the existing file; the question's texts.
+		string BackupOver (DVDSource source, ResponseType answer)
 		{
-			DvdProgram.WaitUntil (() => source.GetStatusString () == "backing up");
-			DvdProgram.WaitUntil (() => source.GetStatusString () == "idle");
+			string texts = null;
+			RunBackup (source, () => {
+				program.Activate ("DVDSourceActions.BackupAction");
+				program.Answer (program.WaitForDialog ("already exists", out texts), answer);
+			});
+			return texts;
 		}
 
 		[System.Runtime.InteropServices.DllImport ("libc")]
@@ -105,15 +117,15 @@ namespace Brarodex.Tests.DVD
 		{
 			string videos = UseVideoLibrary ("backup");
 			string disc = program.MakeDisc ("SILENT_HARBOR");
-			Dictionary<Job, List<double>> jobs = WatchBackups ();
 			try {
 				DVDSource source = InsertAndSelect (disc);
 				DVDView view = (DVDView) source.Properties.Get<ISourceContents> ("Nereid.SourceContents");
 				DvdProgram.WaitUntil (() => view.CurrentCover != null);
 
-				program.Activate ("DVDSourceActions.BackupAction");
-				WaitForBackupEnd (source);
+				BackupJob job = RunBackup (source, () => program.Activate ("DVDSourceActions.BackupAction"));
 
+				Assert.Equal ("Backup done", job.Status);
+				Assert.Equal (1.0, job.Progress);
 				string iso = Path.Combine (videos, "The Silent Harbor.iso");
 				Assert.Equal (new [] { iso }, Directory.GetFiles (videos));
 				using (FileStream image = File.OpenRead (iso)) {
@@ -123,9 +135,6 @@ namespace Brarodex.Tests.DVD
 					Assert.Equal ("\u0001CD001", System.Text.Encoding.ASCII.GetString (descriptor));
 					Assert.True (image.Length > 3 * 1024 * 1024);
 				}
-				List<double> progress = jobs.Values.Single ();
-				Assert.Contains (progress, p => p > 0 && p < 1);
-				Assert.Equal (1.0, progress.Last ());
 
 				Assert.Equal (1, TracksOf (iso));
 				int track_id = DatabaseTrackInfo.GetTrackIdForUri (new Hyena.SafeUri (iso));
@@ -144,27 +153,31 @@ namespace Brarodex.Tests.DVD
 		public void CancellingABackupRemovesThePartialFile ()
 		{
 			string videos = UseVideoLibrary ("cancelled");
-			string disc = program.MakeDisc ("SILENT_HARBOR_CANCELLED");
+			string disc = program.MakeDisc ("SILENT_HARBOR_LONG", vob_size: 256 * 1024 * 1024);
 			ManualResetEvent copying = new ManualResetEvent (false), cancelled = new ManualResetEvent (false);
-			Job backup = null;
-			// The copy waits at its first block until the test has cancelled it.
-			WatchBackups (job => {
-				if (job.Progress > 0 && job.Progress < 1 && backup == null) {
-					backup = job;
-					copying.Set ();
-					cancelled.WaitOne (10000);
-				}
-			});
+			List<string> reports = new List<string> ();
 			try {
 				DVDSource source = InsertAndSelect (disc);
 
-				program.Activate ("DVDSourceActions.BackupAction");
-				Assert.True (copying.WaitOne (30000));
-				Assert.True (File.Exists (Path.Combine (videos, "The Silent Harbor.iso.tmp")));
-				ServiceManager.JobScheduler.Cancel (backup);
-				cancelled.Set ();
-				WaitForBackupEnd (source);
+				// The copy waits at its first block seen until the test has cancelled it.
+				RunBackup (source, () => {
+					program.Activate ("DVDSourceActions.BackupAction");
+					Assert.True (copying.WaitOne (30000));
+					Assert.True (File.Exists (Path.Combine (videos, "The Silent Harbor.iso.tmp")));
+					BackupJob job = (BackupJob) ServiceManager.JobScheduler.Jobs.Single (j => j is BackupJob);
+					ServiceManager.JobScheduler.Cancel (job);
+					cancelled.Set ();
+				}, job => {
+					lock (reports)
+						reports.Add (job.Status);
+					if (job.Progress > 0 && job.Progress < 1 && !copying.WaitOne (0)) {
+						copying.Set ();
+						cancelled.WaitOne (30000);
+					}
+				});
 
+				Assert.Contains (reports, r => r.StartsWith ("Copying VIDEO_TS/"));
+				Assert.DoesNotContain ("Backup done", reports);
 				Assert.Empty (Directory.GetFiles (videos));
 				Assert.Equal (0, TracksOf (Path.Combine (videos, "The Silent Harbor.iso")));
 			} finally {
@@ -183,21 +196,10 @@ namespace Brarodex.Tests.DVD
 			string disc = program.MakeDisc ("SILENT_HARBOR_AGAIN");
 			try {
 				DVDSource source = InsertAndSelect (disc);
-				string texts;
 
-				program.Activate ("DVDSourceActions.BackupAction");
-				program.Answer (program.WaitForDialog ("already exists", out texts), ResponseType.No);
-				Assert.Contains ("The Silent Harbor.iso(1)", texts);
-				WaitForBackupEnd (source);
-
-				program.Activate ("DVDSourceActions.BackupAction");
-				program.Answer (program.WaitForDialog ("already exists", out texts), ResponseType.No);
-				Assert.Contains ("The Silent Harbor.iso(2)", texts);
-				WaitForBackupEnd (source);
-
-				program.Activate ("DVDSourceActions.BackupAction");
-				program.Answer (program.WaitForDialog ("already exists", out texts), ResponseType.Yes);
-				WaitForBackupEnd (source);
+				Assert.Contains ("saved as " + iso + "(1)", BackupOver (source, ResponseType.No));
+				Assert.Contains ("saved as " + iso + "(2)", BackupOver (source, ResponseType.No));
+				Assert.Contains ("File " + iso + " already exists", BackupOver (source, ResponseType.Yes));
 
 				Assert.Equal (new [] { iso, iso + "(1)", iso + "(2)" }, Directory.GetFiles (videos).OrderBy (f => f));
 				Assert.True (new FileInfo (iso).Length > 3 * 1024 * 1024);
@@ -221,12 +223,13 @@ namespace Brarodex.Tests.DVD
 				DVDSource source = InsertAndSelect (disc);
 				Assert.Equal ("The Silent Harbor", source.Name);
 
-				program.Activate ("DVDSourceActions.BackupAction");
-				string texts;
-				Gtk.Dialog error = program.WaitForDialog ("Error during DVD backup of The Silent Harbor", out texts);
+				string texts = null;
+				RunBackup (source, () => {
+					program.Activate ("DVDSourceActions.BackupAction");
+					program.Answer (program.WaitForDialog ("Error during DVD backup of The Silent Harbor", out texts), ResponseType.Close);
+				});
+
 				Assert.Contains ("Cannot read " + lost, texts);
-				program.Answer (error, ResponseType.Close);
-				DvdProgram.WaitUntil (() => source.GetStatusString () == "idle");
 
 				Assert.False (Directory.Exists (videos) && Directory.GetFiles (videos).Length > 0);
 				Assert.Equal (0, TracksOf (Path.Combine (videos, "The Silent Harbor.iso")));
