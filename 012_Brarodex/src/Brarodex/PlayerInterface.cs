@@ -41,7 +41,7 @@ namespace Brarodex
 
 			source_view = new TreeView (source_store);
 			source_view.HeadersVisible = false;
-			source_view.AppendColumn (Catalog.GetString ("Sources"), new CellRendererText (), "text", 0);
+			source_view.AppendColumn (Catalog.GetString ("Sources"), new CellRendererText (), RenderSourceName);
 			source_view.Selection.Changed += OnSourceSelectionChanged;
 			source_view.RowActivated += delegate { ServiceManager.SourceManager.ActiveSource.DoubleClick (); };
 			source_view.ButtonPressEvent += OnSourceButtonPress;
@@ -71,7 +71,9 @@ namespace Brarodex
 
 			InterfaceActionService actions = ServiceManager.Get<InterfaceActionService> ();
 			window.AddAccelGroup (actions.UIManager.AccelGroup);
-			player_box.PackEnd (actions.UIManager.GetWidget ("/HeaderToolbar"), false, false, 0);
+			Toolbar header = (Toolbar) actions.UIManager.GetWidget ("/HeaderToolbar");
+			header.ShowArrow = false;
+			player_box.PackEnd (header, false, false, 0);
 
 			VBox box = new VBox (false, 6);
 			box.PackStart (actions.UIManager.GetWidget ("/MainMenu"), false, false, 0);
@@ -155,8 +157,13 @@ namespace Brarodex
 			source_store.Clear ();
 			foreach (Source source in ServiceManager.SourceManager.Sources) {
 				source_store.AppendValues (source.Name, source);
-				foreach (Source child in source.Children)
+				source.Updated -= OnListedSourceUpdated;
+				source.Updated += OnListedSourceUpdated;
+				foreach (Source child in source.Children) {
 					source_store.AppendValues ("    " + child.Name, child);
+					child.Updated -= OnListedSourceUpdated;
+					child.Updated += OnListedSourceUpdated;
+				}
 			}
 			SelectActiveSource ();
 		}
@@ -234,6 +241,18 @@ namespace Brarodex
 			ServiceManager.SourceManager.SetActiveSource (source);
 			menu.Popup (null, null, null, args.Event.Button, args.Event.Time);
 			args.RetVal = true;
+		}
+
+		// A source's name as it is now: a source may rename itself (a disc once identified).
+		private void RenderSourceName (TreeViewColumn column, CellRenderer cell, TreeModel model, TreeIter iter)
+		{
+			Source source = (Source) model.GetValue (iter, 1);
+			((CellRendererText) cell).Text = (source.Parent == null ? "" : "    ") + source.Name;
+		}
+
+		private void OnListedSourceUpdated (object o, EventArgs args)
+		{
+			ThreadAssist.ProxyToMain (source_view.QueueDraw);
 		}
 
 		private void OnShownSourceUpdated (object o, EventArgs args)
