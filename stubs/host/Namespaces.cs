@@ -23,4 +23,4 @@ namespace Banshee.Query { }
 namespace Banshee.Bookmarks { }
 namespace Banshee.Streaming { }
 namespace Banshee.Hardware { }
-namespace Brarodex.VideoContentInformation { }
+namespace Banshee.Gui.Widgets { }

@@ -2,16 +2,24 @@ using System;
 using Gtk;
 using Cairo;
 
+using Hyena.Gui;
+
 namespace ObvaTo.Widgets
 {
     /// <summary>
-    /// A button that draws itself with Cairo over its allocation (DrawButton); hover holds while the
-    /// pointer is over it.
+    /// A button that draws itself with Cairo on its parent's window, inside its allocation, and
+    /// keeps whether the pointer is over it.
     /// </summary>
     public abstract class CairoButton : Button
     {
-        protected bool hover = false;
         private int padding = 2;
+        protected bool hover;
+
+        public CairoButton ()
+        {
+            Relief = ReliefStyle.None;
+            FocusOnClick = false;
+        }
 
         public int Padding {
             get { return padding; }
@@ -23,11 +31,8 @@ namespace ObvaTo.Widgets
         protected override bool OnExposeEvent (Gdk.EventExpose evnt)
         {
             Context cr = Gdk.CairoHelper.Create (evnt.Window);
-            try {
-                DrawButton (cr);
-            } finally {
-                ((IDisposable) cr).Dispose ();
-            }
+            DrawButton (cr);
+            CairoExtensions.DisposeContext (cr);
             return true;
         }
 

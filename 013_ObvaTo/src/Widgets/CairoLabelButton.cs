@@ -1,3 +1,4 @@
+using System;
 using Gtk;
 using Cairo;
 
@@ -6,7 +7,7 @@ using Hyena.Gui;
 namespace ObvaTo.Widgets
 {
     /// <summary>
-    /// A text drawn centred on a rounded bar, lighter while the pointer is over it.
+    /// A rounded button with a centred text, in the colours of CairoArrowButton.
     /// </summary>
     public class CairoLabelButton : CairoButton
     {
@@ -19,31 +20,40 @@ namespace ObvaTo.Widgets
 
         protected override void OnSizeRequested (ref Requisition requisition)
         {
-            Pango.Layout layout = CreatePangoLayout (text);
-            int width, height;
-            layout.GetPixelSize (out width, out height);
-            requisition.Width = width + Padding * 6;
-            requisition.Height = height + Padding * 4;
+            int w, h;
+            using (Pango.Layout layout = CreatePangoLayout (text)) {
+                layout.GetPixelSize (out w, out h);
+            }
+            requisition.Width = w + Padding * 4;
+            requisition.Height = h + Padding * 2;
         }
 
         protected override void DrawButton (Context cr)
         {
-            double x = Allocation.X + 0.5, y = Allocation.Y + 0.5;
-            double w = Allocation.Width - 1, h = Allocation.Height - 1;
+            double x = Allocation.X + 0.5;
+            double y = Allocation.Y + 0.5;
+            double width = Allocation.Width - 1;
+            double height = Allocation.Height - 1;
 
-            CairoExtensions.RoundedRectangle (cr, x, y, w, h, 4);
-            cr.Color = hover ? CairoExtensions.RgbToColor (0xFFFB84) : CairoExtensions.RgbToColor (0xF0FF00);
-            cr.FillPreserve ();
             cr.LineWidth = 1;
-            cr.Color = CairoExtensions.RgbToColor (0x6A600B);
+            CairoExtensions.RoundedRectangle (cr, x, y, width, height, 4, CairoCorners.All);
+            LinearGradient gradient = new LinearGradient (x, y, x, y + height);
+            gradient.AddColorStop (0, new Cairo.Color (1, 1, 1));
+            gradient.AddColorStop (1, CairoExtensions.RgbToColor (hover ? 0xFFFB84u : 0xF0FF00u));
+            cr.Pattern = gradient;
+            cr.FillPreserve ();
+            gradient.Destroy ();
+            cr.Color = CairoExtensions.RgbToColor (0x6A600Bu);
             cr.Stroke ();
 
-            Pango.Layout layout = CreatePangoLayout (text);
-            int width, height;
-            layout.GetPixelSize (out width, out height);
-            cr.MoveTo (Allocation.X + (Allocation.Width - width) / 2, Allocation.Y + (Allocation.Height - height) / 2);
-            cr.Color = new Color (0, 0, 0);
-            Pango.CairoHelper.ShowLayout (cr, layout);
+            using (Pango.Layout layout = CairoExtensions.CreateLayout (this, cr)) {
+                layout.SetText (text);
+                int w, h;
+                layout.GetPixelSize (out w, out h);
+                cr.MoveTo (Allocation.X + (Allocation.Width - w) / 2, Allocation.Y + (Allocation.Height - h) / 2);
+                cr.Color = new Cairo.Color (0, 0, 0);
+                PangoCairoHelper.ShowLayout (cr, layout);
+            }
         }
     }
 }
