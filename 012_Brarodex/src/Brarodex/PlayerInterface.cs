@@ -15,8 +15,9 @@ using Banshee.Sources.Gui;
 
 namespace Brarodex
 {
-	// The main window: the program's sources, the active source's contents, and the track that
-	// plays with the player's state. Its compact mode keeps only the player's line.
+	// The main window: the program's sources, the active source's contents (its own view when it
+	// names one, else its tracks) under its message, and the track that plays with the player's
+	// state. Its compact mode keeps only the player's line.
 	public class PlayerInterface : IService, IDisposable
 	{
 		private Window window;
@@ -25,9 +26,12 @@ namespace Brarodex
 		private ListStore track_store = new ListStore (typeof (string), typeof (string), typeof (string), typeof (TrackInfo));
 		private TreeView source_view;
 		private TreeView track_view;
-		private ScrolledWindow track_scroller;
-		private VBox contents_box = new VBox ();
+		private ScrolledWindow track_scroll;
+		private VBox contents_box = new VBox (false, 6);
 		private ISourceContents shown_contents;
+		private HBox message_bar = new HBox (false, 6);
+		private Label message_label = new Label ();
+		private bool message_pending;
 		private Label now_playing = new Label ();
 		private MiniButton mini_button;
 		private Source shown_source;
@@ -58,8 +62,13 @@ namespace Brarodex
 			sources_box.PackStart (Scrolled (source_view), true, true, 0);
 			sources_box.PackStart (new JobsDisplay (), false, false, 0);
 			browser.Pack1 (sources_box, false, false);
-			track_scroller = Scrolled (track_view);
-			contents_box.PackStart (track_scroller, true, true, 0);
+			track_scroll = Scrolled (track_view);
+			message_label.Xalign = 0;
+			message_label.LineWrap = true;
+			message_bar.PackStart (message_label, true, true, 0);
+			message_bar.NoShowAll = true;
+			contents_box.PackStart (message_bar, false, false, 0);
+			contents_box.PackStart (track_scroll, true, true, 0);
 			browser.Pack2 (contents_box, true, false);
 
 			mini_button = new MiniButton ();
@@ -93,8 +102,6 @@ namespace Brarodex
 			UpdateNowPlaying ();
 			ServiceManager.Get<GtkElementsService> ().PrimaryWindow = window;
 			window.ShowAll ();
-			if (shown_contents != null)
-				track_scroller.Hide ();
 			Log.InformationFormat ("Main window shown with the sources: {0}", SourceNames ());
 		}
 
@@ -192,37 +199,105 @@ namespace Brarodex
 		{
 			Source source = ServiceManager.SourceManager.ActiveSource;
 			if (shown_source != source) {
-				if (shown_source != null)
+				if (shown_source != null) {
 					shown_source.Updated -= OnShownSourceUpdated;
+					shown_source.MessageNotify -= OnShownSourceMessage;
+				}
 				shown_source = source;
-				if (source != null)
+				if (source != null) {
 					source.Updated += OnShownSourceUpdated;
+					source.MessageNotify += OnShownSourceMessage;
+				}
+				ShowSourceContents ();
+				UpdateMessage ();
 				SelectActiveSource ();
 			}
 			RefreshTracks ();
-			ShowSourceContents (source);
 			if (source != null)
 				Log.InformationFormat ("Active source: {0} ({1} items)", source.Name, source.TrackModel.Count);
 		}
 
-		// A source's own view, when it names one, in place of the track list.
-		private void ShowSourceContents (Source source)
+		// The source's own view ("Nereid.SourceContents") in place of the track list, when it
+		// names one that takes it.
+		private void ShowSourceContents ()
 		{
-			ISourceContents contents = source == null ? null : source.Properties.Get<ISourceContents> ("Nereid.SourceContents");
-			if (shown_contents != null && shown_contents != contents) {
+			if (shown_contents != null) {
 				contents_box.Remove (shown_contents.Widget);
 				shown_contents.ResetSource ();
+				shown_contents = null;
 			}
-			if (contents != null && contents.SetSource (source)) {
-				if (shown_contents != contents)
-					contents_box.PackStart (contents.Widget, true, true, 0);
+			ISourceContents contents = shown_source == null ? null
+				: shown_source.GetProperty<ISourceContents> ("Nereid.SourceContents", false);
+			if (contents != null && contents.SetSource (shown_source)) {
+				shown_contents = contents;
+				track_scroll.Hide ();
+				contents_box.PackStart (contents.Widget, true, true, 0);
 				contents.Widget.Show ();
-				track_scroller.Hide ();
 			} else {
-				contents = null;
-				track_scroller.Show ();
+				track_scroll.Show ();
 			}
-			shown_contents = contents;
+		}
+
+		// Once the source's messages settle: a status set and hidden again in one go never shows.
+		private void OnShownSourceMessage (object o, EventArgs args)
+		{
+			lock (message_bar) {
+				if (message_pending)
+					return;
+				message_pending = true;
+			}
+			GLib.Idle.Add (delegate {
+				lock (message_bar) {
+					message_pending = false;
+				}
+				UpdateMessage ();
+				return false;
+			});
+		}
+
+		// The source's first message that shows, with a button for each of its actions.
+		private void UpdateMessage ()
+		{
+			foreach (Widget child in message_bar.Children) {
+				if (child != message_label)
+					message_bar.Remove (child);
+			}
+			SourceMessage message = null;
+			if (shown_source != null) {
+				foreach (SourceMessage m in shown_source.Messages) {
+					if (!m.IsHidden) {
+						message = m;
+						break;
+					}
+				}
+			}
+			if (message == null) {
+				message_bar.Hide ();
+				return;
+			}
+			message_label.Text = message.Text ?? "";
+			foreach (MessageAction action in message.Actions) {
+				MessageAction act = action;
+				Button button = new Button (act.Label);
+				button.Clicked += delegate { act.Activated (button, EventArgs.Empty); };
+				message_bar.PackStart (button, false, false, 0);
+				button.Show ();
+			}
+			message_label.Show ();
+			message_bar.Show ();
+			Log.InformationFormat ("{0} says: {1}", shown_source.Name, message_label.Text);
+		}
+
+		// A source's name as it is now: a source may rename itself (a disc once identified).
+		private void RenderSourceName (TreeViewColumn column, CellRenderer cell, TreeModel model, TreeIter iter)
+		{
+			Source source = (Source) model.GetValue (iter, 1);
+			((CellRendererText) cell).Text = (source.Parent == null ? "" : "    ") + source.Name;
+		}
+
+		private void OnListedSourceUpdated (object o, EventArgs args)
+		{
+			ThreadAssist.ProxyToMain (source_view.QueueDraw);
 		}
 
 		// A right click on a source opens its menu (its GtkActionPath).
@@ -241,18 +316,6 @@ namespace Brarodex
 			ServiceManager.SourceManager.SetActiveSource (source);
 			menu.Popup (null, null, null, args.Event.Button, args.Event.Time);
 			args.RetVal = true;
-		}
-
-		// A source's name as it is now: a source may rename itself (a disc once identified).
-		private void RenderSourceName (TreeViewColumn column, CellRenderer cell, TreeModel model, TreeIter iter)
-		{
-			Source source = (Source) model.GetValue (iter, 1);
-			((CellRendererText) cell).Text = (source.Parent == null ? "" : "    ") + source.Name;
-		}
-
-		private void OnListedSourceUpdated (object o, EventArgs args)
-		{
-			ThreadAssist.ProxyToMain (source_view.QueueDraw);
 		}
 
 		private void OnShownSourceUpdated (object o, EventArgs args)
