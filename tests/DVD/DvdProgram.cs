@@ -23,7 +23,9 @@ namespace Brarodex.Tests.DVD
 	// Brarodex started by its own Main, on a thread of this test process, with a home of its own
 	// and the web services stand-in behind http_proxy, so that the tests can work its DVD sources
 	// as a user does: put a disc in the drive (the disc folder setting), select a source, use its
-	// actions and answer its dialogs, on the program's main loop.
+	// actions and answer its dialogs, on the program's main loop. This process has no entry
+	// assembly, which the search by file name reads (MediaIdentifier): a disc is identified here by
+	// its id only; DvdStartTests runs the program as a user starts it for the search by name.
 	public class DvdProgram : IDisposable
 	{
 		static readonly string [] Variables = { "HOME", "XDG_CONFIG_HOME", "XDG_CACHE_HOME", "XDG_DATA_HOME", "http_proxy", "no_proxy" };
@@ -32,6 +34,8 @@ namespace Brarodex.Tests.DVD
 		readonly Thread thread;
 		readonly TextWriter saved_out;
 		readonly System.Net.IWebProxy saved_proxy;
+		readonly CommandLineParser saved_command_line;
+		readonly bool saved_debugging;
 
 		public DvdProgram ()
 		{
@@ -56,6 +60,8 @@ namespace Brarodex.Tests.DVD
 			// The program's log goes to a file of its home.
 			saved_out = Console.Out;
 			Console.SetOut (TextWriter.Synchronized (new StreamWriter (Path.Combine (Home, "program.log")) { AutoFlush = true }));
+			saved_command_line = ApplicationContext.CommandLine;
+			saved_debugging = Log.Debugging;
 			ApplicationContext.CommandLine = new CommandLineParser (new string [] { "--debug" }, 0);
 			Log.Debugging = true;
 			thread = new Thread (() => Brarodex.Client.Main (new string [0]));
@@ -67,10 +73,6 @@ namespace Brarodex.Tests.DVD
 
 		public DvdWebServices Web { get; private set; }
 		public string Home { get; private set; }
-
-		public string Videos {
-			get { return Path.Combine (Home, "Videos"); }
-		}
 
 		// A disc in FOLDER/LABEL: its VIDEO_TS with a menu, one title set of VOB_SIZE bytes (past
 		// 3 MB, zeros that take no room), and their backups; SEED makes a disc of other contents
@@ -229,6 +231,8 @@ namespace Brarodex.Tests.DVD
 				thread.Join (30000);
 			} finally {
 				Console.SetOut (saved_out);
+				ApplicationContext.CommandLine = saved_command_line;
+				Log.Debugging = saved_debugging;
 				System.Net.WebRequest.DefaultWebProxy = saved_proxy;
 				foreach (KeyValuePair<string, string> pair in saved)
 					Environment.SetEnvironmentVariable (pair.Key, pair.Value);
