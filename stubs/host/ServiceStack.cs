@@ -89,6 +89,7 @@ namespace Banshee.ServiceStack
 			RegisterService (new PlayerEngineService ());
 			RegisterService (new Banshee.PlaybackController.PlaybackControllerService ());
 			RegisterService (new LibraryImportManager ());
+			RegisterService (new Banshee.Hardware.HardwareManager ());
 		}
 
 		// Initializes the registered services, loads the extensions, and ends the startup.
@@ -139,10 +140,9 @@ namespace Banshee.ServiceStack
 			lock (self_lock) {
 				to_stop = new List<IService> (ordered);
 				to_stop.Reverse ();
-				ordered.Clear ();
-				services.Clear ();
 				has_run = false;
 			}
+			// Each is disposed while the others can still be reached.
 			foreach (IService service in to_stop) {
 				IDisposable disposable = service as IDisposable;
 				if (disposable == null)
@@ -152,6 +152,10 @@ namespace Banshee.ServiceStack
 				} catch (Exception e) {
 					Log.Exception (e);
 				}
+			}
+			lock (self_lock) {
+				ordered.Clear ();
+				services.Clear ();
 			}
 		}
 
@@ -200,6 +204,10 @@ namespace Banshee.ServiceStack
 
 		public static Banshee.PlaybackController.PlaybackControllerService PlaybackController {
 			get { return Get<Banshee.PlaybackController.PlaybackControllerService> (); }
+		}
+
+		public static Banshee.Hardware.HardwareManager HardwareManager {
+			get { return Get<Banshee.Hardware.HardwareManager> (); }
 		}
 
 		public static Hyena.Jobs.Scheduler JobScheduler {

@@ -45,8 +45,10 @@ namespace Brarodex
 
 			source_view = new TreeView (source_store);
 			source_view.HeadersVisible = false;
-			source_view.AppendColumn (Catalog.GetString ("Sources"), new CellRendererText (), "text", 0);
+			source_view.AppendColumn (Catalog.GetString ("Sources"), new CellRendererText (), RenderSourceName);
 			source_view.Selection.Changed += OnSourceSelectionChanged;
+			source_view.RowActivated += delegate { ServiceManager.SourceManager.ActiveSource.DoubleClick (); };
+			source_view.ButtonPressEvent += OnSourceButtonPress;
 
 			track_view = new TreeView (track_store);
 			track_view.AppendColumn (Catalog.GetString ("Title"), new CellRendererText (), "text", 0);
@@ -56,7 +58,10 @@ namespace Brarodex
 
 			browser = new HPaned ();
 			browser.Position = 200;
-			browser.Pack1 (Scrolled (source_view), false, false);
+			VBox sources_box = new VBox (false, 6);
+			sources_box.PackStart (Scrolled (source_view), true, true, 0);
+			sources_box.PackStart (new JobsDisplay (), false, false, 0);
+			browser.Pack1 (sources_box, false, false);
 			track_scroll = Scrolled (track_view);
 			message_label.Xalign = 0;
 			message_label.LineWrap = true;
@@ -75,7 +80,9 @@ namespace Brarodex
 
 			InterfaceActionService actions = ServiceManager.Get<InterfaceActionService> ();
 			window.AddAccelGroup (actions.UIManager.AccelGroup);
-			player_box.PackEnd (actions.UIManager.GetWidget ("/HeaderToolbar"), false, false, 0);
+			Toolbar header = (Toolbar) actions.UIManager.GetWidget ("/HeaderToolbar");
+			header.ShowArrow = false;
+			player_box.PackEnd (header, false, false, 0);
 
 			VBox box = new VBox (false, 6);
 			box.PackStart (actions.UIManager.GetWidget ("/MainMenu"), false, false, 0);
@@ -158,8 +165,13 @@ namespace Brarodex
 			source_store.Clear ();
 			foreach (Source source in ServiceManager.SourceManager.Sources) {
 				source_store.AppendValues (source.Name, source);
-				foreach (Source child in source.Children)
+				source.Updated -= OnListedSourceUpdated;
+				source.Updated += OnListedSourceUpdated;
+				foreach (Source child in source.Children) {
 					source_store.AppendValues ("    " + child.Name, child);
+					child.Updated -= OnListedSourceUpdated;
+					child.Updated += OnListedSourceUpdated;
+				}
 			}
 			SelectActiveSource ();
 		}
@@ -275,6 +287,36 @@ namespace Brarodex
 			message_label.Show ();
 			message_bar.Show ();
 			Log.InformationFormat ("{0} says: {1}", shown_source.Name, message_label.Text);
+		}
+
+		// A source's name as it is now: a source may rename itself (a disc once identified).
+		private void RenderSourceName (TreeViewColumn column, CellRenderer cell, TreeModel model, TreeIter iter)
+		{
+			Source source = (Source) model.GetValue (iter, 1);
+			((CellRendererText) cell).Text = (source.Parent == null ? "" : "    ") + source.Name;
+		}
+
+		private void OnListedSourceUpdated (object o, EventArgs args)
+		{
+			ThreadAssist.ProxyToMain (source_view.QueueDraw);
+		}
+
+		// A right click on a source opens its menu (its GtkActionPath).
+		[GLib.ConnectBefore]
+		private void OnSourceButtonPress (object o, ButtonPressEventArgs args)
+		{
+			TreePath path;
+			TreeIter iter;
+			if (args.Event.Button != 3 || !source_view.GetPathAtPos ((int) args.Event.X, (int) args.Event.Y, out path) || !source_store.GetIter (out iter, path))
+				return;
+			Source source = (Source) source_store.GetValue (iter, 1);
+			Menu menu = source.Properties.GetString ("GtkActionPath") == null ? null
+				: ServiceManager.Get<InterfaceActionService> ().UIManager.GetWidget (source.Properties.GetString ("GtkActionPath")) as Menu;
+			if (menu == null)
+				return;
+			ServiceManager.SourceManager.SetActiveSource (source);
+			menu.Popup (null, null, null, args.Event.Button, args.Event.Time);
+			args.RetVal = true;
 		}
 
 		private void OnShownSourceUpdated (object o, EventArgs args)
