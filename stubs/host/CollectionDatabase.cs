@@ -288,6 +288,12 @@ namespace Banshee.Collection.Database
 			set { PrimarySourceId = value.DbId; }
 		}
 
+		// The library's track of that id, null when there is none.
+		public static DatabaseTrackInfo FindByTrackId (int id)
+		{
+			return Provider.FetchSingle (id);
+		}
+
 		// The track's CoreTracks id for a path or URI, 0 when it isn't in the library.
 		public static int GetTrackIdForUri (string uri)
 		{

@@ -1,5 +1,5 @@
-// Stand-in for the host framework's cover art cache (Banshee.Base.CoverArtSpec): one JPEG file per
-// artist and album in the user's cache folder, with sized copies in subfolders.
+// Stand-in for the host framework's cover art cache (Banshee.Base.CoverArtSpec, CoverArtUtilities):
+// one JPEG file per artist and album in the user's cache folder, with sized copies in subfolders.
 using System;
 using System.IO;
 using System.Text.RegularExpressions;
@@ -54,6 +54,26 @@ namespace Banshee.Base
 				deleted = true;
 			}
 			return deleted;
+		}
+	}
+
+	public static class CoverArtUtilities
+	{
+		// The sizes that the program reads back with CoverArtSpec.GetPathForSize.
+		private static readonly int [] sizes = { 512 };
+
+		// Beside a cover saved at CoverArtSpec.GetPath, its copies scaled to fit each size.
+		public static void CreateImageSizes (string path)
+		{
+			using (Gdk.Pixbuf cover = new Gdk.Pixbuf (path)) {
+				foreach (int size in sizes) {
+					double scale = Math.Min ((double) size / cover.Width, (double) size / cover.Height);
+					string sized_path = Path.Combine (Path.Combine (Path.GetDirectoryName (path), size.ToString ()), Path.GetFileName (path));
+					Directory.CreateDirectory (Path.GetDirectoryName (sized_path));
+					using (Gdk.Pixbuf sized = cover.ScaleSimple (Math.Max (1, (int) (cover.Width * scale)), Math.Max (1, (int) (cover.Height * scale)), Gdk.InterpType.Bilinear))
+						sized.Save (sized_path, "jpeg");
+				}
+			}
 		}
 	}
 }

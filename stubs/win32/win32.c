@@ -1,5 +1,5 @@
 /*
- * Stand-in for the Win32 calls (kernel32, user32) that the project's DllImports make.
+ * Stand-in for the Win32 calls (kernel32, user32, urlmon) that the project's DllImports make.
  * Mono's dllmap in each program's .exe.config sends those imports here (libwin32.so,
  * built by the build beside the program).
  */
@@ -728,4 +728,17 @@ int SwitchToThisWindow (HWND hwnd, int alt_tab)
 HWND SetFocus (HWND hwnd)
 {
 	return SetForegroundWindow (hwnd) ? hwnd : NULL;
+}
+
+/* urlmon: the browser's feature controls of this process (FEATURE_DISABLE_NAVIGATION_SOUNDS ...).
+ * There is no browser engine here to read them; they are kept, and S_OK answers. */
+#define FEATURE_ENTRY_COUNT 64
+static int feature_enabled[FEATURE_ENTRY_COUNT];
+
+int CoInternetSetFeatureEnabled (int feature, unsigned int flags, int enable)
+{
+	if (feature < 0 || feature >= FEATURE_ENTRY_COUNT)
+		return (int) 0x80070057; /* E_INVALIDARG */
+	feature_enabled[feature] = enable != 0;
+	return 0;
 }

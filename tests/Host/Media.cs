@@ -1,10 +1,12 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Text;
 
 namespace Brarodex.Tests
 {
-	// Small media files for the tests: silent PCM WAV files with their tags set through taglib.
+	// Small media files for the tests: silent PCM WAV files with their tags set through taglib, and
+	// AVI files of a given size and length (headers and no frames).
 	public static class Media
 	{
 		public static string Wav (string dir, string name, int seconds, string title, string artist, string album = null, string genre = null)
@@ -35,6 +37,43 @@ namespace Brarodex.Tests
 				file.Save ();
 			}
 			return path;
+		}
+
+		public static string Avi (string dir, string name, int seconds, int width, int height)
+		{
+			string path = Path.Combine (dir, name);
+			int fps = 25;
+			using (MemoryStream strl = new MemoryStream ())
+			using (BinaryWriter w = new BinaryWriter (strl)) {
+				w.Write (Encoding.ASCII.GetBytes ("strh"));
+				w.Write (56);
+				w.Write (Encoding.ASCII.GetBytes ("vidsMJPG"));
+				w.Write (new int [] { 0, 0, 0, 1, fps, 0, seconds * fps, 0, -1, 0 }.SelectMany (BitConverter.GetBytes).ToArray ());
+				w.Write (new short [] { 0, 0, (short) width, (short) height }.SelectMany (BitConverter.GetBytes).ToArray ());
+				w.Write (Encoding.ASCII.GetBytes ("strf"));
+				w.Write (40);
+				w.Write (new int [] { 40, width, height }.SelectMany (BitConverter.GetBytes).ToArray ());
+				w.Write ((short) 1);
+				w.Write ((short) 24);
+				w.Write (Encoding.ASCII.GetBytes ("MJPG"));
+				w.Write (new byte [20]);
+				byte [] avih = new int [] { 1000000 / fps, 0, 0, 0, seconds * fps, 0, 1, 0, width, height, 0, 0, 0, 0 }
+					.SelectMany (BitConverter.GetBytes).ToArray ();
+				byte [] hdrl = Chunk ("avih", avih).Concat (List ("strl", strl.ToArray ())).ToArray ();
+				byte [] avi = Encoding.ASCII.GetBytes ("AVI ").Concat (List ("hdrl", hdrl)).Concat (List ("movi", new byte [0])).ToArray ();
+				File.WriteAllBytes (path, Chunk ("RIFF", avi));
+			}
+			return path;
+		}
+
+		static byte [] Chunk (string id, byte [] data)
+		{
+			return Encoding.ASCII.GetBytes (id).Concat (BitConverter.GetBytes (data.Length)).Concat (data).ToArray ();
+		}
+
+		static byte [] List (string type, byte [] data)
+		{
+			return Chunk ("LIST", Encoding.ASCII.GetBytes (type).Concat (data).ToArray ());
 		}
 	}
 }

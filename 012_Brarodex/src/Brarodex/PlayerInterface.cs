@@ -6,16 +6,21 @@ using Mono.Unix;
 
 using Hyena;
 
+using Banshee.Brarodex;
 using Banshee.Collection;
+using Banshee.Collection.Database;
 using Banshee.Gui;
+using Banshee.Gui.Widgets;
 using Banshee.MediaEngine;
 using Banshee.ServiceStack;
 using Banshee.Sources;
 
 namespace Brarodex
 {
-	// The main window: the program's sources, the active source's contents, and the track that
-	// plays with the player's state. Its compact mode keeps only the player's line.
+	// The main window: the program's sources with the ad banner under them, the active source's
+	// contents with the details of the selected or playing video under them, the track that plays
+	// with the player's state, and the status of the database's scans at the bottom. Its compact
+	// mode keeps only the player's line.
 	public class PlayerInterface : IService, IDisposable
 	{
 		private Window window;
@@ -26,13 +31,16 @@ namespace Brarodex
 		private TreeView track_view;
 		private Label now_playing = new Label ();
 		private MiniButton mini_button;
+		private VideoTrackViewer video_viewer;
+		private DatabaseStatusWidget database_status;
+		private DallaRixDisplay banner;
 		private Source shown_source;
 		private bool mini_mode;
 
 		public PlayerInterface ()
 		{
 			window = new Window (Catalog.GetString ("Brarodex"));
-			window.SetDefaultSize (800, 500);
+			window.SetDefaultSize (1200, 780);
 			window.DeleteEvent += OnWindowDeleteEvent;
 
 			source_view = new TreeView (source_store);
@@ -45,11 +53,23 @@ namespace Brarodex
 			track_view.AppendColumn (Catalog.GetString ("Artist"), new CellRendererText (), "text", 1);
 			track_view.AppendColumn (Catalog.GetString ("Album"), new CellRendererText (), "text", 2);
 			track_view.RowActivated += OnTrackActivated;
+			track_view.Selection.Changed += OnTrackSelectionChanged;
+
+			banner = new DallaRixDisplay ();
+			VBox source_box = new VBox (false, 6);
+			source_box.PackStart (Scrolled (source_view), true, true, 0);
+			source_box.PackStart (banner, false, false, 0);
+
+			video_viewer = new VideoTrackViewer ();
+			VPaned contents = new VPaned ();
+			contents.Position = 200;
+			contents.Pack1 (Scrolled (track_view), true, false);
+			contents.Pack2 (video_viewer, true, false);
 
 			browser = new HPaned ();
-			browser.Position = 200;
-			browser.Pack1 (Scrolled (source_view), false, false);
-			browser.Pack2 (Scrolled (track_view), true, false);
+			browser.Position = 300;
+			browser.Pack1 (source_box, false, false);
+			browser.Pack2 (contents, true, false);
 
 			mini_button = new MiniButton ();
 			mini_button.Clicked += delegate { SetMiniMode (!mini_mode); };
@@ -66,6 +86,8 @@ namespace Brarodex
 			box.PackStart (actions.UIManager.GetWidget ("/MainMenu"), false, false, 0);
 			box.PackStart (player_box, false, false, 0);
 			box.PackStart (browser, true, true, 0);
+			database_status = new DatabaseStatusWidget ();
+			box.PackStart (database_status, false, false, 0);
 			window.Add (box);
 
 			SourceManager sources = ServiceManager.SourceManager;
@@ -74,13 +96,32 @@ namespace Brarodex
 			sources.ActiveSourceChanged += delegate { ThreadAssist.ProxyToMain (ShowActiveSource); };
 			ServiceManager.PlayerEngine.ConnectEvent (OnPlayerEvent,
 				PlayerEvent.StateChange | PlayerEvent.Iterate | PlayerEvent.EndOfStream);
+			ServiceManager.StartupFinished += OnStartupFinished;
 
 			RefreshSources ();
 			ShowActiveSource ();
 			UpdateNowPlaying ();
 			ServiceManager.Get<GtkElementsService> ().PrimaryWindow = window;
 			window.ShowAll ();
+			video_viewer.Hide ();
 			Log.InformationFormat ("Main window shown with the sources: {0}", SourceNames ());
+		}
+
+		// The Brarodex extension's scanner monitor exists once the services have started.
+		private void OnStartupFinished (object o, EventArgs args)
+		{
+			ServiceManager.StartupFinished -= OnStartupFinished;
+			if (BrarodexService.scanner_monitor == null)
+				return;
+			BrarodexService.scanner_monitor.StatusChanged += delegate {
+				ThreadAssist.ProxyToMain (UpdateDatabaseStatus);
+			};
+			ThreadAssist.ProxyToMain (UpdateDatabaseStatus);
+		}
+
+		private void UpdateDatabaseStatus ()
+		{
+			database_status.Text = BrarodexService.scanner_monitor.Status;
 		}
 
 		private static ScrolledWindow Scrolled (Widget child)
@@ -116,7 +157,7 @@ namespace Brarodex
 				window.Resize (400, 1);
 			} else {
 				browser.Show ();
-				window.Resize (800, 500);
+				window.Resize (1200, 780);
 			}
 			Log.InformationFormat ("Main window in {0} mode", mini ? "compact" : "full");
 		}
@@ -209,6 +250,26 @@ namespace Brarodex
 				ServiceManager.PlayerEngine.OpenPlay ((TrackInfo) track_store.GetValue (iter, 3));
 		}
 
+		private void OnTrackSelectionChanged (object o, EventArgs args)
+		{
+			TreeIter iter;
+			if (track_view.Selection.GetSelected (out iter))
+				ShowVideoDetails ((TrackInfo) track_store.GetValue (iter, 3));
+		}
+
+		// The details panel shows a video of the library, and hides for any other track.
+		private void ShowVideoDetails (TrackInfo track)
+		{
+			DatabaseTrackInfo video = track as DatabaseTrackInfo;
+			if (video == null || (video.MediaAttributes & TrackMediaAttributes.VideoStream) == 0) {
+				video_viewer.Hide ();
+				return;
+			}
+			if (video_viewer.TrackId != video.TrackId)
+				video_viewer.TrackId = video.TrackId;
+			video_viewer.Show ();
+		}
+
 		private void OnPlayerEvent (PlayerEventArgs args)
 		{
 			ThreadAssist.ProxyToMain (UpdateNowPlaying);
@@ -216,6 +277,9 @@ namespace Brarodex
 			if (state != null) {
 				TrackInfo track = ServiceManager.PlayerEngine.CurrentTrack;
 				Log.InformationFormat ("Player {0}: {1}", state.Current, track == null ? "" : track.DisplayTrackTitle);
+				if (state.Current == PlayerState.Playing && track is DatabaseTrackInfo
+					&& (track.MediaAttributes & TrackMediaAttributes.VideoStream) != 0)
+					ThreadAssist.ProxyToMain (delegate { ShowVideoDetails (track); });
 			}
 		}
 
@@ -237,6 +301,7 @@ namespace Brarodex
 		public void Dispose ()
 		{
 			ServiceManager.PlayerEngine.DisconnectEvent (OnPlayerEvent);
+			video_viewer.Dispose ();
 			window.Destroy ();
 		}
 

@@ -94,7 +94,7 @@ namespace Brarodex
 		/// </summary>
 		private void OnTrailerClicked(Uri trailer_uri) {
 		    TrackInfo t_info = new TrackInfo();
-            t_info.Uri = new Banshee.Base.SafeUri(trailer_uri);
+            t_info.Uri = new SafeUri(trailer_uri);
             t_info.TrackTitle = display.Title;
             t_info.ArtistName = display.Director;
             t_info.MediaAttributes |= TrackMediaAttributes.AudioStream;
@@ -343,7 +343,7 @@ namespace Brarodex
     			    int t_id = -1;
     			    DatabaseTrackInfo t_info = null;
     			    System.Object v_info = null;
-    			    Banshee.Base.SafeUri u = null;
+    			    SafeUri u = null;
 
     			    // track_id starts at -1, so no lookup is made until a real id has been set.
     			    lock(this) { 

@@ -9,6 +9,7 @@ using Cairo;
 using Pango;
 using Hyena;
 using Hyena.Gui;
+using Hyena.Widgets;
 using Banshee.Base;
 using Banshee.Gui;
 using Banshee.Sources;

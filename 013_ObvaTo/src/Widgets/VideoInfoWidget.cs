@@ -11,7 +11,6 @@ using Banshee.MediaEngine;
 using Banshee.Collection;
 using Banshee.Collection.Gui;
 using Brarodex;
-using Brarodex.VideoContentInformation;
 using ObvaTo.WebContentExtractor;
 using Hyena.Data.Gui;
 using Banshee.Gui;

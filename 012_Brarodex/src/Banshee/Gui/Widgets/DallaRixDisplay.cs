@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Timers;
 using System.Windows.Forms;
-using Banshee.DallarixControl;
 using Gdk;
 using DallarixComLib;
 using Gtk;

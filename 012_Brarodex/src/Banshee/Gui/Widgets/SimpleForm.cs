@@ -4,7 +4,7 @@ namespace Banshee.Gui.Widgets
 {
     public class SimpleForm : Form
     {
-        public WebBrowser web_browser;
+        public System.Windows.Forms.WebBrowser web_browser;
 
         public SimpleForm()
         {
@@ -35,7 +35,7 @@ namespace Banshee.Gui.Widgets
         {
             components = new System.ComponentModel.Container();
            
-            web_browser = new WebBrowser();
+            web_browser = new System.Windows.Forms.WebBrowser();
 
             SuspendLayout();
             //

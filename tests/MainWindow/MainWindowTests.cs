@@ -1,0 +1,149 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text.RegularExpressions;
+using Hyena.Data.Sqlite;
+using Xunit;
+
+namespace Brarodex.Tests
+{
+	// The main window's widgets, used as a user does (DriveMainWindow starts the program and clicks
+	// for the test): the video details panel, the compact-mode button, the database status label
+	// and the ad banner.
+	public class MainWindowTests
+	{
+		static readonly string Driver = Path.Combine (Run.Bin, "Brarodex", "DriveMainWindow.exe");
+
+		static int FreePort ()
+		{
+			TcpListener listener = new TcpListener (IPAddress.Loopback, 0);
+			listener.Start ();
+			int port = ((IPEndPoint) listener.LocalEndpoint).Port;
+			listener.Stop ();
+			return port;
+		}
+
+		// The web services stand-in, and the program reaching it through http_proxy.
+		static ProgramRun StartWithWebServices (out ProgramRun web)
+		{
+			ProgramRun run = new ProgramRun ();
+			int port = FreePort ();
+			web = new ProgramRun (run.Home).StartProgram (Path.Combine (Run.Bin, "webservices", "WebServices.exe"),
+				port.ToString (), Path.Combine (Run.Bin, "..", "stubs", "webservices", "data"));
+			web.WaitFor ("Listening on");
+			run.Environment["http_proxy"] = "http://127.0.0.1:" + port;
+			run.Environment["no_proxy"] = "127.0.0.1,localhost";
+			run.StartProgram (Driver);
+			run.WaitFor ("Main window shown");
+			return run;
+		}
+
+		// The details panel once it matches, asking again while it fills in.
+		static string DetailsMatching (ProgramRun run, string pattern)
+		{
+			string details = null;
+			for (DateTime until = DateTime.Now.AddSeconds (30); DateTime.Now < until; System.Threading.Thread.Sleep (200)) {
+				run.Send ("details");
+				details = run.WaitFor ("driver: details: ");
+				if (Regex.IsMatch (details, pattern))
+					return details;
+			}
+			throw new TimeoutException ("The details never matched " + pattern + ":\n" + run.Output);
+		}
+
+		[Fact]
+		public void SelectingAFilmShowsItsDetailsKeepsTheRatingAndCoverAndPlaysTheTrailer ()
+		{
+			ProgramRun web;
+			using (ProgramRun run = StartWithWebServices (out web))
+			using (web) {
+				string videos = Path.Combine (run.Home, "videos");
+				Directory.CreateDirectory (videos);
+				run.Send ("identify " + Media.Avi (videos, "The Silent Harbor (2004).avi", 95 * 60, 640, 352) + " tt9000001");
+				run.WaitFor ("driver: identified: \\d+ The Silent Harbor");
+				run.Send ("import " + Media.Avi (videos, "holidays.avi", 5 * 60, 320, 240));
+				run.WaitFor ("driver: imported:");
+
+				run.Send ("select The Silent Harbor");
+				Assert.EndsWith ("selected: The Silent Harbor", run.WaitFor ("driver: selected: "));
+				string details = DetailsMatching (run, @"covers=[2-9].*trailer=http");
+				Assert.Contains ("shown=True|title=The Silent Harbor|synopsis=A lighthouse keeper finds a ship", details);
+				Assert.Contains ("|duration=01:52:00|", details);
+				Assert.Contains ("|director=Ines Valderrama|actors=Mateo Lorca, Helen Marsh|genres=Drama, Mystery|", details);
+				Assert.Contains ("|trailer=http://www.youtube.com/videoplayback?v=SilentHrbr1", details);
+
+				run.Send ("rate 5");
+				run.Send ("next-cover");
+				run.WaitFor ("driver: cover: next");
+				run.Send ("trailer");
+				run.WaitFor ("driver: trailer: clicked");
+				run.Send ("playing");
+				Assert.Contains ("Playing http://www.youtube.com/videoplayback?v=SilentHrbr1", run.WaitFor ("driver: playing: "));
+
+				run.Send ("select holidays");
+				Assert.EndsWith ("selected: holidays", run.WaitFor ("driver: selected: "));
+				details = DetailsMatching (run, @"definition=320x240");
+				Assert.Contains ("title=holidays|synopsis=|rating=0|duration=00:05:00|definition=320x240|director=|actors=|genres=|covers=0|trailer=", details);
+				run.Dispose ();
+
+				using (HyenaSqliteConnection db = new HyenaSqliteConnection (run.DatabaseFile))
+					Assert.Equal (5, db.Query<int> ("SELECT Rating FROM CoreTracks WHERE Title = 'The Silent Harbor'"));
+				string covers = Path.Combine (run.Home, "cache", "brarodex", "album-art");
+				Assert.True (File.Exists (Path.Combine (covers, "inesvalderrama-thesilentharbor.jpg")));
+				Assert.True (File.Exists (Path.Combine (covers, "512", "inesvalderrama-thesilentharbor.jpg")));
+			}
+		}
+
+		[Fact]
+		public void TheCompactModeButtonSwitchesToTheCompactPlayerAndBack ()
+		{
+			using (ProgramRun run = new ProgramRun ().StartProgram (Driver)) {
+				run.WaitFor ("Main window shown");
+				run.Send ("mini");
+				run.WaitFor ("Main window in compact mode");
+				Assert.Contains ("True browser visible False", run.WaitFor ("driver: mini: "));
+				run.Send ("mini");
+				run.WaitFor ("Main window in full mode");
+				Assert.Contains ("False browser visible True", run.WaitFor ("driver: mini: "));
+			}
+		}
+
+		[Fact]
+		public void TheStatusLabelShowsTheLibraryImport ()
+		{
+			using (ProgramRun run = new ProgramRun ().StartProgram (Driver)) {
+				string music = Path.Combine (run.Home, "music");
+				Directory.CreateDirectory (music);
+				for (int i = 0; i < 20; i++)
+					Media.Wav (music, i + ".wav", 1, "Song " + i, "Band");
+				run.Send ("watch-status");
+				// The jobs of the start (the account's registration, the radio stations) end first.
+				run.WaitFor ("driver: status: $");
+				using (ProgramRun front_end = new ProgramRun (run.Home).StartFrontEnd ()) {
+					front_end.Send ("{\"service_name\":\"StartScanningDir\",\"args\":{\"uri\":\"" + music + "\"}}");
+					front_end.WaitFor ("\"type\":\"MusicTrackAdded\"");
+					run.WaitFor (@"driver: status: Importing media: \d+\.wav");
+					run.WaitFor ("driver: status: $");
+				}
+			}
+		}
+
+		[Fact]
+		public void TheBannerShowsTheAdServiceOfferAndAClickIsRecorded ()
+		{
+			using (ProgramRun run = new ProgramRun ().StartProgram (Driver)) {
+				run.WaitFor ("Main window shown");
+				run.Send ("banner");
+				Assert.Matches ("ready=True offer=1 form=[0-9a-f]+ mapped=True", run.WaitFor ("driver: banner: "));
+				string folder = Path.Combine (run.Home, "config", "dallarix");
+				Assert.StartsWith ("1 banner_300_250 ", File.ReadAllText (Path.Combine (folder, "offers.log")));
+				Assert.Contains ("width:300px;height:250px", File.ReadAllText (Path.Combine (folder, "banner_300_250.html")));
+
+				run.Send ("banner-click");
+				Assert.Contains ("offer 0", run.WaitFor ("driver: banner-click: "));
+				Assert.StartsWith ("1  ", File.ReadAllText (Path.Combine (folder, "clicks.log")));
+			}
+		}
+	}
+}
