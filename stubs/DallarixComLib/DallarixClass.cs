@@ -4,7 +4,6 @@
 // banner_FORMAT.html (the offer's page), offers.log and clicks.log ("ID FORMAT TIME" lines).
 using System;
 using System.IO;
-using System.Runtime.InteropServices;
 
 namespace DallarixComLib
 {
@@ -27,8 +26,6 @@ namespace DallarixComLib
 		// the local page that shows it.
 		public void GetOffer (string format, ref uint offer_id, ref string url)
 		{
-			if (folder == null)
-				throw new COMException ("Not initialized");
 			string [] size = format.Split ('_');
 			string page = Path.Combine (folder, format + ".html");
 			File.WriteAllText (page, String.Format (
@@ -45,8 +42,6 @@ namespace DallarixComLib
 
 		public void RecordClick (uint offer_id)
 		{
-			if (folder == null)
-				throw new COMException ("Not initialized");
 			Record ("clicks.log", offer_id, "");
 		}
 

@@ -22,6 +22,7 @@ namespace Brarodex.Tests
 	//                           identification does (the film's details looked up by its IMDB id,
 	//                           then FetchIdentificationFromUri and WriteResult)
 	//   select TITLE            the library holding the track active, its row selected
+	//   play TITLE              the same, and the row activated (double-clicked)
 	//   details                 the video details panel ("details: title=...|synopsis=...|...")
 	//   rate N                  N stars clicked in the details panel
 	//   next-cover              the details panel's next cover button clicked
@@ -84,6 +85,14 @@ namespace Brarodex.Tests
 				case "import": Import (arg); break;
 				case "identify": Identify (arg); break;
 				case "select": Select (arg); break;
+				case "play":
+					Select (arg);
+					TreeView track_view = (TreeView) Field (Window, "track_view");
+					TreeModel model;
+					TreeIter selected;
+					if (track_view.Selection.GetSelected (out model, out selected))
+						track_view.ActivateRow (model.GetPath (selected), track_view.Columns[0]);
+					break;
 				case "details": Details (); break;
 				case "rate":
 					((Hyena.Widgets.RatingEntry) Field (Display, "rating_entry")).Value = int.Parse (arg);

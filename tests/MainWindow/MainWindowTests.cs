@@ -85,6 +85,11 @@ namespace Brarodex.Tests
 				Assert.EndsWith ("selected: holidays", run.WaitFor ("driver: selected: "));
 				details = DetailsMatching (run, @"definition=320x240");
 				Assert.Contains ("title=holidays|synopsis=|rating=0|duration=00:05:00|definition=320x240|director=|actors=|genres=|covers=0|trailer=", details);
+
+				// Back on the film, the user's rating wins over the film's, and the saved cover is one more.
+				run.Send ("select The Silent Harbor");
+				details = DetailsMatching (run, @"covers=4.*trailer=http");
+				Assert.Contains ("|rating=5|", details);
 				run.Dispose ();
 
 				using (HyenaSqliteConnection db = new HyenaSqliteConnection (run.DatabaseFile))
@@ -92,6 +97,24 @@ namespace Brarodex.Tests
 				string covers = Path.Combine (run.Home, "cache", "brarodex", "album-art");
 				Assert.True (File.Exists (Path.Combine (covers, "inesvalderrama-thesilentharbor.jpg")));
 				Assert.True (File.Exists (Path.Combine (covers, "512", "inesvalderrama-thesilentharbor.jpg")));
+			}
+		}
+
+		[Fact]
+		public void PlayingAVideoShowsItsDetailsAndSelectingMusicHidesThem ()
+		{
+			using (ProgramRun run = new ProgramRun ().StartProgram (Driver)) {
+				run.WaitFor ("Main window shown");
+				run.Send ("import " + Media.Avi (run.Home, "holidays.avi", 60, 320, 240));
+				run.Send ("import " + Media.Wav (run.Home, "song.wav", 60, "Song", "Band"));
+				run.WaitFor ("driver: imported:");
+				run.WaitFor ("driver: imported:");
+
+				run.Send ("play holidays");
+				run.WaitFor ("Player Playing: holidays");
+				DetailsMatching (run, @"shown=True\|title=holidays\|.*definition=320x240");
+				run.Send ("select Song");
+				DetailsMatching (run, @"shown=False");
 			}
 		}
 
@@ -143,6 +166,21 @@ namespace Brarodex.Tests
 				run.Send ("banner-click");
 				Assert.Contains ("offer 0", run.WaitFor ("driver: banner-click: "));
 				Assert.StartsWith ("1  ", File.ReadAllText (Path.Combine (folder, "clicks.log")));
+			}
+		}
+
+		[Fact]
+		public void WithoutTheAdServiceTheBannerStaysEmpty ()
+		{
+			using (ProgramRun run = new ProgramRun ()) {
+				// The ad service can't keep its folder: Initialize fails.
+				Directory.CreateDirectory (Path.Combine (run.Home, "config"));
+				File.WriteAllText (Path.Combine (run.Home, "config", "dallarix"), "");
+				run.StartProgram (Driver);
+				run.WaitFor ("DALLARIX ERROR");
+				run.WaitFor ("Main window shown");
+				run.Send ("banner");
+				Assert.Contains ("ready=False offer=0", run.WaitFor ("driver: banner: "));
 			}
 		}
 	}
