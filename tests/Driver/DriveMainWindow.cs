@@ -131,33 +131,36 @@ namespace Brarodex.Tests
 			}
 		}
 
-		static DatabaseTrackInfo ImportFile (string path)
+		static void NotifyAllSources ()
 		{
-			DatabaseTrackInfo track = ServiceManager.Get<LibraryImportManager> ().DirectImport (path);
 			ThreadAssist.BlockingProxyToMain (ServiceManager.Get<LibraryImportManager> ().NotifyAllSources);
-			return track;
 		}
 
 		static void Import (string path)
 		{
-			Print ("imported", ImportFile (path).TrackId);
+			DatabaseTrackInfo track = ServiceManager.Get<LibraryImportManager> ().DirectImport (path);
+			NotifyAllSources ();
+			Print ("imported", track.TrackId);
 		}
 
 		static void Identify (string arg)
 		{
 			int space = arg.LastIndexOf (' ');
-			DatabaseTrackInfo track = ImportFile (arg.Substring (0, space));
+			// The sources hear of the track once it is identified, so that the identification job
+			// that a new video starts leaves it alone.
+			DatabaseTrackInfo track = ServiceManager.Get<LibraryImportManager> ().DirectImport (arg.Substring (0, space));
 			DatabaseFilmInfo search = new DatabaseFilmInfo ();
 			search.ImdbId = arg.Substring (space + 1);
 			object film = ObvaTo.VideoSearch.Instance.SearchExtendedInformation (search);
 			if (film == null) {
+				NotifyAllSources ();
 				Print ("identified", "nothing");
 				return;
 			}
 			DatabaseVideosIdentified video_identified = DatabaseVideosIdentified.FetchOrCreate (track.TrackId);
 			ObvaTo.VideoSearch.Instance.FetchIdentificationFromUri (track.Uri, video_identified, film);
 			ObvaTo.VideoSearch.Instance.WriteResult (track, film, video_identified);
-			ThreadAssist.BlockingProxyToMain (ServiceManager.Get<LibraryImportManager> ().NotifyAllSources);
+			NotifyAllSources ();
 			Print ("identified", track.TrackId + " " + ((DatabaseFilmInfo) film).Title);
 		}
 
@@ -180,8 +183,8 @@ namespace Brarodex.Tests
 					}
 				}
 			}
-			Print ("selected", "nothing, the active source shows: " + String.Join (", ", Array.ConvertAll (
-				ServiceManager.SourceManager.FindSources<PrimarySource> ().ToArray (), s => s.Name + " " + s.TrackModel.Count)));
+			Print ("selected", "nothing, the libraries hold: " + String.Join (", ", ServiceManager.SourceManager.FindSources<PrimarySource> ()
+				.SelectMany (s => Enumerable.Range (0, s.TrackModel.Count).Select (i => s.Name + ":" + s.TrackModel[i].TrackTitle))));
 		}
 
 		static void Details ()
