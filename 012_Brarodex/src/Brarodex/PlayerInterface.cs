@@ -6,8 +6,11 @@ using Mono.Unix;
 
 using Hyena;
 
+using Banshee.Brarodex;
 using Banshee.Collection;
+using Banshee.Collection.Database;
 using Banshee.Gui;
+using Banshee.Gui.Widgets;
 using Banshee.MediaEngine;
 using Banshee.ServiceStack;
 using Banshee.Sources;
@@ -15,9 +18,11 @@ using Banshee.Sources.Gui;
 
 namespace Brarodex
 {
-	// The main window: the program's sources, the active source's contents (its own view when it
-	// names one, else its tracks) under its message, and the track that plays with the player's
-	// state. Its compact mode keeps only the player's line.
+	// The main window: the program's sources with the jobs and the ad banner under them, the
+	// active source's contents (its own view when it names one, else its tracks) under its message
+	// with the details of the selected or playing video under them, the track that plays with the
+	// player's state, and the status of the database's scans at the bottom. Its compact mode keeps
+	// only the player's line.
 	public class PlayerInterface : IService, IDisposable
 	{
 		private Window window;
@@ -34,13 +39,16 @@ namespace Brarodex
 		private bool message_pending;
 		private Label now_playing = new Label ();
 		private MiniButton mini_button;
+		private VideoTrackViewer video_viewer;
+		private DatabaseStatusWidget database_status;
+		private DallaRixDisplay banner;
 		private Source shown_source;
 		private bool mini_mode;
 
 		public PlayerInterface ()
 		{
 			window = new Window (Catalog.GetString ("Brarodex"));
-			window.SetDefaultSize (800, 500);
+			window.SetDefaultSize (1200, 780);
 			window.DeleteEvent += OnWindowDeleteEvent;
 
 			source_view = new TreeView (source_store);
@@ -55,13 +63,23 @@ namespace Brarodex
 			track_view.AppendColumn (Catalog.GetString ("Artist"), new CellRendererText (), "text", 1);
 			track_view.AppendColumn (Catalog.GetString ("Album"), new CellRendererText (), "text", 2);
 			track_view.RowActivated += OnTrackActivated;
+			track_view.Selection.Changed += OnTrackSelectionChanged;
+
+			banner = new DallaRixDisplay ();
+			VBox source_box = new VBox (false, 6);
+			source_box.PackStart (Scrolled (source_view), true, true, 0);
+			source_box.PackStart (banner, false, false, 0);
+
+			video_viewer = new VideoTrackViewer ();
+			VPaned contents = new VPaned ();
+			contents.Position = 200;
+			contents.Pack1 (contents_box, true, false);
+			contents.Pack2 (video_viewer, true, false);
 
 			browser = new HPaned ();
-			browser.Position = 200;
-			VBox sources_box = new VBox (false, 6);
-			sources_box.PackStart (Scrolled (source_view), true, true, 0);
-			sources_box.PackStart (new JobsDisplay (), false, false, 0);
-			browser.Pack1 (sources_box, false, false);
+			browser.Position = 300;
+			source_box.PackStart (new JobsDisplay (), false, false, 0);
+			browser.Pack1 (source_box, false, false);
 			track_scroll = Scrolled (track_view);
 			message_label.Xalign = 0;
 			message_label.LineWrap = true;
@@ -69,7 +87,7 @@ namespace Brarodex
 			message_bar.NoShowAll = true;
 			contents_box.PackStart (message_bar, false, false, 0);
 			contents_box.PackStart (track_scroll, true, true, 0);
-			browser.Pack2 (contents_box, true, false);
+			browser.Pack2 (contents, true, false);
 
 			mini_button = new MiniButton ();
 			mini_button.Clicked += delegate { SetMiniMode (!mini_mode); };
@@ -88,6 +106,8 @@ namespace Brarodex
 			box.PackStart (actions.UIManager.GetWidget ("/MainMenu"), false, false, 0);
 			box.PackStart (player_box, false, false, 0);
 			box.PackStart (browser, true, true, 0);
+			database_status = new DatabaseStatusWidget ();
+			box.PackStart (database_status, false, false, 0);
 			window.Add (box);
 
 			SourceManager sources = ServiceManager.SourceManager;
@@ -96,6 +116,7 @@ namespace Brarodex
 			sources.ActiveSourceChanged += delegate { ThreadAssist.ProxyToMain (ShowActiveSource); };
 			ServiceManager.PlayerEngine.ConnectEvent (OnPlayerEvent,
 				PlayerEvent.StateChange | PlayerEvent.Iterate | PlayerEvent.EndOfStream);
+			ServiceManager.StartupFinished += OnStartupFinished;
 
 			RefreshSources ();
 			ShowActiveSource ();
@@ -103,7 +124,25 @@ namespace Brarodex
 			ServiceManager.Get<GtkElementsService> ().PrimaryWindow = window;
 			window.ShowAll ();
 			window.Present ();
+			video_viewer.Hide ();
 			Log.InformationFormat ("Main window shown with the sources: {0}", SourceNames ());
+		}
+
+		// The Brarodex extension's scanner monitor exists once the services have started.
+		private void OnStartupFinished (object o, EventArgs args)
+		{
+			ServiceManager.StartupFinished -= OnStartupFinished;
+			if (BrarodexService.scanner_monitor == null)
+				return;
+			BrarodexService.scanner_monitor.StatusChanged += delegate {
+				ThreadAssist.ProxyToMain (UpdateDatabaseStatus);
+			};
+			ThreadAssist.ProxyToMain (UpdateDatabaseStatus);
+		}
+
+		private void UpdateDatabaseStatus ()
+		{
+			database_status.Text = BrarodexService.scanner_monitor.Status;
 		}
 
 		private static ScrolledWindow Scrolled (Widget child)
@@ -139,7 +178,7 @@ namespace Brarodex
 				window.Resize (400, 1);
 			} else {
 				browser.Show ();
-				window.Resize (800, 500);
+				window.Resize (1200, 780);
 			}
 			Log.InformationFormat ("Main window in {0} mode", mini ? "compact" : "full");
 		}
@@ -344,6 +383,26 @@ namespace Brarodex
 				ServiceManager.PlayerEngine.OpenPlay ((TrackInfo) track_store.GetValue (iter, 3));
 		}
 
+		private void OnTrackSelectionChanged (object o, EventArgs args)
+		{
+			TreeIter iter;
+			if (track_view.Selection.GetSelected (out iter))
+				ShowVideoDetails ((TrackInfo) track_store.GetValue (iter, 3));
+		}
+
+		// The details panel shows a video of the library, and hides for any other track.
+		private void ShowVideoDetails (TrackInfo track)
+		{
+			DatabaseTrackInfo video = track as DatabaseTrackInfo;
+			if (video == null || (video.MediaAttributes & TrackMediaAttributes.VideoStream) == 0) {
+				video_viewer.Hide ();
+				return;
+			}
+			if (video_viewer.TrackId != video.TrackId)
+				video_viewer.TrackId = video.TrackId;
+			video_viewer.Show ();
+		}
+
 		private void OnPlayerEvent (PlayerEventArgs args)
 		{
 			ThreadAssist.ProxyToMain (UpdateNowPlaying);
@@ -351,6 +410,9 @@ namespace Brarodex
 			if (state != null) {
 				TrackInfo track = ServiceManager.PlayerEngine.CurrentTrack;
 				Log.InformationFormat ("Player {0}: {1}", state.Current, track == null ? "" : track.DisplayTrackTitle);
+				if (state.Current == PlayerState.Playing && track is DatabaseTrackInfo
+					&& (track.MediaAttributes & TrackMediaAttributes.VideoStream) != 0)
+					ThreadAssist.ProxyToMain (delegate { ShowVideoDetails (track); });
 			}
 		}
 
@@ -372,6 +434,7 @@ namespace Brarodex
 		public void Dispose ()
 		{
 			ServiceManager.PlayerEngine.DisconnectEvent (OnPlayerEvent);
+			video_viewer.Dispose ();
 			window.Destroy ();
 		}
 
