@@ -135,6 +135,8 @@ namespace Brarodex.Tests
 				Assert.Contains ("\"TrailerField\":\"http://www.youtube.com/videoplayback?v=SilentHrbr1&itag=18\"", film);
 
 				front_end.Send ("{\"service_name\":\"ClearFilmQueries\",\"args\":{}}");
+				// Each message runs on a thread of its own: the next query waits for the clearing.
+				System.Threading.Thread.Sleep (1000);
 				front_end.Send ("{\"service_name\":\"GetFilmsFiltered\",\"args\":{\"filters\":[],\"columns\":[],\"query_id\":24," +
 					"\"category\":\"Movie\",\"source_id\":\"" + VideoLibrary.Source + "\"}}");
 				front_end.WaitFor ("\"FilmsFiltered\".*\"query_id\":24,\"elements\"");
