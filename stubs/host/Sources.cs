@@ -651,11 +651,11 @@ namespace Banshee.Playlist
 		// The playlists of a library, from CorePlaylists, as the library's children.
 		internal static void LoadAll (PrimarySource library)
 		{
-			using (IDataReaderWrapper reader = new IDataReaderWrapper (ServiceManager.DbConnection.Query (
-				"SELECT PlaylistID, Name FROM CorePlaylists WHERE PrimarySourceID = ? AND Special = 0 ORDER BY PlaylistID", library.DbId))) {
-				while (reader.Reader.Read ()) {
-					PlaylistSource playlist = new PlaylistSource (reader.Reader.GetString (1), library);
-					playlist.DbId = reader.Reader.GetInt32 (0);
+			using (System.Data.IDataReader reader = ServiceManager.DbConnection.Query (
+				"SELECT PlaylistID, Name FROM CorePlaylists WHERE PrimarySourceID = ? AND Special = 0 ORDER BY PlaylistID", library.DbId)) {
+				while (reader.Read ()) {
+					PlaylistSource playlist = new PlaylistSource (reader.GetString (1), library);
+					playlist.DbId = reader.GetInt32 (0);
 					playlist.Reload ();
 					library.AddChildSource (playlist);
 				}
@@ -683,22 +683,6 @@ namespace Banshee.Playlist
 				yield return track;
 		}
 	}
-
-	// The reader of a query, disposed with it.
-	internal class IDataReaderWrapper : IDisposable
-	{
-		public IDataReaderWrapper (System.Data.IDataReader reader)
-		{
-			Reader = reader;
-		}
-
-		public System.Data.IDataReader Reader { get; private set; }
-
-		public void Dispose ()
-		{
-			Reader.Dispose ();
-		}
-	}
 }
 
 namespace Banshee.SmartPlaylist
@@ -712,11 +696,11 @@ namespace Banshee.SmartPlaylist
 
 		internal static void LoadAll (PrimarySource library)
 		{
-			using (Banshee.Playlist.IDataReaderWrapper reader = new Banshee.Playlist.IDataReaderWrapper (ServiceManager.DbConnection.Query (
-				"SELECT SmartPlaylistID, Name FROM CoreSmartPlaylists WHERE PrimarySourceID = ? ORDER BY SmartPlaylistID", library.DbId))) {
-				while (reader.Reader.Read ()) {
-					SmartPlaylistSource playlist = new SmartPlaylistSource (reader.Reader.GetString (1), library);
-					playlist.DbId = reader.Reader.GetInt32 (0);
+			using (System.Data.IDataReader reader = ServiceManager.DbConnection.Query (
+				"SELECT SmartPlaylistID, Name FROM CoreSmartPlaylists WHERE PrimarySourceID = ? ORDER BY SmartPlaylistID", library.DbId)) {
+				while (reader.Read ()) {
+					SmartPlaylistSource playlist = new SmartPlaylistSource (reader.GetString (1), library);
+					playlist.DbId = reader.GetInt32 (0);
 					playlist.Reload ();
 					library.AddChildSource (playlist);
 				}
