@@ -636,6 +636,19 @@ namespace Banshee.Playlist
 
 		protected abstract IEnumerable<TrackInfo> LoadTracks ();
 
+		// The playlists that SQL (id, name) lists for a library, made by CREATE, as the library's children.
+		protected static void LoadAll (PrimarySource library, string sql, Func<string, AbstractPlaylistSource> create)
+		{
+			using (System.Data.IDataReader reader = ServiceManager.DbConnection.Query (sql, library.DbId)) {
+				while (reader.Read ()) {
+					AbstractPlaylistSource playlist = create (reader.GetString (1));
+					playlist.DbId = reader.GetInt32 (0);
+					playlist.Reload ();
+					library.AddChildSource (playlist);
+				}
+			}
+		}
+
 		public void UpdateCounts ()
 		{
 			Reload ();
@@ -651,15 +664,8 @@ namespace Banshee.Playlist
 		// The playlists of a library, from CorePlaylists, as the library's children.
 		internal static void LoadAll (PrimarySource library)
 		{
-			using (System.Data.IDataReader reader = ServiceManager.DbConnection.Query (
-				"SELECT PlaylistID, Name FROM CorePlaylists WHERE PrimarySourceID = ? AND Special = 0 ORDER BY PlaylistID", library.DbId)) {
-				while (reader.Read ()) {
-					PlaylistSource playlist = new PlaylistSource (reader.GetString (1), library);
-					playlist.DbId = reader.GetInt32 (0);
-					playlist.Reload ();
-					library.AddChildSource (playlist);
-				}
-			}
+			LoadAll (library, "SELECT PlaylistID, Name FROM CorePlaylists WHERE PrimarySourceID = ? AND Special = 0 ORDER BY PlaylistID",
+				name => new PlaylistSource (name, library));
 		}
 
 		// Creates the CorePlaylists row of a new playlist, or renames an existing one.
@@ -696,15 +702,8 @@ namespace Banshee.SmartPlaylist
 
 		internal static void LoadAll (PrimarySource library)
 		{
-			using (System.Data.IDataReader reader = ServiceManager.DbConnection.Query (
-				"SELECT SmartPlaylistID, Name FROM CoreSmartPlaylists WHERE PrimarySourceID = ? ORDER BY SmartPlaylistID", library.DbId)) {
-				while (reader.Read ()) {
-					SmartPlaylistSource playlist = new SmartPlaylistSource (reader.GetString (1), library);
-					playlist.DbId = reader.GetInt32 (0);
-					playlist.Reload ();
-					library.AddChildSource (playlist);
-				}
-			}
+			LoadAll (library, "SELECT SmartPlaylistID, Name FROM CoreSmartPlaylists WHERE PrimarySourceID = ? ORDER BY SmartPlaylistID",
+				name => new SmartPlaylistSource (name, library));
 		}
 
 		protected override IEnumerable<TrackInfo> LoadTracks ()
