@@ -346,6 +346,8 @@ namespace ObvaTo
             // The track is saved before SaveExtendedAlbum so that AlbumId is final.
             db_track.Save (false);
 
+            WriteEpisodeInformation(db_serie, db_season, db_track);
+
             db_serie.SaveExtendedAlbum(db_season, db_track.AlbumId);
 
             video_identified.TrackId = db_track.TrackId;
@@ -539,6 +541,36 @@ namespace ObvaTo
             }
             else 
                 serie.DbId = other_serie.DbId;
+        }
+
+        //The video's episode (the track number holds its number) with its series' genres and persons,
+        //which the TV lists join through TVEpisodes
+        private void WriteEpisodeInformation(DatabaseTVSerieInfo serie, DatabaseTVSeasonInfo season, DatabaseTrackInfo db_track)
+        {
+            foreach (DatabaseTVEpisodeInfo episode in season.episodes) {
+                if (episode.EpisodeNumber != db_track.TrackNumber)
+                    continue;
+                episode.SeriesID = serie.DbId;
+                episode.SeasonID = season.DbId;
+                episode.TrackID = db_track.TrackId;
+                episode.Save ();
+
+                foreach (DatabaseGenreInfo genre in serie.genres) {
+                    DatabaseTVEpisode2GenreInfo tveg_info = new DatabaseTVEpisode2GenreInfo ();
+                    tveg_info.EpisodeId = episode.DbId;
+                    tveg_info.GenreId = DatabaseGenreInfo.FindOrCreate (genre).DbId;
+                    tveg_info.Save ();
+                }
+
+                foreach (DatabasePersonInfo person in serie.persons) {
+                    DatabaseTVEpisode2PersonInfo tvep_info = new DatabaseTVEpisode2PersonInfo ();
+                    tvep_info.EpisodeId = episode.DbId;
+                    tvep_info.PersonId = DatabasePersonInfo.FindOrCreate (person).DbId;
+                    tvep_info.Role = person.Role;
+                    tvep_info.Character = person.Character;
+                    tvep_info.Save ();
+                }
+            }
         }
 
         //Update track information based on VideoIdentified, using a DatabaseTVSerieInfo as source
