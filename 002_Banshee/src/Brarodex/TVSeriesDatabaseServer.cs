@@ -371,7 +371,7 @@ namespace Banshee.Brarodex
 						{"PosterUri","Title",
                          "ArtistName","FilmID",
                          "ReleaseDate"};
-						using (HyenaDataReader reader = new HyenaDataReader (ServiceManager.DbConnection.Query (query))) {
+						using (HyenaDataReader reader = new HyenaDataReader (ServiceManager.DbConnection.Query (query, values.ToArray ()))) {
 								while (reader.Read ()) {
 										int j = 0;
 										JsonObject current_element = new JsonObject ();
