@@ -87,9 +87,9 @@ namespace Brarodex.Tests
 
 				Assert.Equal ("Copper Street|2005-09-13|2", db.Query<string> ("SELECT TVSeries.Name || '|' || TVSeries.ReleaseDate || '|' || " +
 					"TVSeasons.SeasonNumber FROM TVSeasons JOIN TVSeries ON (TVSeries.id = TVSeasons.SeriesID)"));
-				Assert.Equal ("Crime,Drama", db.Query<string> ("SELECT GROUP_CONCAT(Name) FROM (SELECT Genres.Name FROM TVEpisode2Genre " +
+				Assert.Equal ("Crime,Drama", db.Query<string> ("SELECT GROUP_CONCAT(Name) FROM (SELECT DISTINCT Genres.Name FROM TVEpisode2Genre " +
 					"JOIN Genres USING (GenreID) ORDER BY Genres.Name)"));
-				Assert.Equal ("Felix Arden,Nora Quill,Rhea Santos", db.Query<string> ("SELECT GROUP_CONCAT(Name) FROM (SELECT Persons.Name " +
+				Assert.Equal ("Felix Arden,Nora Quill,Rhea Santos", db.Query<string> ("SELECT GROUP_CONCAT(Name) FROM (SELECT DISTINCT Persons.Name " +
 					"FROM TVEpisode2Person JOIN Persons USING (PersonID) ORDER BY Persons.Name)"));
 				Assert.Equal ("Copper Street - Season 2 - Episode 2|TV Episode|2|2", db.Query<string> (
 					"SELECT CoreTracks.Title || '|' || Genre || '|' || SeasonNo || '|' || EpisodeNo FROM CoreTracks " +
@@ -146,6 +146,9 @@ namespace Brarodex.Tests
 		[Fact]
 		public void TVSeasonsAreListedThroughTheJsonApi ()
 		{
+			string season_id;
+			using (HyenaSqliteConnection db = new HyenaSqliteConnection (library.Program.DatabaseFile))
+				season_id = db.Query<string> ("SELECT id FROM TVSeasons WHERE SeasonNumber = 2");
 			using (ProgramRun front_end = library.FrontEnd ()) {
 				front_end.Send ("{\"service_name\":\"GetTVSeriesFilters\",\"args\":{}}");
 				Assert.Contains ("{\"id\":\"0\",\"label\":\"SERIE\"}", front_end.WaitFor ("\"TVSeriesFilters\""));
@@ -155,13 +158,24 @@ namespace Brarodex.Tests
 				Assert.Contains ("\"PosterUri\":\"http://www.thetvdb.com/banners/seasons/80001-2-400x578.png\",\"Title\":\"Copper Street\",\"ArtistName\":\"2\"", seasons);
 				Assert.Contains ("\"CoverName\":\"copperstreettvshow-season2.jpg\"", seasons);
 
-				// These join TVEpisodes, which the identification (TVShowsIdentifier) does not fill:
-				// they answer with no elements.
+				// The series, its persons and genres, through the episodes.
 				front_end.Send ("{\"service_name\":\"GetTVSeriesFilterElements\",\"args\":{\"category\":\"0\",\"filters\":[],\"query_id\":32}}");
-				Assert.DoesNotContain ("elements", front_end.WaitFor ("\"TVSeriesFilterElements\".*\"query_id\":32"));
-				string season_id = Value (seasons, "\"FilmID\":\"(\\d+)\"");
-				front_end.Send ("{\"service_name\":\"GetTVSeasonExtendedInformation\",\"args\":{\"query_id\":33,\"season_id\":" + season_id + "}}");
-				Assert.DoesNotContain ("elements", front_end.WaitFor ("\"TVSeriesExtendedInformation\".*\"query_id\":33"));
+				string series_id = Value (front_end.WaitFor ("\"TVSeriesFilterElements\".*\"query_id\":32,\"elements\""), "\"id\":\"(\\d+)\",\"label\":\"Copper Street\"");
+				string series = "{\"id\":\"0\",\"value\":\"" + series_id + "\"}";
+				front_end.Send ("{\"service_name\":\"GetTVSeriesFilterElements\",\"args\":{\"category\":\"1\",\"filters\":[" + series + "],\"query_id\":33}}");
+				Assert.Matches ("\"label\":\"Felix Arden\".*\"label\":\"Nora Quill\".*\"label\":\"Rhea Santos\"", front_end.WaitFor ("\"TVSeriesFilterElements\".*\"query_id\":33,\"elements\""));
+				front_end.Send ("{\"service_name\":\"GetTVSeriesFilterElements\",\"args\":{\"category\":\"2\",\"filters\":[" + series + "],\"query_id\":34}}");
+				Assert.Matches ("\"label\":\"Crime\".*\"label\":\"Drama\"", front_end.WaitFor ("\"TVSeriesFilterElements\".*\"query_id\":34,\"elements\""));
+				front_end.Send ("{\"service_name\":\"GetTVSeasonsFiltered\",\"args\":{\"filters\":[" + series + "],\"columns\":[],\"query_id\":35}}");
+				Assert.Contains ("\"Title\":\"Copper Street\",\"ArtistName\":\"2\"", front_end.WaitFor ("\"TVSeasonsFiltered\".*\"query_id\":35,\"elements\""));
+
+				// The season's episode with its file, persons and genres.
+				front_end.Send ("{\"service_name\":\"GetTVSeasonExtendedInformation\",\"args\":{\"query_id\":36,\"season_id\":" + season_id + "}}");
+				string episodes = front_end.WaitFor ("\"TVSeriesExtendedInformation\".*\"query_id\":36,\"elements\"");
+				Assert.Contains ("\"Name\":\"Tailings\",\"EpisodeNumber\":\"2\"", episodes);
+				Assert.Contains ("Copper.Street.S02E02.HDTV.XviD.avi\",\"Actors\":[{\"Name\":\"Nora Quill\"", episodes);
+				// In the genres' order in the database, which the film's Drama may come first in.
+				Assert.Matches ("\"Genres\":\\[(\"Crime\",\"Drama\"|\"Drama\",\"Crime\")\\]", episodes);
 			}
 		}
 
