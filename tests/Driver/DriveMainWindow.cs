@@ -30,7 +30,8 @@ namespace Brarodex.Tests
 	//   mini                    the compact-mode button clicked ("mini: True|False")
 	//   watch-status            from now on, the database status label each time it changes
 	//                           ("status: TEXT")
-	//   banner                  the ad banner's offer and form ("banner: ...")
+	//   banner                  the ad banner's offer and form, and where the form's window is
+	//                           from the banner's top left corner ("banner: ... at=X,Y")
 	//   banner-click            a banner link clicked: the browser's new-window request
 	//   playing                 the player's track ("playing: STATE URI")
 	public static class DriveMainWindow
@@ -203,8 +204,13 @@ namespace Brarodex.Tests
 		{
 			Banshee.Gui.Widgets.DallaRixDisplay banner = (Banshee.Gui.Widgets.DallaRixDisplay) Field (Window, "banner");
 			Banshee.Gui.Widgets.SimpleForm form = (Banshee.Gui.Widgets.SimpleForm) Field (banner, "form");
-			Print ("banner", String.Format ("ready={0} offer={1} form={2} mapped={3}", banner.dallarix_ready,
-				Field (banner, "dallarixCurrentBannerId"), form == null ? "none" : form.Handle.ToString ("x"), banner.IsMapped));
+			// Where the form's window is on the screen, from the banner's own top left corner.
+			int x, y, form_x, form_y;
+			banner.GdkWindow.GetOrigin (out x, out y);
+			((Gdk.Window) Field (banner, "overlay_window")).GetOrigin (out form_x, out form_y);
+			Print ("banner", String.Format ("ready={0} offer={1} form={2} mapped={3} at={4},{5}", banner.dallarix_ready,
+				Field (banner, "dallarixCurrentBannerId"), form == null ? "none" : form.Handle.ToString ("x"), banner.IsMapped,
+				form_x - x, form_y - y));
 		}
 
 		// The browser asks for a new window when a banner link is clicked.

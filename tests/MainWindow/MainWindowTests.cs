@@ -158,7 +158,8 @@ namespace Brarodex.Tests
 			using (ProgramRun run = new ProgramRun ().StartProgram (Driver)) {
 				run.WaitFor ("Main window shown");
 				run.Send ("banner");
-				Assert.Matches ("ready=True offer=1 form=[0-9a-f]+ mapped=True", run.WaitFor ("driver: banner: "));
+				// The form's window sits in the banner's place, not over the sources and the menu.
+				Assert.Matches ("ready=True offer=1 form=[0-9a-f]+ mapped=True at=0,0$", run.WaitFor ("driver: banner: "));
 				string folder = Path.Combine (run.Home, "config", "dallarix");
 				Assert.StartsWith ("1 banner_300_250 ", File.ReadAllText (Path.Combine (folder, "offers.log")));
 				Assert.Contains ("width:300px;height:250px", File.ReadAllText (Path.Combine (folder, "banner_300_250.html")));

@@ -43,6 +43,9 @@ namespace Banshee.Gui.Widgets {
             [MarshalAs(UnmanagedType.U4)] int dwFlags,
             bool fEnable);
 
+        [DllImport("libgdk-win32-2.0-0.dll")]
+        static extern void gdk_window_ensure_native(IntPtr window);
+
         public DallaRixDisplay() : base()
         {
             try
@@ -92,7 +95,9 @@ namespace Banshee.Gui.Widgets {
 
             // Wraps the native handle of the hidden form's window as a Gdk window and reparents it
             // into this widget. From then on the form's browser draws inside the GTK layout at
-            // offset 0,0.
+            // offset 0,0. GDK 2.18 and later gives a widget no native window of its own unless asked,
+            // and a native window reparented into one lands in the toplevel's.
+            gdk_window_ensure_native(this.GdkWindow.Handle);
             overlay_window = Gdk.Window.ForeignNew(win_handle);
             overlay_window.Reparent(this.GdkWindow, 0, 0);
 			
