@@ -11,17 +11,13 @@ namespace Brarodex.Tests.DVD
 		[Fact]
 		public void ADiscIsIdentifiedByItsIdElseByItsVolumeName ()
 		{
-			using (DvdWebServices web = new DvdWebServices ())
-			using (ProgramRun run = new ProgramRun ()) {
+			using (WebServicesRun web = new WebServicesRun ().Start ())
+			using (ProgramRun run = web.Serve (new ProgramRun ())) {
 				string disc = Path.Combine (run.Home, "MIDNIGHT_CARTOGRAPHER");
-				Directory.CreateDirectory (Path.Combine (run.Home, "config", "brarodex"));
-				File.WriteAllText (Path.Combine (run.Home, "config", "brarodex", "config.xml"),
-					"<configuration><entry key=\"hardware/disc_folder\">" + disc + "</entry></configuration>");
-				run.Environment["http_proxy"] = web.Proxy;
-				run.Environment["no_proxy"] = "127.0.0.1,localhost";
+				run.SetConfig ("hardware/disc_folder", disc);
 
 				// The disc known to the identification service by its id, whatever its label.
-				DvdProgram.MakeDisc (run.Home, "MIDNIGHT_CARTOGRAPHER");
+				DvdTests.MakeDisc (run.Home, "MIDNIGHT_CARTOGRAPHER");
 				run.Start ("--debug");
 				run.WaitFor ("Disc MIDNIGHT_CARTOGRAPHER inserted");
 				run.WaitFor ("MIDNIGHT_CARTOGRAPHER New status = Retrieving_ID");
@@ -30,7 +26,7 @@ namespace Brarodex.Tests.DVD
 				// Taken out and another disc put in: unknown by its id, found by its label.
 				Directory.Delete (disc, true);
 				run.WaitFor ("Disc MIDNIGHT_CARTOGRAPHER removed");
-				DvdProgram.MakeDisc (run.Home, "MIDNIGHT_CARTOGRAPHER", seed: 1);
+				DvdTests.MakeDisc (run.Home, "MIDNIGHT_CARTOGRAPHER", seed: 1);
 				run.WaitFor ("Disc MIDNIGHT_CARTOGRAPHER inserted");
 				run.WaitFor ("Midnight Cartographer New status = Idle");
 				Assert.Contains ("GET api.mediadb.example/3.0/identification/DVD-7A782FED -> 200", web.Output);

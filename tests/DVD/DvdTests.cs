@@ -1,133 +1,134 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Threading;
-
-using Banshee.Collection.Database;
-using Banshee.Configuration;
-using Banshee.DVD;
-using Banshee.Hardware;
-using Banshee.ServiceStack;
-using Banshee.Sources.Gui;
-using Gtk;
-using Hyena.Jobs;
+using System.Text.RegularExpressions;
+using Hyena.Data.Sqlite;
 using Xunit;
 
 namespace Brarodex.Tests.DVD
 {
-	// The DVD sources of the running program, used as a user does: a disc in the drive, its
-	// source selected, its actions clicked and its dialogs answered.
-	[Collection ("DVD program")]
+	// The DVD sources of the running program, used as a user does (DriveMainWindow starts the
+	// program and works for the test): a disc in the drive, its source selected, its actions
+	// clicked, its dialogs answered, with the web services stand-in.
 	public class DvdTests
 	{
-		readonly DvdProgram program;
+		static readonly string Driver = Path.Combine (Run.Bin, "Brarodex", "DriveMainWindow.exe");
 
-		public DvdTests (DvdProgram program)
+		// A disc in FOLDER/LABEL: its VIDEO_TS with a menu, one title set of 3 MB and their backups;
+		// SEED makes a disc of other contents (so of another disc id). It is made aside and then
+		// moved in place, so that the drive sees it whole.
+		public static string MakeDisc (string folder, string label, byte seed = 0)
 		{
-			this.program = program;
+			string aside = Path.Combine (folder, "." + label);
+			string video_ts = Directory.CreateDirectory (Path.Combine (aside, "VIDEO_TS")).FullName;
+			byte [] vmg = new byte [2048];
+			byte [] vts = new byte [4096];
+			System.Text.Encoding.ASCII.GetBytes ("DVDVIDEO-VMG").CopyTo (vmg, 0);
+			System.Text.Encoding.ASCII.GetBytes ("DVDVIDEO-VTS").CopyTo (vts, 0);
+			vts[100] = seed;
+			File.WriteAllBytes (Path.Combine (video_ts, "VIDEO_TS.IFO"), vmg);
+			File.WriteAllBytes (Path.Combine (video_ts, "VIDEO_TS.BUP"), vmg);
+			File.WriteAllBytes (Path.Combine (video_ts, "VTS_01_0.IFO"), vts);
+			File.WriteAllBytes (Path.Combine (video_ts, "VTS_01_0.BUP"), vts);
+			byte [] vob = new byte [3 * 1024 * 1024];
+			for (int i = 0; i < vob.Length; i++)
+				vob[i] = (byte) (i * 7 % 251);
+			File.WriteAllBytes (Path.Combine (video_ts, "VTS_01_1.VOB"), vob);
+			Directory.Move (aside, Path.Combine (folder, label));
+			return Path.Combine (folder, label);
 		}
 
-		// The video library in a folder of the test's own.
-		string UseVideoLibrary (string name)
+		// The program with the disc HOME/LABEL in the drive and the video library in HOME/videos,
+		// its DVD source selected once it has read its id.
+		static ProgramRun StartWithDisc (WebServicesRun web, string label, byte seed = 0)
 		{
-			string folder = Path.Combine (program.Home, name);
-			ConfigurationClient.Set<string> ("library", "VideoLibrarySource-VideoLibrary_folder", folder);
-			return folder;
-		}
-
-		// Inserts the disc and shows its source, with the disc's details in its view.
-		DVDSource InsertAndSelect (string disc)
-		{
-			DVDSource source = program.Insert (disc);
-			program.Select (source);
-			DVDView view = (DVDView) source.Properties.Get<ISourceContents> ("Nereid.SourceContents");
-			DvdProgram.WaitUntil (() => program.OnMain (() => view.Source == source));
-			return source;
-		}
-
-		// Runs a backup of the source: START clicks Backup (and answers what it asks), then the
-		// backup is waited for until the source is idle again. ON_UPDATE sees the job's reports
-		// from the time the scheduler lists it. The job, or null when none ran.
-		BackupJob RunBackup (DVDSource source, System.Action start, Action<Job> on_update = null)
-		{
-			BackupJob backup = null;
-			List<string> statuses = new List<string> ();
-			EventHandler on_status = delegate { lock (statuses) statuses.Add (source.GetStatusString ()); };
-			Action<Job> on_added = job => {
-				if (!(job is BackupJob))
-					return;
-				backup = (BackupJob) job;
-				if (on_update != null)
-					job.Updated += delegate { on_update (job); };
-			};
-			source.DVDStatusChanged += on_status;
-			ServiceManager.JobScheduler.JobAdded += on_added;
+			ProgramRun run = web.Serve (new ProgramRun ());
+			run.SetConfig ("hardware/disc_folder", MakeDisc (run.Home, label, seed));
+			run.SetConfig ("library/VideoLibrarySource-VideoLibrary_folder", Videos (run));
 			try {
-				start ();
-				DvdProgram.WaitUntil (() => { lock (statuses) return statuses.SkipWhile (s => s != "backing up").Contains ("idle"); });
-			} finally {
-				source.DVDStatusChanged -= on_status;
-				ServiceManager.JobScheduler.JobAdded -= on_added;
+				run.StartProgram (Driver, "--debug");
+				run.WaitFor (" New status = Idle");
+				run.Send ("select-dvd");
+				run.WaitFor ("driver: dvd: ");
+				return run;
+			} catch {
+				run.Dispose ();
+				throw;
 			}
-			return backup;
 		}
 
-		// Clicks Backup and answers the question about the existing file; the question's texts.
-		string BackupOver (DVDSource source, ResponseType answer)
+		static string Videos (ProgramRun run)
 		{
+			return Path.Combine (run.Home, "videos");
+		}
+
+		// The driver's answer to COMMAND once it matches, asking again while the program works.
+		static string Until (ProgramRun run, string command, string pattern)
+		{
+			string line = null;
+			for (DateTime until = DateTime.Now.AddSeconds (30); DateTime.Now < until; System.Threading.Thread.Sleep (200)) {
+				run.Send (command);
+				line = run.WaitFor ("driver: " + command + ": ");
+				if (Regex.IsMatch (line, pattern))
+					return line;
+			}
+			throw new TimeoutException ("No " + pattern + " in the answers to " + command + ":\n" + run.Output);
+		}
+
+		// Clicks Backup, answers what it asks (unless ANSWER is null), waits for the backup's end;
+		// the question's texts.
+		static string Backup (ProgramRun run, string answer = null)
+		{
+			run.Send ("click DVDSourceActions.BackupAction");
+			run.WaitFor ("driver: clicked: DVDSourceActions.BackupAction$");
 			string texts = null;
-			RunBackup (source, () => {
-				program.Activate ("DVDSourceActions.BackupAction");
-				program.Answer (program.WaitForDialog ("already exists", out texts), answer);
-			});
+			if (answer != null) {
+				run.Send ("answer " + answer);
+				texts = run.WaitFor ("driver: dialog: ");
+			}
+			run.WaitFor ("driver: backup: finished ");
 			return texts;
 		}
 
-		[System.Runtime.InteropServices.DllImport ("libc")]
-		static extern int symlink (string target, string path);
-
-		static int TracksOf (string file)
+		static int Count (ProgramRun run, string sql, params object [] args)
 		{
-			return ServiceManager.DbConnection.Query<int> ("SELECT COUNT(*) FROM CoreTracks WHERE Uri = ? AND PrimarySourceID = ?",
-				new Hyena.SafeUri (file).AbsoluteUri, ServiceManager.SourceManager.VideoLibrary.DbId);
+			using (HyenaSqliteConnection db = new HyenaSqliteConnection (run.DatabaseFile))
+				return db.Query<int> (sql, args);
+		}
+
+		static string Uri (string file)
+		{
+			return new Hyena.SafeUri (file).AbsoluteUri;
 		}
 
 		[Fact]
 		public void PlayOpensTheDiscInThePlayerAndShowsNowPlaying ()
 		{
-			string disc = program.MakeDisc ("PLAYED", seed: 2);
-			try {
-				DVDSource source = InsertAndSelect (disc);
-
-				program.Activate ("DVDSourceActions.PlayAction");
-
-				DvdProgram.WaitUntil (() => ServiceManager.SourceManager.ActiveSource is Banshee.NowPlaying.NowPlayingSource);
-				Assert.Same (source.TrackInfo, ServiceManager.PlayerEngine.CurrentTrack);
-				Assert.Equal ("dvd://" + disc, ServiceManager.PlayerEngine.ActiveEngine.CurrentUri.AbsoluteUri);
-				Assert.Equal (Banshee.MediaEngine.PlayerState.Playing, ServiceManager.PlayerEngine.CurrentState);
-			} finally {
-				program.OnMain (() => { ServiceManager.PlayerEngine.Close (); return true; });
-				program.Eject ();
+			using (WebServicesRun web = new WebServicesRun ().Start ())
+			using (ProgramRun run = StartWithDisc (web, "PLAYED", seed: 2)) {
+				run.Send ("click DVDSourceActions.PlayAction");
+				run.WaitFor ("driver: clicked: DVDSourceActions.PlayAction$");
+				Until (run, "playing", "Playing " + Regex.Escape ("dvd://" + Path.Combine (run.Home, "PLAYED")) + "$");
+				Until (run, "dvd", "active=NowPlayingSource ");
 			}
 		}
 
 		[Fact]
 		public void BackupWritesTheImageIntoTheVideoLibraryWithItsIdentificationAndCover ()
 		{
-			string videos = UseVideoLibrary ("backup");
-			string disc = program.MakeDisc ("SILENT_HARBOR");
-			try {
-				DVDSource source = InsertAndSelect (disc);
-				DVDView view = (DVDView) source.Properties.Get<ISourceContents> ("Nereid.SourceContents");
-				DvdProgram.WaitUntil (() => view.CurrentCover != null);
+			using (WebServicesRun web = new WebServicesRun ().Start ())
+			using (ProgramRun run = StartWithDisc (web, "SILENT_HARBOR")) {
+				// The backup takes the cover that the view shows.
+				Until (run, "dvd", "The Silent Harbor status=idle covers=[1-9]");
+				run.Send ("watch-backup");
+				Backup (run);
+				run.Dispose ();
 
-				BackupJob job = RunBackup (source, () => program.Activate ("DVDSourceActions.BackupAction"));
-
-				Assert.Equal ("Backup done", job.Status);
-				Assert.Equal (1.0, job.Progress);
-				string iso = Path.Combine (videos, "The Silent Harbor.iso");
-				Assert.Equal (new [] { iso }, Directory.GetFiles (videos));
+				Assert.Contains ("Job shown: Backing up The Silent Harbor", run.Output);
+				Assert.Contains ("driver: backup: Copying VIDEO_TS/VTS_01_1.VOB", run.Output);
+				Assert.Contains ("driver: backup: finished Backup done 1", run.Output);
+				string iso = Path.Combine (Videos (run), "The Silent Harbor.iso");
+				Assert.Equal (new [] { iso }, Directory.GetFiles (Videos (run)));
 				using (FileStream image = File.OpenRead (iso)) {
 					byte [] descriptor = new byte [6];
 					image.Seek (16 * 2048, SeekOrigin.Begin);
@@ -135,164 +136,116 @@ namespace Brarodex.Tests.DVD
 					Assert.Equal ("\u0001CD001", System.Text.Encoding.ASCII.GetString (descriptor));
 					Assert.True (image.Length > 3 * 1024 * 1024);
 				}
-
-				Assert.Equal (1, TracksOf (iso));
-				int track_id = DatabaseTrackInfo.GetTrackIdForUri (new Hyena.SafeUri (iso));
-				DatabaseTrackInfo track = DatabaseTrackInfo.Provider.FetchSingle (track_id);
-				Assert.Equal ("The Silent Harbor", track.AlbumTitle);
-				Assert.True (DatabaseVideosIdentified.FetchOrCreate (track_id).FilmId > 0);
-				string cover = Banshee.Base.CoverArtSpec.GetPath (Banshee.Base.CoverArtSpec.CreateArtistAlbumId (
-					String.IsNullOrEmpty (track.AlbumArtist) ? null : track.AlbumArtist, track.AlbumTitle));
-				Assert.True (File.Exists (cover), cover);
-			} finally {
-				program.Eject ();
+				Assert.Equal (1, Count (run, "SELECT COUNT(*) FROM CoreTracks t JOIN CoreAlbums a ON a.AlbumID = t.AlbumID " +
+					"JOIN VideosIdentified v ON v.TrackID = t.TrackID WHERE t.Uri = ? AND a.Title = 'The Silent Harbor' AND v.FilmID > 0", Uri (iso)));
+				Assert.True (File.Exists (Path.Combine (run.Home, "cache", "brarodex", "album-art", "inesvalderrama-thesilentharbor.jpg")));
 			}
 		}
 
 		[Fact]
-		public void CancellingABackupRemovesThePartialFile ()
+		public void StoppingABackupRemovesThePartialFile ()
 		{
-			string videos = UseVideoLibrary ("cancelled");
-			string disc = program.MakeDisc ("SILENT_HARBOR_LONG", vob_size: 256 * 1024 * 1024);
-			ManualResetEvent copying = new ManualResetEvent (false), cancelled = new ManualResetEvent (false);
-			List<string> reports = new List<string> ();
-			try {
-				DVDSource source = InsertAndSelect (disc);
+			using (WebServicesRun web = new WebServicesRun ().Start ())
+			using (ProgramRun run = StartWithDisc (web, "SILENT_HARBOR")) {
+				run.Send ("watch-backup");
+				run.Send ("stop-backup");
+				run.Send ("click DVDSourceActions.BackupAction");
+				run.WaitFor ("driver: backup: stopping at Copying VIDEO_TS/.*, .*/The Silent Harbor.iso.tmp exists");
+				run.Send ("answer Stop Backing up The Silent Harbor?|Yes");
+				run.WaitFor ("driver: dialog: ");
+				run.WaitFor ("driver: backup: finished Copying ");
 
-				// The copy waits at its first block seen until the test has cancelled it.
-				RunBackup (source, () => {
-					program.Activate ("DVDSourceActions.BackupAction");
-					Assert.True (copying.WaitOne (30000));
-					Assert.True (File.Exists (Path.Combine (videos, "The Silent Harbor.iso.tmp")));
-					BackupJob job = (BackupJob) ServiceManager.JobScheduler.Jobs.Single (j => j is BackupJob);
-					ServiceManager.JobScheduler.Cancel (job);
-					cancelled.Set ();
-				}, job => {
-					lock (reports)
-						reports.Add (job.Status);
-					if (job.Progress > 0 && job.Progress < 1 && !copying.WaitOne (0)) {
-						copying.Set ();
-						cancelled.WaitOne (30000);
-					}
-				});
-
-				Assert.Contains (reports, r => r.StartsWith ("Copying VIDEO_TS/"));
-				Assert.DoesNotContain ("Backup done", reports);
-				Assert.Empty (Directory.GetFiles (videos));
-				Assert.Equal (0, TracksOf (Path.Combine (videos, "The Silent Harbor.iso")));
-			} finally {
-				cancelled.Set ();
-				program.Eject ();
+				Assert.DoesNotContain ("Backup done", run.Output);
+				Assert.Empty (Directory.GetFiles (Videos (run)));
 			}
 		}
 
 		[Fact]
 		public void ABackupOverAnExistingFileAsksToOverwriteItOrNumberTheNewOne ()
 		{
-			string videos = UseVideoLibrary ("numbered");
-			Directory.CreateDirectory (videos);
-			string iso = Path.Combine (videos, "The Silent Harbor.iso");
-			File.WriteAllText (iso, "an earlier backup");
-			string disc = program.MakeDisc ("SILENT_HARBOR_AGAIN");
-			try {
-				DVDSource source = InsertAndSelect (disc);
+			using (WebServicesRun web = new WebServicesRun ().Start ())
+			using (ProgramRun run = StartWithDisc (web, "SILENT_HARBOR")) {
+				string iso = Path.Combine (Videos (run), "The Silent Harbor.iso");
+				Directory.CreateDirectory (Videos (run));
+				File.WriteAllText (iso, "an earlier backup");
+				run.Send ("watch-backup");
 
-				Assert.Contains ("saved as " + iso + "(1)", BackupOver (source, ResponseType.No));
-				Assert.Contains ("saved as " + iso + "(2)", BackupOver (source, ResponseType.No));
-				Assert.Contains ("File " + iso + " already exists", BackupOver (source, ResponseType.Yes));
+				Assert.Contains ("saved as " + iso + "(1)", Backup (run, "already exists|No"));
+				Assert.Contains ("saved as " + iso + "(2)", Backup (run, "already exists|No"));
+				Assert.Contains ("File " + iso + " already exists", Backup (run, "already exists|Yes"));
+				run.Dispose ();
 
-				Assert.Equal (new [] { iso, iso + "(1)", iso + "(2)" }, Directory.GetFiles (videos).OrderBy (f => f));
+				Assert.Equal (new [] { iso, iso + "(1)", iso + "(2)" }, Directory.GetFiles (Videos (run)).OrderBy (f => f));
 				Assert.True (new FileInfo (iso).Length > 3 * 1024 * 1024);
 				Assert.Equal (new FileInfo (iso).Length, new FileInfo (iso + "(2)").Length);
-				Assert.Equal (1, TracksOf (iso + "(1)"));
-			} finally {
-				program.Eject ();
+				Assert.Equal (1, Count (run, "SELECT COUNT(*) FROM CoreTracks WHERE Uri = ?", Uri (iso + "(1)")));
 			}
 		}
+
+		[System.Runtime.InteropServices.DllImport ("libc")]
+		static extern int symlink (string target, string path);
 
 		[Fact]
 		public void AFailedBackupStartIsReportedAndLeavesNoFile ()
 		{
-			string videos = UseVideoLibrary ("failed");
-			string disc = program.MakeDisc ("SILENT_HARBOR_SCRATCHED");
-			string lost = Path.Combine (disc, "AUDIO_TS", "LOST.AOB");
-			Directory.CreateDirectory (Path.GetDirectoryName (lost));
-			// A file the disc lists but that can't be read.
-			Assert.Equal (0, symlink (Path.Combine (disc, "nowhere"), lost));
-			try {
-				DVDSource source = InsertAndSelect (disc);
-				Assert.Equal ("The Silent Harbor", source.Name);
+			using (WebServicesRun web = new WebServicesRun ().Start ())
+			using (ProgramRun run = StartWithDisc (web, "SILENT_HARBOR")) {
+				// A file the disc lists but that can't be read.
+				string lost = Path.Combine (run.Home, "SILENT_HARBOR", "AUDIO_TS", "LOST.AOB");
+				Directory.CreateDirectory (Path.GetDirectoryName (lost));
+				Assert.Equal (0, symlink (Path.Combine (run.Home, "nowhere"), lost));
+				run.Send ("watch-backup");
 
-				string texts = null;
-				RunBackup (source, () => {
-					program.Activate ("DVDSourceActions.BackupAction");
-					program.Answer (program.WaitForDialog ("Error during DVD backup of The Silent Harbor", out texts), ResponseType.Close);
-				});
+				Backup (run);
+				run.Send ("answer Error during DVD backup of The Silent Harbor|Close");
+				Assert.Contains ("Cannot read " + lost, run.WaitFor ("driver: dialog: "));
 
-				Assert.Contains ("Cannot read " + lost, texts);
-
-				Assert.False (Directory.Exists (videos) && Directory.GetFiles (videos).Length > 0);
-				Assert.Equal (0, TracksOf (Path.Combine (videos, "The Silent Harbor.iso")));
-			} finally {
-				program.Eject ();
+				Assert.DoesNotContain ("Backup done", run.Output);
+				Assert.False (Directory.Exists (Videos (run)) && Directory.GetFiles (Videos (run)).Length > 0);
 			}
 		}
 
 		[Fact]
 		public void ManualIdentificationSearchesStepsThroughTheResultsAndSaves ()
 		{
-			string disc = program.MakeDisc ("MYSTERY", seed: 4);
-			try {
-				DVDSource source = InsertAndSelect (disc);
-				Assert.Null (source.DVDVideoInfo);
-				Widget view = ((ISourceContents) source.Properties.Get<ISourceContents> ("Nereid.SourceContents")).Widget;
-				Func<string, Button> button = stock => DvdProgram.Widgets<Button> (view).First (b => b.Label == stock);
-				Label position = DvdProgram.Labels (view).First (l => l.Parent == button (Stock.GoForward).Parent);
-				Assert.False (program.Action ("DVDSourceActions.BackupAction").Sensitive);
+			using (WebServicesRun web = new WebServicesRun ().Start ())
+			using (ProgramRun run = StartWithDisc (web, "MYSTERY", seed: 4)) {
+				Until (run, "dvd", "MYSTERY status=idle .*play=True backup=False");
 
-				program.OnMain (() => {
-					DvdProgram.Widgets<Entry> (view).First ().Text = "el";
-					button (Stock.Find).Click ();
-					return true;
-				});
-				Assert.Matches (@"^1 / [2-9]$", program.OnMain (() => position.Text));
-				string first = program.OnMain (() => ((DatabaseFilmInfo) ((DVDWidget) view).CurrentVideoInfo).Title);
-				program.OnMain (() => { button (Stock.GoForward).Click (); return true; });
-				Assert.StartsWith ("2 / ", program.OnMain (() => position.Text));
-				string second = program.OnMain (() => ((DatabaseFilmInfo) ((DVDWidget) view).CurrentVideoInfo).Title);
-				Assert.NotEqual (first, second);
-				program.OnMain (() => { button (Stock.Save).Click (); return true; });
+				run.Send ("search el");
+				Match first = Regex.Match (run.WaitFor ("driver: film: "), "film: 1 / [2-9] (.+)$");
+				Assert.True (first.Success);
+				run.Send ("forward");
+				Match second = Regex.Match (run.WaitFor ("driver: film: "), "film: 2 / [2-9] (.+)$");
+				Assert.True (second.Success);
+				Assert.NotEqual (first.Groups[1].Value, second.Groups[1].Value);
+				run.Send ("save");
+				Assert.EndsWith ("saved: " + second.Groups[1].Value, run.WaitFor ("driver: saved: "));
 
-				Assert.Equal (second, source.Name);
-				Assert.True (program.OnMain (() => program.Action ("DVDSourceActions.BackupAction").Sensitive));
-			} finally {
-				program.Eject ();
+				Assert.Contains (second.Groups[1].Value + " status=idle covers=", Until (run, "dvd", "backup=True"));
+				web.WaitForStored ("identifications", "\"filename\":\"MYSTERY\"");
 			}
 		}
 
 		[Fact]
-		public void EjectUnmapsTheSourceAndARemovedDiscDisappears ()
+		public void ARemovedDiscDisappearsAndEjectUnmapsTheSource ()
 		{
-			string disc = program.MakeDisc ("EJECTED", seed: 5);
-			try {
-				DVDSource source = InsertAndSelect (disc);
-				Gtk.Action eject = program.Action ("Source.UnmapSourceAction");
-				Assert.Equal ("Eject Disc", program.OnMain (() => eject.Label));
+			using (WebServicesRun web = new WebServicesRun ().Start ())
+			using (ProgramRun run = StartWithDisc (web, "EJECTED", seed: 5)) {
+				// Taken out and put in again while the program runs.
+				Directory.Delete (Path.Combine (run.Home, "EJECTED"), true);
+				run.WaitFor ("Disc EJECTED removed");
+				Until (run, "dvd", "^driver: dvd: none ");
+				MakeDisc (run.Home, "EJECTED", seed: 5);
+				run.WaitFor ("Disc EJECTED inserted");
+				run.WaitFor (" New status = Idle");
 
-				program.Activate ("Source.UnmapSourceAction");
-				DvdProgram.WaitUntil (() => program.SourceOf (disc) == null);
-				Assert.Same (ServiceManager.SourceManager.MusicLibrary, ServiceManager.SourceManager.ActiveSource);
-				Assert.Empty (ServiceManager.HardwareManager.GetAllCdromDevices ().Single ());
-
-				// Taken out and put in again while the program runs (the drive looks twice a second).
-				Directory.Delete (disc, true);
-				Thread.Sleep (1000);
-				program.MakeDisc ("EJECTED", seed: 5);
-				DvdProgram.WaitUntil (() => program.SourceOf (disc) != null);
-				Directory.Delete (disc, true);
-				DvdProgram.WaitUntil (() => program.SourceOf (disc) == null);
-			} finally {
-				program.Eject ();
+				run.Send ("select-dvd");
+				Assert.Contains ("eject=Eject Disc", run.WaitFor ("driver: dvd: "));
+				run.Send ("click Source.UnmapSourceAction");
+				run.WaitFor ("driver: clicked: Source.UnmapSourceAction$");
+				run.WaitFor ("Disc EJECTED ejected");
+				Until (run, "dvd", "^driver: dvd: none .*active=MusicLibrarySource drive=empty$");
 			}
 		}
 	}

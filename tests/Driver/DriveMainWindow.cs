@@ -33,9 +33,13 @@ namespace Brarodex.Tests
 	//   banner                  the ad banner's offer and form ("banner: ...")
 	//   banner-click            a banner link clicked: the browser's new-window request
 	//   playing                 the player's track ("playing: STATE URI")
-	public static class DriveMainWindow
+	// and the DVD commands listed in DriveDvd.cs.
+	public static partial class DriveMainWindow
 	{
 		static ManualResetEvent started = new ManualResetEvent (false);
+		// Import and identification run off the main loop, as the program's jobs do; a click may
+		// open a dialog that holds the main loop, and an answer waits for one.
+		static readonly string [] OffMainLoop = { "import", "identify", "click", "answer" };
 
 		public static void Main (string [] args)
 		{
@@ -51,8 +55,7 @@ namespace Brarodex.Tests
 			while ((line = Console.In.ReadLine ()) != null) {
 				string [] words = line.Trim ().Split (new char [] { ' ' }, 2);
 				string arg = words.Length > 1 ? words[1] : "";
-				// Import and identification run off the main loop, as the program's jobs do.
-				if (words[0] == "import" || words[0] == "identify") {
+				if (Array.IndexOf (OffMainLoop, words[0]) >= 0) {
 					Run (words[0], arg);
 					continue;
 				}
@@ -124,7 +127,10 @@ namespace Brarodex.Tests
 					TrackInfo track = ServiceManager.PlayerEngine.CurrentTrack;
 					Print ("playing", ServiceManager.PlayerEngine.CurrentState + " " + (track == null ? "" : track.Uri.AbsoluteUri));
 					break;
-				default: Print ("unknown", command); break;
+				default:
+					if (!RunDvd (command, arg))
+						Print ("unknown", command);
+					break;
 				}
 			} catch (Exception e) {
 				Print ("error", command + ": " + e);

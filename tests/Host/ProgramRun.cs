@@ -2,9 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Xml.Linq;
 
 namespace Brarodex.Tests
 {
@@ -48,6 +50,28 @@ namespace Brarodex.Tests
 
 		public string DatabaseFile {
 			get { return Path.Combine (Home, "config", "brarodex", "brarodex.db"); }
+		}
+
+		string ConfigFile {
+			get { return Path.Combine (Home, "config", "brarodex", "config.xml"); }
+		}
+
+		// A setting of the program's configuration file ("namespace/key"), written while it doesn't run.
+		public void SetConfig (string key, string value)
+		{
+			Directory.CreateDirectory (Path.GetDirectoryName (ConfigFile));
+			XElement config = File.Exists (ConfigFile) ? XElement.Load (ConfigFile) : new XElement ("configuration");
+			XElement entry = config.Elements ("entry").FirstOrDefault (e => (string) e.Attribute ("key") == key);
+			if (entry == null)
+				config.Add (entry = new XElement ("entry", new XAttribute ("key", key)));
+			entry.Value = value;
+			config.Save (ConfigFile);
+		}
+
+		public string GetConfig (string key)
+		{
+			XElement entry = XElement.Load (ConfigFile).Elements ("entry").FirstOrDefault (e => (string) e.Attribute ("key") == key);
+			return entry == null ? null : entry.Value;
 		}
 
 		// Started through the launcher beside the program (as the README starts it), the program

@@ -6,11 +6,14 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using System.Threading;
+using Hyena.Json;
 
 namespace Brarodex.Tests
 {
 	// The web services stand-in (bin/webservices/WebServices.exe) started on a free port, its
-	// output kept line by line ("GET host/path -> status" for each request).
+	// output kept line by line ("GET host/path -> status" for each request). A program run reaches
+	// it through http_proxy for plain http:// addresses and, with Serve, through the account and
+	// statistics addresses of its configuration.
 	public class WebServicesRun : IDisposable
 	{
 		public static readonly string Exe = Path.Combine (Run.Bin, "webservices", "WebServices.exe");
@@ -57,8 +60,23 @@ namespace Brarodex.Tests
 			run.Environment["no_proxy"] = "127.0.0.1,localhost";
 		}
 
-		// GET /_stored/KIND: what was posted of that kind, as a JSON array.
-		public string Stored (string kind)
+		// Also the account's instance, activity and statistics addresses.
+		public ProgramRun Serve (ProgramRun run)
+		{
+			ProxyFor (run);
+			foreach (string what in new [] { "instance", "activity", "statistics" })
+				run.SetConfig ("libraries.brarodex_account/" + what, Url + "account/1.0/" + what);
+			return run;
+		}
+
+		// GET /_stored/KIND: what was posted of that kind (instances, activities, statistics,
+		// identifications).
+		public JsonArray Stored (string kind)
+		{
+			return (JsonArray) new Deserializer (StoredText (kind)).Deserialize ();
+		}
+
+		string StoredText (string kind)
 		{
 			HttpWebRequest request = (HttpWebRequest) WebRequest.Create (Url + "_stored/" + kind);
 			request.Proxy = null;
@@ -72,7 +90,7 @@ namespace Brarodex.Tests
 		{
 			DateTime until = DateTime.Now.AddSeconds (seconds);
 			string stored;
-			while (!(stored = Stored (kind)).Contains (text)) {
+			while (!(stored = StoredText (kind)).Contains (text)) {
 				if (DateTime.Now > until)
 					throw new TimeoutException ("No " + text + " in the stored " + kind + ": " + stored);
 				Thread.Sleep (100);

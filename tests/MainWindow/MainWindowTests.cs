@@ -1,7 +1,5 @@
 using System;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using Hyena.Data.Sqlite;
 using Xunit;
@@ -15,25 +13,11 @@ namespace Brarodex.Tests
 	{
 		static readonly string Driver = Path.Combine (Run.Bin, "Brarodex", "DriveMainWindow.exe");
 
-		static int FreePort ()
-		{
-			TcpListener listener = new TcpListener (IPAddress.Loopback, 0);
-			listener.Start ();
-			int port = ((IPEndPoint) listener.LocalEndpoint).Port;
-			listener.Stop ();
-			return port;
-		}
-
-		// The web services stand-in, and the program reaching it through http_proxy.
-		static ProgramRun StartWithWebServices (out ProgramRun web)
+		// The program reaching the web services stand-in through http_proxy.
+		static ProgramRun StartWithWebServices (WebServicesRun web)
 		{
 			ProgramRun run = new ProgramRun ();
-			int port = FreePort ();
-			web = new ProgramRun (run.Home).StartProgram (Path.Combine (Run.Bin, "webservices", "WebServices.exe"),
-				port.ToString (), Path.Combine (Run.Bin, "..", "stubs", "webservices", "data"));
-			web.WaitFor ("Listening on");
-			run.Environment["http_proxy"] = "http://127.0.0.1:" + port;
-			run.Environment["no_proxy"] = "127.0.0.1,localhost";
+			web.ProxyFor (run);
 			run.StartProgram (Driver);
 			run.WaitFor ("Main window shown");
 			return run;
@@ -55,9 +39,8 @@ namespace Brarodex.Tests
 		[Fact]
 		public void SelectingAFilmShowsItsDetailsKeepsTheRatingAndCoverAndPlaysTheTrailer ()
 		{
-			ProgramRun web;
-			using (ProgramRun run = StartWithWebServices (out web))
-			using (web) {
+			using (WebServicesRun web = new WebServicesRun ().Start ())
+			using (ProgramRun run = StartWithWebServices (web)) {
 				string videos = Path.Combine (run.Home, "videos");
 				Directory.CreateDirectory (videos);
 				run.Send ("identify " + Media.Avi (videos, "The Silent Harbor (2004).avi", 95 * 60, 640, 352) + " tt9000001");

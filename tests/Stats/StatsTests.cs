@@ -14,14 +14,14 @@ namespace Brarodex.Tests
 	{
 		const string InstanceKey = "plugins.brarodex.stats/instance_id";
 
-		static ProgramRun StartedAt (StatsService service, string home = null)
+		static ProgramRun StartedAt (WebServicesRun service, string home = null)
 		{
 			ProgramRun run = service.Serve (new ProgramRun (home)).Start ("--debug");
 			run.WaitFor ("Finished - Brarodex Account");
 			return run;
 		}
 
-		static JsonObject [] Playbacks (StatsService service)
+		static JsonObject [] Playbacks (WebServicesRun service)
 		{
 			return service.Stored ("statistics").Cast<JsonObject> ()
 				.SelectMany (s => ((JsonArray) s["playbacks"]).Cast<JsonObject> ()).ToArray ();
@@ -48,10 +48,10 @@ namespace Brarodex.Tests
 		[Fact]
 		public void TheInstanceIsRegisteredOnceAndAnActivityAtEachStart ()
 		{
-			using (StatsService service = new StatsService ()) {
+			using (WebServicesRun service = new WebServicesRun ().Start ()) {
 				ProgramRun first = StartedAt (service);
 				first.Dispose ();
-				string iid = StatsService.GetConfig (first, InstanceKey);
+				string iid = first.GetConfig (InstanceKey);
 				StartedAt (service, first.Home).Dispose ();
 
 				JsonObject instance = (JsonObject) Assert.Single (service.Stored ("instances"));
@@ -59,14 +59,14 @@ namespace Brarodex.Tests
 				JsonArray activities = service.Stored ("activities");
 				Assert.Equal (2, activities.Count);
 				Assert.All (activities, a => Assert.Equal (iid, ((JsonObject) a)["iid"]));
-				Assert.Equal (iid, StatsService.GetConfig (first, InstanceKey));
+				Assert.Equal (iid, first.GetConfig (InstanceKey));
 			}
 		}
 
 		[Fact]
 		public void PlayedSecondsAndFrontEndStatisticsReachTheServiceAtTheNextStart ()
 		{
-			using (StatsService service = new StatsService ()) {
+			using (WebServicesRun service = new WebServicesRun ().Start ()) {
 				ProgramRun run = StartedAt (service);
 				string music = Path.Combine (run.Home, "music");
 				Directory.CreateDirectory (music);
@@ -96,7 +96,7 @@ namespace Brarodex.Tests
 				JsonObject clip = playbacks.Single (p => (string) p["entry"] == "Clip");
 				Assert.Equal (42, clip["duration"]);
 				Assert.Equal (2, ((JsonArray) clip["tags"]).Count);
-				Assert.Equal (StatsService.GetConfig (run, InstanceKey), clip["instance"]);
+				Assert.Equal (run.GetConfig (InstanceKey), clip["instance"]);
 				Assert.Equal (0, Count (run, "SELECT COUNT(*) FROM PlaybackEvents"));
 				Assert.Contains (service.Stored ("statistics").Cast<JsonObject> ()
 					.SelectMany (p => ((JsonArray) p["usages"]).Cast<JsonObject> ())
@@ -111,7 +111,7 @@ namespace Brarodex.Tests
 		[Fact]
 		public void PendingAreTheOtherActivitiesEachWithItsTimestamp ()
 		{
-			using (StatsService service = new StatsService ()) {
+			using (WebServicesRun service = new WebServicesRun ().Start ()) {
 				ProgramRun run = StartedAt (service);
 				run.Dispose ();
 				DateTime t1 = new DateTime (2026, 1, 2, 10, 0, 0), t2 = t1.AddHours (5);
@@ -145,14 +145,14 @@ namespace Brarodex.Tests
 		[Fact]
 		public void StatisticsTheServiceRefusesAreKept ()
 		{
-			using (StatsService service = new StatsService ())
-			using (StatsService other = new StatsService ()) {
+			using (WebServicesRun service = new WebServicesRun ().Start ())
+			using (WebServicesRun other = new WebServicesRun ().Start ()) {
 				ProgramRun run = StartedAt (service);
 				run.Dispose ();
 				AddPlayback (run, "Kept", 1, new DateTime (2026, 1, 2, 10, 0, 0));
 				// A statistics service that never saw this instance.
 				ProgramRun next = service.Serve (new ProgramRun (run.Home));
-				StatsService.SetConfig (next, "libraries.brarodex_account/statistics", "http://127.0.0.1:" + other.Port + "/account/1.0/statistics");
+				next.SetConfig ("libraries.brarodex_account/statistics", "http://127.0.0.1:" + other.Port + "/account/1.0/statistics");
 				using (next.Start ("--debug")) {
 					next.WaitFor ("POST http://127.0.0.1:" + other.Port + "/account/1.0/statistics answered 404");
 					next.WaitFor ("Finished - Brarodex Account");
@@ -168,17 +168,17 @@ namespace Brarodex.Tests
 		[Fact]
 		public void ARefusedActivityDropsTheInstanceAndTheNextStartRegistersAnew ()
 		{
-			using (StatsService service = new StatsService ()) {
+			using (WebServicesRun service = new WebServicesRun ().Start ()) {
 				ProgramRun run = new ProgramRun ();
-				StatsService.SetConfig (run, InstanceKey, "lost-instance");
+				run.SetConfig (InstanceKey, "lost-instance");
 				using (ProgramRun first = StartedAt (service, run.Home))
 					Assert.Contains ("/account/1.0/activity answered 404", first.Output);
-				Assert.Equal ("", StatsService.GetConfig (run, InstanceKey) ?? "");
+				Assert.Equal ("", run.GetConfig (InstanceKey) ?? "");
 				AddPlayback (run, "Waiting", 7, new DateTime (2026, 1, 2, 10, 0, 0));
 
 				StartedAt (service, run.Home).Dispose ();
 
-				string iid = StatsService.GetConfig (run, InstanceKey);
+				string iid = run.GetConfig (InstanceKey);
 				Assert.Equal (iid, ((JsonObject) Assert.Single (service.Stored ("instances")))["iid"]);
 				JsonObject sent = Assert.Single (Playbacks (service));
 				Assert.Equal ("Waiting", sent["entry"]);
@@ -192,7 +192,7 @@ namespace Brarodex.Tests
 		[Fact]
 		public void TheRadioDirectoryIsFetchedOnceIntoTheLibrary ()
 		{
-			using (StatsService service = new StatsService ()) {
+			using (WebServicesRun service = new WebServicesRun ().Start ()) {
 				ProgramRun run = service.Serve (new ProgramRun ()).Start ("--debug");
 				run.WaitFor ("Finished - Importing stations");
 				run.Dispose ();
