@@ -38,6 +38,14 @@ namespace Banshee.Collection.Database
 			return album_ext;
 		}
 
+		/// <summary>
+		/// The album's row, or null when it has none.
+		/// </summary>
+		public static DatabaseAlbumExt FindByAlbumId (int album_id)
+		{
+			return Provider.FetchFirstMatching ("AlbumExt.AlbumID = ?", album_id);
+		}
+
 		public void Save ()
 		{
 			Provider.Save (this);

@@ -137,6 +137,16 @@ namespace Banshee.Collection.Database
 			DatabaseAlbumPerson.SavePersons (persons, album_id);
 		}
 
+		/// <summary>
+		/// Fills the season's album from the series' genres and persons as the database holds them.
+		/// </summary>
+		public void SaveAlbumInfo (DatabaseTVSeasonInfo season, int album_id)
+		{
+			if (SearchExtendedInformationFromDB ()) {
+				SaveExtendedAlbum (season, album_id);
+			}
+		}
+
 		public int DbId {
 			get { return dbid; }
 			set { dbid = value; }
