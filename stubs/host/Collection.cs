@@ -85,6 +85,37 @@ namespace Banshee.Collection
 			get { return String.IsNullOrEmpty (AlbumTitle) ? "Unknown Album" : AlbumTitle; }
 		}
 
+		// A plain track is kept nowhere; a library track saves its row.
+		public virtual void Save ()
+		{
+		}
+
+		// Whether both are the same track: the same object or the same file.
+		public bool TrackEqual (TrackInfo track)
+		{
+			return track != null && (track == this || (Uri != null && track.Uri != null && Uri.AbsoluteUri == track.Uri.AbsoluteUri));
+		}
+
+		// Copies the values a track editor shows from one track to another.
+		public static void ExportableMerge (TrackInfo source, TrackInfo dest)
+		{
+			dest.Uri = source.Uri;
+			dest.TrackTitle = source.TrackTitle;
+			dest.ArtistName = source.ArtistName;
+			dest.AlbumTitle = source.AlbumTitle;
+			dest.AlbumArtist = source.AlbumArtist;
+			dest.Genre = source.Genre;
+			dest.Year = source.Year;
+			dest.TrackNumber = source.TrackNumber;
+			dest.TrackCount = source.TrackCount;
+			dest.DiscNumber = source.DiscNumber;
+			dest.DiscCount = source.DiscCount;
+			dest.Rating = source.Rating;
+			dest.Comment = source.Comment;
+			dest.Composer = source.Composer;
+			dest.Conductor = source.Conductor;
+		}
+
 		public static void OnPlaybackFinished (TrackInfo track, double percent_completed)
 		{
 			PlaybackFinishedHandler handler = PlaybackFinished;

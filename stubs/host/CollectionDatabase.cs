@@ -320,8 +320,11 @@ namespace Banshee.Collection.Database
 				"SELECT COUNT(*) FROM CoreTracks WHERE Uri = ? AND PrimarySourceID IN ({0})", places), args) > 0;
 		}
 
+		// Whether a saved track tells its source that its tracks changed.
+		public static bool NotifySaved = true;
+
 		// Saves the row, creating its artist and album rows first.
-		public void Save ()
+		public override void Save ()
 		{
 			Save (true);
 		}
@@ -337,7 +340,7 @@ namespace Banshee.Collection.Database
 			if (DateAddedStamp == 0)
 				DateAddedStamp = (long) (DateTime.UtcNow - new DateTime (1970, 1, 1)).TotalSeconds;
 			Provider.Save (this);
-			if (notify && PrimarySource != null)
+			if (notify && NotifySaved && PrimarySource != null)
 				PrimarySource.NotifyTrackUpdated (this);
 		}
 

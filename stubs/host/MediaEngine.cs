@@ -215,8 +215,6 @@ namespace Banshee.MediaEngine
 		private ushort volume = (ushort) VolumeSchema.Get ();
 		private uint timer;
 
-		public event EventHandler TrackInfoUpdated;
-
 		public PlayerEngineService ()
 		{
 			engine = new PlayerEngine (this);
@@ -302,11 +300,8 @@ namespace Banshee.MediaEngine
 			engine.Close ();
 		}
 
-		public void TrackInfoHasChanged ()
+		public void TrackInfoUpdated ()
 		{
-			EventHandler handler = TrackInfoUpdated;
-			if (handler != null)
-				handler (this, EventArgs.Empty);
 			RaiseEvent (new PlayerEventArgs (PlayerEvent.TrackInfoUpdated));
 		}
 

@@ -16,7 +16,6 @@ namespace Hyena.Services { }
 namespace Hyena.Services.Base { }
 namespace Hyena.Xml { }
 namespace Banshee.Widgets { }
-namespace Banshee.Collection.Gui { }
 namespace Banshee.Playlists { }
 namespace Banshee.Playlists.Formats { }
 namespace Banshee.Query { }

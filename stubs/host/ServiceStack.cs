@@ -82,6 +82,7 @@ namespace Banshee.ServiceStack
 			RegisterService (new JobSchedulerService ());
 			RegisterService (new Banshee.Gui.GtkElementsService ());
 			RegisterService (new Banshee.Gui.InterfaceActionService ());
+			RegisterService (new Banshee.Collection.Gui.ArtworkManager ());
 			RegisterService (new Banshee.Preferences.PreferenceService ());
 			SourceManager source_manager = new SourceManager ();
 			RegisterService (source_manager);

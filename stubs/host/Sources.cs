@@ -381,13 +381,23 @@ namespace Banshee.Sources
 			dbid = db.Query<int> ("SELECT PrimarySourceID FROM CorePrimarySources WHERE StringID = ?", string_id);
 			if (dbid == 0)
 				dbid = db.Execute ("INSERT INTO CorePrimarySources (StringID) VALUES (?)", string_id);
-			track_model = new TrackListModel (LoadTracks);
+			track_model = new DatabaseTrackListModel (LoadTracks);
 		}
 
 		public string StringId { get; private set; }
 
 		public int DbId {
 			get { return dbid; }
+		}
+
+		// The primary source of that CorePrimarySources id, null when none is loaded.
+		public static PrimarySource GetById (int id)
+		{
+			foreach (PrimarySource source in ServiceManager.SourceManager.FindSources<PrimarySource> ()) {
+				if (source.DbId == id)
+					return source;
+			}
+			return null;
 		}
 
 		public override string UniqueId {

@@ -52,7 +52,7 @@ namespace Banshee.VideoIdentifier
         
         #region -- feed the store --
 
-        internal override void AppendValuesToStore (Object item)
+        internal override void AppendValuesToStore (object item)
         {
             list_store.AppendValues (item);
         }

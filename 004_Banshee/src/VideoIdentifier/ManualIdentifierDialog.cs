@@ -471,9 +471,9 @@ namespace Banshee.VideoIdentifier {
         
         public void FirstSearch ()
         {            
-            // Index 2 of the type combo is used as the TV show entry here.
+            // Index 1 of the type combo is the TV show entry.
             if (actions.VideoIdentified.Type == VideoNature.TV_SHOW) {
-                type_combo_box.Active = 2;
+                type_combo_box.Active = 1;
                 actions.SetCurrentVideoNature ((int)type_combo_box.Active);
             }
                 
@@ -486,7 +486,7 @@ namespace Banshee.VideoIdentifier {
         /// </summary>
         public void LoadTrack (EditorTrackInfo track)
         {
-            header_filename_label.Text = Path.GetFileName (track.Uri.AbsolutePath);
+            header_filename_label.Text = System.IO.Path.GetFileName (track.Uri.AbsolutePath);
             
             title_entry.Text = track.AlbumTitle;
             if (!actions.GetInfoFromTrack (track)) {
@@ -546,7 +546,7 @@ namespace Banshee.VideoIdentifier {
             title_column.PackStart (title_cell, false);
             title_column.SetCellDataFunc (title_cell, actions.CurrentAction.TitleDataFunc);
             
-            ScrolledWindow scrolled_tree_view = new ScrolledWindow ();
+            Gtk.ScrolledWindow scrolled_tree_view = new Gtk.ScrolledWindow ();
             scrolled_tree_view.Add (tree_view);
             scrolled_tree_view.HeightRequest = 140;
 
@@ -627,7 +627,7 @@ namespace Banshee.VideoIdentifier {
         
         internal void SetTypeActive (int active)
         {
-            // The caller's value is one higher than the combo index, so 3 selects entry 2.
+            // The caller's value is one higher than the combo index, so 2 selects entry 1.
             type_combo_box.Active = active - 1;
         }
         

@@ -115,8 +115,8 @@ namespace Banshee.VideoIdentifier
 			file_name.Ellipsize = Pango.EllipsizeMode.End;
 						
 			type_combo_box = Gtk.ComboBox.NewText ();
-			// Combo index must match the VideoNature values, because OnVideoTypeChanged casts
-			// Active straight back to VideoNature.
+			// The list starts at VideoNature.Film, so a combo index is one below its VideoNature
+			// value.
 			for (int i = 0; i < VideoNatureUtilities.VideoNatureToCatalogString.Length; i++) {
 				type_combo_box.AppendText (VideoNatureUtilities.VideoNatureToCatalogString [i]);
 			}
@@ -193,7 +193,7 @@ namespace Banshee.VideoIdentifier
     		tree_view.RowActivated += OnAcceptSearchButtonClicked;
 			tree_view.Selection.Changed += OnSelectedTreeView;
 			    
-			ScrolledWindow sw = new ScrolledWindow ();
+			Gtk.ScrolledWindow sw = new Gtk.ScrolledWindow ();
 			sw.Add (tree_view);		
 			sw.HeightRequest = 140;
 			
@@ -321,14 +321,14 @@ namespace Banshee.VideoIdentifier
 		
 		internal void SetTypeActive (int active)
 		{
-			this.type_combo_box.Active = active;
+			this.type_combo_box.Active = active - 1;
 		}
 		
 		protected void OnVideoTypeChanged (object o, EventArgs args)
 		{
 			// The store and cell data functions must follow the nature switch, or the view would
 			// show the old action's rows.
-			actions.SetCurrentVideoNature ((VideoNature) ( (ComboBox)o).Active); 
+			actions.SetCurrentVideoNature (((ComboBox)o).Active);
 			// set the new store in the treeview
 			tree_view.Model = actions.CurrentAction.Store;
 	    	// set the year_cell to the new year data function

@@ -142,6 +142,24 @@ namespace Banshee.Collection.Database
 			set { last_attempt = value; }
 		}
 
+		/// <summary>
+		/// Set when the user asked never to identify the video; its row then stays, so the
+		/// identification of new tracks passes it over.
+		/// </summary>
+		[DatabaseColumn ("NeverIdentify")]
+		private bool never_identify;
+		public bool NeverIdentify {
+			get { return never_identify; }
+			set { never_identify = value; }
+		}
+
+		/// <summary>
+		/// InitialString (the cleaned file name, or what the user typed) and CurrentString (the
+		/// text to search) are search state and are not stored.
+		/// </summary>
+		public string InitialString;
+		public string CurrentString;
+
 		public override string ToString ()
 		{
 			return String.Format ("<DatabaseVideosIdentified DbId={0} Track={1} Type={2} Film={3}>",
