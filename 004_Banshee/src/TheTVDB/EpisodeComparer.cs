@@ -1,7 +1,7 @@
                               using System;
 using System.Collections;
 
-using Banshee.VideoIdentifier;
+using Banshee.Collection.Database;
 
 namespace Banshee.TheTVDB
 {

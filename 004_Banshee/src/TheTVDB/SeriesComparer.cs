@@ -2,7 +2,8 @@
 using System.Collections;
 using System.Text.RegularExpressions;
 
-using Banshee.VideoIdentifier;
+using Banshee.Collection.Database;
+using ObvaTo;
 
 namespace Banshee.TheTVDB
 {
