@@ -69,11 +69,11 @@ namespace Brarodex.Tests
 				host.Click ("Set Location");
 				host.ThrowIfADialogFailed ();
 
-				const string london = "London, Greater London, England, United Kingdom";
+				const string london = "London, London, Greater London, England, United Kingdom";
 				Assert.Equal (44418, BrarodexContentSource.UserHomeLocationSchema.Get ());
 				Assert.Equal (london, BrarodexContentSource.UserHomeLocationNameSchema.Get ());
 				Assert.Equal (new[] { 44418, 1118370 }, BrarodexContentSource.UserLocationsSchema.Get ());
-				Assert.Equal (new[] { london, "Tokyo, Tokyo, Japan" }, BrarodexContentSource.UserLocationsNamesSchema.Get ());
+				Assert.Equal (new[] { london, "Tokyo, Tokyo, Tokyo, Japan" }, BrarodexContentSource.UserLocationsNamesSchema.Get ());
 				Assert.Contains (london + "\nand 1 other location", ContentSourceHost.Texts (host.Preferences));
 
 				using (ProgramRun run = new ProgramRun (host.Home).Start ()) {

@@ -63,7 +63,7 @@ namespace Banshee.BrarodexContent
 		[XPath ("_:locality2")]
 		private Region city2;
 
-		private Region[] _cities = new Region[] {};
+		private Region[] _cities;
 		public Region[] cities {
 			get {
 				if (_cities == null){
