@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
-using System.Text.RegularExpressions;
 using System.Threading;
 using System.Xml.Linq;
 
@@ -12,7 +11,7 @@ namespace Brarodex.Tests
 {
 	// Brarodex.exe started under Mono as a user starts it, with a home, config, cache and window
 	// folder of its own; its output is kept, line by line, for the test to wait on.
-	public class ProgramRun : IDisposable
+	public class ProgramRun : ProcessOutput
 	{
 		public static readonly string Exe = Path.Combine (Run.Bin, "Brarodex", "Brarodex.exe");
 		// The copy of Mono's launcher beside the program, as the README starts it.
@@ -23,9 +22,6 @@ namespace Brarodex.Tests
 
 		[DllImport ("user32.dll")]
 		static extern bool PostMessageA (IntPtr hwnd, uint msg, IntPtr wParam, IntPtr lParam);
-
-		Process process;
-		List<string> lines = new List<string> ();
 
 		public ProgramRun (string home = null)
 		{
@@ -94,11 +90,7 @@ namespace Brarodex.Tests
 			start.WorkingDirectory = Home;
 			foreach (KeyValuePair<string, string> pair in Environment)
 				start.EnvironmentVariables[pair.Key] = pair.Value;
-			process = Process.Start (start);
-			process.OutputDataReceived += OnLine;
-			process.ErrorDataReceived += OnLine;
-			process.BeginOutputReadLine ();
-			process.BeginErrorReadLine ();
+			Read (Process.Start (start));
 			return this;
 		}
 
@@ -114,41 +106,16 @@ namespace Brarodex.Tests
 			process.StandardInput.Flush ();
 		}
 
-		void OnLine (object o, DataReceivedEventArgs args)
-		{
-			if (args.Data == null)
-				return;
-			lock (lines) {
-				lines.Add (args.Data);
-				Monitor.PulseAll (lines);
-			}
-		}
-
-		public string Output {
-			get { lock (lines) { return String.Join ("\n", lines); } }
-		}
-
 		int cursor;
 
 		// The next output line that matches, after the last one found, waiting for it up to the
 		// timeout.
 		public string WaitFor (string pattern, int seconds = 30)
 		{
-			DateTime until = DateTime.Now.AddSeconds (seconds);
-			Regex regex = new Regex (pattern);
-			lock (lines) {
-				while (true) {
-					int found = lines.FindIndex (cursor, l => regex.IsMatch (l));
-					if (found >= 0) {
-						cursor = found + 1;
-						return lines[found];
-					}
-					TimeSpan left = until - DateTime.Now;
-					if (left <= TimeSpan.Zero)
-						throw new TimeoutException ("No line matching " + pattern + " in:\n" + String.Join ("\n", lines));
-					Monitor.Wait (lines, left);
-				}
-			}
+			int found;
+			string line = FindLine (pattern, cursor, seconds, false, out found);
+			cursor = found + 1;
+			return line;
 		}
 
 		// Runs a native window call in this program's window folder.
@@ -186,14 +153,6 @@ namespace Brarodex.Tests
 				throw new TimeoutException ("The program did not end:\n" + Output);
 			process.WaitForExit ();
 			return process.ExitCode;
-		}
-
-		public void Dispose ()
-		{
-			if (process != null && !process.HasExited) {
-				process.Kill ();
-				process.WaitForExit (10000);
-			}
 		}
 	}
 }

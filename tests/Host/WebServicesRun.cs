@@ -1,10 +1,8 @@
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
-using System.Text.RegularExpressions;
 using System.Threading;
 using Hyena.Json;
 
@@ -14,12 +12,9 @@ namespace Brarodex.Tests
 	// output kept line by line ("GET host/path -> status" for each request). A program run reaches
 	// it through http_proxy for plain http:// addresses and, with Serve, through the account and
 	// statistics addresses of its configuration.
-	public class WebServicesRun : IDisposable
+	public class WebServicesRun : ProcessOutput
 	{
 		public static readonly string Exe = Path.Combine (Run.Bin, "webservices", "WebServices.exe");
-
-		Process process;
-		List<string> lines = new List<string> ();
 
 		public int Port { get; private set; }
 
@@ -39,15 +34,11 @@ namespace Brarodex.Tests
 			start.UseShellExecute = false;
 			start.RedirectStandardOutput = true;
 			start.RedirectStandardError = true;
-			process = Process.Start (start);
-			process.OutputDataReceived += OnLine;
-			process.ErrorDataReceived += OnLine;
-			process.BeginOutputReadLine ();
-			process.BeginErrorReadLine ();
+			Read (Process.Start (start));
 			try {
 				WaitFor ("^Listening on " + Port);
 			} catch {
-				Stop ();
+				Dispose ();
 				throw;
 			}
 			return this;
@@ -98,49 +89,11 @@ namespace Brarodex.Tests
 			return stored;
 		}
 
-		void OnLine (object o, DataReceivedEventArgs args)
-		{
-			if (args.Data == null)
-				return;
-			lock (lines) {
-				lines.Add (args.Data);
-				Monitor.PulseAll (lines);
-			}
-		}
-
-		public string Output {
-			get { lock (lines) { return String.Join ("\n", lines); } }
-		}
-
 		// The first output line that matches, waiting for it up to the timeout.
 		public string WaitFor (string pattern, int seconds = 30)
 		{
-			DateTime until = DateTime.Now.AddSeconds (seconds);
-			Regex regex = new Regex (pattern);
-			lock (lines) {
-				while (true) {
-					string found = lines.Find (l => regex.IsMatch (l));
-					if (found != null)
-						return found;
-					TimeSpan left = until - DateTime.Now;
-					if (left <= TimeSpan.Zero || process.HasExited)
-						throw new TimeoutException ("No line matching " + pattern + " in:\n" + String.Join ("\n", lines));
-					Monitor.Wait (lines, TimeSpan.FromMilliseconds (Math.Min (left.TotalMilliseconds, 500)));
-				}
-			}
-		}
-
-		public void Stop ()
-		{
-			if (process != null && !process.HasExited) {
-				process.Kill ();
-				process.WaitForExit (10000);
-			}
-		}
-
-		public void Dispose ()
-		{
-			Stop ();
+			int found;
+			return FindLine (pattern, 0, seconds, true, out found);
 		}
 	}
 }
