@@ -211,8 +211,8 @@ namespace Banshee.DVD
 		}
 
 		/// <summary>
-		/// Inserts "(n)" before the last four characters, so the name must end with ".tmp". For
-		/// example, "/v/Film.iso.tmp" gives "/v/Film.iso(1).tmp", then "(2)", and so on until no
+		/// Inserts "(n)" before the last eight characters, so the name must end with ".iso.tmp". For
+		/// example, "/v/Film.iso.tmp" gives "/v/Film(1).iso.tmp", then "(2)", and so on until no
 		/// backup of that name (without ".tmp") exists.
 		/// </summary>
 		string FindNextAvailableFilename(string filename)
@@ -222,7 +222,7 @@ namespace Banshee.DVD
 			do
 			{
 				count++;
-                                output = filename.Insert(filename.Length - 4, String.Format("({0})",count));	
+                                output = filename.Insert(filename.Length - 8, String.Format("({0})",count));	
 			} while (File.Exists(new SafeUri(output.Remove(output.Length - 4))));
 			return output;
 		}

@@ -166,19 +166,20 @@ namespace Brarodex.Tests.DVD
 			using (WebServicesRun web = new WebServicesRun ().Start ())
 			using (ProgramRun run = StartWithDisc (web, "SILENT_HARBOR")) {
 				string iso = Path.Combine (Videos (run), "The Silent Harbor.iso");
+				string first = Path.Combine (Videos (run), "The Silent Harbor(1).iso"), second = Path.Combine (Videos (run), "The Silent Harbor(2).iso");
 				Directory.CreateDirectory (Videos (run));
 				File.WriteAllText (iso, "an earlier backup");
 				run.Send ("watch-backup");
 
-				Assert.Contains ("saved as " + iso + "(1)", Backup (run, "already exists|No"));
-				Assert.Contains ("saved as " + iso + "(2)", Backup (run, "already exists|No"));
+				Assert.Contains ("saved as " + first, Backup (run, "already exists|No"));
+				Assert.Contains ("saved as " + second, Backup (run, "already exists|No"));
 				Assert.Contains ("File " + iso + " already exists", Backup (run, "already exists|Yes"));
 				run.Dispose ();
 
-				Assert.Equal (new [] { iso, iso + "(1)", iso + "(2)" }, Directory.GetFiles (Videos (run)).OrderBy (f => f));
+				Assert.Equal (new [] { iso, first, second }.OrderBy (f => f), Directory.GetFiles (Videos (run)).OrderBy (f => f));
 				Assert.True (new FileInfo (iso).Length > 3 * 1024 * 1024);
-				Assert.Equal (new FileInfo (iso).Length, new FileInfo (iso + "(2)").Length);
-				Assert.Equal (1, Count (run, "SELECT COUNT(*) FROM CoreTracks WHERE Uri = ?", Uri (iso + "(1)")));
+				Assert.Equal (new FileInfo (iso).Length, new FileInfo (second).Length);
+				Assert.Equal (1, Count (run, "SELECT COUNT(*) FROM CoreTracks WHERE Uri = ?", Uri (first)));
 			}
 		}
 

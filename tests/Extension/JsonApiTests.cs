@@ -111,6 +111,10 @@ namespace Brarodex.Tests
 				front_end.Send ("{\"service_name\":\"GetHomeLocationCode\",\"args\":{}}");
 				front_end.WaitFor ("\"HomeLocationCode\".*\"code\":-1");
 				System.Threading.Thread.Sleep (1000);
+				front_end.Send ("{\"service_name\":\"GetBookmarkForTrack\",\"args\":{\"track_id\":2}}");
+				front_end.WaitFor ("\"BookmarkForTrack\".*\"TrackID\":2,\"Position\":5000");
+				front_end.Send ("{\"service_name\":\"GetBookmarkForTrack\",\"args\":{\"track_id\":3}}");
+				front_end.WaitFor ("\"BookmarkForTrack\".*\"TrackID\":3,\"Position\":0");
 				run.Dispose ();
 
 				string config = File.ReadAllText (Path.Combine (run.Home, "config", "brarodex", "config.xml"));

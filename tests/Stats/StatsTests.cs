@@ -115,6 +115,9 @@ namespace Brarodex.Tests
 				ProgramRun run = StartedAt (service);
 				run.Dispose ();
 				DateTime t1 = new DateTime (2026, 1, 2, 10, 0, 0), t2 = t1.AddHours (5);
+				// A visit of no seconds (left within the second it began) is passed over alone.
+				Execute (run, "INSERT INTO NavigationEvents (NavPath, Start, ActivityID, ActivityTimestamp) VALUES ('Immersed/Radio', ?, 1, ?)",
+					DateTimeUtil.FromDateTime (t1.AddMinutes (1)), DateTimeUtil.FromDateTime (t1));
 				Execute (run, "INSERT INTO NavigationEvents (NavPath, Start, ActivityID, ActivityTimestamp) VALUES ('Immersed/Music', ?, 1, ?)",
 					DateTimeUtil.FromDateTime (t1.AddMinutes (1)), DateTimeUtil.FromDateTime (t1));
 				Execute (run, "INSERT INTO NavigationEvents (NavPath, Start, ActivityID, ActivityTimestamp) VALUES ('Immersed/Videos', ?, 1, ?)",

@@ -199,5 +199,20 @@ namespace Brarodex.Tests
 				Assert.Single (Regex.Matches (library.Services.Output, "GET www.thetvdb.com/banners/seasons/80001-2-400x578.png"));
 			}
 		}
+
+		// Each response is closed once its picture is read, so more covers than the two
+		// connections that one host gets are all downloaded.
+		[Fact]
+		public void CoversOfOneHostAreAllDownloaded ()
+		{
+			string images = "";
+			for (int width = 301; width <= 303; width++)
+				images += (width > 301 ? "," : "") + "{\"url\":\"http://www.thetvdb.com/banners/posters/80001-" + width + "x400.png\",\"resize\":false,\"max_width\":0}";
+			using (ProgramRun front_end = library.FrontEnd ()) {
+				front_end.Send ("{\"service_name\":\"GetCover\",\"args\":{\"images\":[" + images + "]}}");
+				for (int width = 301; width <= 303; width++)
+					front_end.WaitFor ("-" + width + "x400.png\",[^}]*\"result\":true", 60);
+			}
+		}
 	}
 }

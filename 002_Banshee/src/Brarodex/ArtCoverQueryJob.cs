@@ -30,6 +30,7 @@ namespace Banshee.Brarodex {
             Stream data = null;
 
 			Pixbuf pixbuf = new Pixbuf(uri_data);
+			web_response.Close();
 			if (resize && ((int)pixbuf.Width > max_width)) {
 				float ratio = (float)pixbuf.Height/(float)pixbuf.Width;
 				Pixbuf scaled_pixbuf = pixbuf.ScaleSimple(max_width, (int)(max_width*ratio), InterpType.Bilinear);

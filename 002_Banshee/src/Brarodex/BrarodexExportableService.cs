@@ -251,7 +251,9 @@ namespace Banshee.Brarodex
 
         public int GetBookmarkForTrack(JsonObject param)
         {
-            return -1;
+            int track_id = 0;
+            int.TryParse(param["track_id"].ToString(), out track_id);
+            return BrarodexService.last_play_position_server.GetLastPositionForTrack("BookmarkForTrack", track_id);
 
         }
 

@@ -432,7 +432,7 @@ public class BrarodexImmersed
 			{
 				//check if our process still exists
 				Process immersed_process_new = Process.GetProcessById (immersed_process.Id);
-				if (immersed_process_new != null && immersed_process.Id == immersed_process_new.Id)
+				if (immersed_process_new != null && immersed_process.Id == immersed_process_new.Id && !immersed_process_new.HasExited)
 				{
 					return true;
 				}

@@ -476,6 +476,16 @@ namespace Banshee.Brarodex
             var date = System.DateTime.Now;
             AddMark (track_id, (uint)position);
         }
+
+        internal int GetLastPositionForTrack(string service_name, int track_id)
+        {
+            CreateTable();
+            JsonObject o = new JsonObject ();
+            o.Add ("TrackID", track_id);
+            o.Add ("Position", ServiceManager.DbConnection.Query<int> (
+                "SELECT Position FROM LastPositionMarks WHERE TrackID = ?", track_id));
+            return SendData (service_name, o);
+        }
         
         public static void CreateTable ()
         {

@@ -53,6 +53,7 @@ namespace Banshee.Brarodex {
                   Stream file_stream = null;
                   
                   Gdk.Pixbuf cover_pixbuf = new Gdk.Pixbuf (stream);
+                  response.Close ();
                   
                   if (resize && cover_pixbuf.Width > max_width) {
                         float factor = (float) cover_pixbuf.Height / (float) cover_pixbuf.Width;

@@ -353,9 +353,7 @@ namespace Banshee.Brarodex.Stats
                 if(duration <= 0)
                 {
                     Hyena.Log.WarningFormat("Negative usage time for navigation event: <{0}, {1}, {2}>", evnt.NavPath, evnt.Start, evnt.End);
-                    // A non-positive duration stops processing completely, so every later event in
-                    // this activity is dropped, not just this one.
-                    break;
+                    continue;
                 }
 
                 int findex = FindUsageForNavPath(evnt.NavPath, cases);
