@@ -157,8 +157,6 @@ namespace Banshee.Configuration
 			DefaultValue = defaultValue;
 			MinValue = minValue;
 			MaxValue = maxValue;
-			ShortDescription = shortDescription;
-			LongDescription = longDescription;
 		}
 
 		public readonly string Namespace;
@@ -166,8 +164,6 @@ namespace Banshee.Configuration
 		public readonly T DefaultValue;
 		public readonly T MinValue;
 		public readonly T MaxValue;
-		public readonly string ShortDescription;
-		public readonly string LongDescription;
 
 		public T Get ()
 		{

@@ -9,8 +9,6 @@ namespace Banshee.Gui
 {
 	public abstract class GtkBaseClient : Client
 	{
-		private static GtkBaseClient running;
-
 		public static void Startup<T> (string [] args) where T : GtkBaseClient
 		{
 			Paths.ApplicationName = "brarodex";
@@ -28,7 +26,6 @@ namespace Banshee.Gui
 			};
 
 			T client = (T) Activator.CreateInstance (typeof (T));
-			running = client;
 			client.Initialize (true);
 			GLib.Idle.Add (delegate {
 				Banshee.ServiceStack.Application.OnClientStarted (client);
@@ -37,11 +34,6 @@ namespace Banshee.Gui
 			Gtk.Application.Run ();
 			Banshee.ServiceStack.Application.Shutdown ();
 			client.Dispose ();
-			running = null;
-		}
-
-		public static GtkBaseClient Running {
-			get { return running; }
 		}
 
 		protected virtual void Initialize (bool registerCommonServices)

@@ -255,10 +255,6 @@ namespace Banshee.ServiceStack
 		// Asked when the main window is closed; false keeps the program running.
 		public static CloseHandler CloseHandler { get; set; }
 
-		public static bool IsShuttingDown {
-			get { return shutting_down; }
-		}
-
 		internal static void OnClientStarted (Client client)
 		{
 			ClientStartedHandler handler = ClientStarted;
@@ -304,11 +300,6 @@ namespace Banshee.ServiceStack
 		public static uint RunIdle (IdleHandler handler)
 		{
 			return GLib.Idle.Add (delegate { return handler (); });
-		}
-
-		public static uint RunTimeout (uint milliseconds, IdleHandler handler)
-		{
-			return GLib.Timeout.Add (milliseconds, delegate { return handler (); });
 		}
 	}
 
