@@ -6,9 +6,12 @@
 //
 //   mono WebServices.exe [PORT [DATA_FOLDER]]
 //
-// It listens on http://*:PORT/ (8080 by default) and prints "Listening on PORT" when ready.
+// It listens on PORT (8080 by default) and prints "Listening on PORT" when ready.
 // Plain http:// addresses reach it through the http_proxy setting: the request then keeps its
-// original Host and path, and the server answers each host only with that host's service. A
+// original Host and path, and the server answers each host only with that host's service. An
+// https:// address comes through the proxy as "CONNECT HOST:443": for a host it serves whose
+// certificate HOST.p12 (no password) is in the folder $WEBSERVICES_CERTS, it answers as a proxy
+// does and is that host's TLS server inside the tunnel. A
 // request to any other host (127.0.0.1:PORT, for the addresses set in configuration) is answered
 // by path alone. What is posted is kept in memory and, with a DATA_FOLDER, in one file per kind
 // there (KIND.json, one JSON object a line, read back at start); GET /_stored/KIND answers it.
@@ -17,6 +20,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -165,16 +171,88 @@ namespace WebServices
 			Radio.Load ();
 			Account.Load ();
 
+			// The HttpListener takes a second, free port; each connection to PORT goes on to it (Front).
+			TcpListener probe = new TcpListener (IPAddress.Loopback, 0);
+			probe.Start ();
+			int inner_port = ((IPEndPoint) probe.LocalEndpoint).Port;
+			probe.Stop ();
 			HttpListener listener = new HttpListener ();
-			listener.Prefixes.Add ("http://*:" + port + "/");
+			listener.Prefixes.Add ("http://*:" + inner_port + "/");
 			listener.Start ();
+			TcpListener front = new TcpListener (IPAddress.Any, port);
+			front.Start ();
 			Console.WriteLine ("Listening on {0}", port);
 			Console.Out.Flush ();
+			new Thread (delegate () {
+				while (true) {
+					TcpClient client = front.AcceptTcpClient ();
+					new Thread (delegate () { Front (client, inner_port); }).Start ();
+				}
+			}).Start ();
 
 			while (true) {
 				HttpListenerContext context = listener.GetContext ();
 				ThreadPool.QueueUserWorkItem (delegate { Serve (context); });
 			}
+		}
+
+		// A connection to PORT, relayed to the HttpListener: as it came, or, for a CONNECT to a host
+		// with a certificate, what comes through the tunnel once the TLS handshake is done.
+		static void Front (TcpClient client, int inner_port)
+		{
+			try {
+				using (client)
+				using (TcpClient inner = new TcpClient ("127.0.0.1", inner_port)) {
+					Stream stream = client.GetStream ();
+					byte[] head = ReadHead (stream);
+					X509Certificate2 certificate = TunnelCertificate (Encoding.ASCII.GetString (head));
+					if (certificate != null) {
+						byte[] established = Encoding.ASCII.GetBytes ("HTTP/1.1 200 Connection established\r\n\r\n");
+						stream.Write (established, 0, established.Length);
+						SslStream tls = new SslStream (stream);
+						tls.AuthenticateAsServer (certificate);
+						stream = tls;
+						head = new byte[0];
+					}
+					NetworkStream listener = inner.GetStream ();
+					listener.Write (head, 0, head.Length);
+					new Thread (delegate () {
+						try {
+							stream.CopyTo (listener);
+							inner.Client.Shutdown (SocketShutdown.Send);
+						} catch (Exception) {
+							// The other way round ended first and closed both.
+						}
+					}).Start ();
+					listener.CopyTo (stream);
+				}
+			} catch (Exception e) {
+				Console.Error.WriteLine ("Connection ended: {0}", e.Message);
+			}
+		}
+
+		// The request line and headers, up to the empty line.
+		static byte[] ReadHead (Stream stream)
+		{
+			MemoryStream head = new MemoryStream ();
+			int b, matched = 0;
+			while (matched < 4 && (b = stream.ReadByte ()) >= 0) {
+				head.WriteByte ((byte) b);
+				matched = b == "\r\n\r\n"[matched] ? matched + 1 : (b == '\r' ? 1 : 0);
+			}
+			return head.ToArray ();
+		}
+
+		// The certificate of the served host that a "CONNECT HOST:443" asks for, or null.
+		static X509Certificate2 TunnelCertificate (string head)
+		{
+			Match connect = Regex.Match (head, @"^CONNECT ([^\s:]+):443 ");
+			string folder = Environment.GetEnvironmentVariable ("WEBSERVICES_CERTS");
+			if (!connect.Success || folder == null)
+				return null;
+			string host = connect.Groups[1].Value.ToLowerInvariant ();
+			string file = Path.Combine (folder, host + ".p12");
+			return routes.Any (r => r.Host == host) && File.Exists (file) ? new X509Certificate2 (file, "") : null;
 		}
 
 		static void Serve (HttpListenerContext context)

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
@@ -10,8 +11,8 @@ namespace Brarodex.Tests
 {
 	// The web services stand-in (bin/webservices/WebServices.exe) started on a free port, its
 	// output kept line by line ("GET host/path -> status" for each request). A program run reaches
-	// it through http_proxy for plain http:// addresses and, with Serve, through the account and
-	// statistics addresses of its configuration.
+	// it through http_proxy for plain http:// addresses (https:// ones too, once Certify made their
+	// certificate) and, with Serve, through the account and statistics addresses of its configuration.
 	public class WebServicesRun : ProcessOutput
 	{
 		public static readonly string Exe = Path.Combine (Run.Bin, "webservices", "WebServices.exe");
@@ -20,6 +21,31 @@ namespace Brarodex.Tests
 
 		public string Url {
 			get { return "http://127.0.0.1:" + Port + "/"; }
+		}
+
+		string certificates;
+
+		// Makes, as the README does, a self-signed certificate for HOST (its own authority) in the
+		// run's home, trusted by the run's Mono store, so that Start serves https://HOST too.
+		public WebServicesRun Certify (ProgramRun run, string host)
+		{
+			certificates = Path.Combine (run.Home, "certificates");
+			Directory.CreateDirectory (certificates);
+			ProcessStartInfo start = new ProcessStartInfo ("sh", "-ec \"openssl req -x509 -newkey rsa:2048 -nodes -keyout key.pem -out cert.pem"
+				+ " -days 1 -subj /CN=" + host + " -addext subjectAltName=DNS:" + host + "; openssl pkcs12 -export -in cert.pem -inkey key.pem"
+				+ " -out " + host + ".p12 -passout pass: -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1; cert-sync --user cert.pem\"");
+			start.UseShellExecute = false;
+			start.RedirectStandardOutput = true;
+			start.WorkingDirectory = certificates;
+			foreach (KeyValuePair<string, string> pair in run.Environment)
+				start.EnvironmentVariables[pair.Key] = pair.Value;
+			using (Process process = Process.Start (start)) {
+				process.StandardOutput.ReadToEnd ();
+				process.WaitForExit ();
+				if (process.ExitCode != 0)
+					throw new Exception ("No certificate for " + host);
+			}
+			return this;
 		}
 
 		// Starts it; with a data folder, what is posted is kept there too.
@@ -34,6 +60,8 @@ namespace Brarodex.Tests
 			start.UseShellExecute = false;
 			start.RedirectStandardOutput = true;
 			start.RedirectStandardError = true;
+			if (certificates != null)
+				start.EnvironmentVariables["WEBSERVICES_CERTS"] = certificates;
 			Read (Process.Start (start));
 			try {
 				WaitFor ("^Listening on " + Port);
