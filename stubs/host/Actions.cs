@@ -1,6 +1,6 @@
 // Stand-in for the host framework's actions (Banshee.Gui.InterfaceActionService and its action
-// groups): one GTK UIManager with the host's menu and header toolbar, where the project merges
-// its UI files (embedded resources) and action groups.
+// groups): one GTK UIManager with the host's menu, header toolbar and track context menu, where
+// the project merges its UI files (embedded resources) and action groups.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -139,6 +139,31 @@ namespace Banshee.Gui
 		}
 	}
 
+	// The actions on the tracks selected in the active source's track list.
+	public class TrackActions : BansheeActionGroup
+	{
+		public TrackActions () : base ("Track")
+		{
+			Add (new ActionEntry [] {
+				new ActionEntry ("TrackEditorAction", Stock.Edit, Catalog.GetString ("_Edit Track Information"), null,
+					Catalog.GetString ("Edit information on the selected tracks"), OnTrackEditor)
+			});
+		}
+
+		private void OnTrackEditor (object o, EventArgs args)
+		{
+			ITrackModelSource source = ServiceManager.SourceManager.ActiveSource as ITrackModelSource;
+			List<Banshee.Collection.TrackInfo> selection = source == null ? null
+				: new List<Banshee.Collection.TrackInfo> (source.TrackModel.SelectedItems);
+			if (selection == null || selection.Count == 0)
+				return;
+			Banshee.Gui.TrackEditor.TrackEditorDialog dialog = new Banshee.Gui.TrackEditor.TrackEditorDialog (selection);
+			if (dialog.Run () == ResponseType.Ok)
+				dialog.Save ();
+			dialog.Destroy ();
+		}
+	}
+
 	public class InterfaceActionService : IService
 	{
 		private const string CoreUI = @"<ui>
@@ -151,9 +176,13 @@ namespace Banshee.Gui
     </menu>
     <menu name='EditMenu' action='EditMenuAction'>
       <placeholder name='EditActions'/>
+      <menuitem name='TrackEditor' action='TrackEditorAction'/>
       <menuitem name='Preferences' action='PreferencesAction'/>
     </menu>
   </menubar>
+  <popup name='TrackContextMenu'>
+    <menuitem name='TrackEditor' action='TrackEditorAction'/>
+  </popup>
   <toolbar name='HeaderToolbar'>
     <placeholder name='SourceActions'/>
   </toolbar>
@@ -170,6 +199,7 @@ namespace Banshee.Gui
 			AddActionGroup (GlobalActions);
 			AddActionGroup (ViewActions);
 			AddActionGroup (SourceActions);
+			AddActionGroup (new TrackActions ());
 			ui_manager.AddUiFromString (CoreUI);
 		}
 

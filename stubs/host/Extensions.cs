@@ -1,5 +1,6 @@
 // Stand-in for the host framework's add-in system: reads the add-in manifests that the project
-// ships beside each extension part and creates the extension services they list.
+// ships beside each extension part and creates the extension services and sources they list; the
+// track editor creates the pages they list.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -25,7 +26,7 @@ namespace Banshee.Addins
 		}
 
 		// The classes that the manifests list at an extension path.
-		private static IEnumerable<Type> ExtensionTypes (string path, string node_name)
+		internal static IEnumerable<Type> ExtensionTypes (string path, string node_name)
 		{
 			foreach (string manifest in Manifests ()) {
 				XmlDocument doc = new XmlDocument ();

@@ -1,12 +1,13 @@
 // Stand-in for the host framework's track editor (Banshee.Gui.TrackEditor): the text entry of its
-// fields, the edited copy of a track, and the page base that reads a track into its fields and
-// writes what is typed back. The host stand-in has no track editor dialog that shows pages: the
-// dialog type is only what a page is packed in.
+// fields, the edited copy of a track, the page base that reads a track into its fields and writes
+// what is typed back, and the editor dialog that shows the pages the add-in manifests register.
 using System;
 using System.Collections.Generic;
 
 using Gtk;
+using Mono.Unix;
 
+using Banshee.Addins;
 using Banshee.Collection;
 using Banshee.Gui.Dialogs;
 
@@ -57,8 +58,43 @@ namespace Banshee.Gui.TrackEditor
 		PageType PageType { get; }
 	}
 
+	// The selected tracks' editor: a notebook with the pages that the manifests register at
+	// /Banshee/Gui/TrackEditor/NotebookPage, each given the edited copy of the first track; Save
+	// carries the edited copies back to their tracks and saves them.
 	public class TrackEditorDialog : BansheeDialog
 	{
+		private List<EditorTrackInfo> tracks = new List<EditorTrackInfo> ();
+
+		public TrackEditorDialog (IEnumerable<TrackInfo> selection) : base (Catalog.GetString ("Track Editor"))
+		{
+			SetDefaultSize (525, -1);
+			foreach (TrackInfo track in selection)
+				tracks.Add (new EditorTrackInfo (track));
+
+			Notebook notebook = new Notebook ();
+			List<FieldPage> pages = new List<FieldPage> ();
+			foreach (Type type in ExtensionLoader.ExtensionTypes ("/Banshee/Gui/TrackEditor/NotebookPage", "TrackEditorPage")) {
+				FieldPage page = (FieldPage) Activator.CreateInstance (type);
+				page.Initialize ();
+				notebook.AppendPage (page, new Label (((ITrackEditorPage) page).Title));
+				pages.Add (page);
+			}
+			VBox.PackStart (notebook, true, true, 0);
+			AddStockButton (Stock.Cancel, ResponseType.Cancel);
+			AddStockButton (Stock.Save, ResponseType.Ok, true);
+			notebook.ShowAll ();
+			// A page may hide itself for a track it has nothing for.
+			foreach (FieldPage page in pages)
+				page.LoadTrack (tracks[0]);
+		}
+
+		public void Save ()
+		{
+			foreach (EditorTrackInfo track in tracks) {
+				TrackInfo.ExportableMerge (track, track.SourceTrack);
+				track.SourceTrack.Save ();
+			}
+		}
 	}
 
 	public abstract class FieldPage : VBox
@@ -88,6 +124,12 @@ namespace Banshee.Gui.TrackEditor
 		}
 
 		protected abstract void AddFields ();
+
+		// The editor builds the page's fields once the page is created.
+		public void Initialize ()
+		{
+			AddFields ();
+		}
 
 		// Packs the field into its box (unless it is packed already); the track's value is read
 		// into it on LoadTrack, and what is typed in an entry is written to the loaded track.

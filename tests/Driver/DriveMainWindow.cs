@@ -34,13 +34,13 @@ namespace Brarodex.Tests
 	//                           from the banner's top left corner ("banner: ... at=X,Y")
 	//   banner-click            a banner link clicked: the browser's new-window request
 	//   playing                 the player's track ("playing: STATE URI")
-	// and the DVD commands listed in DriveDvd.cs.
+	// and the DVD commands listed in DriveDvd.cs and the track editor's in DriveTrackEditor.cs.
 	public static partial class DriveMainWindow
 	{
 		static ManualResetEvent started = new ManualResetEvent (false);
 		// Import and identification run off the main loop, as the program's jobs do; a click may
-		// open a dialog that holds the main loop, and an answer waits for one.
-		static readonly string [] OffMainLoop = { "import", "identify", "click", "answer" };
+		// open a dialog that holds the main loop, and an answer and the editor's commands wait for one.
+		static readonly string [] OffMainLoop = { "import", "identify", "click", "answer", "editor-search", "editor-choose", "editor-never" };
 
 		public static void Main (string [] args)
 		{
@@ -129,7 +129,7 @@ namespace Brarodex.Tests
 					Print ("playing", ServiceManager.PlayerEngine.CurrentState + " " + (track == null ? "" : track.Uri.AbsoluteUri));
 					break;
 				default:
-					if (!RunDvd (command, arg))
+					if (!RunDvd (command, arg) && !RunEditor (command, arg))
 						Print ("unknown", command);
 					break;
 				}

@@ -14,11 +14,11 @@ namespace Brarodex.Tests
 		static readonly string Driver = Path.Combine (Run.Bin, "Brarodex", "DriveMainWindow.exe");
 
 		// The program reaching the web services stand-in through http_proxy.
-		static ProgramRun StartWithWebServices (WebServicesRun web)
+		static ProgramRun StartWithWebServices (WebServicesRun web, params string [] args)
 		{
 			ProgramRun run = new ProgramRun ();
 			web.ProxyFor (run);
-			run.StartProgram (Driver);
+			run.StartProgram (Driver, args);
 			run.WaitFor ("Main window shown");
 			return run;
 		}
@@ -80,6 +80,53 @@ namespace Brarodex.Tests
 				string covers = Path.Combine (run.Home, "cache", "brarodex", "album-art");
 				Assert.True (File.Exists (Path.Combine (covers, "inesvalderrama-thesilentharbor.jpg")));
 				Assert.True (File.Exists (Path.Combine (covers, "512", "inesvalderrama-thesilentharbor.jpg")));
+			}
+		}
+
+		[Fact]
+		public void TheTrackEditorsVideoPageIdentifiesVideosByHand ()
+		{
+			using (WebServicesRun web = new WebServicesRun ().Start ())
+			using (ProgramRun run = StartWithWebServices (web, "--debug")) {
+				// Two folders of plain names: the identification reads the two folders above a file.
+				string videos = Path.Combine (run.Home, "library", "videos");
+				Directory.CreateDirectory (videos);
+				run.Send ("identify " + Media.Avi (videos, "The Silent Harbor (2004).avi", 60, 320, 240) + " tt9000001");
+				run.WaitFor ("driver: identified: ");
+				run.Send ("import " + Media.Avi (videos, "holidays.avi", 60, 320, 240));
+				// The list reloads once the new video is passed over, losing its selection.
+				run.WaitFor ("Finished - Identifying videos");
+
+				// The file that no service knows becomes the episode chosen.
+				run.Send ("select holidays");
+				run.Send ("click Track.TrackEditorAction");
+				run.Send ("editor-search TV Episode|Copper Street");
+				Assert.EndsWith ("results: Copper Street", run.WaitFor ("driver: results: "));
+				run.Send ("editor-choose Copper Street|Season 2|02");
+				Assert.EndsWith ("closed", run.WaitFor ("driver: editor: "));
+				run.Send ("select Copper Street - Season 2 - Episode 2");
+				DetailsMatching (run, @"title=Copper Street\|synopsis=Two detectives");
+
+				// The known film becomes the film chosen, and is then never identified again.
+				run.Send ("select The Silent Harbor");
+				run.Send ("click Track.TrackEditorAction");
+				run.Send ("editor-search Movie|Red Orchard");
+				Assert.EndsWith ("results: Red Orchard", run.WaitFor ("driver: results: "));
+				run.Send ("editor-choose Red Orchard");
+				Assert.EndsWith ("closed", run.WaitFor ("driver: editor: "));
+				run.Send ("select Red Orchard");
+				DetailsMatching (run, @"title=Red Orchard\|synopsis=Two families");
+				run.Send ("click Track.TrackEditorAction");
+				run.Send ("editor-never");
+				Assert.EndsWith ("closed", run.WaitFor ("driver: editor: "));
+				run.Dispose ();
+
+				using (HyenaSqliteConnection db = new HyenaSqliteConnection (run.DatabaseFile)) {
+					Assert.Equal ("2|2|0", db.Query<string> ("SELECT SeasonNo || '|' || EpisodeNo || '|' || NeverIdentify FROM VideosIdentified " +
+						"JOIN TVSeasons ON (TVSeasons.id = VideosIdentified.FilmID) WHERE Type = 2 AND Uri LIKE '%holidays%'"));
+					Assert.Equal ("Red Orchard|1", db.Query<string> ("SELECT Title || '|' || NeverIdentify FROM VideosIdentified " +
+						"JOIN Films ON (Films.FilmID = VideosIdentified.FilmID) WHERE Type = 1"));
+				}
 			}
 		}
 

@@ -20,9 +20,10 @@ namespace Brarodex
 {
 	// The main window: the program's sources with the jobs and the ad banner under them, the
 	// active source's contents (its own view when it names one, else its tracks) under its message
-	// with the details of the selected or playing video under them, the track that plays with the
-	// player's state, and the status of the database's scans at the bottom. Its compact mode keeps
-	// only the player's line.
+	// with the details of the selected or playing video under them (the selected track is the
+	// source's selection, a right click on it opens the host's track context menu), the track that
+	// plays with the player's state, and the status of the database's scans at the bottom. Its
+	// compact mode keeps only the player's line.
 	public class PlayerInterface : IService, IDisposable
 	{
 		private Window window;
@@ -64,6 +65,7 @@ namespace Brarodex
 			track_view.AppendColumn (Catalog.GetString ("Album"), new CellRendererText (), "text", 2);
 			track_view.RowActivated += OnTrackActivated;
 			track_view.Selection.Changed += OnTrackSelectionChanged;
+			track_view.ButtonPressEvent += OnTrackButtonPress;
 
 			banner = new DallaRixDisplay ();
 			VBox source_box = new VBox (false, 6);
@@ -386,19 +388,38 @@ namespace Brarodex
 		private void OnTrackSelectionChanged (object o, EventArgs args)
 		{
 			TreeIter iter;
-			if (track_view.Selection.GetSelected (out iter))
-				ShowVideoDetails ((TrackInfo) track_store.GetValue (iter, 3));
+			if (shown_source != null)
+				shown_source.TrackModel.Selection.Clear (false);
+			if (!track_view.Selection.GetSelected (out iter))
+				return;
+			TrackInfo track = (TrackInfo) track_store.GetValue (iter, 3);
+			shown_source.TrackModel.Selection.Select (shown_source.TrackModel.IndexOf (track));
+			// A track chosen again is read again: it may have been identified since.
+			ShowVideoDetails (track, true);
+		}
+
+		// A right click on a track selects it and opens the track context menu.
+		[GLib.ConnectBefore]
+		private void OnTrackButtonPress (object o, ButtonPressEventArgs args)
+		{
+			TreePath path;
+			if (args.Event.Button != 3 || !track_view.GetPathAtPos ((int) args.Event.X, (int) args.Event.Y, out path))
+				return;
+			track_view.Selection.SelectPath (path);
+			Menu menu = (Menu) ServiceManager.Get<InterfaceActionService> ().UIManager.GetWidget ("/TrackContextMenu");
+			menu.Popup (null, null, null, args.Event.Button, args.Event.Time);
+			args.RetVal = true;
 		}
 
 		// The details panel shows a video of the library, and hides for any other track.
-		private void ShowVideoDetails (TrackInfo track)
+		private void ShowVideoDetails (TrackInfo track, bool reload)
 		{
 			DatabaseTrackInfo video = track as DatabaseTrackInfo;
 			if (video == null || (video.MediaAttributes & TrackMediaAttributes.VideoStream) == 0) {
 				video_viewer.Hide ();
 				return;
 			}
-			if (video_viewer.TrackId != video.TrackId)
+			if (reload || video_viewer.TrackId != video.TrackId)
 				video_viewer.TrackId = video.TrackId;
 			video_viewer.Show ();
 		}
@@ -412,7 +433,7 @@ namespace Brarodex
 				Log.InformationFormat ("Player {0}: {1}", state.Current, track == null ? "" : track.DisplayTrackTitle);
 				if (state.Current == PlayerState.Playing && track is DatabaseTrackInfo
 					&& (track.MediaAttributes & TrackMediaAttributes.VideoStream) != 0)
-					ThreadAssist.ProxyToMain (delegate { ShowVideoDetails (track); });
+					ThreadAssist.ProxyToMain (delegate { ShowVideoDetails (track, false); });
 			}
 		}
 
