@@ -184,8 +184,12 @@ namespace Banshee.MediaEngine
 				return;
 			service.RaiseEvent (new PlayerEventArgs (PlayerEvent.Iterate));
 			if (Length > TimeSpan.Zero && Position >= (uint) Length.TotalMilliseconds) {
+				// The handlers see the ended track; the one connected after them (the playback
+				// controller) may open the next one, which stays open.
+				TrackInfo ended = CurrentTrack;
 				service.RaiseEvent (new PlayerEventArgs (PlayerEvent.EndOfStream));
-				Close ();
+				if (CurrentTrack == ended)
+					Close ();
 			}
 		}
 
@@ -205,6 +209,7 @@ namespace Banshee.MediaEngine
 		{
 			public PlayerEventHandler Handler;
 			public PlayerEvent Mask;
+			public bool After;
 		}
 
 		private List<Subscription> subscriptions = new List<Subscription> ();
@@ -321,7 +326,9 @@ namespace Banshee.MediaEngine
 				Subscription subscription = new Subscription ();
 				subscription.Handler = handler;
 				subscription.Mask = event_mask;
-				subscriptions.Add (subscription);
+				subscription.After = connect_after;
+				// Handlers connected after run after all the others.
+				subscriptions.Insert (connect_after ? subscriptions.Count : subscriptions.FindAll (s => !s.After).Count, subscription);
 			}
 		}
 

@@ -13,7 +13,7 @@ namespace Banshee.PlaybackController
 	{
 		public PlaybackControllerService ()
 		{
-			ServiceManager.PlayerEngine.ConnectEvent (delegate { Next (); }, PlayerEvent.EndOfStream);
+			ServiceManager.PlayerEngine.ConnectEvent (delegate { Next (); }, PlayerEvent.EndOfStream, true);
 		}
 
 		public void Next ()

@@ -12,12 +12,12 @@ namespace Brarodex.Tests
 	public class JsonApiTests
 	{
 		// The program with three songs imported through StartScanningDir, and a front end synced.
-		static ProgramRun StartWithMusic (out ProgramRun front_end)
+		static ProgramRun StartWithMusic (out ProgramRun front_end, int first_seconds = 60)
 		{
 			ProgramRun run = new ProgramRun ();
 			string music = Path.Combine (run.Home, "music");
 			Directory.CreateDirectory (music);
-			Media.Wav (music, "1.wav", 60, "Song One", "Band A", "First Album", "Rock");
+			Media.Wav (music, "1.wav", first_seconds, "Song One", "Band A", "First Album", "Rock");
 			Media.Wav (music, "2.wav", 60, "Song Two", "Band A", "First Album", "Rock");
 			Media.Wav (music, "3.wav", 60, "Song Three", "Band B", "Other Album", "Jazz");
 			run.Start ();
@@ -54,6 +54,25 @@ namespace Brarodex.Tests
 				front_end.WaitFor ("\"PlayerState\".*\"player_state\":\"PLAYING\"");
 
 				Assert.DoesNotContain ("missing", run.Output);
+			}
+		}
+
+		[Fact]
+		public void APlaylistGoesOnToTheNextTrackWhenOneEnds ()
+		{
+			ProgramRun front_end;
+			using (ProgramRun run = StartWithMusic (out front_end, 2))
+			using (front_end) {
+				front_end.Send ("{\"service_name\":\"CreatePlaylist\",\"args\":{\"query_id\":1}}");
+				string id = System.Text.RegularExpressions.Regex.Match (front_end.WaitFor ("\"PlaylistCreated\""), "\"id\":(\\d+)").Groups[1].Value;
+				front_end.Send ("{\"service_name\":\"AddToPlaylist\",\"args\":{\"playlist_id\":" + id + ",\"tracks\":[1,2,3],\"position\":0}}");
+				System.Threading.Thread.Sleep (1500);
+				front_end.Send ("{\"service_name\":\"PlayPlaylistTrack\",\"args\":{\"playlist_id\":" + id + ",\"playlist_type\":\"Core\",\"playlist_track\":0}}");
+
+				front_end.WaitFor ("\"TrackTitle\":\"Song Two\".*\"player_state\":\"NEXT\"");
+				front_end.WaitFor ("\"TrackTitle\":\"Song Two\".*\"player_state\":\"PLAYING\"");
+				front_end.Send ("{\"service_name\":\"CurrentTrack\",\"args\":{}}");
+				front_end.WaitFor ("\"service_name\":\"CurrentTrack\".*\"TrackTitle\":\"Song Two\"");
 			}
 		}
 
