@@ -126,6 +126,11 @@ namespace Banshee.MediaEngine
 
 		internal void Open (TrackInfo track)
 		{
+			// A local file that isn't there fails to open, as in an engine.
+			if (track.Uri != null && track.Uri.IsLocalPath && !System.IO.File.Exists (track.Uri.LocalPath)) {
+				service.RaiseEvent (new PlayerEventErrorArgs ("No such file: " + track.Uri.LocalPath));
+				return;
+			}
 			CurrentTrack = track;
 			position_at_start = TimeSpan.Zero;
 			if (track.Duration == TimeSpan.Zero)
