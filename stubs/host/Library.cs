@@ -1,6 +1,7 @@
 // Stand-in for the host framework's library import (Banshee.Library.LibraryImportManager): a file
 // path becomes a CoreTracks row of the music or video library with the tags that taglib-sharp reads.
 using System;
+using System.Collections.Generic;
 using System.IO;
 
 using Hyena;
@@ -14,6 +15,9 @@ namespace Banshee.Library
 {
 	public class LibraryImportManager : IService
 	{
+		// The libraries that tracks were imported to since they were last notified.
+		private HashSet<PrimarySource> added = new HashSet<PrimarySource> ();
+
 		public LibraryImportManager ()
 		{
 		}
@@ -52,6 +56,8 @@ namespace Banshee.Library
 			}
 			track.FileSize = new FileInfo (full_path).Length;
 			track.Save ();
+			lock (added)
+				added.Add (track.PrimarySource);
 			return track;
 		}
 
@@ -94,10 +100,15 @@ namespace Banshee.Library
 			}
 		}
 
-		// Lets each library source reload what was imported.
+		// Lets each library source that tracks were imported to reload them.
 		public void NotifyAllSources ()
 		{
-			foreach (PrimarySource source in ServiceManager.SourceManager.FindSources<PrimarySource> ())
+			List<PrimarySource> sources;
+			lock (added) {
+				sources = new List<PrimarySource> (added);
+				added.Clear ();
+			}
+			foreach (PrimarySource source in sources)
 				source.NotifyTracksAdded ();
 		}
 

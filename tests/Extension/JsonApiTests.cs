@@ -77,6 +77,24 @@ namespace Brarodex.Tests
 		}
 
 		[Fact]
+		public void ScanningNotifiesOnlyOfAddedTracks ()
+		{
+			ProgramRun front_end;
+			using (ProgramRun run = StartWithMusic (out front_end))
+			using (front_end) {
+				string more = Path.Combine (run.Home, "more");
+				Directory.CreateDirectory (more);
+				Media.Wav (more, "4.wav", 60, "Song Four", "Band B");
+				front_end.Send ("{\"service_name\":\"StartScanningDir\",\"args\":{\"uri\":\"" + Path.Combine (run.Home, "missing") + "\"}}");
+				front_end.Send ("{\"service_name\":\"StartScanningDir\",\"args\":{\"uri\":\"" + more + "\"}}");
+				front_end.WaitFor ("\"type\":\"MusicTrackAdded\"");
+				System.Threading.Thread.Sleep (1000);
+
+				Assert.Equal (2, System.Text.RegularExpressions.Regex.Matches (front_end.Output, "MusicTrackAdded").Count);
+			}
+		}
+
+		[Fact]
 		public void AlbumsAreListedByArtistWithTheirTracks ()
 		{
 			ProgramRun front_end;
