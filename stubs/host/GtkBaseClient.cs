@@ -10,6 +10,7 @@ namespace Banshee.Gui
 	public abstract class GtkBaseClient : Client
 	{
 		private static GtkBaseClient running;
+		private static object proxy_lock = new object ();
 
 		public static void Startup<T> (string [] args) where T : GtkBaseClient
 		{
@@ -17,11 +18,17 @@ namespace Banshee.Gui
 			Gtk.Application.Init ("brarodex", ref args);
 			Gtk.IconTheme.Default.AppendSearchPath (System.IO.Path.Combine (AppDomain.CurrentDomain.BaseDirectory, "icons"));
 			ThreadAssist.InitializeMainThread ();
+			// GLib# records an idle source after adding it; the idle waits for that, lest it end
+			// before and leave a record that GLib# removes again at exit ("Source ID N was not found").
 			ThreadAssist.ProxyToMainHandler = delegate (InvokeHandler handler) {
-				GLib.Idle.Add (delegate {
-					handler ();
-					return false;
-				});
+				lock (proxy_lock) {
+					GLib.Idle.Add (delegate {
+						lock (proxy_lock) {
+						}
+						handler ();
+						return false;
+					});
+				}
 			};
 			Banshee.ServiceStack.Application.Shutdowned += delegate {
 				Gtk.Application.Quit ();
