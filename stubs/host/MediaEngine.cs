@@ -126,6 +126,11 @@ namespace Banshee.MediaEngine
 
 		internal void Open (TrackInfo track)
 		{
+			// A local file that isn't there fails to open, as in an engine.
+			if (track.Uri != null && track.Uri.IsLocalPath && !System.IO.File.Exists (track.Uri.LocalPath)) {
+				service.RaiseEvent (new PlayerEventErrorArgs ("No such file: " + track.Uri.LocalPath));
+				return;
+			}
 			CurrentTrack = track;
 			position_at_start = TimeSpan.Zero;
 			if (track.Duration == TimeSpan.Zero)
@@ -184,8 +189,12 @@ namespace Banshee.MediaEngine
 				return;
 			service.RaiseEvent (new PlayerEventArgs (PlayerEvent.Iterate));
 			if (Length > TimeSpan.Zero && Position >= (uint) Length.TotalMilliseconds) {
+				// The handlers see the ended track; the one connected after them (the playback
+				// controller) may open the next one, which stays open.
+				TrackInfo ended = CurrentTrack;
 				service.RaiseEvent (new PlayerEventArgs (PlayerEvent.EndOfStream));
-				Close ();
+				if (CurrentTrack == ended)
+					Close ();
 			}
 		}
 
@@ -205,6 +214,7 @@ namespace Banshee.MediaEngine
 		{
 			public PlayerEventHandler Handler;
 			public PlayerEvent Mask;
+			public bool After;
 		}
 
 		private List<Subscription> subscriptions = new List<Subscription> ();
@@ -321,7 +331,9 @@ namespace Banshee.MediaEngine
 				Subscription subscription = new Subscription ();
 				subscription.Handler = handler;
 				subscription.Mask = event_mask;
-				subscriptions.Add (subscription);
+				subscription.After = connect_after;
+				// Handlers connected after run after all the others.
+				subscriptions.Insert (connect_after ? subscriptions.Count : subscriptions.FindAll (s => !s.After).Count, subscription);
 			}
 		}
 
