@@ -100,10 +100,6 @@ namespace Banshee.MediaEngine
 			get { return state; }
 		}
 
-		public PlayerState LastState {
-			get { return last_state; }
-		}
-
 		public TimeSpan Length {
 			get { return CurrentTrack == null ? TimeSpan.Zero : CurrentTrack.Duration; }
 		}
@@ -246,10 +242,6 @@ namespace Banshee.MediaEngine
 			get { return engine.CurrentState; }
 		}
 
-		public PlayerState LastState {
-			get { return engine.LastState; }
-		}
-
 		public uint Position {
 			get { return engine.Position; }
 			set { engine.Position = value; }
@@ -266,11 +258,6 @@ namespace Banshee.MediaEngine
 				VolumeSchema.Set (volume);
 				RaiseEvent (new PlayerEventArgs (PlayerEvent.VolumeChanged));
 			}
-		}
-
-		public bool IsPlaying ()
-		{
-			return CurrentState == PlayerState.Playing;
 		}
 
 		public void OpenPlay (TrackInfo track)
@@ -294,7 +281,7 @@ namespace Banshee.MediaEngine
 
 		public void TogglePlaying ()
 		{
-			if (IsPlaying ())
+			if (CurrentState == PlayerState.Playing)
 				engine.Pause ();
 			else
 				engine.Play ();

@@ -426,12 +426,6 @@ namespace Banshee.Sources
 			RaiseTrackEvent (TracksChanged);
 		}
 
-		public void NotifyTracksDeleted ()
-		{
-			Reload ();
-			RaiseTrackEvent (TracksDeleted);
-		}
-
 		public void NotifyTrackUpdated (DatabaseTrackInfo track)
 		{
 			NotifyTracksChanged ();
