@@ -7,6 +7,8 @@ namespace ObvaTo
 	{
 		get,
 		post,
+		// The name the statistics calls use, for the same method.
+		POST = post,
 		put
 	}
 }

@@ -115,7 +115,7 @@ namespace Banshee.Brarodex.Stats
 													(iid, signup_version);
              JsonObject data = new JsonObject();
              data.Add ("activity", activity_data);
-             BrarodexRequest activity_request = new BrarodexRequest(RequestMethodType.post, uri, null, data);
+             BrarodexRequest activity_request = new BrarodexRequest(RequestMethodType.POST, uri, null, data);
              JsonObject activity_response = activity_request.GetResponseObject();
              
              if (activity_response != null && 
@@ -159,7 +159,7 @@ namespace Banshee.Brarodex.Stats
 							  ConstructInstanceJsonObject(iid);
             JsonObject data = new JsonObject();
             data.Add ("instance", instance_data);
-            BrarodexRequest activity_request = new BrarodexRequest(RequestMethodType.post, uri, null, data);
+            BrarodexRequest activity_request = new BrarodexRequest(RequestMethodType.POST, uri, null, data);
             JsonObject activity_response = activity_request.GetResponseObject();
              
             if (activity_response != null && 

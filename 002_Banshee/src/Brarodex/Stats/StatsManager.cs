@@ -168,7 +168,7 @@ namespace Banshee.Brarodex.Stats
                 return true;
 
             Uri stat_uri = new Uri(server.StatisticsUri);
-            BrarodexRequest request = new BrarodexRequest(RequestMethodType.post, stat_uri, null, stats);
+            BrarodexRequest request = new BrarodexRequest(RequestMethodType.POST, stat_uri, null, stats);
             JsonObject ret = request.GetResponseObject();
             if(ret == null)
                 return false;
