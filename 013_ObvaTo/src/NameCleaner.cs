@@ -159,11 +159,11 @@ namespace ObvaTo {
 			}
 		}
 		
-		public string CleanName (string file_name, VideoDetailsOptions algorithm_id, string path)
+		public string CleanName (string file_name, int algorithm_id, string path)
 		{
 			// An id outside 0 to CountAlgorithms - 1 makes ArrayList throw
 			// ArgumentOutOfRangeException.
-			ICleanNameAlgorithm algorithm = algorithms [(int) algorithm_id] as ICleanNameAlgorithm;
+			ICleanNameAlgorithm algorithm = algorithms [algorithm_id] as ICleanNameAlgorithm;
 			return algorithm.CleanName (file_name, path);
 		}
 		

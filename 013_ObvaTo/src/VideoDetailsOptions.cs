@@ -1,16 +1,10 @@
 namespace ObvaTo
 {
 	/// <summary>
-	/// Tells NameCleaner.CleanName how to clean a video's file name. A value is the number of a
-	/// cleaning strategy, in the order the NameCleaner constructor adds them, so further strategies
-	/// can be reached as (VideoDetailsOptions) n for n below NameCleaner.Instance.CountAlgorithms.
+	/// The numbers of NameCleaner.CleanName's cleaning strategies that the callers name.
 	/// </summary>
-	public enum VideoDetailsOptions
+	public static class VideoDetailsOptions
 	{
-		/// <summary>
-		/// The plain strategy: the file name's words up to the first stopper (a year, an episode
-		/// tag, a release label or a bracket), without the parent folders.
-		/// </summary>
-		None = 0
+		public const int None = 0;
 	}
 }
