@@ -476,7 +476,7 @@ namespace Banshee.Brarodex
 							
 				//Add table again
 				int i = 0;
-				foreach (int id in (List<object>)tracks) {
+				foreach (int id in (List<Object>)tracks) {
 					ServiceManager.DbConnection.Execute (
 						@"INSERT INTO CorePlaylistEntries 
                           (EntryID, PlaylistID, TrackID, ViewOrder)
