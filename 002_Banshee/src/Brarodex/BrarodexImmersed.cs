@@ -67,7 +67,10 @@ public class BrarodexImmersed
 		                                                   Pixbuf = IconTheme.Default.LoadIcon ("immersed-animation", 22, IconLookupFlags.NoSvg),
 										                   FrameHeight = 28,
 										                   FrameWidth = 181,
-										                   Active = true };
+										                   Active = true,
+										                   UpdateFrequency = 100,
+										                   Loop = true,
+										                   LoopInterval = 60000 };
 	    	animated_image.Load ();
 		Gtk.Button gtk_button = (button as Gtk.Bin).Child as Gtk.Button;
 		
