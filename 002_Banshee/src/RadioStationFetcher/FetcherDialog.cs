@@ -54,23 +54,15 @@ namespace Banshee.RadioStationFetcher
 		}
 
 		/// <summary>
-		/// A new live track of the internet radio source, not yet saved. Returns null when the
-		/// address is no http or https URL, so a broken directory entry is skipped.
+		/// A new live track of the internet radio source, not yet saved.
 		/// </summary>
 		protected DatabaseTrackInfo CreateStation (string name, string stream_uri, string genre, string mime_type, int bitrate)
 		{
-			Uri uri;
-			if (String.IsNullOrEmpty (stream_uri) ||
-			    !Uri.TryCreate (stream_uri.Trim (), UriKind.Absolute, out uri) ||
-			    (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps)) {
-				return null;
-			}
-
 			DatabaseTrackInfo station = new DatabaseTrackInfo ();
 			station.PrimarySourceId = GetInternetRadioSource ().DbId;
 			station.IsLive = true;
-			station.Uri = new SafeUri (uri.AbsoluteUri);
-			station.TrackTitle = String.IsNullOrEmpty (name) ? uri.AbsoluteUri : name.Trim ();
+			station.Uri = new SafeUri (stream_uri);
+			station.TrackTitle = String.IsNullOrEmpty (name) ? stream_uri : name.Trim ();
 			station.Genre = genre;
 			station.MimeType = String.IsNullOrEmpty (mime_type) ? null : mime_type.Trim ();
 			station.BitRate = bitrate;
@@ -88,16 +80,11 @@ namespace Banshee.RadioStationFetcher
 			request.Timeout = 60000;
 			request.ReadWriteTimeout = 60000;
 
-			XmlReaderSettings settings = new XmlReaderSettings ();
-			settings.DtdProcessing = DtdProcessing.Ignore;
-			settings.XmlResolver = null;
-
 			try {
 				using (HttpWebResponse response = (HttpWebResponse) request.GetResponse ())
-				using (Stream stream = response.GetResponseStream ())
-				using (XmlReader reader = XmlReader.Create (stream, settings)) {
+				using (Stream stream = response.GetResponseStream ()) {
 					XmlDocument document = new XmlDocument ();
-					document.Load (reader);
+					document.Load (stream);
 					return document;
 				}
 			} catch (WebException e) {

@@ -5,7 +5,6 @@ using System.Xml;
 using Mono.Unix;
 
 using Banshee.Collection.Database;
-using Banshee.Configuration;
 
 namespace Banshee.RadioStationFetcher
 {
@@ -17,12 +16,7 @@ namespace Banshee.RadioStationFetcher
 	/// </summary>
 	public class Xiph : FetcherDialog, IGenreSearchable
 	{
-		public static readonly SchemaEntry<string> DirectoryUriSchema = new SchemaEntry<string> (
-			"plugins.radio_station_fetcher", "xiph_directory_uri",
-			"http://dir.xiph.org/yp.xml",
-			"Xiph directory",
-			"Address of the Xiph.org station directory listing"
-		);
+		private const string directory_uri = "http://dir.xiph.org/yp.xml";
 
 		private static readonly char [] genre_separators = new char [] { ' ', '\t', '\r', '\n', ',', ';', '/', '|' };
 
@@ -66,17 +60,14 @@ namespace Banshee.RadioStationFetcher
 			}
 
 			foreach (XiphStation station in stations) {
-				DatabaseTrackInfo track = CreateStation (station.Name, station.ListenUrl, station.Genre, station.ServerType, station.Bitrate);
-				if (track != null) {
-					result.Add (track);
-				}
+				result.Add (CreateStation (station.Name, station.ListenUrl, station.Genre, station.ServerType, station.Bitrate));
 			}
 			return result;
 		}
 
 		private void ReadDirectory ()
 		{
-			XmlDocument document = LoadXml (DirectoryUriSchema.Get ());
+			XmlDocument document = LoadXml (directory_uri);
 			if (document.DocumentElement == null || document.DocumentElement.Name != "directory") {
 				throw new ParseException ();
 			}
