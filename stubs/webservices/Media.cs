@@ -1,6 +1,6 @@
 // Part of the web services stand-in (see Server.cs): the binary answers made in code, so the data
 // set ships no binary file. Poster, backdrop and banner images are plain PNG pictures of one
-// colour; radio streams are silent MP3 frames; a trailer stream is the head of an MP4 file.
+// colour.
 using System;
 using System.IO;
 using System.IO.Compression;
@@ -85,32 +85,6 @@ namespace WebServices
 		static void WriteUInt (Stream stream, uint value)
 		{
 			stream.Write (new byte[] { (byte) (value >> 24), (byte) (value >> 16), (byte) (value >> 8), (byte) value }, 0, 4);
-		}
-
-		// SECONDS of silence as MPEG-1 Layer III frames (128 kbit/s, 44.1 kHz, mono): a frame is
-		// its 4-byte header and 413 zero bytes, 38.28 frames a second.
-		public static byte[] SilentMp3 (int seconds)
-		{
-			int frames = seconds * 38;
-			byte[] data = new byte[frames * 417];
-			for (int i = 0; i < frames; i++) {
-				data[i * 417] = 0xff;
-				data[i * 417 + 1] = 0xfb;
-				data[i * 417 + 2] = 0x90;
-				data[i * 417 + 3] = 0xc4;
-			}
-			return data;
-		}
-
-		// The head of an MP4 file (its ftyp box): what a player probes, with no picture in it.
-		public static byte[] Mp4Head ()
-		{
-			MemoryStream box = new MemoryStream ();
-			WriteUInt (box, 24);
-			box.Write (Encoding.ASCII.GetBytes ("ftypisom"), 0, 8);
-			WriteUInt (box, 0x200);
-			box.Write (Encoding.ASCII.GetBytes ("isommp41"), 0, 8);
-			return box.ToArray ();
 		}
 	}
 }

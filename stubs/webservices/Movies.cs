@@ -257,22 +257,13 @@ namespace WebServices
 				new XAttribute ("size", size), new XAttribute ("width", width), new XAttribute ("height", height));
 		}
 
-		// The token that a trailer page hands out for its video, checked by get_video.
-		static string Token (string video)
-		{
-			uint hash = 2166136261;
-			foreach (char c in video)
-				hash = (hash ^ c) * 16777619;
-			return hash.ToString ("x8");
-		}
-
 		static XElement FindTrailer (string video)
 		{
 			return String.IsNullOrEmpty (video) ? null : films.FirstOrDefault (f => Program.Attr (f, "trailer") == video);
 		}
 
-		// GET /watch?v=VIDEO: the trailer page of a film, whose scripts hold the player arguments
-		// (SWF_ARGS with the token "t") and the fmt_url_map of its streams (format 18 and 22).
+		// GET /watch?v=VIDEO: the trailer page of a film, whose script holds the fmt_url_map of its
+		// streams (format 18 and 22).
 		public static Reply TrailerPage (Request request)
 		{
 			string video = request.Arg ("v");
@@ -284,21 +275,8 @@ namespace WebServices
 			string title = WebUtility.HtmlEncode (Title (film) + " - Trailer");
 			return Reply.Text ("text/html", String.Format (
 				"<html><head><title>{0}</title></head><body>\n<h1>{0}</h1>\n" +
-				"<script>var SWF_ARGS = {{\"video_id\": \"{1}\", \"t\": \"{2}\"}};</script>\n" +
-				"<script>var swfConfig = \"video_id={1}&fmt_url_map={3}&t={2}\";</script>\n</body></html>\n",
-				title, video, Token (video), Uri.EscapeDataString (map)));
-		}
-
-		// GET /videoplayback?v=VIDEO&itag=FORMAT and /get_video?video_id=VIDEO&t=TOKEN: the
-		// trailer's stream (the head of an MP4 file).
-		public static Reply TrailerStream (Request request)
-		{
-			string video = request.Arg ("v") ?? request.Arg ("video_id");
-			if (FindTrailer (video) == null)
-				return Reply.NotFound ("video " + video);
-			if (request.Path.StartsWith ("/get_video") && request.Arg ("t") != Token (video))
-				return Reply.Error (403, "Wrong token");
-			return Reply.Bytes ("video/mp4", Media.Mp4Head ());
+				"<script>var swfConfig = \"fmt_url_map={2}&video_id={1}\";</script>\n</body></html>\n",
+				title, video, Uri.EscapeDataString (map)));
 		}
 	}
 }

@@ -125,26 +125,21 @@ namespace WebServices
 		}
 
 		// The hosts that the program's code names, with the paths each one serves. A null host
-		// serves its paths on every host (images and streams, whose addresses come from the data).
+		// serves its paths on every host (images, whose addresses come from the data).
 		static readonly Route[] routes = {
 			new Route ("api.moviedata.example", "/3.0/movies", Movies.MovieData),
 			new Route ("api.mediadb.example", "/3.0/identification/", Movies.Identification),
 			new Route ("api.themoviedb.org", "/2.1/", Movies.TheMovieDB),
 			new Route ("www.thetvdb.com", "/api/", Series.TheTVDB),
 			new Route ("www.youtube.com", "/watch", Movies.TrailerPage),
-			new Route ("www.youtube.com", "/get_video", Movies.TrailerStream),
-			new Route ("www.youtube.com", "/videoplayback", Movies.TrailerStream),
 			new Route ("www2.accounts.example", "/account/1.0/", Account.Handle),
 			new Route ("weather.yahooapis.com", "/forecastrss", Places.ForecastRss),
 			new Route ("where.yahooapis.com", "/v1/", Places.Geography),
 			new Route ("weather-service.example", "/weather/forecast", Places.ForecastJson),
 			new Route ("dir.xiph.org", "/yp.xml", Radio.XiphDirectory),
-			new Route ("www.shoutcast.com", "/sbin/newxml.phtml", Radio.ShoutcastDirectory),
-			new Route ("yp.shoutcast.com", "/sbin/tunein-station.pls", Radio.TuneIn),
 			new Route ("downloads.example", "/media/download/versions/", Updates.Handle),
 			new Route (null, "/images/", Media.Image),
 			new Route (null, "/banners/", Media.Image),
-			new Route (null, "/stream/", Radio.Stream),
 			new Route (null, "/_stored/", Store.Read),
 		};
 
