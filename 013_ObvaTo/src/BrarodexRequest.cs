@@ -18,9 +18,6 @@ namespace ObvaTo
         private Uri uri;
         private NetworkCredential credential;
         private JsonObject data;
-        private int timeout = 30000;
-        private HttpStatusCode status_code;
-        private string response_text;
 
         public BrarodexRequest (RequestMethodType method, Uri uri, NetworkCredential credential) : this (method, uri, credential, null)
         {
@@ -31,35 +28,10 @@ namespace ObvaTo
         /// </summary>
         public BrarodexRequest (RequestMethodType method, Uri uri, NetworkCredential credential, JsonObject data)
         {
-            if (uri == null) {
-                throw new ArgumentNullException ("uri");
-            }
             this.method = method;
             this.uri = uri;
             this.credential = credential;
             this.data = data;
-        }
-
-        /// <summary>
-        /// In milliseconds, for the connection and for the answer each.
-        /// </summary>
-        public int Timeout {
-            get { return timeout; }
-            set { timeout = value; }
-        }
-
-        /// <summary>
-        /// The HTTP status of the last answer; 0 when none came.
-        /// </summary>
-        public HttpStatusCode StatusCode {
-            get { return status_code; }
-        }
-
-        /// <summary>
-        /// The text of the last answer; null when none came.
-        /// </summary>
-        public string ResponseText {
-            get { return response_text; }
         }
 
         /// <summary>
@@ -89,16 +61,11 @@ namespace ObvaTo
 
         private string GetResponseString ()
         {
-            status_code = 0;
-            response_text = null;
-
             HttpWebRequest request = (HttpWebRequest) WebRequest.Create (uri);
             // The enum's names are lowercase; HTTP methods are uppercase.
             request.Method = method.ToString ().ToUpperInvariant ();
             request.Accept = "application/json";
             request.KeepAlive = false;
-            request.Timeout = timeout;
-            request.ReadWriteTimeout = timeout;
             if (credential != null) {
                 // Sent with the first request: the account server is not expected to challenge.
                 string pair = String.Format ("{0}:{1}", credential.UserName, credential.Password);
@@ -140,22 +107,9 @@ namespace ObvaTo
 
         private string ReadResponse (HttpWebResponse response)
         {
-            status_code = response.StatusCode;
-            // JSON is UTF-8 unless the answer names another charset; CharacterSet alone may report
-            // a default that the server never sent.
-            Encoding encoding = Encoding.UTF8;
-            string content_type = response.ContentType ?? "";
-            if (content_type.IndexOf ("charset=", StringComparison.OrdinalIgnoreCase) >= 0 &&
-                !String.IsNullOrEmpty (response.CharacterSet)) {
-                try {
-                    encoding = Encoding.GetEncoding (response.CharacterSet);
-                } catch (ArgumentException) {
-                }
+            using (StreamReader reader = new StreamReader (response.GetResponseStream ())) {
+                return reader.ReadToEnd ();
             }
-            using (StreamReader reader = new StreamReader (response.GetResponseStream (), encoding)) {
-                response_text = reader.ReadToEnd ();
-            }
-            return response_text;
         }
     }
 }
