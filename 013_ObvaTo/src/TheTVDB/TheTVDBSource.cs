@@ -14,14 +14,12 @@ namespace ObvaTo.TheTVDB
 {
     /// <summary>
     /// Looks series up in TheTVDB's XML API. A name search gives the candidates; a series' full
-    /// record (a zip of en.xml and banners.xml, kept in a cache folder for a week) gives its
-    /// seasons, episodes, genres, actors and posters.
+    /// record (a zip of en.xml and banners.xml, kept in a cache folder) gives its seasons,
+    /// episodes, genres, actors and posters.
     /// </summary>
     public class TheTVDBSource : IdentifierDataSource
     {
         private static string api_key = "YOUR_THETVDB_API_KEY";
-        private const string default_mirror = "http://www.thetvdb.com";
-        private static readonly TimeSpan record_max_age = TimeSpan.FromDays (7);
 
         // Fetched once; a failed fetch is tried again on the next use.
         private static Mirrors mirrors = null;
@@ -124,70 +122,35 @@ namespace ObvaTo.TheTVDB
         }
 
         /// <summary>
-        /// Downloads and unzips the series' full record unless a copy younger than a week is in the
-        /// cache folder. Returns the folder that holds en.xml and banners.xml.
+        /// Downloads the series' full record into the cache folder unless it is there, and unzips
+        /// it. Returns the folder that holds en.xml and banners.xml.
         /// </summary>
         private string FetchSeriesRecord (int tvdb_id)
         {
             lock (record_lock) {
-                string cache = Paths.Combine (Paths.ExtensionCacheRoot, "thetvdb");
-                string zip_path = Path.Combine (cache, tvdb_id.ToString () + ".zip");
-                string folder = Path.Combine (cache, tvdb_id.ToString ());
-
-                if (File.Exists (zip_path) && DateTime.Now - File.GetLastWriteTime (zip_path) > record_max_age) {
-                    File.Delete (zip_path);
-                    if (Directory.Exists (folder))
-                        Directory.Delete (folder, true);
-                }
-
+                string zip_path = Path.Combine (Paths.Combine (Paths.ExtensionCacheRoot, "thetvdb"), tvdb_id.ToString () + ".zip");
                 if (!File.Exists (zip_path)) {
                     string uri = String.Format ("{0}/api/{1}/series/{2}/all/en.zip",
                         MirrorPath (MirrorType.ZIP), api_key, tvdb_id);
-                    // Downloaded beside the final name and moved at the end, so a broken download
-                    // never stands in the cache.
-                    string part_path = zip_path + ".part";
-                    if (File.Exists (part_path))
-                        File.Delete (part_path);
-                    NetworkUtilities.getUriToFile (uri, part_path);
-                    File.Move (part_path, zip_path);
-                    if (Directory.Exists (folder))
-                        Directory.Delete (folder, true);
+                    NetworkUtilities.getUriToFile (uri, zip_path);
                 }
-
                 return NetworkUtilities.UncompressZipFile (zip_path);
             }
         }
 
         /// <summary>
-        /// The address of a mirror of the given kind, without a trailing slash; TheTVDB's own when
-        /// the mirror list can't be had or names none of that kind.
+        /// The address of the mirror list's banner or zip mirror, without a trailing slash.
         /// </summary>
         private static string MirrorPath (MirrorType type)
         {
             lock (mirrors_lock) {
                 if (mirrors == null) {
-                    try {
-                        Mirrors fetched = new Mirrors ();
-                        fetched.Extract (fetched.Arg ("APIKEY", api_key));
-                        mirrors = fetched;
-                    } catch (Exception e) {
-                        Log.WarningFormat ("TheTVDB mirror list failed: {0}", e.Message);
-                        return default_mirror;
-                    }
+                    Mirrors fetched = new Mirrors ();
+                    fetched.Extract (fetched.Arg ("APIKEY", api_key));
+                    mirrors = fetched;
                 }
 
-                Mirror mirror = null;
-                if (mirrors.CountMirrors > 0) {
-                    if (type == MirrorType.XML)
-                        mirror = mirrors.XMLMirror;
-                    else if (type == MirrorType.BANNER)
-                        mirror = mirrors.BannerMirror;
-                    else
-                        mirror = mirrors.ZipMirror;
-                }
-
-                if (mirror == null || String.IsNullOrEmpty (mirror.Path))
-                    return default_mirror;
+                Mirror mirror = type == MirrorType.BANNER ? mirrors.BannerMirror : mirrors.ZipMirror;
                 return mirror.Path.TrimEnd ('/');
             }
         }
