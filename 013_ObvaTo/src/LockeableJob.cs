@@ -30,25 +30,14 @@ namespace ObvaTo
 		/// </summary>
 		protected int current_index = -1;
 
-		/// <summary>
-		/// Milliseconds a worker waits for a new element once the queue is empty, before it stops.
-		/// </summary>
-		protected int wait_before_exit_time = 0;
-
 		private readonly object queue_lock = new object ();
 		private Queue<object> pending = new Queue<object> ();
 		private HashSet<object> waiting = new HashSet<object> ();
-		private HashSet<object> retried = new HashSet<object> ();
 		private int total_count = 0;
 		private int done_count = 0;
 
 		public LockeableJob (string text) : base (text, PriorityHints.None)
 		{
-		}
-
-		public LockeableJob (object element, string text) : this (text)
-		{
-			AddElement (element, false);
 		}
 
 		public LockeableJob (List<object> elements, string text) : this (text)
@@ -61,8 +50,7 @@ namespace ObvaTo
 
 		/// <summary>
 		/// Queues an element, unless it is null or already waiting. With retry set, the element is
-		/// one that failed and is queued again; an element is retried only once, so one that keeps
-		/// failing is dropped instead of looping.
+		/// one that failed and is queued again, counted once in the progress.
 		/// </summary>
 		public void AddElement (object element, bool retry)
 		{
@@ -72,18 +60,10 @@ namespace ObvaTo
 			lock (queue_lock) {
 				if (waiting.Contains (element))
 					return;
-				if (retry) {
-					if (retried.Contains (element)) {
-						Log.DebugFormat ("{0}: dropping an element that failed twice", Title);
-						return;
-					}
-					retried.Add (element);
-				} else {
+				if (!retry)
 					total_count++;
-				}
 				pending.Enqueue (element);
 				waiting.Add (element);
-				Monitor.PulseAll (queue_lock);
 			}
 		}
 
@@ -171,14 +151,11 @@ namespace ObvaTo
 			}
 		}
 
-		// Waits up to wait_before_exit_time for an element when the queue is empty; false once
-		// there is none, or the job was asked to stop.
+		// False once there is no element, or the job was asked to stop.
 		private bool TakeElement (out object element)
 		{
 			element = null;
 			lock (queue_lock) {
-				if (pending.Count == 0 && wait_before_exit_time > 0 && !IsCancelRequested)
-					Monitor.Wait (queue_lock, wait_before_exit_time);
 				if (pending.Count == 0 || IsCancelRequested)
 					return false;
 				element = pending.Dequeue ();
