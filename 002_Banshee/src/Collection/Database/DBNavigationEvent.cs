@@ -95,19 +95,9 @@ namespace Banshee.Collection.Database
                                             ORDER BY NavigationEvents.ActivityID, NavigationEvents.ActivityTimestamp, NavigationEvents.Start, NavigationEvents.EventID ASC",
                                             provider.Select, provider.From, String.IsNullOrEmpty (provider.Where) ? "1=1" : provider.Where));
 
-        static HyenaSqliteCommand select_events_for_activity_command = new HyenaSqliteCommand (String.Format (@"SELECT {0} FROM {1} WHERE {2} AND NavigationEvents.ActivityID = ?
-                                            ORDER BY NavigationEvents.ActivityTimestamp, NavigationEvents.Start, NavigationEvents.EventID ASC",
-                                            provider.Select, provider.From, String.IsNullOrEmpty (provider.Where) ? "1=1" : provider.Where));
-
         static HyenaSqliteCommand select_events_for_activity_and_timestamp_command = new HyenaSqliteCommand (String.Format (@"SELECT {0} FROM {1} WHERE {2} AND NavigationEvents.ActivityID = ? AND NavigationEvents.ActivityTimestamp = ?
                                             ORDER BY NavigationEvents.Start, NavigationEvents.EventID ASC",
                                             provider.Select, provider.From, String.IsNullOrEmpty (provider.Where) ? "1=1" : provider.Where));
-
-        public static ArrayList getEvents (int activity_id)
-        {
-            // A default DateTime has zero ticks, which means any timestamp.
-            return DBNavigationEvent.getEvents (activity_id, new DateTime ());
-        }
 
         public static ArrayList getEvents (int activity_id, DateTime timestamp)
         {
@@ -122,7 +112,7 @@ namespace Banshee.Collection.Database
         }
 
         /// <summary>
-        /// A negative id returns every event; zero ticks means no timestamp filter.
+        /// A negative id (events saved while no activity was registered) returns every event.
         /// </summary>
         static IDataReader findEvents(int activity_id, DateTime activity_timestamp)
         {
@@ -131,23 +121,8 @@ namespace Banshee.Collection.Database
                 return connection.Query (default_select_command);
             }
 
-            if (activity_timestamp.Ticks == 0)
-            {
-                return connection.Query (select_events_for_activity_command, activity_id);
-            } else {
-                long _epoch_time = DBTimeConverter.ToEpochTime (activity_timestamp);
-                return connection.Query (select_events_for_activity_and_timestamp_command, activity_id, _epoch_time);
-            }
-        }
-
-        /// <summary>
-        /// Deletes every event of the activity across all timestamps.
-        /// </summary>
-        public static void deleteEvents(int activity_id)
-        {
-            string _command = string.Format(@"DELETE FROM {0} WHERE {1} AND NavigationEvents.ActivityID = ?",
-                                            provider.From, String.IsNullOrEmpty (provider.Where) ? "1=1" : provider.Where);
-            ServiceManager.DbConnection.Execute(_command, activity_id);
+            long _epoch_time = DBTimeConverter.ToEpochTime (activity_timestamp);
+            return connection.Query (select_events_for_activity_and_timestamp_command, activity_id, _epoch_time);
         }
 
         public static void deleteEvents(int activity_id, DateTime activity_timestamp)
