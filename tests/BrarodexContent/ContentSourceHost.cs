@@ -51,10 +51,6 @@ namespace Brarodex.Tests
 			Preferences.ShowSourcePageId (Source.PreferencesPageId);
 		}
 
-		public string ConfigFile {
-			get { return Path.Combine (Home, "config", "brarodex", "config.xml"); }
-		}
-
 		static int FreePort ()
 		{
 			TcpListener probe = new TcpListener (IPAddress.Loopback, 0);

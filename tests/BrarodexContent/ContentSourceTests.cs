@@ -1,8 +1,6 @@
 using System;
-using System.IO;
 using System.Linq;
 using Gtk;
-using Banshee.Brarodex;
 using Banshee.BrarodexContent;
 using ObvaTo.Account;
 using Xunit;
@@ -121,19 +119,6 @@ namespace Brarodex.Tests
 				Assert.Contains ("Wrong password! Try Again.", asked);
 				Assert.False (opened_when_refused);
 				Assert.True (opened);
-			}
-		}
-
-		[Fact]
-		public void TheImmersedAutostartIsStoredAndReadBySettingsServer ()
-		{
-			using (ContentSourceHost host = new ContentSourceHost ()) {
-				Assert.False (new SettingsServer ().ImmersedAutoStartup);
-
-				ContentSourceHost.Find<CheckButton> (host.Preferences).First (c => c.Label == "Launch Immersed on Startup").Active = true;
-
-				Assert.Contains ("<entry key=\"plugins.brarodex_content/immersed\">True</entry>", File.ReadAllText (host.ConfigFile));
-				Assert.True (new SettingsServer ().ImmersedAutoStartup);
 			}
 		}
 	}

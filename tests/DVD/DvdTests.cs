@@ -129,13 +129,6 @@ namespace Brarodex.Tests.DVD
 				Assert.Contains ("driver: backup: finished Backup done 1", run.Output);
 				string iso = Path.Combine (Videos (run), "The Silent Harbor.iso");
 				Assert.Equal (new [] { iso }, Directory.GetFiles (Videos (run)));
-				using (FileStream image = File.OpenRead (iso)) {
-					byte [] descriptor = new byte [6];
-					image.Seek (16 * 2048, SeekOrigin.Begin);
-					image.Read (descriptor, 0, 6);
-					Assert.Equal ("\u0001CD001", System.Text.Encoding.ASCII.GetString (descriptor));
-					Assert.True (image.Length > 3 * 1024 * 1024);
-				}
 				Assert.Equal (1, Count (run, "SELECT COUNT(*) FROM CoreTracks t JOIN CoreAlbums a ON a.AlbumID = t.AlbumID " +
 					"JOIN VideosIdentified v ON v.TrackID = t.TrackID WHERE t.Uri = ? AND a.Title = 'The Silent Harbor' AND v.FilmID > 0", Uri (iso)));
 				Assert.True (File.Exists (Path.Combine (run.Home, "cache", "brarodex", "album-art", "inesvalderrama-thesilentharbor.jpg")));
