@@ -100,25 +100,19 @@ typedef struct {
 	void *lpData;
 } COPYDATASTRUCT;
 
-#define WM_DESTROY     0x0002
 #define WM_ACTIVATE    0x0006
 #define WM_SHOWWINDOW  0x0018
 #define WM_COPYDATA    0x004A
 #define GWL_WNDPROC    (-4)
 #define GWL_HINSTANCE  (-6)
-#define GWL_HWNDPARENT (-8)
-#define GWL_STYLE      (-16)
-#define GWL_USERDATA   (-21)
-#define WS_VISIBLE     0x10000000
 #define HINSTANCE_LIVE 0x00400000
 
-LRESULT DefWindowProcA (HWND hwnd, unsigned int msg, WPARAM wparam, LPARAM lparam);
+static LRESULT DefWindowProcA (HWND hwnd, unsigned int msg, WPARAM wparam, LPARAM lparam);
 
 /* A window of this process. */
 struct window {
 	HWND hwnd;
 	WNDPROC proc;
-	intptr_t user_data;
 	struct window *next;
 };
 
@@ -540,28 +534,6 @@ HWND CreateWindowExA (unsigned int ex_style, const char *class_name, const char 
 	return w->hwnd;
 }
 
-int DestroyWindow (HWND hwnd)
-{
-	char path[PATH_MAX];
-	struct window **p, *gone = NULL;
-	WNDPROC proc = local_proc (hwnd);
-	if (!proc)
-		return 0;
-	proc (hwnd, WM_DESTROY, 0, 0);
-	pthread_mutex_lock (&lock);
-	for (p = &windows; *p; p = &(*p)->next)
-		if ((*p)->hwnd == hwnd) {
-			gone = *p;
-			*p = gone->next;
-			break;
-		}
-	pthread_mutex_unlock (&lock);
-	free (gone);
-	window_path (path, sizeof (path), hwnd);
-	unlink (path);
-	return 1;
-}
-
 int IsWindow (HWND hwnd)
 {
 	struct record r;
@@ -638,42 +610,16 @@ HWND FindWindowExA (HWND parent, HWND child_after, const char *class_name, const
 	return found;
 }
 
-HWND FindWindowA (const char *class_name, const char *window_name)
-{
-	return FindWindowExA (NULL, NULL, class_name, window_name);
-}
-
-intptr_t GetWindowLongPtrA (HWND hwnd, int index)
-{
-	struct record r;
-	intptr_t value = 0;
-	if (!read_record (hwnd, &r))
-		return 0;
-	switch (index) {
-	case GWL_HINSTANCE:
-		return HINSTANCE_LIVE;
-	case GWL_HWNDPARENT:
-		return (intptr_t) r.parent;
-	case GWL_STYLE:
-		return WS_VISIBLE;
-	case GWL_WNDPROC:
-	case GWL_USERDATA:
-		pthread_mutex_lock (&lock);
-		struct window *w = local_window (hwnd);
-		if (w)
-			value = index == GWL_WNDPROC ? (intptr_t) w->proc : w->user_data;
-		pthread_mutex_unlock (&lock);
-		return value;
-	}
-	return 0;
-}
-
+/* The live instance of a window's process (GWL_HINSTANCE), 0 for a window that is gone. */
 int GetWindowLongA (HWND hwnd, int index)
 {
-	return (int) GetWindowLongPtrA (hwnd, index);
+	struct record r;
+	if (index != GWL_HINSTANCE || !read_record (hwnd, &r))
+		return 0;
+	return HINSTANCE_LIVE;
 }
 
-/* Sets a window procedure or user data of a window of this process; answers the old value. */
+/* Sets the window procedure of a window of this process (GWL_WNDPROC); answers the old one. */
 intptr_t SetWindowLongPtrA (HWND hwnd, int index, intptr_t value)
 {
 	intptr_t old = 0;
@@ -682,17 +628,9 @@ intptr_t SetWindowLongPtrA (HWND hwnd, int index, intptr_t value)
 	if (w && index == GWL_WNDPROC && value) {
 		old = (intptr_t) w->proc;
 		w->proc = (WNDPROC) value;
-	} else if (w && index == GWL_USERDATA) {
-		old = w->user_data;
-		w->user_data = value;
 	}
 	pthread_mutex_unlock (&lock);
 	return old;
-}
-
-intptr_t SetWindowLongA (HWND hwnd, int index, intptr_t value)
-{
-	return SetWindowLongPtrA (hwnd, index, value);
 }
 
 LRESULT CallWindowProcA (WNDPROC proc, HWND hwnd, unsigned int msg, WPARAM wparam, LPARAM lparam)
@@ -700,7 +638,7 @@ LRESULT CallWindowProcA (WNDPROC proc, HWND hwnd, unsigned int msg, WPARAM wpara
 	return proc ? proc (hwnd, msg, wparam, lparam) : 0;
 }
 
-LRESULT DefWindowProcA (HWND hwnd, unsigned int msg, WPARAM wparam, LPARAM lparam)
+static LRESULT DefWindowProcA (HWND hwnd, unsigned int msg, WPARAM wparam, LPARAM lparam)
 {
 	return 0;
 }
