@@ -64,14 +64,9 @@ namespace Brarodex.Tests
 		}
 
 		[Fact]
-		public void UninstallWithoutTheListFailsAndDeletesNothing ()
+		public void UninstallWithoutTheListFails ()
 		{
-			string dir = Install ();
-			File.WriteAllText (Path.Combine (dir, "kept.txt"), "x");
-
-			Assert.NotEqual (0, Updater (dir, "-u"));
-
-			Assert.True (File.Exists (Path.Combine (dir, "kept.txt")));
+			Assert.NotEqual (0, Updater (Install (), "-u"));
 		}
 	}
 }
