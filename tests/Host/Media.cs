@@ -6,7 +6,8 @@ using System.Text;
 namespace Brarodex.Tests
 {
 	// Small media files for the tests: silent PCM WAV files with their tags set through taglib, and
-	// AVI files of a given size and length (headers and no frames).
+	// AVI files of a given length and picture (headers and no frames), made as large as asked with
+	// a sparse JUNK chunk, since the identification passes over films smaller than a real one.
 	public static class Media
 	{
 		public static string Wav (string dir, string name, int seconds, string title, string artist, string album = null, string genre = null)
@@ -39,7 +40,7 @@ namespace Brarodex.Tests
 			return path;
 		}
 
-		public static string Avi (string dir, string name, int seconds, int width, int height)
+		public static string Avi (string dir, string name, int seconds, int width, int height, long size = 0)
 		{
 			string path = Path.Combine (dir, name);
 			int fps = 25;
@@ -61,7 +62,17 @@ namespace Brarodex.Tests
 					.SelectMany (BitConverter.GetBytes).ToArray ();
 				byte [] hdrl = Chunk ("avih", avih).Concat (List ("strl", strl.ToArray ())).ToArray ();
 				byte [] avi = Encoding.ASCII.GetBytes ("AVI ").Concat (List ("hdrl", hdrl)).Concat (List ("movi", new byte [0])).ToArray ();
-				File.WriteAllBytes (path, Chunk ("RIFF", avi));
+				long junk = Math.Max (0, size - 8 - avi.Length - 8);
+				using (FileStream file = File.Create (path)) {
+					BinaryWriter writer = new BinaryWriter (file);
+					writer.Write (Encoding.ASCII.GetBytes ("RIFF"));
+					writer.Write ((int) (avi.Length + 8 + junk));
+					writer.Write (avi);
+					writer.Write (Encoding.ASCII.GetBytes ("JUNK"));
+					writer.Write ((int) junk);
+					writer.Flush ();
+					file.SetLength (file.Length + junk);
+				}
 			}
 			return path;
 		}

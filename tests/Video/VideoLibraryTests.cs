@@ -25,9 +25,9 @@ namespace Brarodex.Tests
 			// too (a "cd2" in the home's random name would make the film its second part).
 			string videos = Path.Combine (Program.Home, "library", "videos");
 			Directory.CreateDirectory (videos);
-			Videos.Avi (videos, "The.Silent.Harbor.2004.DVDRip.XviD.avi", 700000000);
-			Videos.Avi (videos, "Copper.Street.S02E02.HDTV.XviD.avi", 350000000);
-			Videos.Avi (videos, "Quiet.Glacier.Tales.2001.DVDRip.avi", 700000000);
+			Media.Avi (videos, "The.Silent.Harbor.2004.DVDRip.XviD.avi", 1, 32, 24, 700000000);
+			Media.Avi (videos, "Copper.Street.S02E02.HDTV.XviD.avi", 1, 32, 24, 350000000);
+			Media.Avi (videos, "Quiet.Glacier.Tales.2001.DVDRip.avi", 1, 32, 24, 700000000);
 
 			try {
 				Program.Start ("--debug");
