@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using Gtk;
 using Banshee.BrarodexContent;
 using Banshee.Configuration;
@@ -23,22 +22,18 @@ namespace Brarodex.Tests
 		static bool gtk_ready;
 
 		public readonly string Home = Run.TempDir ();
-		public readonly int Port = FreePort ();
-		public readonly ProgramRun WebServices;
+		public readonly WebServicesRun WebServices = new WebServicesRun ().Start ();
 		public readonly BrarodexContentSource Source;
 		public readonly PreferenceDialog Preferences;
 		readonly IWebProxy old_proxy = WebRequest.DefaultWebProxy;
 
 		public ContentSourceHost ()
 		{
-			WebServices = new ProgramRun (Home).StartProgram (Path.Combine (Run.Bin, "webservices", "WebServices.exe"), Port.ToString ());
-			WebServices.WaitFor ("Listening on");
-
 			Environment.SetEnvironmentVariable ("XDG_CONFIG_HOME", Path.Combine (Home, "config"));
 			Environment.SetEnvironmentVariable ("XDG_CACHE_HOME", Path.Combine (Home, "cache"));
 			Hyena.Paths.ApplicationName = "brarodex";
-			ConfigurationClient.Set ("libraries.brarodex_account", "user", "http://127.0.0.1:" + Port + "/account/1.0/user");
-			WebRequest.DefaultWebProxy = new WebProxy ("http://127.0.0.1:" + Port, true);
+			ConfigurationClient.Set ("libraries.brarodex_account", "user", WebServices.Url + "account/1.0/user");
+			WebRequest.DefaultWebProxy = new WebProxy (WebServices.Url, true);
 
 			if (!gtk_ready) {
 				Gtk.Application.Init ();
@@ -49,15 +44,6 @@ namespace Brarodex.Tests
 			Source = new BrarodexContentSource ();
 			Preferences = new PreferenceDialog ();
 			Preferences.ShowSourcePageId (Source.PreferencesPageId);
-		}
-
-		static int FreePort ()
-		{
-			TcpListener probe = new TcpListener (IPAddress.Loopback, 0);
-			probe.Start ();
-			int port = ((IPEndPoint) probe.LocalEndpoint).Port;
-			probe.Stop ();
-			return port;
 		}
 
 		public static IEnumerable<T> Find<T> (Widget root) where T : Widget

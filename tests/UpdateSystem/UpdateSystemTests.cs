@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -55,7 +54,7 @@ namespace Brarodex.Tests
 		[Fact]
 		public void UpdateCheckExtractsTheNewerPatchOverTheInstall ()
 		{
-			using (UpdateServer server = new UpdateServer ())
+			using (WebServicesRun server = new WebServicesRun ().Start ())
 			using (ProgramRun run = new ProgramRun ()) {
 				string install = Install (run.Home, "2.1.0.0", "2.1.0.0");
 				StartUpdating (run, install, server);
@@ -72,7 +71,7 @@ namespace Brarodex.Tests
 		[Fact]
 		public void NewerInstallerRunsOnAcceptOrAtExitAndNotOnCancel ()
 		{
-			using (UpdateServer server = new UpdateServer ()) {
+			using (WebServicesRun server = new WebServicesRun ().Start ()) {
 				string home = Run.TempDir ();
 				string install = Install (home, null, null);
 				string setup_log = Path.Combine (home, "tmp", "brarodex_setup.log");
@@ -212,15 +211,14 @@ namespace Brarodex.Tests
 
 		// Starts the installed program against the update server, the import prompt turned off,
 		// with a temporary folder of its own (where the downloads go).
-		static void StartUpdating (ProgramRun run, string install, UpdateServer server)
+		static void StartUpdating (ProgramRun run, string install, WebServicesRun server)
 		{
 			string config = Path.Combine (run.Home, "config", "brarodex", "config.xml");
 			if (!File.Exists (config)) {
 				Directory.CreateDirectory (Path.GetDirectoryName (config));
 				File.WriteAllText (config, "<configuration>" + NeverShowImport + "</configuration>");
 			}
-			run.Environment["http_proxy"] = "http://127.0.0.1:" + server.Port;
-			run.Environment["no_proxy"] = "127.0.0.1,localhost";
+			server.ProxyFor (run);
 			run.Environment["TMPDIR"] = Directory.CreateDirectory (Path.Combine (run.Home, "tmp")).FullName;
 			run.StartProgram (Path.Combine (install, "Brarodex.exe"), "--debug");
 		}
@@ -232,33 +230,6 @@ namespace Brarodex.Tests
 			for (DateTime until = DateTime.Now.AddSeconds (10); runs < expected && DateTime.Now < until; Thread.Sleep (200))
 				runs = File.Exists (log) ? File.ReadAllLines (log).Length : 0;
 			return runs;
-		}
-
-		// The web services stand-in on a free port.
-		class UpdateServer : IDisposable
-		{
-			Process process;
-			public readonly int Port;
-
-			public UpdateServer ()
-			{
-				TcpListener probe = new TcpListener (IPAddress.Loopback, 0);
-				probe.Start ();
-				Port = ((IPEndPoint) probe.LocalEndpoint).Port;
-				probe.Stop ();
-				ProcessStartInfo start = new ProcessStartInfo ("mono", "\"" + Path.Combine (Run.Bin, "webservices", "WebServices.exe") + "\" " + Port);
-				start.UseShellExecute = false;
-				start.RedirectStandardOutput = true;
-				process = Process.Start (start);
-				while (!process.StandardOutput.ReadLine ().StartsWith ("Listening")) {
-				}
-			}
-
-			public void Dispose ()
-			{
-				process.Kill ();
-				process.WaitForExit (10000);
-			}
 		}
 	}
 }
