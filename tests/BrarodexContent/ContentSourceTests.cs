@@ -77,7 +77,7 @@ namespace Brarodex.Tests
 				Assert.Contains (london + "\nand 1 other location", ContentSourceHost.Texts (host.Preferences));
 
 				using (ProgramRun run = new ProgramRun (host.Home).Start ()) {
-					run.WaitFor ("Main window shown");
+					run.FindWindow ("gdkWindowToplevel", "Brarodex");
 					using (ProgramRun front_end = new ProgramRun (host.Home).StartFrontEnd ()) {
 						front_end.Send ("{\"service_name\":\"GetHomeLocationCode\",\"args\":{}}");
 						front_end.WaitFor ("\"HomeLocationCode\".*\"code\":44418");

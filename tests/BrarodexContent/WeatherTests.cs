@@ -17,7 +17,7 @@ namespace Brarodex.Tests
 				// Celsius, as in a metric region.
 				run.Environment["LC_ALL"] = "C";
 				run.Start ();
-				run.WaitFor ("Main window shown");
+				run.FindWindow ("gdkWindowToplevel", "Brarodex");
 				using (ProgramRun front_end = new ProgramRun (run.Home).StartFrontEnd ()) {
 					front_end.Send ("{\"service_name\":\"WeatherInformation\",\"args\":{}}");
 					// The days run from today.

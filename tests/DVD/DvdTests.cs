@@ -12,7 +12,7 @@ namespace Brarodex.Tests.DVD
 	// clicked, its dialogs answered, with the web services stand-in.
 	public class DvdTests
 	{
-		static readonly string Driver = Path.Combine (Run.Bin, "Brarodex", "DriveMainWindow.exe");
+		static readonly string Driver = ProgramRun.Driver;
 
 		// A disc in FOLDER/LABEL: its VIDEO_TS with a menu, one title set of 3 MB and their backups;
 		// SEED makes a disc of other contents (so of another disc id). It is made aside and then

@@ -28,6 +28,8 @@ namespace Brarodex.Tests
 	//   next-cover              the details panel's next cover button clicked
 	//   trailer                 the details panel's "Watch Trailer" button clicked
 	//   mini                    the compact-mode button clicked ("mini: True|False")
+	//   window                  the sources listed, the compact mode and the active source
+	//                           ("window: sources=A, B|mini=False|active=NAME (N items)")
 	//   watch-status            from now on, the database status label each time it changes
 	//                           ("status: TEXT")
 	//   banner                  the ad banner's offer and form, and where the form's window is
@@ -113,7 +115,14 @@ namespace Brarodex.Tests
 				case "mini":
 					((Button) Field (Window, "mini_button")).Click ();
 					Widget browser = (Widget) Field (Window, "browser");
-					Print ("mini", Window.MiniMode + " browser visible " + browser.Visible);
+					Print ("mini", Field (Window, "mini_mode") + " browser visible " + browser.Visible);
+					break;
+				case "window":
+					ListStore sources = (ListStore) Field (Window, "source_store");
+					Source active = ServiceManager.SourceManager.ActiveSource;
+					Print ("window", String.Format ("sources={0}|mini={1}|active={2} ({3} items)",
+						String.Join (", ", sources.Cast<object []> ().Select (row => (string) row[0])),
+						Field (Window, "mini_mode"), active.Name, active.TrackModel.Count));
 					break;
 				case "watch-status":
 					Label label = (Label) Field (Field (Window, "database_status"), "label");

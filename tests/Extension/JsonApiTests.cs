@@ -205,7 +205,7 @@ namespace Brarodex.Tests
 			using (ProgramRun run = StartWithMusic (out front_end))
 			using (front_end) {
 				Assert.Contains ("<i4>0</i4>", XmlRpcCall ("brarodex", "PlayFile", "file_uri", Uri (run, "1.wav")));
-				run.WaitFor ("Player Playing: Song One");
+				front_end.WaitFor ("\"TrackTitle\":\"Song One\".*\"player_state\":\"PLAYING\"");
 
 				Assert.Contains ("<name>faultCode</name>", XmlRpcCall ("nosuchmethod", "PlayFile", "file_uri", Uri (run, "1.wav")));
 			}

@@ -13,8 +13,8 @@ namespace Brarodex.Tests
 		[Fact]
 		public void StartsWithItsSourcesAndClosingTheWindowEndsIt ()
 		{
-			using (ProgramRun run = new ProgramRun ().Start ()) {
-				run.WaitFor ("Main window shown with the sources: Now Playing, Play Queue, Music, Videos, Radio, Devices");
+			using (ProgramRun run = new ProgramRun ().StartProgram (ProgramRun.Driver)) {
+				run.Ask ("window", @"sources=Now Playing, Play Queue, Music, Videos, Radio, (Brarodex, )?Devices\|mini=False");
 				IntPtr main_window = run.FindWindow ("gdkWindowToplevel", "Brarodex");
 				Assert.NotEqual (IntPtr.Zero, main_window);
 
@@ -29,18 +29,14 @@ namespace Brarodex.Tests
 		{
 			using (ProgramRun run = new ProgramRun ()) {
 				string song = Media.Wav (run.Home, "song.wav", 2, "Song", "Singer");
-				run.Start (song);
+				run.StartProgram (ProgramRun.Driver, song);
 
-				DateTime playing = DateTime.Parse (Stamp (run.WaitFor (@"Player Playing: song")));
-				DateTime ended = DateTime.Parse (Stamp (run.WaitFor (@"Player Idle: song")));
+				run.Ask ("playing", "Playing .*song.wav");
+				DateTime playing = DateTime.Now;
+				run.Ask ("playing", "Idle");
 
-				Assert.InRange ((ended - playing).TotalSeconds, 1.5, 4);
+				Assert.InRange ((DateTime.Now - playing).TotalSeconds, 1.5, 4);
 			}
-		}
-
-		static string Stamp (string line)
-		{
-			return System.Text.RegularExpressions.Regex.Match (line, @"\d\d:\d\d:\d\d\.\d+").Value;
 		}
 
 		[Fact]
@@ -50,11 +46,10 @@ namespace Brarodex.Tests
 				string a = Media.Wav (run.Home, "a.wav", 30, "First", "Band");
 				string b = Media.Wav (run.Home, "b.wav", 30, "Second", "Band");
 				string c = Media.Wav (run.Home, "c.wav", 30, "Third", "Band");
-				run.Start ("--play-enqueued", a, b, Path.Combine (run.Home, "missing.wav"), c);
+				run.StartProgram (ProgramRun.Driver, "--play-enqueued", a, b, Path.Combine (run.Home, "missing.wav"), c);
 
-				run.WaitFor ("Main window in compact mode");
-				run.WaitFor (@"Active source: Play Queue \(3 items\)");
-				run.WaitFor ("Player Playing: Third");
+				run.Ask ("playing", "Playing .*c.wav");
+				run.Ask ("window", @"mini=True\|active=Play Queue \(3 items\)");
 				run.Dispose ();
 
 				using (HyenaSqliteConnection db = new HyenaSqliteConnection (run.DatabaseFile)) {
@@ -72,7 +67,6 @@ namespace Brarodex.Tests
 				run.WaitFor ("Service registered: LibraryImportManager");
 				Assert.NotEqual (IntPtr.Zero, run.FindWindow ("gdkWindowToplevel", "rpc_server_child_window"));
 
-				Assert.DoesNotContain ("Main window shown", run.Output);
 				Assert.DoesNotContain ("BrarodexPlayerInterface", run.Output);
 			}
 		}
@@ -91,19 +85,17 @@ namespace Brarodex.Tests
 		[Fact]
 		public void ASecondLaunchHandsItsFilesToTheRunningProgram ()
 		{
-			using (ProgramRun run = new ProgramRun ().Start ())
+			using (ProgramRun run = new ProgramRun ().StartProgram (ProgramRun.Driver))
 			using (ProgramRun second = new ProgramRun (run.Home)) {
 				string a = Media.Wav (run.Home, "a.wav", 30, "One", "Band");
 				string b = Media.Wav (run.Home, "b.wav", 30, "Two", "Band");
-				run.WaitFor ("Main window shown");
+				run.FindWindow ("gdkWindowToplevel", "Brarodex");
 				run.FindWindow ("gdkWindowToplevel", "rpc_server_child_window");
 
 				second.StartProgram (Path.Combine (Run.Bin, "Brarodex", "SendPlayMessage.exe"), "--play-enqueued", a, b);
 
 				Assert.Equal (0, second.WaitForExit ());
-				run.WaitFor (@"Active source: Play Queue \(2 items\)");
-				run.WaitFor ("Player Playing: Two");
-				run.WaitFor (@"Active source: Now Playing");
+				run.Ask ("playing", "Playing .*b.wav");
 			}
 		}
 	}

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Xml.Linq;
 
@@ -15,6 +16,7 @@ namespace Brarodex.Tests
 	{
 		public static readonly string Exe = Path.Combine (Run.Bin, "Brarodex", "Brarodex.exe");
 		// The copy of Mono's launcher beside the program, as the README starts it.
+		public static readonly string Driver = Path.Combine (Run.Bin, "Brarodex", "DriveMainWindow.exe");
 		public static readonly string Launcher = Path.Combine (Run.Bin, "Brarodex", "mono");
 
 		[DllImport ("user32.dll", CharSet = CharSet.Ansi)]
@@ -116,6 +118,19 @@ namespace Brarodex.Tests
 			string line = FindLine (pattern, cursor, seconds, false, out found);
 			cursor = found + 1;
 			return line;
+		}
+
+		// The test driver's answer to COMMAND once it matches, asking again while it doesn't.
+		public string Ask (string command, string pattern)
+		{
+			string answer = null;
+			for (DateTime until = DateTime.Now.AddSeconds (30); DateTime.Now < until; Thread.Sleep (200)) {
+				Send (command);
+				answer = WaitFor ("driver: " + command + ": ");
+				if (Regex.IsMatch (answer, pattern))
+					return answer;
+			}
+			throw new TimeoutException (command + " never matched " + pattern + ":\n" + Output);
 		}
 
 		// Runs a native window call in this program's window folder.

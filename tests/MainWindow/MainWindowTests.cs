@@ -11,29 +11,20 @@ namespace Brarodex.Tests
 	// and the ad banner.
 	public class MainWindowTests
 	{
-		static readonly string Driver = Path.Combine (Run.Bin, "Brarodex", "DriveMainWindow.exe");
+		static readonly string Driver = ProgramRun.Driver;
 
 		// The program reaching the web services stand-in through http_proxy.
 		static ProgramRun StartWithWebServices (WebServicesRun web, params string [] args)
 		{
 			ProgramRun run = new ProgramRun ();
 			web.ProxyFor (run);
-			run.StartProgram (Driver, args);
-			run.WaitFor ("Main window shown");
-			return run;
+			return run.StartProgram (Driver, args);
 		}
 
 		// The details panel once it matches, asking again while it fills in.
 		static string DetailsMatching (ProgramRun run, string pattern)
 		{
-			string details = null;
-			for (DateTime until = DateTime.Now.AddSeconds (30); DateTime.Now < until; System.Threading.Thread.Sleep (200)) {
-				run.Send ("details");
-				details = run.WaitFor ("driver: details: ");
-				if (Regex.IsMatch (details, pattern))
-					return details;
-			}
-			throw new TimeoutException ("The details never matched " + pattern + ":\n" + run.Output);
+			return run.Ask ("details", pattern);
 		}
 
 		[Fact]
@@ -134,14 +125,13 @@ namespace Brarodex.Tests
 		public void PlayingAVideoShowsItsDetailsAndSelectingMusicHidesThem ()
 		{
 			using (ProgramRun run = new ProgramRun ().StartProgram (Driver)) {
-				run.WaitFor ("Main window shown");
 				run.Send ("import " + Media.Avi (run.Home, "holidays.avi", 60, 320, 240));
 				run.Send ("import " + Media.Wav (run.Home, "song.wav", 60, "Song", "Band"));
 				run.WaitFor ("driver: imported:");
 				run.WaitFor ("driver: imported:");
 
 				run.Send ("play holidays");
-				run.WaitFor ("Player Playing: holidays");
+				run.Ask ("playing", "Playing .*holidays.avi");
 				DetailsMatching (run, @"shown=True\|title=holidays\|.*definition=320x240");
 				run.Send ("select Song");
 				DetailsMatching (run, @"shown=False");
@@ -152,12 +142,9 @@ namespace Brarodex.Tests
 		public void TheCompactModeButtonSwitchesToTheCompactPlayerAndBack ()
 		{
 			using (ProgramRun run = new ProgramRun ().StartProgram (Driver)) {
-				run.WaitFor ("Main window shown");
 				run.Send ("mini");
-				run.WaitFor ("Main window in compact mode");
 				Assert.Contains ("True browser visible False", run.WaitFor ("driver: mini: "));
 				run.Send ("mini");
-				run.WaitFor ("Main window in full mode");
 				Assert.Contains ("False browser visible True", run.WaitFor ("driver: mini: "));
 			}
 		}
@@ -186,7 +173,6 @@ namespace Brarodex.Tests
 		public void TheBannerShowsTheAdServiceOfferAndAClickIsRecorded ()
 		{
 			using (ProgramRun run = new ProgramRun ().StartProgram (Driver)) {
-				run.WaitFor ("Main window shown");
 				run.Send ("banner");
 				// The form's window sits in the banner's place, not over the sources and the menu.
 				Assert.Matches ("ready=True offer=1 form=[0-9a-f]+ mapped=True at=0,0$", run.WaitFor ("driver: banner: "));
@@ -209,7 +195,6 @@ namespace Brarodex.Tests
 				File.WriteAllText (Path.Combine (run.Home, "config", "dallarix"), "");
 				run.StartProgram (Driver);
 				run.WaitFor ("DALLARIX ERROR");
-				run.WaitFor ("Main window shown");
 				run.Send ("banner");
 				Assert.Contains ("ready=False offer=0", run.WaitFor ("driver: banner: "));
 			}

@@ -75,7 +75,8 @@ namespace Brarodex.Tests
 					front_end.Send ("{\"service_name\":\"StartScanningDir\",\"args\":{\"uri\":\"" + music + "\"}}");
 					front_end.WaitFor ("\"type\":\"MusicTrackAdded\"");
 					front_end.Send ("{\"service_name\":\"PlayFile\",\"args\":{\"file_uri\":\"" + new Uri (song).AbsoluteUri + "\"}}");
-					run.WaitFor ("Player Idle: Song");
+					front_end.WaitFor ("\"TrackTitle\":\"Song\".*\"player_state\":\"PLAYING\"");
+					System.Threading.Thread.Sleep (4000);
 					front_end.Send ("{\"service_name\":\"MediaStats\",\"args\":{\"media_type\":\"video\",\"duration\":42,\"info\":{\"artist\":\"Cast\",\"collection\":\"Films\",\"entry\":\"Clip\",\"year\":1999,\"language\":\"en\",\"source\":\"Local\",\"tags\":[\"Drama\",\"Comedy\"]}}}");
 					front_end.Send ("{\"service_name\":\"NavigationStats\",\"args\":{\"path\":\"Music/Albums/\",\"event\":\"ENTER\",\"date\":\"2026-01-02 10:00:00\"}}");
 					run.WaitFor ("Recording NavigationEvent: Immersed/Music/Albums, start, 2026-01-02 10:00:00");

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 
 using Gtk;
 using Mono.Unix;
@@ -127,7 +126,6 @@ namespace Brarodex
 			window.ShowAll ();
 			window.Present ();
 			video_viewer.Hide ();
-			Log.InformationFormat ("Main window shown with the sources: {0}", SourceNames ());
 		}
 
 		// The Brarodex extension's scanner monitor exists once the services have started.
@@ -155,14 +153,6 @@ namespace Brarodex
 			return scrolled;
 		}
 
-		public Window Window {
-			get { return window; }
-		}
-
-		public bool MiniMode {
-			get { return mini_mode; }
-		}
-
 		// The compact mode when the command line named files.
 		public void SetMiniModeIfCommandline ()
 		{
@@ -182,7 +172,6 @@ namespace Brarodex
 				browser.Show ();
 				window.Resize (1200, 780);
 			}
-			Log.InformationFormat ("Main window in {0} mode", mini ? "compact" : "full");
 		}
 
 		private void OnWindowDeleteEvent (object o, DeleteEventArgs args)
@@ -191,14 +180,6 @@ namespace Brarodex
 			CloseHandler close = Banshee.ServiceStack.Application.CloseHandler;
 			if (close == null || close ())
 				Banshee.ServiceStack.Application.Shutdown ();
-		}
-
-		private string SourceNames ()
-		{
-			List<string> names = new List<string> ();
-			foreach (Source source in ServiceManager.SourceManager.Sources)
-				names.Add (source.Name);
-			return String.Join (", ", names.ToArray ());
 		}
 
 		private void RefreshSources ()
@@ -255,8 +236,6 @@ namespace Brarodex
 				SelectActiveSource ();
 			}
 			RefreshTracks ();
-			if (source != null)
-				Log.InformationFormat ("Active source: {0} ({1} items)", source.Name, source.TrackModel.Count);
 		}
 
 		// The source's own view ("Nereid.SourceContents") in place of the track list, when it
@@ -327,7 +306,6 @@ namespace Brarodex
 			}
 			message_label.Show ();
 			message_bar.Show ();
-			Log.InformationFormat ("{0} says: {1}", shown_source.Name, message_label.Text);
 		}
 
 		// A source's name as it is now: a source may rename itself (a disc once identified).
@@ -430,7 +408,6 @@ namespace Brarodex
 			PlayerEventStateChangeArgs state = args as PlayerEventStateChangeArgs;
 			if (state != null) {
 				TrackInfo track = ServiceManager.PlayerEngine.CurrentTrack;
-				Log.InformationFormat ("Player {0}: {1}", state.Current, track == null ? "" : track.DisplayTrackTitle);
 				if (state.Current == PlayerState.Playing && track is DatabaseTrackInfo
 					&& (track.MediaAttributes & TrackMediaAttributes.VideoStream) != 0)
 					ThreadAssist.ProxyToMain (delegate { ShowVideoDetails (track, false); });
