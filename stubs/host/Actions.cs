@@ -29,13 +29,6 @@ namespace Banshee.Gui
 			foreach (ActionEntry entry in entries)
 				this[entry.name].IsImportant = true;
 		}
-
-		public void AddImportant (params ToggleActionEntry [] entries)
-		{
-			Add (entries);
-			foreach (ToggleActionEntry entry in entries)
-				this[entry.name].IsImportant = true;
-		}
 	}
 
 	public class GlobalActions : BansheeActionGroup
@@ -217,15 +210,6 @@ namespace Banshee.Gui
 			ui_manager.InsertActionGroup (group, 0);
 		}
 
-		public void RemoveActionGroup (string name)
-		{
-			ActionGroup group;
-			if (groups.TryGetValue (name, out group)) {
-				ui_manager.RemoveActionGroup (group);
-				groups.Remove (name);
-			}
-		}
-
 		public ActionGroup FindActionGroup (string name)
 		{
 			ActionGroup group;
@@ -238,10 +222,6 @@ namespace Banshee.Gui
 			int dot = path.IndexOf ('.');
 			ActionGroup group = dot < 0 ? null : FindActionGroup (path.Substring (0, dot));
 			return group == null ? null : group.GetAction (path.Substring (dot + 1));
-		}
-
-		public Gtk.Action this[string path] {
-			get { return FindAction (path); }
 		}
 
 		string IService.ServiceName {
