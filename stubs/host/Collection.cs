@@ -14,13 +14,7 @@ namespace Banshee.Collection
 		None = 0,
 		AudioStream = 1 << 0,
 		VideoStream = 1 << 1,
-		ImageStream = 1 << 2,
 		Music = 1 << 3,
-		TvShow = 1 << 4,
-		Movie = 1 << 5,
-		Podcast = 1 << 6,
-		AudioBook = 1 << 7,
-		VideoPodcast = 1 << 8,
 		ExternalResource = 1 << 9,
 		CanSaveToDatabase = 1 << 10,
 		Default = AudioStream | Music
@@ -55,15 +49,10 @@ namespace Banshee.Collection
 		public virtual int TrackCount { get; set; }
 		public virtual int DiscNumber { get; set; }
 		public virtual int DiscCount { get; set; }
-		public virtual string MimeType { get; set; }
-		public virtual long FileSize { get; set; }
-		public virtual int BitRate { get; set; }
 		public virtual int Rating { get; set; }
-		public virtual int PlayCount { get; set; }
 		public virtual string Comment { get; set; }
 		public virtual string Composer { get; set; }
 		public virtual string Conductor { get; set; }
-		public virtual string MusicBrainzId { get; set; }
 		public virtual DateTime ReleaseDate { get; set; }
 		public virtual TrackMediaAttributes MediaAttributes { get; set; }
 		public virtual bool IsLive { get; set; }
@@ -141,27 +130,14 @@ namespace Banshee.Collection
 	{
 		public virtual string Title { get; set; }
 		public virtual string ArtistName { get; set; }
-		public virtual string MusicBrainzId { get; set; }
 
 		public virtual string ArtworkId {
 			get { return Banshee.Base.CoverArtSpec.CreateArtistAlbumId (ArtistName, Title); }
 		}
 	}
 
-	public class ArtistInfo : CacheableItem
-	{
-		public virtual string Name { get; set; }
-		public virtual string MusicBrainzId { get; set; }
-	}
-
 	public class TrackEventArgs : EventArgs
 	{
-		public TrackEventArgs ()
-		{
-			When = DateTime.Now;
-		}
-
-		public DateTime When { get; private set; }
 	}
 
 	// The tracks a source shows: a list, filled by a loader when the model reloads.

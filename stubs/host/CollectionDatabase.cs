@@ -1,8 +1,6 @@
 // Stand-in for the host framework's database-backed model (Banshee.Collection.Database): the
 // CoreTracks, CoreAlbums and CoreArtists rows behind tracks, albums and artists.
 using System;
-using System.Collections.Generic;
-using System.Data;
 
 using Hyena;
 using Hyena.Data.Sqlite;
@@ -16,7 +14,7 @@ namespace Banshee.Collection.Database
 	{
 	}
 
-	public class DatabaseArtistInfo : ArtistInfo
+	public class DatabaseArtistInfo : Banshee.Collection.CacheableItem
 	{
 		private static BansheeModelProvider<DatabaseArtistInfo> provider;
 
@@ -32,7 +30,7 @@ namespace Banshee.Collection.Database
 		public int DbId { get; set; }
 
 		[DatabaseColumn ("Name")]
-		public override string Name { get; set; }
+		public string Name { get; set; }
 
 		[DatabaseColumn ("NameLowered")]
 		private string NameLowered {
@@ -44,7 +42,7 @@ namespace Banshee.Collection.Database
 		public string NameSort { get; set; }
 
 		[DatabaseColumn ("MusicBrainzID")]
-		public override string MusicBrainzId { get; set; }
+		public string MusicBrainzId { get; set; }
 
 		public static DatabaseArtistInfo FindOrCreate (string name, string name_sort)
 		{
@@ -100,7 +98,7 @@ namespace Banshee.Collection.Database
 		public bool IsCompilation { get; set; }
 
 		[DatabaseColumn ("MusicBrainzID")]
-		public override string MusicBrainzId { get; set; }
+		public string MusicBrainzId { get; set; }
 
 		public static DatabaseAlbumInfo FindOrCreate (DatabaseArtistInfo artist, string title, string title_sort, bool is_compilation)
 		{
@@ -131,29 +129,6 @@ namespace Banshee.Collection.Database
 					provider = new BansheeModelProvider<DatabaseTrackInfo> (ServiceManager.DbConnection, "CoreTracks", true);
 				return provider;
 			}
-		}
-
-		public DatabaseTrackInfo ()
-		{
-		}
-
-		// A copy of another track's values, to be saved as a new row.
-		public DatabaseTrackInfo (TrackInfo original)
-		{
-			Uri = original.Uri;
-			TrackTitle = original.TrackTitle;
-			ArtistName = original.ArtistName;
-			AlbumTitle = original.AlbumTitle;
-			AlbumArtist = original.AlbumArtist;
-			Genre = original.Genre;
-			Year = original.Year;
-			Duration = original.Duration;
-			TrackNumber = original.TrackNumber;
-			TrackCount = original.TrackCount;
-			MediaAttributes = original.MediaAttributes;
-			MimeType = original.MimeType;
-			FileSize = original.FileSize;
-			Comment = original.Comment;
 		}
 
 		[DatabaseColumn ("TrackID", Constraints = DatabaseColumnConstraints.PrimaryKey)]
@@ -193,13 +168,13 @@ namespace Banshee.Collection.Database
 		}
 
 		[DatabaseColumn ("MimeType")]
-		public override string MimeType { get; set; }
+		public string MimeType { get; set; }
 
 		[DatabaseColumn ("FileSize")]
-		public override long FileSize { get; set; }
+		public long FileSize { get; set; }
 
 		[DatabaseColumn ("BitRate")]
-		public override int BitRate { get; set; }
+		public int BitRate { get; set; }
 
 		[DatabaseColumn ("Attributes")]
 		private int Attributes {
@@ -247,10 +222,10 @@ namespace Banshee.Collection.Database
 		public override int Rating { get; set; }
 
 		[DatabaseColumn ("PlayCount")]
-		public override int PlayCount { get; set; }
+		public int PlayCount { get; set; }
 
 		[DatabaseColumn ("MusicBrainzID")]
-		public override string MusicBrainzId { get; set; }
+		public string MusicBrainzId { get; set; }
 
 		[DatabaseColumn ("DateAddedStamp")]
 		private long DateAddedStamp { get; set; }
@@ -301,11 +276,6 @@ namespace Banshee.Collection.Database
 				return 0;
 			SafeUri safe_uri = uri.Contains ("://") ? new SafeUri (uri) : new SafeUri (System.IO.Path.GetFullPath (uri));
 			return ServiceManager.DbConnection.Query<int> ("SELECT TrackID FROM CoreTracks WHERE Uri = ? LIMIT 1", safe_uri.AbsoluteUri);
-		}
-
-		public static int GetTrackIdForUri (SafeUri uri)
-		{
-			return GetTrackIdForUri (uri.AbsoluteUri);
 		}
 
 		// Whether one of the primary sources holds a track of that URI.
