@@ -83,11 +83,6 @@ namespace Banshee.Configuration
 			return TryGet<T> (@namespace, key, out result) ? result : fallback;
 		}
 
-		public static T Get<T> (string key, T fallback)
-		{
-			return Get<T> (null, key, fallback);
-		}
-
 		public static T Get<T> (SchemaEntry<T> entry)
 		{
 			return Get<T> (entry.Namespace, entry.Key, entry.DefaultValue);
@@ -100,11 +95,6 @@ namespace Banshee.Configuration
 				values[FullKey (@namespace, key)] = ToString (value);
 				Store ();
 			}
-		}
-
-		public static void Set<T> (string key, T value)
-		{
-			Set<T> (null, key, value);
 		}
 
 		public static void Set<T> (SchemaEntry<T> entry, T value)
@@ -155,24 +145,15 @@ namespace Banshee.Configuration
 			Namespace = @namespace;
 			Key = key;
 			DefaultValue = defaultValue;
-			MinValue = minValue;
-			MaxValue = maxValue;
 		}
 
 		public readonly string Namespace;
 		public readonly string Key;
 		public readonly T DefaultValue;
-		public readonly T MinValue;
-		public readonly T MaxValue;
 
 		public T Get ()
 		{
 			return ConfigurationClient.Get<T> (this);
-		}
-
-		public T Get (T fallback)
-		{
-			return ConfigurationClient.Get<T> (Namespace, Key, fallback);
 		}
 
 		public void Set (T value)
