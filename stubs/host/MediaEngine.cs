@@ -14,10 +14,7 @@ namespace Banshee.MediaEngine
 {
 	public enum PlayerState
 	{
-		NotReady,
-		Ready,
 		Idle,
-		Contacting,
 		Loading,
 		Loaded,
 		Playing,
@@ -27,19 +24,14 @@ namespace Banshee.MediaEngine
 	[Flags]
 	public enum PlayerEvent
 	{
-		None = 0,
 		Iterate = 1,
 		StateChange = 2,
 		StartOfStream = 4,
 		EndOfStream = 8,
-		Buffering = 16,
 		Seek = 32,
 		Error = 64,
 		VolumeChanged = 128,
-		Metadata = 256,
-		TrackInfoUpdated = 512,
-		RequestNextTrack = 1024,
-		PrepareVideoWindow = 2048
+		TrackInfoUpdated = 512
 	}
 
 	public class PlayerEventArgs : EventArgs
@@ -54,13 +46,11 @@ namespace Banshee.MediaEngine
 
 	public class PlayerEventStateChangeArgs : PlayerEventArgs
 	{
-		public PlayerEventStateChangeArgs (PlayerState previous, PlayerState current) : base (PlayerEvent.StateChange)
+		public PlayerEventStateChangeArgs (PlayerState current) : base (PlayerEvent.StateChange)
 		{
-			Previous = previous;
 			Current = current;
 		}
 
-		public PlayerState Previous { get; private set; }
 		public PlayerState Current { get; private set; }
 	}
 
@@ -81,7 +71,6 @@ namespace Banshee.MediaEngine
 	{
 		private PlayerEngineService service;
 		private PlayerState state = PlayerState.Idle;
-		private PlayerState last_state = PlayerState.Idle;
 		private DateTime started_at;
 		private TimeSpan position_at_start;
 
@@ -198,9 +187,8 @@ namespace Banshee.MediaEngine
 		{
 			if (state == new_state)
 				return;
-			last_state = state;
 			state = new_state;
-			service.RaiseEvent (new PlayerEventStateChangeArgs (last_state, state));
+			service.RaiseEvent (new PlayerEventStateChangeArgs (state));
 		}
 	}
 
@@ -247,10 +235,6 @@ namespace Banshee.MediaEngine
 			set { engine.Position = value; }
 		}
 
-		public uint Length {
-			get { return (uint) engine.Length.TotalMilliseconds; }
-		}
-
 		public ushort Volume {
 			get { return volume; }
 			set {
@@ -266,11 +250,6 @@ namespace Banshee.MediaEngine
 				return;
 			engine.Close ();
 			engine.Open (track);
-			engine.Play ();
-		}
-
-		public void Play ()
-		{
 			engine.Play ();
 		}
 
@@ -300,11 +279,6 @@ namespace Banshee.MediaEngine
 		public void TrackInfoUpdated ()
 		{
 			RaiseEvent (new PlayerEventArgs (PlayerEvent.TrackInfoUpdated));
-		}
-
-		public void ConnectEvent (PlayerEventHandler handler)
-		{
-			ConnectEvent (handler, (PlayerEvent) ~0);
 		}
 
 		public void ConnectEvent (PlayerEventHandler handler, PlayerEvent event_mask)
