@@ -60,13 +60,11 @@ namespace Banshee.Preferences
 
 	public abstract class PreferenceBase : Root
 	{
-		protected PreferenceBase (string id, string name, string description) : base (id, name, 0)
+		protected PreferenceBase (string id, string name) : base (id, name, 0)
 		{
-			Description = description;
 			ShowLabel = true;
 		}
 
-		public string Description { get; set; }
 		public bool ShowLabel { get; set; }
 		public object DisplayWidget { get; set; }
 		public abstract object BoxedValue { get; set; }
@@ -80,7 +78,7 @@ namespace Banshee.Preferences
 
 		public event Action<Root> ValueChanged;
 
-		public Preference (string id, string name, string description) : base (id, name, description)
+		public Preference (string id, string name) : base (id, name)
 		{
 		}
 
@@ -120,7 +118,7 @@ namespace Banshee.Preferences
 		}
 
 		public SchemaPreference (SchemaEntry<T> schema, string name, string description, SchemaPreferenceUpdatedHandler on_changed)
-			: base (schema.Key, name, description)
+			: base (schema.Key, name)
 		{
 			this.schema = schema;
 			this.on_changed = on_changed;
@@ -154,7 +152,7 @@ namespace Banshee.Preferences
 	// A preference with no value of its own: a place for a widget.
 	public class VoidPreference : PreferenceBase
 	{
-		public VoidPreference (string id) : base (id, null, null)
+		public VoidPreference (string id) : base (id, null)
 		{
 			ShowLabel = false;
 		}
