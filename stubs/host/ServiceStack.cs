@@ -2,10 +2,8 @@
 // the application's events and the client base, written from the project's callers.
 using System;
 using System.Collections.Generic;
-using System.Reflection;
 
 using Hyena;
-using Hyena.Data.Sqlite;
 
 using Banshee.Database;
 using Banshee.Library;
@@ -280,21 +278,6 @@ namespace Banshee.ServiceStack
 			if (done != null)
 				done ();
 			return true;
-		}
-
-		public static void Invoke (InvokeHandler handler)
-		{
-			Invoke (handler, false);
-		}
-
-		public static void Invoke (InvokeHandler handler, bool synchronous)
-		{
-			if (ThreadAssist.InMainThread)
-				handler ();
-			else if (synchronous)
-				ThreadAssist.BlockingProxyToMain (handler);
-			else
-				ThreadAssist.ProxyToMain (handler);
 		}
 
 		public static uint RunIdle (IdleHandler handler)
