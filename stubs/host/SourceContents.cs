@@ -1,14 +1,9 @@
 // Stand-in for the host framework's source views (Banshee.Sources.Gui): a source may name a view
 // of its own ("Nereid.SourceContents"), which the main window shows in place of its track list.
-using System;
-
-using Banshee.Sources;
-
 namespace Banshee.Sources
 {
 	public interface ISource
 	{
-		string Name { get; }
 	}
 
 	public partial class Source : ISource

@@ -94,15 +94,12 @@ namespace Banshee.Sources
 
 		public SourceMessage (Source source)
 		{
-			Source = source;
 		}
 
-		public Source Source { get; private set; }
 		public string Text { get; set; }
 		public bool IsSpinning { get; set; }
 		public bool CanClose { get; set; }
 		public bool IsHidden { get; set; }
-		public string IconName { get; private set; }
 
 		public IList<MessageAction> Actions {
 			get { return actions.AsReadOnly (); }
@@ -110,7 +107,6 @@ namespace Banshee.Sources
 
 		public void SetIconName (string name)
 		{
-			IconName = name;
 			Notify ();
 		}
 
@@ -180,13 +176,11 @@ namespace Banshee.Sources
 
 		public Source (string generic_name, string name, int order, string type_unique_id)
 		{
-			GenericName = generic_name;
 			Name = name;
 			Order = order;
 			this.type_unique_id = type_unique_id ?? name;
 		}
 
-		public string GenericName { get; private set; }
 		public string Name { get; set; }
 		public int Order { get; set; }
 		public Source Parent { get; private set; }
@@ -244,11 +238,6 @@ namespace Banshee.Sources
 
 		public IList<SourceMessage> Messages {
 			get { lock (messages) { return new List<SourceMessage> (messages).AsReadOnly (); } }
-		}
-
-		public virtual string GetStatusString ()
-		{
-			return String.Format ("{0} items", Count);
 		}
 
 		public virtual void AddChildSource (Source child)
