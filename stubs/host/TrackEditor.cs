@@ -19,7 +19,6 @@ namespace Banshee.Gui.TrackEditor
 
 	public enum EditorMode
 	{
-		View,
 		Edit
 	}
 
@@ -103,7 +102,6 @@ namespace Banshee.Gui.TrackEditor
 		{
 			public Widget Widget;
 			public FieldValueClosure Read;
-			public FieldValueClosure Write;
 		}
 
 		private List<Field> fields = new List<Field> ();
@@ -138,7 +136,7 @@ namespace Banshee.Gui.TrackEditor
 		{
 			if (field.Parent == null)
 				parent.PackStart (field, false, false, 0);
-			Field f = new Field { Widget = field, Read = read, Write = write };
+			Field f = new Field { Widget = field, Read = read };
 			fields.Add (f);
 			Entry entry = field as Entry;
 			if (entry != null && write != null) {
