@@ -41,9 +41,6 @@ namespace Banshee.Collection.Database
 		[DatabaseColumn ("NameSort")]
 		public string NameSort { get; set; }
 
-		[DatabaseColumn ("MusicBrainzID")]
-		public string MusicBrainzId { get; set; }
-
 		public static DatabaseArtistInfo FindOrCreate (string name, string name_sort)
 		{
 			name = name ?? "";
@@ -182,9 +179,6 @@ namespace Banshee.Collection.Database
 			set { MediaAttributes = (TrackMediaAttributes) value; }
 		}
 
-		[DatabaseColumn ("LastStreamError")]
-		public int LastStreamError { get; set; }
-
 		[DatabaseColumn ("TrackNumber")]
 		public override int TrackNumber { get; set; }
 
@@ -220,9 +214,6 @@ namespace Banshee.Collection.Database
 
 		[DatabaseColumn ("Rating")]
 		public override int Rating { get; set; }
-
-		[DatabaseColumn ("PlayCount")]
-		public int PlayCount { get; set; }
 
 		[DatabaseColumn ("MusicBrainzID")]
 		public string MusicBrainzId { get; set; }
