@@ -9,7 +9,6 @@ using Gtk;
 using Hyena;
 
 using Banshee.Base;
-using Banshee.Collection;
 using Banshee.ServiceStack;
 
 namespace Banshee.Collection.Gui

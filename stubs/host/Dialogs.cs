@@ -1,7 +1,5 @@
 // Stand-in for the host framework's dialog base (Banshee.Gui.Dialogs.BansheeDialog): a plain GTK#
 // dialog over the primary window.
-using System;
-
 using Gtk;
 
 using Banshee.ServiceStack;

@@ -1,7 +1,5 @@
 // Stand-in for the host framework's playback controller (Banshee.PlaybackController): steps
 // through the active source's tracks and goes on to the next one when a track ends.
-using System;
-
 using Banshee.Collection;
 using Banshee.MediaEngine;
 using Banshee.ServiceStack;
