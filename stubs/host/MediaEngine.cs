@@ -26,12 +26,9 @@ namespace Banshee.MediaEngine
 	{
 		Iterate = 1,
 		StateChange = 2,
-		StartOfStream = 4,
 		EndOfStream = 8,
-		Seek = 32,
 		Error = 64,
-		VolumeChanged = 128,
-		TrackInfoUpdated = 512
+		VolumeChanged = 128
 	}
 
 	public class PlayerEventArgs : EventArgs
@@ -105,7 +102,6 @@ namespace Banshee.MediaEngine
 			set {
 				position_at_start = TimeSpan.FromMilliseconds (value);
 				started_at = DateTime.Now;
-				service.RaiseEvent (new PlayerEventArgs (PlayerEvent.Seek));
 			}
 		}
 
@@ -122,7 +118,6 @@ namespace Banshee.MediaEngine
 				track.Duration = ReadDuration (track.Uri);
 			SetState (PlayerState.Loading);
 			SetState (PlayerState.Loaded);
-			service.RaiseEvent (new PlayerEventArgs (PlayerEvent.StartOfStream));
 		}
 
 		// What the stream itself says of its length, for a local file that taglib reads.
@@ -278,7 +273,6 @@ namespace Banshee.MediaEngine
 
 		public void TrackInfoUpdated ()
 		{
-			RaiseEvent (new PlayerEventArgs (PlayerEvent.TrackInfoUpdated));
 		}
 
 		public void ConnectEvent (PlayerEventHandler handler, PlayerEvent event_mask)
