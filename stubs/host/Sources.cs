@@ -360,7 +360,6 @@ namespace Banshee.Sources
 		private TrackListModel track_model;
 
 		public event TrackEventHandler TracksAdded;
-		public event TrackEventHandler TracksChanged;
 		public event TrackEventHandler TracksDeleted;
 
 		public PrimarySource (string generic_name, string name, string string_id, int order) : base (generic_name, name, order, string_id)
@@ -412,7 +411,6 @@ namespace Banshee.Sources
 		public void NotifyTracksChanged ()
 		{
 			Reload ();
-			RaiseTrackEvent (TracksChanged);
 		}
 
 		public void NotifyTrackUpdated (DatabaseTrackInfo track)
