@@ -136,15 +136,15 @@ namespace Banshee.Configuration
 	public struct SchemaEntry<T>
 	{
 		public SchemaEntry (string @namespace, string key, T defaultValue, string shortDescription, string longDescription)
-			: this (@namespace, key, defaultValue, default (T), default (T), shortDescription, longDescription)
-		{
-		}
-
-		public SchemaEntry (string @namespace, string key, T defaultValue, T minValue, T maxValue, string shortDescription, string longDescription)
 		{
 			Namespace = @namespace;
 			Key = key;
 			DefaultValue = defaultValue;
+		}
+
+		public SchemaEntry (string @namespace, string key, T defaultValue, T minValue, T maxValue, string shortDescription, string longDescription)
+			: this (@namespace, key, defaultValue, shortDescription, longDescription)
+		{
 		}
 
 		public readonly string Namespace;
