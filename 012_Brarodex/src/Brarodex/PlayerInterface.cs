@@ -44,6 +44,7 @@ namespace Brarodex
 		private DallaRixDisplay banner;
 		private Source shown_source;
 		private bool mini_mode;
+		private bool details_shown;
 
 		public PlayerInterface ()
 		{
@@ -171,6 +172,7 @@ namespace Brarodex
 			} else {
 				browser.Show ();
 				window.Resize (1200, 780);
+				GLib.Idle.Add (delegate { video_viewer.Visible = details_shown; return false; });
 			}
 		}
 
@@ -394,12 +396,17 @@ namespace Brarodex
 		{
 			DatabaseTrackInfo video = track as DatabaseTrackInfo;
 			if (video == null || (video.MediaAttributes & TrackMediaAttributes.VideoStream) == 0) {
+				details_shown = false;
 				video_viewer.Hide ();
 				return;
 			}
 			if (reload || video_viewer.TrackId != video.TrackId)
 				video_viewer.TrackId = video.TrackId;
-			video_viewer.Show ();
+			// In the compact mode the panel shows once the browser is back: shown while hidden
+			// with the browser, it kept the window from repainting after the compact mode.
+			details_shown = true;
+			if (!mini_mode)
+				video_viewer.Show ();
 		}
 
 		private void OnPlayerEvent (PlayerEventArgs args)
