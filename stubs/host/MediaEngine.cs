@@ -51,16 +51,6 @@ namespace Banshee.MediaEngine
 		public PlayerState Current { get; private set; }
 	}
 
-	public class PlayerEventErrorArgs : PlayerEventArgs
-	{
-		public PlayerEventErrorArgs (string message) : base (PlayerEvent.Error)
-		{
-			Message = message;
-		}
-
-		public string Message { get; private set; }
-	}
-
 	public delegate void PlayerEventHandler (PlayerEventArgs args);
 
 	// The engine: one open track, its state and a position that runs with the clock.
@@ -109,7 +99,7 @@ namespace Banshee.MediaEngine
 		{
 			// A local file that isn't there fails to open, as in an engine.
 			if (track.Uri != null && track.Uri.IsLocalPath && !System.IO.File.Exists (track.Uri.LocalPath)) {
-				service.RaiseEvent (new PlayerEventErrorArgs ("No such file: " + track.Uri.LocalPath));
+				service.RaiseEvent (new PlayerEventArgs (PlayerEvent.Error));
 				return;
 			}
 			CurrentTrack = track;

@@ -12,7 +12,6 @@ namespace Brarodex.Tests.DVD
 	// clicked, its dialogs answered, with the web services stand-in.
 	public class DvdTests
 	{
-		static readonly string Driver = ProgramRun.Driver;
 
 		// A disc in FOLDER/LABEL: its VIDEO_TS with a menu, one title set of 3 MB and their backups;
 		// SEED makes a disc of other contents (so of another disc id). It is made aside and then
@@ -46,7 +45,7 @@ namespace Brarodex.Tests.DVD
 			run.SetConfig ("hardware/disc_folder", MakeDisc (run.Home, label, seed));
 			run.SetConfig ("library/VideoLibrarySource-VideoLibrary_folder", Videos (run));
 			try {
-				run.StartProgram (Driver, "--debug");
+				run.StartProgram (ProgramRun.Driver, "--debug");
 				run.WaitFor (" New status = Idle");
 				run.Send ("select-dvd");
 				run.WaitFor ("driver: dvd: ");
@@ -60,19 +59,6 @@ namespace Brarodex.Tests.DVD
 		static string Videos (ProgramRun run)
 		{
 			return Path.Combine (run.Home, "videos");
-		}
-
-		// The driver's answer to COMMAND once it matches, asking again while the program works.
-		static string Until (ProgramRun run, string command, string pattern)
-		{
-			string line = null;
-			for (DateTime until = DateTime.Now.AddSeconds (30); DateTime.Now < until; System.Threading.Thread.Sleep (200)) {
-				run.Send (command);
-				line = run.WaitFor ("driver: " + command + ": ");
-				if (Regex.IsMatch (line, pattern))
-					return line;
-			}
-			throw new TimeoutException ("No " + pattern + " in the answers to " + command + ":\n" + run.Output);
 		}
 
 		// Clicks Backup, answers what it asks (unless ANSWER is null), waits for the backup's end;
@@ -108,8 +94,8 @@ namespace Brarodex.Tests.DVD
 			using (ProgramRun run = StartWithDisc (web, "PLAYED", seed: 2)) {
 				run.Send ("click DVDSourceActions.PlayAction");
 				run.WaitFor ("driver: clicked: DVDSourceActions.PlayAction$");
-				Until (run, "playing", "Playing " + Regex.Escape ("dvd://" + Path.Combine (run.Home, "PLAYED")) + "$");
-				Until (run, "dvd", "active=NowPlayingSource ");
+				run.Ask ("playing", "Playing " + Regex.Escape ("dvd://" + Path.Combine (run.Home, "PLAYED")) + "$");
+				run.Ask ("dvd", "active=NowPlayingSource ");
 			}
 		}
 
@@ -119,7 +105,7 @@ namespace Brarodex.Tests.DVD
 			using (WebServicesRun web = new WebServicesRun ().Start ())
 			using (ProgramRun run = StartWithDisc (web, "SILENT_HARBOR")) {
 				// The backup takes the cover that the view shows.
-				Until (run, "dvd", "The Silent Harbor status=idle covers=[1-9]");
+				run.Ask ("dvd", "The Silent Harbor status=idle covers=[1-9]");
 				run.Send ("watch-backup");
 				Backup (run);
 				run.Dispose ();
@@ -204,7 +190,7 @@ namespace Brarodex.Tests.DVD
 		{
 			using (WebServicesRun web = new WebServicesRun ().Start ())
 			using (ProgramRun run = StartWithDisc (web, "MYSTERY", seed: 4)) {
-				Until (run, "dvd", "MYSTERY status=idle .*play=True backup=False");
+				run.Ask ("dvd", "MYSTERY status=idle .*play=True backup=False");
 
 				run.Send ("search el");
 				Match first = Regex.Match (run.WaitFor ("driver: film: "), "film: 1 / [2-9] (.+)$");
@@ -216,7 +202,7 @@ namespace Brarodex.Tests.DVD
 				run.Send ("save");
 				Assert.EndsWith ("saved: " + second.Groups[1].Value, run.WaitFor ("driver: saved: "));
 
-				Assert.Contains (second.Groups[1].Value + " status=idle covers=", Until (run, "dvd", "backup=True"));
+				Assert.Contains (second.Groups[1].Value + " status=idle covers=", run.Ask ("dvd", "backup=True"));
 				web.WaitForStored ("identifications", "\"filename\":\"MYSTERY\"");
 			}
 		}
@@ -229,7 +215,7 @@ namespace Brarodex.Tests.DVD
 				// Taken out and put in again while the program runs.
 				Directory.Delete (Path.Combine (run.Home, "EJECTED"), true);
 				run.WaitFor ("Disc EJECTED removed");
-				Until (run, "dvd", "^driver: dvd: none ");
+				run.Ask ("dvd", "^driver: dvd: none ");
 				MakeDisc (run.Home, "EJECTED", seed: 5);
 				run.WaitFor ("Disc EJECTED inserted");
 				run.WaitFor (" New status = Idle");
@@ -239,7 +225,7 @@ namespace Brarodex.Tests.DVD
 				run.Send ("click Source.UnmapSourceAction");
 				run.WaitFor ("driver: clicked: Source.UnmapSourceAction$");
 				run.WaitFor ("Disc EJECTED ejected");
-				Until (run, "dvd", "^driver: dvd: none .*active=MusicLibrarySource drive=empty$");
+				run.Ask ("dvd", "^driver: dvd: none .*active=MusicLibrarySource drive=empty$");
 			}
 		}
 	}

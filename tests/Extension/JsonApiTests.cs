@@ -28,6 +28,16 @@ namespace Brarodex.Tests
 			return run;
 		}
 
+		// A playlist made by the front end and filled with TRACKS; its id.
+		static string NewPlaylist (ProgramRun front_end, string tracks)
+		{
+			front_end.Send ("{\"service_name\":\"CreatePlaylist\",\"args\":{\"query_id\":1}}");
+			string id = System.Text.RegularExpressions.Regex.Match (front_end.WaitFor ("\"PlaylistCreated\""), "\"id\":(\\d+)").Groups[1].Value;
+			front_end.Send ("{\"service_name\":\"AddToPlaylist\",\"args\":{\"playlist_id\":" + id + ",\"tracks\":[" + tracks + "],\"position\":0}}");
+			System.Threading.Thread.Sleep (1500);
+			return id;
+		}
+
 		static string Uri (ProgramRun run, string name)
 		{
 			return new Uri (Path.Combine (run.Home, "music", name)).AbsoluteUri;
@@ -63,10 +73,7 @@ namespace Brarodex.Tests
 			ProgramRun front_end;
 			using (ProgramRun run = StartWithMusic (out front_end, 2))
 			using (front_end) {
-				front_end.Send ("{\"service_name\":\"CreatePlaylist\",\"args\":{\"query_id\":1}}");
-				string id = System.Text.RegularExpressions.Regex.Match (front_end.WaitFor ("\"PlaylistCreated\""), "\"id\":(\\d+)").Groups[1].Value;
-				front_end.Send ("{\"service_name\":\"AddToPlaylist\",\"args\":{\"playlist_id\":" + id + ",\"tracks\":[1,2,3],\"position\":0}}");
-				System.Threading.Thread.Sleep (1500);
+				string id = NewPlaylist (front_end, "1,2,3");
 				front_end.Send ("{\"service_name\":\"PlayPlaylistTrack\",\"args\":{\"playlist_id\":" + id + ",\"playlist_type\":\"Core\",\"playlist_track\":0}}");
 
 				front_end.WaitFor ("\"TrackTitle\":\"Song Two\".*\"player_state\":\"NEXT\"");
@@ -120,10 +127,7 @@ namespace Brarodex.Tests
 			ProgramRun front_end;
 			using (ProgramRun run = StartWithMusic (out front_end))
 			using (front_end) {
-				front_end.Send ("{\"service_name\":\"CreatePlaylist\",\"args\":{\"query_id\":1}}");
-				string id = System.Text.RegularExpressions.Regex.Match (front_end.WaitFor ("\"PlaylistCreated\""), "\"id\":(\\d+)").Groups[1].Value;
-				front_end.Send ("{\"service_name\":\"AddToPlaylist\",\"args\":{\"playlist_id\":" + id + ",\"tracks\":[1,3],\"position\":0}}");
-				System.Threading.Thread.Sleep (1500);
+				string id = NewPlaylist (front_end, "1,3");
 				front_end.Send ("{\"service_name\":\"RemoveFromPlaylist\",\"args\":{\"playlist_id\":" + id + ",\"track_positions\":[0]}}");
 				System.Threading.Thread.Sleep (2000);
 				front_end.Send ("{\"service_name\":\"GetPlaylistTracks\",\"args\":{\"playlist_id\":" + id + ",\"playlist_type\":\"Core\",\"query_id\":2}}");

@@ -11,20 +11,25 @@ namespace Brarodex.Tests
 	// and the ad banner.
 	public class MainWindowTests
 	{
-		static readonly string Driver = ProgramRun.Driver;
 
 		// The program reaching the web services stand-in through http_proxy.
 		static ProgramRun StartWithWebServices (WebServicesRun web, params string [] args)
 		{
 			ProgramRun run = new ProgramRun ();
 			web.ProxyFor (run);
-			return run.StartProgram (Driver, args);
+			return run.StartProgram (ProgramRun.Driver, args);
 		}
 
-		// The details panel once it matches, asking again while it fills in.
-		static string DetailsMatching (ProgramRun run, string pattern)
+		// The track editor opened on TITLE, its video page searching TYPE titles for SEARCH, then
+		// identifying the video as CHOICE.
+		static void IdentifyInEditor (ProgramRun run, string title, string type, string search, string choice)
 		{
-			return run.Ask ("details", pattern);
+			run.Send ("select " + title);
+			run.Send ("click Track.TrackEditorAction");
+			run.Send ("editor-search " + type + "|" + search);
+			Assert.EndsWith ("results: " + search, run.WaitFor ("driver: results: "));
+			run.Send ("editor-choose " + choice);
+			Assert.EndsWith ("closed", run.WaitFor ("driver: editor: "));
 		}
 
 		[Fact]
@@ -41,7 +46,7 @@ namespace Brarodex.Tests
 
 				run.Send ("select The Silent Harbor");
 				Assert.EndsWith ("selected: The Silent Harbor", run.WaitFor ("driver: selected: "));
-				string details = DetailsMatching (run, @"covers=[2-9].*trailer=http");
+				string details = run.Ask ("details", @"covers=[2-9].*trailer=http");
 				Assert.Contains ("shown=True|title=The Silent Harbor|synopsis=A lighthouse keeper finds a ship", details);
 				Assert.Contains ("|duration=01:52:00|", details);
 				Assert.Contains ("|director=Ines Valderrama|actors=Mateo Lorca, Helen Marsh|genres=Drama, Mystery|", details);
@@ -57,12 +62,12 @@ namespace Brarodex.Tests
 
 				run.Send ("select holidays");
 				Assert.EndsWith ("selected: holidays", run.WaitFor ("driver: selected: "));
-				details = DetailsMatching (run, @"definition=320x240");
+				details = run.Ask ("details", @"definition=320x240");
 				Assert.Contains ("title=holidays|synopsis=|rating=0|duration=00:05:00|definition=320x240|director=|actors=|genres=|covers=0|trailer=", details);
 
 				// Back on the film, the user's rating wins over the film's, and the saved cover is one more.
 				run.Send ("select The Silent Harbor");
-				details = DetailsMatching (run, @"covers=4.*trailer=http");
+				details = run.Ask ("details", @"covers=4.*trailer=http");
 				Assert.Contains ("|rating=5|", details);
 				run.Dispose ();
 
@@ -89,24 +94,14 @@ namespace Brarodex.Tests
 				run.WaitFor ("Finished - Identifying videos");
 
 				// The file that no service knows becomes the episode chosen.
-				run.Send ("select holidays");
-				run.Send ("click Track.TrackEditorAction");
-				run.Send ("editor-search TV Episode|Copper Street");
-				Assert.EndsWith ("results: Copper Street", run.WaitFor ("driver: results: "));
-				run.Send ("editor-choose Copper Street|Season 2|02");
-				Assert.EndsWith ("closed", run.WaitFor ("driver: editor: "));
+				IdentifyInEditor (run, "holidays", "TV Episode", "Copper Street", "Copper Street|Season 2|02");
 				run.Send ("select Copper Street - Season 2 - Episode 2");
-				DetailsMatching (run, @"title=Copper Street\|synopsis=Two detectives");
+				run.Ask ("details", @"title=Copper Street\|synopsis=Two detectives");
 
 				// The known film becomes the film chosen, and is then never identified again.
-				run.Send ("select The Silent Harbor");
-				run.Send ("click Track.TrackEditorAction");
-				run.Send ("editor-search Movie|Red Orchard");
-				Assert.EndsWith ("results: Red Orchard", run.WaitFor ("driver: results: "));
-				run.Send ("editor-choose Red Orchard");
-				Assert.EndsWith ("closed", run.WaitFor ("driver: editor: "));
+				IdentifyInEditor (run, "The Silent Harbor", "Movie", "Red Orchard", "Red Orchard");
 				run.Send ("select Red Orchard");
-				DetailsMatching (run, @"title=Red Orchard\|synopsis=Two families");
+				run.Ask ("details", @"title=Red Orchard\|synopsis=Two families");
 				run.Send ("click Track.TrackEditorAction");
 				run.Send ("editor-never");
 				Assert.EndsWith ("closed", run.WaitFor ("driver: editor: "));
@@ -124,7 +119,7 @@ namespace Brarodex.Tests
 		[Fact]
 		public void PlayingAVideoShowsItsDetailsAndSelectingMusicHidesThem ()
 		{
-			using (ProgramRun run = new ProgramRun ().StartProgram (Driver)) {
+			using (ProgramRun run = new ProgramRun ().StartProgram (ProgramRun.Driver)) {
 				run.Send ("import " + Media.Avi (run.Home, "holidays.avi", 60, 320, 240));
 				run.Send ("import " + Media.Wav (run.Home, "song.wav", 60, "Song", "Band"));
 				run.WaitFor ("driver: imported:");
@@ -132,16 +127,16 @@ namespace Brarodex.Tests
 
 				run.Send ("play holidays");
 				run.Ask ("playing", "Playing .*holidays.avi");
-				DetailsMatching (run, @"shown=True\|title=holidays\|.*definition=320x240");
+				run.Ask ("details", @"shown=True\|title=holidays\|.*definition=320x240");
 				run.Send ("select Song");
-				DetailsMatching (run, @"shown=False");
+				run.Ask ("details", @"shown=False");
 			}
 		}
 
 		[Fact]
 		public void TheCompactModeButtonSwitchesToTheCompactPlayerAndBack ()
 		{
-			using (ProgramRun run = new ProgramRun ().StartProgram (Driver)) {
+			using (ProgramRun run = new ProgramRun ().StartProgram (ProgramRun.Driver)) {
 				run.Send ("mini");
 				Assert.Contains ("True browser visible False", run.WaitFor ("driver: mini: "));
 				run.Send ("mini");
@@ -152,7 +147,7 @@ namespace Brarodex.Tests
 		[Fact]
 		public void TheStatusLabelShowsTheLibraryImport ()
 		{
-			using (ProgramRun run = new ProgramRun ().StartProgram (Driver)) {
+			using (ProgramRun run = new ProgramRun ().StartProgram (ProgramRun.Driver)) {
 				string music = Path.Combine (run.Home, "music");
 				Directory.CreateDirectory (music);
 				for (int i = 0; i < 20; i++)
@@ -172,7 +167,7 @@ namespace Brarodex.Tests
 		[Fact]
 		public void TheBannerShowsTheAdServiceOfferAndAClickIsRecorded ()
 		{
-			using (ProgramRun run = new ProgramRun ().StartProgram (Driver)) {
+			using (ProgramRun run = new ProgramRun ().StartProgram (ProgramRun.Driver)) {
 				run.Send ("banner");
 				// The form's window sits in the banner's place, not over the sources and the menu.
 				Assert.Matches ("ready=True offer=1 form=[0-9a-f]+ mapped=True at=0,0$", run.WaitFor ("driver: banner: "));
@@ -193,7 +188,7 @@ namespace Brarodex.Tests
 				// The ad service can't keep its folder: Initialize fails.
 				Directory.CreateDirectory (Path.Combine (run.Home, "config"));
 				File.WriteAllText (Path.Combine (run.Home, "config", "dallarix"), "");
-				run.StartProgram (Driver);
+				run.StartProgram (ProgramRun.Driver);
 				run.WaitFor ("DALLARIX ERROR");
 				run.Send ("banner");
 				Assert.Contains ("ready=False offer=0", run.WaitFor ("driver: banner: "));
