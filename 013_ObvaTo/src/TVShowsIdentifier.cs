@@ -326,8 +326,10 @@ namespace ObvaTo
             } else
                 db_serie = result as DatabaseTVSerieInfo;
 
-            // Must run first: it sets db_serie.DbId, which is used for the season below.
-            WriteSerieInformation(db_serie);
+            // Must run first: it sets db_serie.DbId, which is used for the season below. The lock
+            // keeps the identification's other threads from writing the same series meanwhile.
+            lock (this)
+                WriteSerieInformation(db_serie);
 
             // Can return null when the series has no seasons, and the next line then dereferences
             // it.

@@ -13,7 +13,7 @@ namespace Brarodex.Tests
 	// The driver's commands in the track editor's video page, once the editor is open (opened by
 	// "click Track.TrackEditorAction" on the selected track):
 	//   editor-search TYPE|TEXT         the type chosen (Movie, TV Episode), the text typed and
-	//                                   Search clicked ("results: TITLE, TITLE")
+	//                                   Search clicked ("results: CURRENT TITLE | TITLE (YEAR), ...")
 	//   editor-choose TITLE[|SEASON|EPISODE]  the result chosen, and for a TV show the season
 	//                                   and episode, then "Change Title" clicked
 	//   editor-never                    "Never try to identify this Video" ticked and Save
@@ -54,7 +54,7 @@ namespace Brarodex.Tests
 				Choose ((ComboBox) Field (Page, "type_combo_box"), args[0]);
 				Widgets<TextEntry> (Page).Single ().Text = args[1];
 				((Button) Field (Page, "search_button")).Click ();
-				Print ("results", String.Join (", ", Results ().Select (r => r.Item1)));
+				Print ("results", ((Label) Field (Page, "item_title_label")).Text + " | " + String.Join (", ", Results ().Select (r => r.Item1 + " (" + Year (r.Item2) + ")")));
 				break;
 			case "editor-choose":
 				((TreeView) Field (Page, "tree_view")).Selection.SelectIter (Results ().First (r => r.Item1 == args[0]).Item2);
@@ -91,6 +91,14 @@ namespace Brarodex.Tests
 				results.Add (Tuple.Create (episode != null ? episode.serie.Name : ((DatabaseFilmInfo) result).Title, iter));
 			}
 			return results.ToArray ();
+		}
+
+		// The year column's text for the result.
+		static string Year (TreeIter iter)
+		{
+			TreeViewColumn column = (TreeViewColumn) Field (Page, "year_column");
+			column.CellSetCellData (((TreeView) Field (Page, "tree_view")).Model, iter, false, false);
+			return ((CellRendererText) column.Cells[0]).Text;
 		}
 
 		// The combo box's entry that starts with the text.

@@ -1,6 +1,10 @@
 using System;
 using System.IO;
 using System.Text.RegularExpressions;
+using System.Threading;
+using Hyena.Jobs;
+using Banshee.Brarodex;
+using Banshee.ServiceStack;
 using Hyena.Data.Sqlite;
 using Xunit;
 
@@ -20,14 +24,14 @@ namespace Brarodex.Tests
 			return run.StartProgram (ProgramRun.Driver, args);
 		}
 
-		// The track editor opened on TITLE, its video page searching TYPE titles for SEARCH, then
-		// identifying the video as CHOICE.
-		static void IdentifyInEditor (ProgramRun run, string title, string type, string search, string choice)
+		// The track editor opened on TITLE, its video page searching TYPE titles for SEARCH (RESULTS:
+		// the page's current title, and the results with their year), then identifying the video as CHOICE.
+		static void IdentifyInEditor (ProgramRun run, string title, string type, string search, string results, string choice)
 		{
 			run.Send ("select " + title);
 			run.Send ("click Track.TrackEditorAction");
 			run.Send ("editor-search " + type + "|" + search);
-			Assert.EndsWith ("results: " + search, run.WaitFor ("driver: results: "));
+			Assert.EndsWith ("results: " + results, run.WaitFor ("driver: results: "));
 			run.Send ("editor-choose " + choice);
 			Assert.EndsWith ("closed", run.WaitFor ("driver: editor: "));
 		}
@@ -94,12 +98,12 @@ namespace Brarodex.Tests
 				run.WaitFor ("Finished - Identifying videos");
 
 				// The file that no service knows becomes the episode chosen.
-				IdentifyInEditor (run, "holidays", "TV Episode", "Copper Street", "Copper Street|Season 2|02");
+				IdentifyInEditor (run, "holidays", "TV Episode", "Copper Street", " | Copper Street (2005)", "Copper Street|Season 2|02");
 				run.Send ("select Copper Street - Season 2 - Episode 2");
 				run.Ask ("details", @"title=Copper Street\|synopsis=Two detectives");
 
 				// The known film becomes the film chosen, and is then never identified again.
-				IdentifyInEditor (run, "The Silent Harbor", "Movie", "Red Orchard", "Red Orchard");
+				IdentifyInEditor (run, "The Silent Harbor", "Movie", "Red Orchard", "The Silent Harbor | Red Orchard (1998)", "Red Orchard");
 				run.Send ("select Red Orchard");
 				run.Ask ("details", @"title=Red Orchard\|synopsis=Two families");
 				run.Send ("click Track.TrackEditorAction");
@@ -162,6 +166,27 @@ namespace Brarodex.Tests
 					run.WaitFor ("driver: status: $");
 				}
 			}
+		}
+
+		class InstantJob : SimpleAsyncJob
+		{
+			public InstantJob () : base ("Importing media", PriorityHints.None) {}
+			protected override void Run () { OnFinished (); }
+		}
+
+		// An import that ends before the scheduler announces it (as one of a folder that doesn't
+		// exist can) leaves no status behind.
+		[Fact]
+		public void AJobThatEndsBeforeItIsAnnouncedLeavesNoStatus ()
+		{
+			ServiceManager.RegisterService (new JobSchedulerService ());
+			Scheduler scheduler = ServiceManager.JobScheduler;
+			ManualResetEvent removed = new ManualResetEvent (false);
+			scheduler.JobAdded += job => removed.WaitOne (10000);
+			ScannerMonitor monitor = new ScannerMonitor ();
+			scheduler.JobRemoved += job => removed.Set ();
+			scheduler.Add (new InstantJob ());
+			Assert.Equal ("", monitor.Status);
 		}
 
 		[Fact]

@@ -6,8 +6,8 @@ using Xunit;
 
 namespace Brarodex.Tests
 {
-	// The program with the web services stand-in as its network, a film, a TV episode and a file
-	// that no service knows imported into the video library through StartScanningDir, and their
+	// The program with the web services stand-in as its network, a film, two episodes of one series
+	// and a file that no service knows imported into the video library through StartScanningDir, and their
 	// identification done.
 	public class VideoLibrary : IDisposable
 	{
@@ -27,6 +27,7 @@ namespace Brarodex.Tests
 			Directory.CreateDirectory (videos);
 			Media.Avi (videos, "The.Silent.Harbor.2004.DVDRip.XviD.avi", 1, 32, 24, 700000000);
 			Media.Avi (videos, "Copper.Street.S02E02.HDTV.XviD.avi", 1, 32, 24, 350000000);
+			Media.Avi (videos, "Copper.Street.S02E01.HDTV.XviD.avi", 1, 32, 24, 350000000);
 			Media.Avi (videos, "Quiet.Glacier.Tales.2001.DVDRip.avi", 1, 32, 24, 700000000);
 
 			try {
@@ -72,7 +73,7 @@ namespace Brarodex.Tests
 		}
 
 		[Fact]
-		public void VideosBecomeAFilmAndATVEpisodeAndTheUnknownOneStaysUnidentified ()
+		public void VideosBecomeAFilmAndTVEpisodesAndTheUnknownOneStaysUnidentified ()
 		{
 			using (HyenaSqliteConnection db = new HyenaSqliteConnection (library.Program.DatabaseFile)) {
 				Assert.Equal ("The Silent Harbor|2004-10-08|tt9000001", db.Query<string> (
@@ -87,13 +88,16 @@ namespace Brarodex.Tests
 
 				Assert.Equal ("Copper Street|2005-09-13|2", db.Query<string> ("SELECT TVSeries.Name || '|' || TVSeries.ReleaseDate || '|' || " +
 					"TVSeasons.SeasonNumber FROM TVSeasons JOIN TVSeries ON (TVSeries.id = TVSeasons.SeriesID)"));
+				// The episodes' threads write the series, its genres and persons once.
+				Assert.Equal ("1|2|3", db.Query<string> ("SELECT (SELECT COUNT(*) FROM TVSeries) || '|' || (SELECT COUNT(*) FROM " +
+					"TVEpisode2Genre WHERE SeriesID > 0) || '|' || (SELECT COUNT(*) FROM TVEpisode2Person WHERE SeriesID > 0)"));
 				Assert.Equal ("Crime,Drama", db.Query<string> ("SELECT GROUP_CONCAT(Name) FROM (SELECT DISTINCT Genres.Name FROM TVEpisode2Genre " +
 					"JOIN Genres USING (GenreID) ORDER BY Genres.Name)"));
 				Assert.Equal ("Felix Arden,Nora Quill,Rhea Santos", db.Query<string> ("SELECT GROUP_CONCAT(Name) FROM (SELECT DISTINCT Persons.Name " +
 					"FROM TVEpisode2Person JOIN Persons USING (PersonID) ORDER BY Persons.Name)"));
 				Assert.Equal ("Copper Street - Season 2 - Episode 2|TV Episode|2|2", db.Query<string> (
 					"SELECT CoreTracks.Title || '|' || Genre || '|' || SeasonNo || '|' || EpisodeNo FROM CoreTracks " +
-					"JOIN VideosIdentified USING (TrackID) JOIN TVSeasons ON (TVSeasons.id = VideosIdentified.FilmID) WHERE Type = 2"));
+					"JOIN VideosIdentified USING (TrackID) JOIN TVSeasons ON (TVSeasons.id = VideosIdentified.FilmID) WHERE Type = 2 AND CoreTracks.Uri LIKE '%S02E02%'"));
 
 				// Tried once and left as it was: its own title, no film or season.
 				Assert.Equal ("Quiet.Glacier.Tales.2001.DVDRip|0|0", db.Query<string> ("SELECT Title || '|' || FilmID || '|' || Type " +

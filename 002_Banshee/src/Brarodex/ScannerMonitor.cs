@@ -33,6 +33,9 @@ namespace Banshee.Brarodex
         private void OnJobAdded (Job job)
         {
             lock (jobs) {
+                // A job that ends at once has finished, and been removed, before it is announced.
+                if (job.IsFinished)
+                    return;
                 jobs.Add (job);
             }
             job.Updated += OnJobUpdated;

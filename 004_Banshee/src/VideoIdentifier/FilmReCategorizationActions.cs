@@ -37,11 +37,9 @@ namespace Banshee.VideoIdentifier
         
         internal override bool GetInfoFromTrack (EditorTrackInfo track)
         {
-            // With no Films row for this track the result is null, so Item is null and
-            // GetTitleFromItem returns an empty string.
-            DatabaseFilmInfo result = DatabaseFilmInfo.Provider.FetchFirstMatching (
-                "Films.TrackID = ?", DbTrack.TrackId);
-            Item = result;
+            // The film the video was identified as; null when it is no film, and GetTitleFromItem
+            // then returns an empty string.
+            Item = DatabaseVideosIdentified.FindIdentifiedElementFromTrackId (DbTrack.TrackId) as DatabaseFilmInfo;
             
             // Films have no season or episode, so those fields are hidden before the base class
             // fills the page.
@@ -71,9 +69,9 @@ namespace Banshee.VideoIdentifier
 
             string year_str = GetStringNoYear ();
             
-            // The year is shown only when ReleaseDate is longer than 5 characters, e.g.
-            // "1999-03-31" gives "1999"; shorter dates keep the no-year text.
-            if(film.ReleaseDate.Length > 5) {
+            // The year leads ReleaseDate, a whole date ("1999-03-31") or the year alone ("1999");
+            // shorter dates keep the no-year text.
+            if(film.ReleaseDate.Length >= 4) {
                 year_str = film.ReleaseDate.Substring (0, 4);
             }
             

@@ -848,32 +848,33 @@ namespace ObvaTo.Widgets
                 prev_next_y -= Allocation.Y;
                 // Moving only on change avoids a resize and another expose on every draw.
                 if (nx+Allocation.X != prev_cover_button.Allocation.X || prev_next_y+Allocation.Y != prev_cover_button.Allocation.Y) {
-    				Move (prev_cover_button, nx, prev_next_y);
+                    int prev_x = nx;
+    				AfterPaint (() => Move (prev_cover_button, prev_x, prev_next_y));
                 }
                 
                 // move the '>' to right edge
     			nx += cover_width - prev_next_size;
                 if (nx+Allocation.X != next_cover_button.Allocation.X || prev_next_y+Allocation.Y != next_cover_button.Allocation.Y) {
-    				Move (next_cover_button, nx, prev_next_y);
+    				AfterPaint (() => Move (next_cover_button, nx, prev_next_y));
                 }
                 
                 // has previous?
                 if (current_cover > 0) {
-    				prev_cover_button.Show ();
+    				AfterPaint (prev_cover_button.Show);
     			} else {
-    				prev_cover_button.Hide ();
+    				AfterPaint (prev_cover_button.Hide);
     			}
                 // has next?
     			if (current_cover < covers.Count - 1) {
-    				next_cover_button.Show ();
+    				AfterPaint (next_cover_button.Show);
     			} else {
-    				next_cover_button.Hide ();
+    				AfterPaint (next_cover_button.Hide);
     			}
     		}
     		else {
     			// we neither have next nor previous
-    			prev_cover_button.Hide();
-    			next_cover_button.Hide();
+    			AfterPaint (prev_cover_button.Hide);
+    			AfterPaint (next_cover_button.Hide);
     		}
             
 			// Rating
@@ -889,11 +890,11 @@ namespace ObvaTo.Widgets
     			PangoCairoHelper.ShowLayout (cr, rating_layout);
     
     			if (rating_x+Allocation.X != rating_entry.Allocation.X || rating_y+Allocation.Y != rating_entry.Allocation.Y) {
-    			    Move (rating_entry, rating_x, rating_y);
+    			    AfterPaint (() => Move (rating_entry, rating_x, rating_y));
     			}
 
     			if (!rating_entry.Visible) {
-    			    rating_entry.Show ();
+    			    AfterPaint (rating_entry.Show);
                 }
                 
                 y -= Padding;
@@ -915,12 +916,19 @@ namespace ObvaTo.Widgets
                 int trailer_x = (int) (x - Allocation.X);
                 int trailer_y = (int) (y - Allocation.Y - trailer_button.Allocation.Height);
                 if (trailer_x+Allocation.X != trailer_button.Allocation.X || trailer_y+Allocation.Y != trailer_button.Allocation.Y) {
-				    Move (trailer_button, trailer_x, trailer_y);
+				    AfterPaint (() => Move (trailer_button, trailer_x, trailer_y));
                 }
 				if (!trailer_button.Visible) {
-				    trailer_button.Show ();
+				    AfterPaint (trailer_button.Show);
 				}
             }
+		}
+
+		// The children are moved, shown and hidden after the paint: done during it, GDK could be
+		// left with a repaint that it never makes, and the window stopped repainting.
+		void AfterPaint (System.Action place)
+		{
+			GLib.Idle.Add (delegate { place (); return false; });
 		}
 		
 		private void DrawMiddleColumn (Cairo.Context cr)
