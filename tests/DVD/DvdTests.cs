@@ -13,10 +13,10 @@ namespace Brarodex.Tests.DVD
 	public class DvdTests
 	{
 
-		// A disc in FOLDER/LABEL: its VIDEO_TS with a menu, one title set of 3 MB and their backups;
-		// SEED makes a disc of other contents (so of another disc id). It is made aside and then
-		// moved in place, so that the drive sees it whole.
-		public static string MakeDisc (string folder, string label, byte seed = 0)
+		// A disc in FOLDER/LABEL: its VIDEO_TS with a menu, one title set of 3 MB (or, sparse, of
+		// LENGTH) and their backups; SEED or LENGTH makes a disc of other contents (so of another disc
+		// id). It is made aside and then moved in place, so that the drive sees it whole.
+		public static string MakeDisc (string folder, string label, byte seed = 0, long length = 3 * 1024 * 1024)
 		{
 			string aside = Path.Combine (folder, "." + label);
 			string video_ts = Directory.CreateDirectory (Path.Combine (aside, "VIDEO_TS")).FullName;
@@ -32,17 +32,20 @@ namespace Brarodex.Tests.DVD
 			byte [] vob = new byte [3 * 1024 * 1024];
 			for (int i = 0; i < vob.Length; i++)
 				vob[i] = (byte) (i * 7 % 251);
-			File.WriteAllBytes (Path.Combine (video_ts, "VTS_01_1.VOB"), vob);
+			using (FileStream title = File.Create (Path.Combine (video_ts, "VTS_01_1.VOB"))) {
+				title.Write (vob, 0, vob.Length);
+				title.SetLength (length);
+			}
 			Directory.Move (aside, Path.Combine (folder, label));
 			return Path.Combine (folder, label);
 		}
 
 		// The program with the disc HOME/LABEL in the drive and the video library in HOME/videos,
 		// its DVD source selected once it has read its id.
-		static ProgramRun StartWithDisc (WebServicesRun web, string label, byte seed = 0)
+		static ProgramRun StartWithDisc (WebServicesRun web, string label, byte seed = 0, long length = 3 * 1024 * 1024)
 		{
 			ProgramRun run = web.Serve (new ProgramRun ());
-			run.SetConfig ("hardware/disc_folder", MakeDisc (run.Home, label, seed));
+			run.SetConfig ("hardware/disc_folder", MakeDisc (run.Home, label, seed, length));
 			run.SetConfig ("library/VideoLibrarySource-VideoLibrary_folder", Videos (run));
 			try {
 				run.StartProgram (ProgramRun.Driver, "--debug");
@@ -111,7 +114,6 @@ namespace Brarodex.Tests.DVD
 				run.Dispose ();
 
 				Assert.Contains ("Job shown: Backing up The Silent Harbor", run.Output);
-				Assert.Contains ("driver: backup: Copying VIDEO_TS/VTS_01_1.VOB", run.Output);
 				Assert.Contains ("driver: backup: finished Backup done 1", run.Output);
 				string iso = Path.Combine (Videos (run), "The Silent Harbor.iso");
 				Assert.Equal (new [] { iso }, Directory.GetFiles (Videos (run)));
@@ -125,17 +127,25 @@ namespace Brarodex.Tests.DVD
 		public void StoppingABackupRemovesThePartialFile ()
 		{
 			using (WebServicesRun web = new WebServicesRun ().Start ())
-			using (ProgramRun run = StartWithDisc (web, "SILENT_HARBOR")) {
-				run.Send ("watch-backup");
-				run.Send ("stop-backup");
-				run.Send ("click DVDSourceActions.BackupAction");
-				run.WaitFor ("driver: backup: stopping at Copying VIDEO_TS/.*, .*/The Silent Harbor.iso.tmp exists");
-				run.Send ("answer Stop Backing up The Silent Harbor?|Yes");
-				run.WaitFor ("driver: dialog: ");
-				run.WaitFor ("driver: backup: finished Copying ");
+			// A disc of 2 GB, still being copied when the driver hears of the backup.
+			using (ProgramRun run = StartWithDisc (web, "SILENT_HARBOR", length: 2L << 30)) {
+				try {
+					run.Send ("watch-backup");
+					run.Send ("stop-backup");
+					run.Send ("click DVDSourceActions.BackupAction");
+					run.WaitFor ("driver: backup: stopping at Copying VIDEO_TS/.*, .*/The Silent Harbor.iso.tmp exists");
+					run.Send ("answer Stop Backing up The Silent Harbor?|Yes");
+					run.WaitFor ("driver: dialog: ");
+					run.WaitFor ("driver: backup: finished Copying ");
 
-				Assert.DoesNotContain ("Backup done", run.Output);
-				Assert.Empty (Directory.GetFiles (Videos (run)));
+					Assert.DoesNotContain ("Backup done", run.Output);
+					Assert.Empty (Directory.GetFiles (Videos (run)));
+				} finally {
+					run.Dispose ();
+					Directory.Delete (Path.Combine (run.Home, "SILENT_HARBOR"), true);
+					if (Directory.Exists (Videos (run)))
+						Directory.Delete (Videos (run), true);
+				}
 			}
 		}
 

@@ -165,9 +165,15 @@ namespace Brarodex.Tests
 						StopAt (backup);
 					}
 				};
-				backup.Finished += delegate {
-					Print ("backup", "finished " + backup.Status + " " + backup.Progress);
+				// Once, also for a short copy that ended before the job was announced.
+				int finished = 0;
+				EventHandler print_finished = delegate {
+					if (Interlocked.Exchange (ref finished, 1) == 0)
+						Print ("backup", "finished " + backup.Status + " " + backup.Progress);
 				};
+				backup.Finished += print_finished;
+				if (backup.IsFinished)
+					print_finished (backup, EventArgs.Empty);
 			};
 			Print ("watching", "backups");
 		}

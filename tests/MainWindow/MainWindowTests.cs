@@ -41,7 +41,8 @@ namespace Brarodex.Tests
 		{
 			using (WebServicesRun web = new WebServicesRun ().Start ())
 			using (ProgramRun run = StartWithWebServices (web)) {
-				string videos = Path.Combine (run.Home, "videos");
+				// Two folders of plain names, as in the track editor's test.
+				string videos = Path.Combine (run.Home, "library", "videos");
 				Directory.CreateDirectory (videos);
 				run.Send ("identify " + Media.Avi (videos, "The Silent Harbor (2004).avi", 95 * 60, 640, 352) + " tt9000001");
 				run.WaitFor ("driver: identified: \\d+ The Silent Harbor");
