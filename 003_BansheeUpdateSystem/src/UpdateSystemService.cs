@@ -80,8 +80,12 @@ namespace Banshee.UpdateSystem
 				return ;
 			}
 			if (ServiceManager.SourceManager.MusicLibrary.Count == 0 && ServiceManager.SourceManager.VideoLibrary.Count == 0) { 
-				while (!ServiceManager.Get<GtkElementsService> ().PrimaryWindow.HasToplevelFocus ) {
-					System.Threading.Thread.Sleep (3000);
+				bool focus = false;
+				// The window's focus is read on the GTK thread; this runs on a timer's thread.
+				while (!focus) {
+					ThreadAssist.BlockingProxyToMain (delegate { focus = ServiceManager.Get<GtkElementsService> ().PrimaryWindow.HasToplevelFocus; });
+					if (!focus)
+						System.Threading.Thread.Sleep (3000);
 				}
   				if (import_dialog_delegate == null) {
 					import_dialog_delegate = OnImportDialog;

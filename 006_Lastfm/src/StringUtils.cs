@@ -11,8 +11,8 @@ namespace Lastfm
 
 		public static String StringToUTF8 (String s)
 		{
-			// Little-endian UTF-16, two bytes per char; null s throws ArgumentNullException.
-			byte[] data = new UnicodeEncoding ().GetBytes (s);
+			// The string's UTF-8 bytes, read back as UTF-8; null s throws ArgumentNullException.
+			byte[] data = new UTF8Encoding ().GetBytes (s);
 			return Encoding.UTF8.GetString (data);
 		}
 	}

@@ -132,6 +132,8 @@ namespace Installer
 				return true;
 			}catch(IOException){
 				return false;
+			}catch(UnauthorizedAccessException){
+				return false;
 			}
 		}
 		
@@ -141,6 +143,8 @@ namespace Installer
 				Directory.Delete(f);
 				return true;
 			}catch(IOException){
+				return false;
+			}catch(UnauthorizedAccessException){
 				return false;
 			}
 		}

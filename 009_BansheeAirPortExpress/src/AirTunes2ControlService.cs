@@ -30,7 +30,7 @@ namespace Banshee.AirPortExpress
         
         public void Dispose()
         {
-            
+            client.Close();
         }
         
         private void Synchronize()

@@ -64,6 +64,20 @@ namespace Brarodex.Tests
 		}
 
 		[Fact]
+		public void UninstallGoesOnPastAFileItIsDeniedAccessTo ()
+		{
+			string dir = Install ();
+			Directory.CreateDirectory (Path.Combine (dir, "locked.dll")); // a folder: deleting it as a file is denied
+			File.WriteAllText (Path.Combine (dir, "readme.txt"), "top");
+			File.WriteAllLines (Path.Combine (dir, "uninstall.config"), new string[] { "locked.dll", "readme.txt" });
+
+			Assert.Equal (0, Updater (dir, "-u"));
+
+			Assert.False (File.Exists (Path.Combine (dir, "readme.txt")));
+			Assert.False (File.Exists (Path.Combine (dir, "uninstall.config")));
+		}
+
+		[Fact]
 		public void UninstallWithoutTheListFails ()
 		{
 			Assert.NotEqual (0, Updater (Install (), "-u"));
