@@ -59,7 +59,7 @@ namespace Banshee.VideoIdentifier
                             TreeModel tree_model, TreeIter iter)
         {
             DatabaseFilmInfo film = (DatabaseFilmInfo) Store.GetValue (iter, 0);
-            ((CellRendererText)cell).Markup = film.Title;
+            ((CellRendererText)cell).Text = film.Title;
         }
 
         private void ExtractYear (TreeViewColumn tree_column, CellRenderer cell,

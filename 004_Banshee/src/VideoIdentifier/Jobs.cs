@@ -299,8 +299,8 @@ namespace Banshee.VideoIdentifier
             
             DateTime before_unit_test = DateTime.Now;
             
-            // No service is given, so OnJobFinished in the base class would dereference null.
-            VideoIdentifierJobUnitTest job = new VideoIdentifierJobUnitTest (sp, null);
+            // The running service, which OnJobFinished in the base class calls.
+            VideoIdentifierJobUnitTest job = new VideoIdentifierJobUnitTest (sp, ServiceManager.Get<VideoIdentifierService> ());
             
             job.count = problems.Count;
             
@@ -326,12 +326,14 @@ namespace Banshee.VideoIdentifier
             PrintResult(tw,  "Total:" + job.count.ToString());
             
             // Rounded percentage: adding count/2 rounds to nearest, e.g. 7 of 9 gives (700+4)/9 =
-            // 78%. An empty test file makes count zero and this divides by zero.
-            PrintResult(tw,  "Found: "  + job.found.ToString() + " ("+ ((job.found*100 + job.count/2)/job.count)  + "%)");
-            PrintResult(tw,  "Perfect: "  + job.perfect_math.ToString() + " ("+ ((job.perfect_math*100 + job.count/2)/job.count)  + "%)");
-            PrintResult(tw,  "Not Found: "  + job.not_found.ToString() + " ("+ ((job.not_found*100 + job.count/2)/job.count)  + "%)");
+            // 78%. An empty test file (count zero) has no percentages.
+            if (job.count > 0) {
+                PrintResult(tw,  "Found: "  + job.found.ToString() + " ("+ ((job.found*100 + job.count/2)/job.count)  + "%)");
+                PrintResult(tw,  "Perfect: "  + job.perfect_math.ToString() + " ("+ ((job.perfect_math*100 + job.count/2)/job.count)  + "%)");
+                PrintResult(tw,  "Not Found: "  + job.not_found.ToString() + " ("+ ((job.not_found*100 + job.count/2)/job.count)  + "%)");
             
-            PrintResult(tw, "False:" + job.false_positives.ToString() + " ("+ ((job.false_positives*100 + job.count/2)/job.count)  + "%)");
+                PrintResult(tw, "False:" + job.false_positives.ToString() + " ("+ ((job.false_positives*100 + job.count/2)/job.count)  + "%)");
+            }
             
             
             // Elapsed minutes as a fractional value, including the waiting loop.
@@ -420,11 +422,8 @@ namespace Banshee.VideoIdentifier
                     // writes nothing for that page.
                     if(start_pos > 0 && end_pos > 0)
                     {
-                        // The length is end_pos - start_pos + start_part.Length, so it may run
-                        // past end_part; if that passes the end of the page, Substring throws
-                        // ArgumentOutOfRangeException, which the WebException handler does not
-                        // catch.
-                        result = result.Substring(start_pos + start_part.Length, end_pos - start_pos + start_part.Length);
+                        // The text between the two markers.
+                        result = result.Substring(start_pos + start_part.Length, end_pos - start_pos - start_part.Length);
                         result = Regex.Replace(result, @"<a href=""[^""]*"">", @"##");
                         result = Regex.Replace(result, @"^[^|#]", "");
                         result = Regex.Replace(result, @"</a>[^""]*""a""[^""]*""[^""]*""[^""]*""[^""]*"">", "|");

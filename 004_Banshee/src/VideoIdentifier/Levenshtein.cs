@@ -36,7 +36,7 @@ namespace ObvaTo
         }
         /// <summary>
         /// Shorter string goes first; result is (n + m - distance) / (n + m). Example: "abc" vs
-        /// "abd" gives (6 - 1) / 6 = 0.833. Two empty strings divide zero by zero and give NaN.
+        /// "abd" gives (6 - 1) / 6 = 0.833. Two empty strings are equal: 1.
         /// </summary>
         public static float Ratio(string s,string t)
         {
@@ -58,6 +58,8 @@ namespace ObvaTo
 
             float distance = Distance(s1, s2, n, m);
             float longestStringLength = n + m;
+            if (longestStringLength == 0)
+                return 1;
             return (longestStringLength - distance) / longestStringLength;
 
         }

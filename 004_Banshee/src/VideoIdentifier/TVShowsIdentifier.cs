@@ -41,8 +41,8 @@ namespace Banshee.VideoIdentifier
 			
 			// probes all the video data sources available
 			foreach (IVideoDataSource data_source in data_sources) {				
-				// Every source is probed; a later source that finds a series overwrites the
-				// episode found by an earlier one, even with null.
+				// Every source is probed; a later source that finds the episode replaces the
+				// episode found by an earlier one.
 				object result = data_source.Search (video);
 				if (result is DatabaseTVSerieInfo == false){
 					continue;
@@ -53,8 +53,10 @@ namespace Banshee.VideoIdentifier
 				// Seasons and episodes are only filled in here; GetEpisodeForVideo reads
 				// serie.seasons and needs them.
 				data_source.GetMoreInfo (serie);
+				if (serie.seasons == null)
+					continue;
 
-				episode_extended = GetEpisodeForVideo (video, serie);
+				episode_extended = GetEpisodeForVideo (video, serie) ?? episode_extended;
 			}			
 						
 			if (episode_extended == null)

@@ -68,9 +68,10 @@ namespace Banshee.VideoIdentifier {
                     count++;
                     
                     // Progress and status are set on the main thread. For example, 3 of 12 rows
-                    // gives a progress of 0.25.
+                    // gives a progress of 0.25, taken here with its row's title.
+                    double progress = (double)count/(double)total_count;
                     Hyena.ThreadAssist.ProxyToMain( delegate {
-                        this.Progress = (double)count/(double)total_count;
+                        this.Progress = progress;
                         this.Status = title;
                         }
                     );

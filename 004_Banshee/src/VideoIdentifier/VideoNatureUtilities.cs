@@ -26,14 +26,13 @@ namespace Banshee.VideoIdentifier
 			}}
 		
 		/// <summary>
-		/// The stored keys also pass through Catalog.GetString, so under a translated locale a
-		/// stored key may differ from the one written under another.
+		/// The stored keys are not translated, so they read the same under every locale.
 		/// </summary>
 		static public string[] VideoNatureToDBString {get {
 				if (videonature_to_dbstring == null) {
-					videonature_to_dbstring = new string[] {Catalog.GetString("video"),
-															Catalog.GetString("film"),
-															Catalog.GetString("tvepisode"),
+					videonature_to_dbstring = new string[] {"video",
+															"film",
+															"tvepisode",
 														   };
 				}
 				return videonature_to_dbstring;
