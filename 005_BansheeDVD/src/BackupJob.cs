@@ -26,6 +26,7 @@ namespace Banshee.DVD
 		string filename;
 
 		HandleRef context;
+		object context_lock = new object ();
 		OnBackupFinishedCallback on_backup_finished;
 		ScreensaverManager screensaver;
 		Pixbuf cover;
@@ -103,7 +104,9 @@ namespace Banshee.DVD
 			// When no context can be created, an error is shown and the job finishes without
 			// calling on_backup_finished.
 			if (ctx == IntPtr.Zero) {
-				ErrorDialog.Show (I18n.Catalog.GetString ("Unable to initialize DVD backup system"), I18n.Catalog.GetString ("Out of memory?"));
+				ThreadAssist.ProxyToMain (delegate {
+					ErrorDialog.Show (I18n.Catalog.GetString ("Unable to initialize DVD backup system"), I18n.Catalog.GetString ("Out of memory?"));
+				});
 				OnFinished ();
 				return;
 			}
@@ -129,9 +132,11 @@ namespace Banshee.DVD
 			// The finish callback runs before the context is destroyed and before OnFinished.
 			on_backup_finished (success);
 
-			// Clean up
-			dvdbackup_destroy (context);
-			context = new HandleRef (this, IntPtr.Zero);
+			// Clean up, under the lock that Cancel takes
+			lock (context_lock) {
+				dvdbackup_destroy (context);
+				context = new HandleRef (this, IntPtr.Zero);
+			}
 
 			OnFinished ();
 
@@ -142,7 +147,10 @@ namespace Banshee.DVD
 
 		
 		public void Cancel () {
-			dvdbackup_abort (context);
+			lock (context_lock) {
+				if (context.Handle != IntPtr.Zero)
+					dvdbackup_abort (context);
+			}
 		}
 
 

@@ -28,7 +28,7 @@ namespace Banshee.DVD
 	   	DVDDiscModel disc_model;
 		string volume_name;
 		
-		BackupJob running_backup_job;
+		volatile BackupJob running_backup_job;
 
 		TrackInfo track_info;
         
@@ -202,12 +202,13 @@ namespace Banshee.DVD
         	public void Dispose()
         	{
         		volume = null;
-			track_info = null;
            		service = null;
 			disc_model = null;
 			
+			// The backup's end may still write its entry from track_info, so it is kept until then.
 			if(running_backup_job != null)
 				AbortRunningBackupJob();
+			track_info = null;
 		}
 
 		/// <summary>

@@ -392,7 +392,8 @@ public class DVDWidget : VBox
                     title_entry.Text = video_info.serie.Name;
                 
                 video_info_widget.Title = video_info.serie.Name;
-                video_info_widget.AddCover (new Uri (video_info.Poster));
+                if (video_info.Poster != null)
+                    video_info_widget.AddCover (new Uri (video_info.Poster));
 
                 video_info_widget.Synopsis = video_info.serie.Synopsis;
                 video_info_widget.VideoID = video_info.TheTVDBID.ToString ();

@@ -57,8 +57,10 @@ namespace Banshee.DVD
 			
 			if(context_ptr == IntPtr.Zero)
 			{
-				ErrorDialog.Show(Catalog.GetString("Unable to initialize DVD backup system"),
-					Catalog.GetString("Out of memory?"));
+				ThreadAssist.ProxyToMain( delegate {
+					ErrorDialog.Show(Catalog.GetString("Unable to initialize DVD backup system"),
+						Catalog.GetString("Out of memory?"));
+				});
 				OnFinished();
 				return;
 			}
