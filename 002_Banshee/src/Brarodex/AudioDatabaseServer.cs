@@ -460,8 +460,8 @@ namespace Banshee.Brarodex
 		public void UpdatePlaylist (string service_name, int playlist_id, 
 			JsonArray tracks, int query_id)
 		{
-			lock (albums_query_mutex) {
-				albums_query_id = query_id;
+			lock (playlist_tracks_query_mutex) {
+				playlist_tracks_query_id = query_id;
 			}
 			if (query_id == -1) {
 				return;

@@ -72,10 +72,9 @@ public class CommonDatabaseExportJson : DataSender
 	/// Runs the query and sends rows in batches of 51 (a batch is sent once the count goes past
 	/// 50). It stops with -1 when the private query id no longer matches query_id, which means a
 	/// newer query has replaced this one. It returns -2 if sending a batch fails, and -1 on any
-	/// exception. Because private_query_id is an int passed by value, it never changes during the
-	/// call.
+	/// exception. private_query_id is the caller's shared query id, read under the mutex.
 	/// </summary>
-	protected int SendElementsFromQuery(string id, string query, ArrayList bindings, string[] columns, SendQueryFunction function, string service_name, object private_query_mutex, int private_query_id, int query_id)
+	protected int SendElementsFromQuery(string id, string query, ArrayList bindings, string[] columns, SendQueryFunction function, string service_name, object private_query_mutex, ref int private_query_id, int query_id)
 	{
 		lock(private_query_mutex)
 		{

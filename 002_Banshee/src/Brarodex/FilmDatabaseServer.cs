@@ -257,7 +257,7 @@ namespace Banshee.Brarodex
             
             // The filter list is streamed under the same mutex and query id check as the film
             // rows, so a newer query also cancels these lists.
-            return SendElementsFromQuery(categoryID.ToString(), filtered_query+filter_sorting, parameters, new string[] { "id" , "label" }, null, "FilmFilterElements", films_query_mutex, films_query_id, query_id);
+            return SendElementsFromQuery(categoryID.ToString(), filtered_query+filter_sorting, parameters, new string[] { "id" , "label" }, null, "FilmFilterElements", films_query_mutex, ref films_query_id, query_id);
         }
         
         private void CreatePositionMarks ()
@@ -360,6 +360,7 @@ namespace Banshee.Brarodex
             SendFilterElements(0, query_id, filters, albumext_category, source_id);//PEOPLE
             }catch (Exception e){
                 System.Console.WriteLine("ERR: "+e.Message+" : "+e.StackTrace);
+                return -1;
             }
             return 0;
             
@@ -503,8 +504,8 @@ namespace Banshee.Brarodex
         
         /// <summary>
         /// Deletes any earlier mark for the track before inserting, so at most one mark per track
-        /// is kept. Position is stored unchanged, in the units the caller passes. The insert is
-        /// skipped if the delete fails.
+        /// is kept. Position is stored unchanged, in the units the caller passes. If the delete
+        /// fails, the insert is skipped and false is returned.
         /// </summary>
         public  bool AddMark (int track_id, uint position)
         {
@@ -518,6 +519,8 @@ namespace Banshee.Brarodex
                     (TrackID, Position, CreatedAt)
                     VALUES (?, ?, ?)", track_id, position, Hyena.DateTimeUtil.FromDateTime (date)));
                 }
+                else
+                    return false;
 
             } catch(Exception e) {
                 System.Console.WriteLine("ERR add mark:"+e.Message);

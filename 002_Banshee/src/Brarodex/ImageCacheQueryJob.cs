@@ -52,19 +52,22 @@ namespace Banshee.Brarodex {
                   Stream stream = response.GetResponseStream ();
                   Stream file_stream = null;
                   
-                  Gdk.Pixbuf cover_pixbuf = new Gdk.Pixbuf (stream);
-                  response.Close ();
+                  Gdk.Pixbuf cover_pixbuf;
+                  using (response)
+                        cover_pixbuf = new Gdk.Pixbuf (stream);
                   
                   if (resize && cover_pixbuf.Width > max_width) {
                         float factor = (float) cover_pixbuf.Height / (float) cover_pixbuf.Width;
                         var scaled_buf = cover_pixbuf.ScaleSimple (max_width, 
                                 (int) (max_width * factor), Gdk.InterpType.Bilinear);
                         file_stream = new MemoryStream (scaled_buf.SaveToBuffer ("jpeg"));
+                        scaled_buf.Dispose ();
                   }
                   
                   if (file_stream == null) {
                         file_stream = new MemoryStream (cover_pixbuf.SaveToBuffer ("jpeg"));
                   }
+                  cover_pixbuf.Dispose ();
                   
                   SaveAtomically (filename, file_stream);
                   result = Banshee.IO.File.Exists (new SafeUri (filename));

@@ -127,7 +127,7 @@ namespace Banshee.Brarodex
 								return SendElementsFromQuery (categoryID, query, values,
 												new string [] {"id", "label"},
 												null, service_name,
-												filters_query_mutex, filters_query_id, query_id);
+												filters_query_mutex, ref filters_query_id, query_id);
 							
 						case "1":
 								// A fresh alias is taken even when a person filter already joined
@@ -162,7 +162,7 @@ namespace Banshee.Brarodex
 								return SendElementsFromQuery (categoryID, query1, values,
 												new string [] {"id", "label"},
 												null, service_name,
-												filters_query_mutex, filters_query_id, query_id);
+												filters_query_mutex, ref filters_query_id, query_id);
 							
 						case "2":
 								// Same as the actor case: a separate alias lists every genre of
@@ -192,7 +192,7 @@ namespace Banshee.Brarodex
 								return SendElementsFromQuery (categoryID, query2, values,
 												new string [] {"id", "label"},
 												null, service_name,
-												filters_query_mutex, filters_query_id, query_id);
+												filters_query_mutex, ref filters_query_id, query_id);
 							
 						case "3":
 								// Id and label are both the first four characters of ReleaseDate.
@@ -219,7 +219,7 @@ namespace Banshee.Brarodex
 								return SendElementsFromQuery (categoryID, query3, values,
 												new string [] {"id", "label"},
 												null, service_name,
-												filters_query_mutex, filters_query_id, query_id);
+												filters_query_mutex, ref filters_query_id, query_id);
 						}
 								
 						// An unknown category sends nothing.

@@ -311,8 +311,8 @@ namespace Banshee.BrarodexContent
         	limits.MinWidth = SizeRequest().Width;
         	limits.MaxWidth = Gdk.Screen.Default.Width;
         	limits.MinHeight = SizeRequest().Height;
-        	// -1 leaves the height without an upper limit.
-        	limits.MaxHeight = -1;
+        	// The height may grow up to the screen's.
+        	limits.MaxHeight = Gdk.Screen.Default.Height;
         	SetGeometryHints(this, limits, 
 				Gdk.WindowHints.MinSize | Gdk.WindowHints.MaxSize);		
 		}

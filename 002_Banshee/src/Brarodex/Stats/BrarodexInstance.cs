@@ -103,7 +103,7 @@ namespace Banshee.Brarodex.Stats
 
 	// Additional information also from the System class 
 	string os_version_system;
-	if (os_version.Equals("N/A")) 
+	if (String.IsNullOrEmpty(os_version)) 
 	{
 	    os_version_system = Environment.OSVersion.VersionString;
 	    if (!String.IsNullOrEmpty(os_version_system))
@@ -179,16 +179,17 @@ namespace Banshee.Brarodex.Stats
         
         try {
 
-          RegistryKey user_subkey = Registry.CurrentUser.OpenSubKey("Software\\" + store_path, true);
+          using (RegistryKey user_subkey = Registry.CurrentUser.OpenSubKey("Software\\" + store_path, true)) {
           
-          if (user_subkey == null)
-             return;
+            if (user_subkey == null)
+               return;
        
-          email = (string)user_subkey.GetValue("email"); 
-          email_subscription = (string) user_subkey.GetValue("email_subscription") == "1";          
+            email = (string)user_subkey.GetValue("email"); 
+            email_subscription = (string) user_subkey.GetValue("email_subscription") == "1";          
 
-          user_subkey.DeleteValue("email"); 
-    	  user_subkey.DeleteValue("email_subscription");
+            user_subkey.DeleteValue("email"); 
+            user_subkey.DeleteValue("email_subscription");
+          }
         }
         catch (Exception ee)
         {

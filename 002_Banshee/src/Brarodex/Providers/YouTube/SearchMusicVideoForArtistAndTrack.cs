@@ -26,6 +26,9 @@ namespace Banshee.Brarodex.Providers.YouTube
             video = new MusicVideo();
             video._id = "";
             video._title = "";
+            // A page without an artist heading found no artist.
+            if (this.artist == null)
+                return;
             string artist_cleaned = this.artist.Replace("YouTube Mix for ", "").ToLower();
             string artist_from_search;
             String track_from_search;

@@ -47,6 +47,9 @@ namespace Banshee.Brarodex.Providers.YouTube
 				var matches = Regex.Match(value, @"fmt_url_map=([^\&]+)\&");
 				string url_map = matches.Groups.Count > 1 ? matches.Groups[1].Value : "";
 				url_map = HttpUtility.UrlDecode(url_map);
+				// Without a map the video keeps no streams.
+				if (url_map == "")
+					return;
 
 				string[] smaps = url_map.Split(",".ToCharArray());
 				streams = new VideoStream[smaps.Length];
