@@ -339,7 +339,8 @@ namespace ObvaTo
 			try
 			{
 				// The list is walked from the end, so the first item kept for each ImdbId is the
-				// one that appears last. Items are then ordered by TheMovieDB.Comparer.
+				// one that appears last; items without one are all kept. Items are then ordered by
+				// TheMovieDB.Comparer.
 				int i = dirtyList.Count-1;
 				
 				DatabaseFilmInfo info_dirty = dirtyList[i] as DatabaseFilmInfo;
@@ -358,7 +359,7 @@ namespace ObvaTo
 						DatabaseFilmInfo info_clean = cleanList[j] as DatabaseFilmInfo;
 						string Imdb2 = info_clean.ImdbId;
 						
-						if(Imdb == Imdb2) {
+						if(!string.IsNullOrEmpty(Imdb) && Imdb == Imdb2) {
 							unified = true;
 							break; // correctly joined
 						}

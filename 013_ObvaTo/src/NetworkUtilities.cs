@@ -39,10 +39,15 @@ namespace ObvaTo {
             var req = new HttpRequest (uri); 
             req.GetResponse ();
 
+            string part = path.AbsolutePath + ".part";
             using (var stream = req.GetResponseStream ()) {
-                FileStream fos = new FileStream (path.AbsolutePath, FileMode.Create);
+                FileStream fos = new FileStream (part, FileMode.Create);
                 CopyStream (stream, fos);
             }
+            // Only a whole download takes the file's name
+            if (req.Response.ContentLength >= 0 && new FileInfo (part).Length != req.Response.ContentLength)
+                throw new IOException ("The download of " + uri.AbsoluteUri + " was cut short");
+            File.Move (part, path.AbsolutePath);
             return true;
         }
 

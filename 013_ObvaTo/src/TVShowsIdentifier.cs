@@ -114,11 +114,13 @@ namespace ObvaTo
                                 //allow us to asume this is the correct episode
                                 string name_cleaned = BasicCleanTVShow (roman_conv);
                                 // The episode token is looked up in the cleaned name but cut out
-                                // of roman_conv; when the cleaning shifted positions the index may
-                                // not line up, and a miss (-1) leaves the part untouched.
+                                // of roman_conv, past the separators that the cleaning trimmed
+                                // from its start; when the cleaning shifted other positions the
+                                // index may not line up, and a miss (-1) leaves the part untouched.
                                 int index_ep = name_cleaned.IndexOf(ep_info);
                                 if (index_ep >= 0)
                                 {
+                                    index_ep += roman_conv.Length - roman_conv.TrimStart(" .,-_:+|{[()]}~".ToCharArray()).Length;
                                     roman_conv = roman_conv.Substring(0,index_ep) + "[]" + roman_conv.Substring(index_ep+ep_info.Length);
                                     parts[i]= roman_conv;
                                     if (ret_value == 0)
@@ -331,9 +333,10 @@ namespace ObvaTo
             lock (this)
                 WriteSerieInformation(db_serie);
 
-            // Can return null when the series has no seasons, and the next line then dereferences
-            // it.
+            // Null when the series has no seasons: the track is then not written.
             DatabaseTVSeasonInfo db_season = UpdateTrackInformation(db_serie, db_track, video_identified);
+            if (db_season == null)
+                return false;
             db_season.SeriesID = db_serie.DbId;
             db_season.TitleSort = NameCleaner.FilterTitle (db_serie.Name.Trim ());
             
@@ -478,17 +481,14 @@ namespace ObvaTo
             if (episode_number > 0) {
                 foreach (DatabaseTVSeasonInfo season in serie.seasons.Values) {
                     foreach (DatabaseTVEpisodeInfo episode in season.episodes) {
-                        // Only the first episode of each season is looked at: a different season
-                        // breaks out, and a match is renamed and returned. A later season in the
-                        // dictionary can overwrite an earlier match.
+                        // A different season breaks out; in the video's season, the episode of
+                        // its number is returned as it is.
                         if (episode.SeasonNumber != season_number)
                             break; //different season, go out
+                        if (episode.EpisodeNumber != episode_number)
+                            continue;
                         
                         episode_ret = episode;
-                        episode_ret.episode_name = "Episode " + episode_number.ToString ("00");
-
-                        episode_ret.episode_number = episode_number;
-                        episode_ret.Name = "Episode " + episode_number.ToString ("00");
                         break;
                     }
                 }

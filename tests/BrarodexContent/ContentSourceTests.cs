@@ -37,6 +37,24 @@ namespace Brarodex.Tests
 			}
 		}
 
+		// Only the username's colon separates the two: the password keeps its own.
+		[Fact]
+		public void APasswordWithAColonIsRememberedWholeForTheAutomaticLogin ()
+		{
+			using (ContentSourceHost host = new ContentSourceHost ()) {
+				ContentSourceHost.Find<Entry> (host.Preferences).Single (e => e.Visibility).Text = "bruno";
+				ContentSourceHost.Find<Entry> (host.Preferences).Single (e => !e.Visibility).Text = "s3cret:colon";
+				ContentSourceHost.Find<CheckButton> (host.Preferences).First (c => c.Label == "_Remember Credentials").Active = true;
+				host.Click ("Perform _Login");
+				string saved = BrarodexContentSource.BrarodexAutologinCredentialsSchema.Get ();
+				Assert.Equal ("bruno", BrarodexAccount.GetUsername (saved));
+				Assert.Equal ("s3cret:colon", BrarodexAccount.GetPassword (saved));
+
+				using (ProgramRun run = new ProgramRun (host.Home).Start ())
+					run.WaitFor ("User bruno logged in.");
+			}
+		}
+
 		static void Search (LocationConfigDialog dialog, string place)
 		{
 			ContentSourceHost.Find<Entry> (dialog).Single ().Text = place;

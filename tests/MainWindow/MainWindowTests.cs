@@ -108,6 +108,13 @@ namespace Brarodex.Tests
 				run.Send ("select Red Orchard");
 				run.Ask ("details", @"title=Red Orchard\|synopsis=Two families");
 				run.Send ("click Track.TrackEditorAction");
+				// A title is searched whole, and each film known by no IMDb id is kept.
+				run.Send ("editor-search Movie|Salt & Amber");
+				Assert.DoesNotContain ("Salt Flats", run.WaitFor ("driver: results: "));
+				run.Send ("editor-search Movie|Salt");
+				string salt = run.WaitFor ("driver: results: ");
+				Assert.Contains ("Salt & Amber (2009)", salt);
+				Assert.Contains ("Salt Flats (2013)", salt);
 				run.Send ("editor-never");
 				Assert.EndsWith ("closed", run.WaitFor ("driver: editor: "));
 				run.Dispose ();

@@ -136,7 +136,7 @@ namespace Brarodex.Tests
 
 		// An HTTP server on 127.0.0.1 announcing a file of a size, and sending the given number of
 		// its bytes to each request in turn; it keeps the paths asked for.
-		class FileServer : IDisposable
+		internal class FileServer : IDisposable
 		{
 			TcpListener listener = new TcpListener (IPAddress.Loopback, 0);
 			public readonly List<string> Requests = new List<string> ();

@@ -7,7 +7,8 @@ namespace Brarodex.Tests
 {
 	// The rules that identification rests on, through ObvaTo's own classes: what a file name says
 	// (TV episode or film, season and episode, year, title), how the candidates that the services
-	// answer are scored, and which part of a file's path is searched.
+	// answer are scored, which part of a file's path is searched, and that a series' record is
+	// kept only once downloaded whole.
 	public class NameRulesTests
 	{
 		[Fact]
@@ -18,6 +19,9 @@ namespace Brarodex.Tests
 			Assert.Equal (1, TVShowsIdentifier.IsTVShow ("Copper.Street.S02E05.HDTV.XviD", out details, out rest));
 			Assert.Equal ("02 05", details.SeasonNo + " " + details.EpisodeNo);
 			Assert.Equal ("Copper.Street.[].HDTV.XviD", rest);
+			// Past a group tag, the separators before the name shift nothing.
+			Assert.Equal (1, TVShowsIdentifier.IsTVShow ("[Grp] - Copper.Street.S02E05.HDTV", out details, out rest));
+			Assert.Equal ("[]Grp[]- Copper.Street.[].HDTV", rest);
 			Assert.Equal (1, TVShowsIdentifier.IsTVShow ("Copper Street 2x05", out details, out rest));
 			Assert.Equal ("2 05", details.SeasonNo + " " + details.EpisodeNo);
 			// Three bare digits are only a weak sign: season 1, episode 05.
@@ -73,6 +77,19 @@ namespace Brarodex.Tests
 		{
 			Assert.Equal (Path.Combine ("Copies", "Old", "Iron.Meadow"),
 				VideoSearch.Instance.GetValidPath ("/home/bob/Midnight Cartographer/Copies/Old/Iron.Meadow.avi"));
+		}
+
+		[Fact]
+		public void ADownloadCutShortIsNotKeptAndIsFetchedAgain ()
+		{
+			// 100 bytes announced: 50 sent the first time, then all of them.
+			using (UpdateSystemTests.FileServer server = new UpdateSystemTests.FileServer (100, 50, 100)) {
+				string file = Path.Combine (Run.TempDir (), "thetvdb", "80001.zip");
+				Assert.Throws<IOException> (() => NetworkUtilities.getUriToFile (server.Url + "/80001.zip", file));
+				Assert.False (File.Exists (file));
+				Assert.True (NetworkUtilities.getUriToFile (server.Url + "/80001.zip", file));
+				Assert.Equal (100, new FileInfo (file).Length);
+			}
 		}
 	}
 }

@@ -6,9 +6,9 @@ using Xunit;
 
 namespace Brarodex.Tests
 {
-	// The program with the web services stand-in as its network, a film, two episodes of one series
-	// and a file that no service knows imported into the video library through StartScanningDir, and their
-	// identification done.
+	// The program with the web services stand-in as its network, a film, two episodes of one series,
+	// an episode of a series with no season yet and a file that no service knows imported into the
+	// video library through StartScanningDir, and their identification done.
 	public class VideoLibrary : IDisposable
 	{
 		public const string Source = "VideoLibrarySource-VideoLibrary";
@@ -29,6 +29,7 @@ namespace Brarodex.Tests
 			Media.Avi (videos, "Copper.Street.S02E02.HDTV.XviD.avi", 1, 32, 24, 350000000);
 			Media.Avi (videos, "Copper.Street.S02E01.HDTV.XviD.avi", 1, 32, 24, 350000000);
 			Media.Avi (videos, "Quiet.Glacier.Tales.2001.DVDRip.avi", 1, 32, 24, 700000000);
+			Media.Avi (videos, "Harbour.Lights.S01E01.HDTV.XviD.avi", 1, 32, 24, 350000000);
 
 			try {
 				Program.Start ("--debug");
@@ -89,7 +90,7 @@ namespace Brarodex.Tests
 				Assert.Equal ("Copper Street|2005-09-13|2", db.Query<string> ("SELECT TVSeries.Name || '|' || TVSeries.ReleaseDate || '|' || " +
 					"TVSeasons.SeasonNumber FROM TVSeasons JOIN TVSeries ON (TVSeries.id = TVSeasons.SeriesID)"));
 				// The episodes' threads write the series, its genres and persons once.
-				Assert.Equal ("1|2|3", db.Query<string> ("SELECT (SELECT COUNT(*) FROM TVSeries) || '|' || (SELECT COUNT(*) FROM " +
+				Assert.Equal ("1|2|3", db.Query<string> ("SELECT (SELECT COUNT(*) FROM TVSeries WHERE Name = 'Copper Street') || '|' || (SELECT COUNT(*) FROM " +
 					"TVEpisode2Genre WHERE SeriesID > 0) || '|' || (SELECT COUNT(*) FROM TVEpisode2Person WHERE SeriesID > 0)"));
 				Assert.Equal ("Crime,Drama", db.Query<string> ("SELECT GROUP_CONCAT(Name) FROM (SELECT DISTINCT Genres.Name FROM TVEpisode2Genre " +
 					"JOIN Genres USING (GenreID) ORDER BY Genres.Name)"));
@@ -102,6 +103,9 @@ namespace Brarodex.Tests
 				// Tried once and left as it was: its own title, no film or season.
 				Assert.Equal ("Quiet.Glacier.Tales.2001.DVDRip|0|0", db.Query<string> ("SELECT Title || '|' || FilmID || '|' || Type " +
 					"FROM CoreTracks JOIN VideosIdentified USING (TrackID) WHERE CoreTracks.Uri LIKE '%Quiet.Glacier%'"));
+				// Its series has no season to write it in: left as it was too.
+				Assert.Equal ("Harbour.Lights.S01E01.HDTV.XviD|0|0", db.Query<string> ("SELECT Title || '|' || FilmID || '|' || Type " +
+					"FROM CoreTracks JOIN VideosIdentified USING (TrackID) WHERE CoreTracks.Uri LIKE '%Harbour.Lights%'"));
 			}
 		}
 

@@ -101,26 +101,24 @@ namespace ObvaTo.Account
         }
 
         /// <summary>
-        /// The password is the text after the last colon, so a password that contains a colon comes
-        /// back cut short.
+        /// The password is the text after the first colon, colons of its own included.
         /// </summary>
         public static string GetPassword (string basic_auth)
         {
             byte[] decodedString = Convert.FromBase64String (basic_auth);
             Encoding encoder = Encoding.Default;
-            string[] userNameParts = encoder.GetString (decodedString).Split (new char[]{ ':' });
+            string[] userNameParts = encoder.GetString (decodedString).Split (new char[]{ ':' }, 2);
             return userNameParts[userNameParts.Length - 1];
         }
 
         /// <summary>
-        /// All parts before the last colon are joined without their colons, so "a:b:pw" gives the
-        /// username "ab".
+        /// The username is the text before the first colon, so "a:b:pw" gives the username "a".
         /// </summary>
         public static string GetUsername (string basic_auth)
         {
             byte[] decodedString = Convert.FromBase64String (basic_auth);
             Encoding encoder = Encoding.Default;
-            string[] userNameParts = encoder.GetString (decodedString).Split (new char[]{ ':' });
+            string[] userNameParts = encoder.GetString (decodedString).Split (new char[]{ ':' }, 2);
             StringBuilder username = new StringBuilder ();
             for (int i = 0; i < userNameParts.Length - 1; i++) {
                 username.Append (userNameParts[i]);     
@@ -135,7 +133,7 @@ namespace ObvaTo.Account
         {
             byte[] decodedString = Convert.FromBase64String (basic_auth);
             Encoding encoder = Encoding.Default;
-            string[] userNameParts = encoder.GetString (decodedString).Split (new char[]{ ':' });
+            string[] userNameParts = encoder.GetString (decodedString).Split (new char[]{ ':' }, 2);
             string password = userNameParts[userNameParts.Length - 1];
             StringBuilder username = new StringBuilder ();
             for (int i = 0; i < userNameParts.Length - 1; i++) {

@@ -37,7 +37,7 @@ namespace ObvaTo.BrarodexDB
                 string userlang = System.Globalization.CultureInfo.CurrentUICulture.TwoLetterISOLanguageName;
                 string strResp = "";
 
-                string real_request = string.Format ("http://api.moviedata.example/3.0/movies?q={0}&lang={1}&format=xml", search_string.ToLower(), userlang);
+                string real_request = string.Format ("http://api.moviedata.example/3.0/movies?q={0}&lang={1}&format=xml", Uri.EscapeDataString (search_string.ToLower()), userlang);
                 HttpWebRequest request = WebRequest.Create (real_request) as HttpWebRequest;
                 strResp = string.Empty;
                 request.KeepAlive = true;

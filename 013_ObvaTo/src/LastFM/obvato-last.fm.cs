@@ -155,20 +155,20 @@ namespace ObvaTo.LastFM
             if (artist == null || track == null)
                 return false ;
 
-            // This calls album.search with the artist name as the album term, then keeps matches
-            // whose artist is close enough.
-            string xquery = string.Format ("http://ws.audioscrobbler.com/2.0/?method=album.search&album={0}&api_key=YOUR_LASTFM_API_KEY",
+            // This calls artist.gettopalbums with the artist name, then keeps the albums whose
+            // artist is close enough.
+            string xquery = string.Format ("http://ws.audioscrobbler.com/2.0/?method=artist.gettopalbums&artist={0}&api_key=YOUR_LASTFM_API_KEY",
                     HttpUtility.UrlEncode (artist)) ;
 
             XmlDocument xd = GetXmlRequest (xquery) ;
             if (xd != null)
             {
-                XmlNodeList albums = xd.SelectNodes ("/lfm/results/albummatches/album") ;
+                XmlNodeList albums = xd.SelectNodes ("/lfm/topalbums/album") ;
                 for (int i = 0 ; i < 2 ; i++)
                 {
                     foreach (XmlNode node in albums)
                     {
-                        string found_artist = GetValue (node, "artist") ;
+                        string found_artist = GetValue (node["artist"], "name") ;
                         string found_album = GetValue (node, "name") ;
 
                         int ratio_artist = GetRatio (found_artist, artist, (i==1)) ;
@@ -220,9 +220,9 @@ namespace ObvaTo.LastFM
                             xquery = string.Format ("http://ws.audioscrobbler.com/2.0/?method=artist.getinfo&artist={0}&api_key=YOUR_LASTFM_API_KEY",
                                             HttpUtility.UrlEncode (found_artist)) ;
                             XmlDocument detail = GetXmlRequest (xquery) ;
-                            // Takes the first artist that matches; detail may be null if the
-                            // getinfo request failed.
-                            return SaveExtendedAlbum (db_track, found_artist, null, track, detail["lfm"]["artist"], null, null) ;
+                            // Takes the first artist that matches; detail is null if the getinfo
+                            // request failed, and the artist is then saved without its details.
+                            return SaveExtendedAlbum (db_track, found_artist, null, track, detail == null ? null : detail["lfm"]["artist"], null, null) ;
                         }
                     }
                 }
@@ -272,7 +272,8 @@ namespace ObvaTo.LastFM
             }
             // First the track
             db_track.ArtistName = artist == null ? "" : artist ;
-            db_track.AlbumTitle = album == null ? "" : album ;
+            if (album != null)
+                db_track.AlbumTitle = album ;
             if (track != null)
                 db_track.TrackTitle = track ;
 

@@ -98,11 +98,10 @@ namespace ObvaTo.TheTVDB {
             ArrayList actors = new ArrayList();
             // The catalogue joins actors with '|' and often adds leading or trailing bars, which
             // give the empty entries skipped below.
-            string[] actor_names = Actors.Split('|');
+            string[] actor_names = (Actors ?? string.Empty).Split('|');
             DatabasePersonInfo actor;
             foreach (string actor_name in actor_names)
             {
-                // Throws if Actors is null.
                 if (actor_name != string.Empty) //we found this error actor_names=string.Empty
                 {
                     actor = new DatabasePersonInfo();

@@ -36,7 +36,7 @@ namespace ObvaTo.WebContentExtractor
 
             Uri uri = new Uri(extractor.source_location);
             // get the parameters and cut off the leading ?
-            string[] parameters = uri.Query.Substring(1).Split("&".ToCharArray());
+            string[] parameters = uri.Query.TrimStart('?').Split("&".ToCharArray());
             foreach (string param in parameters)
             {
                 string[] keyVal = param.Split("=".ToCharArray(), 2);
