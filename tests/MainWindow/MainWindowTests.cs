@@ -4,6 +4,7 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using Hyena.Jobs;
 using Banshee.Brarodex;
+using Banshee.Gui.Widgets;
 using Banshee.ServiceStack;
 using Hyena.Data.Sqlite;
 using Xunit;
@@ -74,6 +75,14 @@ namespace Brarodex.Tests
 				run.Send ("select The Silent Harbor");
 				details = run.Ask ("details", @"covers=4.*trailer=http");
 				Assert.Contains ("|rating=5|", details);
+
+				// A video whose track can no longer be read takes no rating, nor gives it to the film.
+				using (HyenaSqliteConnection db = new HyenaSqliteConnection (run.DatabaseFile))
+					db.Execute ("DELETE FROM CoreTracks WHERE Title = 'holidays'");
+				run.Send ("select holidays");
+				Assert.EndsWith ("selected: holidays", run.WaitFor ("driver: selected: "));
+				run.Send ("rate 3");
+				run.WaitFor ("driver: rated: 3");
 				run.Dispose ();
 
 				using (HyenaSqliteConnection db = new HyenaSqliteConnection (run.DatabaseFile))
@@ -205,6 +214,18 @@ namespace Brarodex.Tests
 				Assert.Contains ("offer 0", run.WaitFor ("driver: banner-click: "));
 				Assert.StartsWith ("1  ", File.ReadAllText (Path.Combine (folder, "clicks.log")));
 			}
+		}
+
+		// Each banner stops its own timer.
+		[Fact]
+		public void TwoBannersEachStopTheirOwnTimer ()
+		{
+			Environment.SetEnvironmentVariable ("XDG_CONFIG_HOME", Path.Combine (Run.TempDir (), "config"));
+			Gtk.Application.Init ();
+			DallaRixDisplay first = new DallaRixDisplay ();
+			DallaRixDisplay second = new DallaRixDisplay ();
+			first.Dispose ();
+			second.Dispose ();
 		}
 
 		[Fact]

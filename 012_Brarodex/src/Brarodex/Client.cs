@@ -188,7 +188,7 @@ namespace Brarodex
 					
 					Hyena.ThreadAssist.Spawn(delegate { 
 							AddToPlayQueue(files_list.ToArray());
-							ActivateNowPlaying();
+							ThreadAssist.ProxyToMain(ActivateNowPlaying);
 							ActivateMainWindow();
 						} 
 					);
@@ -321,7 +321,7 @@ namespace Brarodex
 			
 			switch (log_level) {
 				case GLib.LogLevelFlags.Error:
-					Hyena.Log.Commit (Hyena.LogEntryType.Error, message, null, false);
+					Hyena.Log.Commit (Hyena.LogEntryType.Error, message, null, true);
 					break;
 				case GLib.LogLevelFlags.Warning:
 				case GLib.LogLevelFlags.Critical:
@@ -332,9 +332,9 @@ namespace Brarodex
 					Hyena.Log.Commit (Hyena.LogEntryType.Information, message, null, false);
 					break;
 				case GLib.LogLevelFlags.Debug:
-					// Only GLib Debug entries pass true as the last argument; every other level
-					// passes false.
-					Hyena.Log.Commit (Hyena.LogEntryType.Debug, message, null, true);
+					// Debug entries, as every level but Error, pass false: only errors are shown
+					// to the user.
+					Hyena.Log.Commit (Hyena.LogEntryType.Debug, message, null, false);
 					break;
 				default:
 					Hyena.Log.Commit (Hyena.LogEntryType.Debug, message, null, false);

@@ -483,7 +483,8 @@ namespace Brarodex
 	                track_id = value;
 	                
 	                // Clear the old video's data before the new one loads, so none of it stays on
-	                // screen.
+	                // screen nor takes a rating or cover given to the new one.
+	                track_info = null;
 	                display.Clear();
 	                
 	                // The analyzer thread is started once, on the first assignment. Later

@@ -30,7 +30,7 @@ namespace Banshee.Gui.Widgets {
         public bool first_time_displayed;
 		
 		private bool looking_for_new_banner;
-		private static System.Timers.Timer timer;
+		private System.Timers.Timer timer;
 
         private DallarixClass dallarix;
         private uint dallarixCurrentBannerId;
@@ -147,7 +147,8 @@ namespace Banshee.Gui.Widgets {
 
         private void OnTimerTick(object sender, EventArgs e)
         {
-			RefreshBanner();
+			// The timer ticks on a pool thread; the widget and the browser are the main loop's.
+			ThreadAssist.ProxyToMain(RefreshBanner);
         }
 
 
