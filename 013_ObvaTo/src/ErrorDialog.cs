@@ -20,9 +20,9 @@ namespace ObvaTo
         {
             Resizable = false;
 
-            // question_str is a format string; {0} is replaced with the entry assembly name before
+            // question_str is a format string; {0} is replaced with the entry assembly name after
             // the translation lookup.
-            Label question_label = new Label(Catalog.GetString(String.Format(question_str, aplication_name)));
+            Label question_label = new Label(String.Format(Catalog.GetString(question_str), aplication_name));
             Label text_label = new Label(Catalog.GetString(text_str));
 
             Label text2_label = new Label (Catalog.GetString(text2_str));

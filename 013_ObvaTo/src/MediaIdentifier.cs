@@ -558,9 +558,16 @@ namespace ObvaTo
 			List<CResult> current_results = new List<CResult>();
 			// Data sources are called outside the lock so slow queries do not block other
 			// searches.
-			foreach(IdentifierDataSource int_data_source in data_sources)
-			{
-				int_data_source.QueryDataSource(current_results, search_string, filename);
+			try {
+				foreach(IdentifierDataSource int_data_source in data_sources)
+				{
+					int_data_source.QueryDataSource(current_results, search_string, filename);
+				}
+			} catch {
+				// A failed query is not marked in progress any longer, so later ones don't wait on it.
+				lock(this)
+					this.searches_in_progress[akas_index].Remove(stored_query_string);
+				throw;
 			}
 			
 			CResult best_match_result=GetBestMatch(current_results.ToArray(), string_compare, movie_year, index_akas);

@@ -95,37 +95,37 @@ namespace ObvaTo {
                 return folder_name;
             }
 
-            ZipInputStream s = new ZipInputStream (File.OpenRead (file_path.AbsolutePath));
-            ZipEntry theEntry;
+            using (ZipInputStream s = new ZipInputStream (File.OpenRead (file_path.AbsolutePath))) {
+                ZipEntry theEntry;
 
-            while ((theEntry = s.GetNextEntry()) != null) {
+                while ((theEntry = s.GetNextEntry()) != null) {
 
-                string fileName      = Path.GetFileName(theEntry.Name);
+                    string fileName      = Path.GetFileName(theEntry.Name);
 
-                if (fileName != String.Empty) {
-                    string path = Path.Combine (folder_name, theEntry.Name);
-                    if (!IsInsideFolder (folder_name, path))
-                        continue;
-                    if (File.Exists (path))
-                        continue;
-                    FileStream streamWriter = File.Create (path);
+                    if (fileName != String.Empty) {
+                        string path = Path.Combine (folder_name, theEntry.Name);
+                        if (!IsInsideFolder (folder_name, path))
+                            continue;
+                        if (File.Exists (path))
+                            continue;
+                        using (FileStream streamWriter = File.Create (path)) {
 
-                    int size = 2048;
-                    byte[] data = new byte[2048];
-                    while (true) {
-                        size = s.Read (data, 0, data.Length);
-                        if (size > 0) {
-                            streamWriter.Write (data, 0, size);
-                        } else {
-                            break;
+                            int size = 2048;
+                            byte[] data = new byte[2048];
+                            while (true) {
+                                size = s.Read (data, 0, data.Length);
+                                if (size > 0) {
+                                    streamWriter.Write (data, 0, size);
+                                } else {
+                                    break;
+                                }
+                            }
+
                         }
+
                     }
-
-                    streamWriter.Close();
-
                 }
             }
-            s.Close();
             return folder_name;
         }
 

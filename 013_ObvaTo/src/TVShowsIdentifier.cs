@@ -234,7 +234,8 @@ namespace ObvaTo
                 }
             }
         
-            return 0;
+            // Only the dash form ("-01-") matched: a weak marker, an episode with no season.
+            return serie_info_string != "" ? 2 : 0;
         }
 
         

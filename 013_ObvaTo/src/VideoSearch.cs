@@ -153,11 +153,12 @@ namespace ObvaTo {
 
                 return true;
             } catch (WebException ex) {
-                HttpWebResponse response = ex.Response as HttpWebResponse;
-                if (response != null && response.StatusCode == HttpStatusCode.NotFound)
-                    return false;
-                else
-                    throw ex;
+                using (HttpWebResponse response = ex.Response as HttpWebResponse) {
+                    if (response != null && response.StatusCode == HttpStatusCode.NotFound)
+                        return false;
+                    else
+                        throw ex;
+                }
             } catch (Exception e) {
                 throw e;
             }

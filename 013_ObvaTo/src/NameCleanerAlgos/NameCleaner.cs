@@ -180,11 +180,11 @@ namespace ObvaTo.NameCleanerAlgos
                 if (isAtomStopper(atom))
                     break;
                 
-                if ( !isAtomNonStopper(atom) )
+                if ( atom != "" && !isAtomNonStopper(atom) )
                 {
                     // Prepending in reverse mode keeps the words in their original order.
                     if(reverse)
-                      the_name = String.Format("{0} {1}", atom, the_name);
+                      the_name = String.Format(" {0}{1}", atom, the_name);
                     else
                       the_name = String.Format("{0} {1}", the_name, atom);
                 }

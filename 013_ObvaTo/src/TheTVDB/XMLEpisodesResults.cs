@@ -78,7 +78,8 @@ namespace ObvaTo.TheTVDB {
                     {
                         season = list[season_banner.SeasonNumber];
                         if (language == 0 && season_banner.X_Language == "en" || 
-                            language == 1 && season_banner.X_Language != "en")
+                            language == 1 && season_banner.X_Language != "en" &&
+                            !Array.Exists(banner_seasons, other => other.SeasonNumber == season_banner.SeasonNumber && other.X_Language == "en"))
                         {
                             if (season.Poster == null || season.Poster.Length == 0)
                                 season.Poster = season_banner.Poster;
@@ -117,8 +118,8 @@ namespace ObvaTo.TheTVDB {
         public ArrayList CreateGenres()
         {
             ArrayList genre_list = new ArrayList();
-            // Same '|' format as actors; throws if Genres is null.
-            string[] genre_names = Genres.Split('|');
+            // Same '|' format as actors; no genre text gives an empty list.
+            string[] genre_names = (Genres ?? string.Empty).Split('|');
             DatabaseGenreInfo genre;
             foreach (string genre_name in genre_names)
             {

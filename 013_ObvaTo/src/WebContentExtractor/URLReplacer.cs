@@ -8,6 +8,7 @@ namespace ObvaTo.WebContentExtractor {
     public class URLReplacer
     {
         StringDict args;
+        StringDict used_args = new StringDict ();
         Regex rx;
         string url;
 
@@ -26,12 +27,13 @@ namespace ObvaTo.WebContentExtractor {
 
             string name = match.Groups[1].Value;
             string value = null;
-            if ((!args.TryGetValue (name, out value))) {
+            if ((!args.TryGetValue (name, out value)) && (!used_args.TryGetValue (name, out value))) {
                 Log.WarningFormat ("Found argument \"{0}\" in URL, but no value was provided for it.", name);
                 return match.Value;
             }
 
             args.Remove (name);
+            used_args[name] = value;
             return value;
         }
 

@@ -123,6 +123,7 @@ namespace ObvaTo.Widgets
 		
 		public override void Dispose ()
 		{
+			DisableBackdropCycling ();
 			running = false;
 			download = false;
 			
@@ -132,6 +133,7 @@ namespace ObvaTo.Widgets
 				}
 				image_loader = null;
 			}
+			base.Dispose ();
 		}
 		
 		#endregion
