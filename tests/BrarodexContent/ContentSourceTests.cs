@@ -1,7 +1,9 @@
 using System;
+using System.IO;
 using System.Linq;
 using Gtk;
 using Banshee.BrarodexContent;
+using Banshee.Configuration;
 using ObvaTo.Account;
 using Xunit;
 
@@ -12,7 +14,7 @@ namespace Brarodex.Tests
 	public class ContentSourceTests
 	{
 		[Fact]
-		public void LoginIsRefusedWithAWrongPasswordStoredWhenRightAndAutomaticAtTheNextStart ()
+		public void LoginIsRefusedWithAWrongPasswordStoredOnlyWhenRememberedAndAutomaticAtTheNextStart ()
 		{
 			using (ContentSourceHost host = new ContentSourceHost ()) {
 				Entry email = ContentSourceHost.Find<Entry> (host.Preferences).Single (e => e.Visibility);
@@ -24,6 +26,10 @@ namespace Brarodex.Tests
 				Assert.Equal ("You have to be logged in.", host.Source.Messages.Single ().Text);
 
 				password.Text = "wonderland";
+				host.Click ("Perform _Login");
+				Assert.Contains ("You are logged in.", ContentSourceHost.Texts (host.Preferences));
+				Assert.DoesNotContain (BrarodexAccount.GenerateBasicAuthentication ("alice", "wonderland"), File.ReadAllText (ConfigurationClient.ConfigFile));
+
 				ContentSourceHost.Find<CheckButton> (host.Preferences).First (c => c.Label == "_Remember Credentials").Active = true;
 				host.Click ("Perform _Login");
 				Assert.Contains ("You are logged in.", ContentSourceHost.Texts (host.Preferences));

@@ -9,7 +9,7 @@ namespace Brarodex.Tests
 	public class WeatherTests
 	{
 		[Fact]
-		public void WeatherInformationSendsTheServicesWeatherAsConditions ()
+		public void WeatherInformationSendsTheServicesWeatherAsConditionsOfTheHomeLocation ()
 		{
 			using (ProgramRun run = new ProgramRun ())
 			using (WebServicesRun services = new WebServicesRun ().Certify (run, "weather-service.example").Start ()) {
@@ -30,6 +30,16 @@ namespace Brarodex.Tests
 						+ "{'condition_name':'Sunny','temperature_minimum':14,'temperature_maximum':29,'day':0,'temperature_format':'C'}],"
 						+ "'current_condition':{'condition_name':'Sunny','temperature':24,'temperature_format':'C','wind_speed':'11'},"
 						+ "'sunrise':'6:45 am','sunset':'9:40 pm','city':'Madrid'}}").Replace ('\'', '"'), update);
+				}
+
+				// With a home location set, its weather.
+				run.Dispose ();
+				run.SetConfig ("plugins.brarodex_content/home_location", "44418");
+				run.Start ();
+				run.FindWindow ("gdkWindowToplevel", "Brarodex");
+				using (ProgramRun front_end = new ProgramRun (run.Home).StartFrontEnd ()) {
+					front_end.Send ("{\"service_name\":\"WeatherInformation\",\"args\":{}}");
+					Assert.Contains ("\"city\":\"London\"", front_end.WaitFor ("WeatherUpdate"));
 				}
 			}
 		}

@@ -102,7 +102,7 @@ namespace Brarodex.Tests
 		}
 
 		[Fact]
-		public void AlbumsAreListedByArtistWithTheirTracks ()
+		public void AlbumsAreListedByArtistAndByNameWithTheirTracks ()
 		{
 			ProgramRun front_end;
 			using (ProgramRun run = StartWithMusic (out front_end))
@@ -118,6 +118,10 @@ namespace Brarodex.Tests
 				Assert.Contains ("\"TrackTitle\":\"Song One\"", tracks);
 				Assert.Contains ("\"TrackTitle\":\"Song Two\"", tracks);
 				Assert.DoesNotContain ("Song Three", tracks);
+
+				// NAME, as SendAlbumFilters names the album filter.
+				front_end.Send ("{\"service_name\":\"GetAlbumsFiltered\",\"args\":{\"filter\":\"NAME\",\"query_id\":9}}");
+				Assert.Matches ("\"Title\":\"First Album\".*\"Title\":\"Other Album\"", front_end.WaitFor ("\"AlbumsFiltered\".*\"query_id\":9,\"elements\""));
 			}
 		}
 
@@ -128,6 +132,7 @@ namespace Brarodex.Tests
 			using (ProgramRun run = StartWithMusic (out front_end))
 			using (front_end) {
 				string id = NewPlaylist (front_end, "1,3");
+				front_end.WaitFor ("\"type\":\"PlaylistUpdated\"");
 				front_end.Send ("{\"service_name\":\"RemoveFromPlaylist\",\"args\":{\"playlist_id\":" + id + ",\"track_positions\":[0]}}");
 				System.Threading.Thread.Sleep (2000);
 				front_end.Send ("{\"service_name\":\"GetPlaylistTracks\",\"args\":{\"playlist_id\":" + id + ",\"playlist_type\":\"Core\",\"query_id\":2}}");
@@ -208,6 +213,8 @@ namespace Brarodex.Tests
 			ProgramRun front_end;
 			using (ProgramRun run = StartWithMusic (out front_end))
 			using (front_end) {
+				// A method that throws on its own thread leaves the program running.
+				XmlRpcCall ("brarodex", "PlayFile", "uri", Uri (run, "1.wav"));
 				Assert.Contains ("<i4>0</i4>", XmlRpcCall ("brarodex", "PlayFile", "file_uri", Uri (run, "1.wav")));
 				front_end.WaitFor ("\"TrackTitle\":\"Song One\".*\"player_state\":\"PLAYING\"");
 

@@ -204,14 +204,14 @@ namespace Brarodex.Tests
 			}
 		}
 
-		// Each response is closed once its picture is read, so more covers than the two
-		// connections that one host gets are all downloaded.
+		// Each response is closed once its picture is read or found no picture, so more covers than
+		// the two connections that one host gets are all downloaded, after two pages that aren't.
 		[Fact]
 		public void CoversOfOneHostAreAllDownloaded ()
 		{
 			string images = "";
-			for (int width = 301; width <= 303; width++)
-				images += (width > 301 ? "," : "") + "{\"url\":\"http://www.thetvdb.com/banners/posters/80001-" + width + "x400.png\",\"resize\":false,\"max_width\":0}";
+			foreach (string page in new[] { "api/GetSeries.php?seriesname=A", "api/GetSeries.php?seriesname=B", "banners/posters/80001-301x400.png", "banners/posters/80001-302x400.png", "banners/posters/80001-303x400.png" })
+				images += (images == "" ? "" : ",") + "{\"url\":\"http://www.thetvdb.com/" + page + "\",\"resize\":false,\"max_width\":0}";
 			using (ProgramRun front_end = library.FrontEnd ()) {
 				front_end.Send ("{\"service_name\":\"GetCover\",\"args\":{\"images\":[" + images + "]}}");
 				for (int width = 301; width <= 303; width++)

@@ -29,8 +29,9 @@ namespace Banshee.Brarodex {
             Stream uri_data = web_response.GetResponseStream();
             Stream data = null;
 
-			Pixbuf pixbuf = new Pixbuf(uri_data);
-			web_response.Close();
+			Pixbuf pixbuf;
+			using (web_response)
+				pixbuf = new Pixbuf(uri_data);
 			if (resize && ((int)pixbuf.Width > max_width)) {
 				float ratio = (float)pixbuf.Height/(float)pixbuf.Width;
 				Pixbuf scaled_pixbuf = pixbuf.ScaleSimple(max_width, (int)(max_width*ratio), InterpType.Bilinear);

@@ -81,6 +81,7 @@ namespace Banshee.Brarodex
                       ORDER BY Track.Genre";
 				break;
 			
+			case "NAME":
 			case "ALBUM":
 				qryGetCategories = @"SELECT 
                         Album.AlbumID,
@@ -151,6 +152,7 @@ namespace Banshee.Brarodex
 				}
 				break;
 			
+			case "NAME":
 			case "ALBUM":
 				category_sql = " AND CoreAlbums.AlbumID = ?";
 				qry_parameters.Add (element_id);

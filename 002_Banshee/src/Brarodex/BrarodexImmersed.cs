@@ -395,7 +395,7 @@ public class BrarodexImmersed
 			
 			if (loading_dialog.IsClosed ())
 			{
-				loading_dialog.Destroy ();
+				ThreadAssist.ProxyToMain (delegate { loading_dialog.Destroy (); });
 				return;
 			}
 			

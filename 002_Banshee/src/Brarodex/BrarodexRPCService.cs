@@ -48,7 +48,13 @@ namespace Banshee.Brarodex {
 					        //Async invokation
 						if (method_info != null)
 						{		
-						    thread = delegate { method_info.Invoke (service, new object[]{message_json["args"]}); };
+						    thread = delegate {
+							try {
+							    method_info.Invoke (service, new object[]{message_json["args"]});
+							} catch (Exception e) {
+							    Hyena.Log.ErrorFormat ("Error: {0}", e);
+							}
+						    };
 						    
 						    ThreadAssist.Spawn (thread);
 						}

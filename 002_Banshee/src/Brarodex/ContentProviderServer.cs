@@ -81,7 +81,9 @@ namespace Banshee.Brarodex {
 				return 0;
 			}
 
-			var api = WebRequest.Create("https://weather-service.example/weather/forecast/") as HttpWebRequest;
+			// The weather of the home location; with none set (-1), the service's default place.
+			int home_location = BrarodexContentSource.UserHomeLocationSchema.Get ();
+			var api = WebRequest.Create("https://weather-service.example/weather/forecast/" + (home_location < 0 ? "" : "?w=" + home_location)) as HttpWebRequest;
 			try
 			{
 				using (var response = api.GetResponse() as HttpWebResponse)

@@ -26,7 +26,7 @@ namespace Banshee.Brarodex
 		/// <summary>
 		/// One cache per category id, all dropped together when a new query id arrives.
 		/// </summary>
-		Dictionary<string, XmlRPCElementsCache> filters_cache;
+		Dictionary<string, XmlRPCElementsCache> filters_cache = new Dictionary<string, XmlRPCElementsCache>();
 		#endregion
 
 		#region filter categories

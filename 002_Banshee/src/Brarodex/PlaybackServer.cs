@@ -131,6 +131,7 @@ namespace Banshee.Brarodex {
 		void OnPlaylistReloaded(object sender, EventArgs args) {
 			JsonObject response = new JsonObject();
 			response.Add("type", "PlaylistUpdated");
+			SendData("Notify", response);
 		}
 
 		void OnNextTrack(PlayerEventArgs args) {

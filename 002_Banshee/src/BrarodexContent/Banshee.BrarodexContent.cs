@@ -45,6 +45,9 @@ namespace Banshee.BrarodexContent
 
         // admin info
         private BrarodexAccount account;
+        // The session's encoded credentials, kept in memory only; the configuration on disk holds
+        // them only as the autologin copy, when the user asks to remember them.
+        private string session_credentials = "";
         
         private uint ui_id;
 
@@ -306,7 +309,7 @@ namespace Banshee.BrarodexContent
         {
 
             // check if login information is saved
-            string credentials = BrarodexCredentialsSchema.Get() ;
+            string credentials = session_credentials;
 
             // build widgets
             //username
@@ -354,7 +357,7 @@ namespace Banshee.BrarodexContent
             // nobody is logged in. Unticking erases the saved credentials at once.
             remember_button.Toggled += (o, a) => {
                 if(remember_button.Active)
-                    BrarodexAutologinCredentialsSchema.Set(BrarodexCredentialsSchema.Get());
+                    BrarodexAutologinCredentialsSchema.Set(session_credentials);
                 else
                     BrarodexAutologinCredentialsSchema.Set ("");
             };
@@ -396,7 +399,7 @@ namespace Banshee.BrarodexContent
             // Drop the current credentials before trying a new login, so a failed attempt leaves
             // nothing that shows as logged in. The autologin copy is cleared only when the user
             // asked to remember, so an unticked box keeps any older saved value.
-            BrarodexCredentialsSchema.Set ("");
+            session_credentials = "";
             if(save_credentials)
     	    {
                 BrarodexAutologinCredentialsSchema.Set ("");
@@ -416,7 +419,7 @@ namespace Banshee.BrarodexContent
             // successful login, both in the same encoded form.
             string credentials = BrarodexAccount.GenerateBasicAuthentication (username, password);
 
-            BrarodexCredentialsSchema.Set (credentials);
+            session_credentials = credentials;
             if(save_credentials)
             {
                 BrarodexAutologinCredentialsSchema.Set (credentials);
@@ -428,9 +431,9 @@ namespace Banshee.BrarodexContent
         }
         private void Autologin ()
         {
-            // Clear the session credentials first, so they never survive from a previous run. They
-            // are written back only when the saved autologin credentials are accepted; otherwise
-            // they stay empty and the login form opens blank.
+            // Erase any session credentials that an earlier run left on disk. The session's own are
+            // set only when the saved autologin credentials are accepted; otherwise they stay
+            // empty and the login form opens blank.
             BrarodexCredentialsSchema.Set ("");
             string savedCredentials = BrarodexAutologinCredentialsSchema.Get ();
             if(string.IsNullOrEmpty(savedCredentials))
@@ -441,7 +444,7 @@ namespace Banshee.BrarodexContent
             BrarodexUser user = account.AutoLogin (savedCredentials);
             if(user != null)
             {
-                BrarodexCredentialsSchema.Set (savedCredentials);
+                session_credentials = savedCredentials;
             }
 			
             SetAccountStatus ();

@@ -132,9 +132,8 @@ namespace Banshee.Brarodex.Providers.Yahoo
         [XPath("_:boundingBox")] public Rectangle bounding_box;
 
         /// <summary>
-        /// Built once and cached. The index matches the admin level, not the count: if only region2
-        /// is present, size is 1 but index 1 is written and throws IndexOutOfRangeException. A null
-        /// Region object also throws on .name.
+        /// Built once and cached. The levels present fill the array in order, so region2 alone is
+        /// at index 0. A null Region object throws on .name.
         /// </summary>
         public Region[] regions {
             get {
@@ -144,17 +143,17 @@ namespace Banshee.Brarodex.Providers.Yahoo
                     if (region2.name != null) size++;
                     if (region3.name != null) size++;
                     _regions = new Region[size];
-                    if (region1.name != null) _regions[0] = region1;
-                    if (region2.name != null) _regions[1] = region2;
-                    if (region3.name != null) _regions[2] = region3;
+                    size = 0;
+                    if (region1.name != null) _regions[size++] = region1;
+                    if (region2.name != null) _regions[size++] = region2;
+                    if (region3.name != null) _regions[size++] = region3;
                 }
                 return _regions;
             }
         }
         
         /// <summary>
-        /// Same lazy pattern as regions, and the same index rule applies: city2 alone lands at
-        /// index 1 of a one-slot array.
+        /// Same lazy pattern as regions, and the same order: city2 alone is at index 0.
         /// </summary>
         public Region[] cities  {
             get {
@@ -163,8 +162,9 @@ namespace Banshee.Brarodex.Providers.Yahoo
                     if (city1.name != null) size++;
                     if (city2.name != null) size++;
                     _cities = new Region[size];
-                    if (city1.name != null) _cities[0] = city1;
-                    if (city2.name != null) _cities[1] = city2;
+                    size = 0;
+                    if (city1.name != null) _cities[size++] = city1;
+                    if (city2.name != null) _cities[size++] = city2;
                 }
                 return _cities;
             }

@@ -20,7 +20,7 @@ namespace Banshee.Brarodex.Providers.YouTube
 		string _id;
         [XPathAttribute("div[@class='yt-uix-hovercard-content']/strong[@class='hovercard-title']/text()")]
 		public string title;
-		[XPathAttribute("//img[contains(@class, 'vimgTrailer')]/@src")]
+		[XPathAttribute(".//img[contains(@class, 'vimgTrailer')]/@src")]
 		public string thumbnail;
 		[XPathAttribute("div[@class='yt-uix-hovercard-content']/p[@class='hovercard-description']/text()")]
 		public string description;
