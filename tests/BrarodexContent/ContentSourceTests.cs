@@ -40,6 +40,11 @@ namespace Brarodex.Tests
 
 				using (ProgramRun run = new ProgramRun (host.Home).Start ())
 					run.WaitFor ("User alice logged in.");
+
+				// Remembered credentials that the service refuses leave the source in place, asking for a login.
+				BrarodexContentSource.BrarodexAutologinCredentialsSchema.Set (BrarodexAccount.GenerateBasicAuthentication ("alice", "changed"));
+				using (ProgramRun run = new ProgramRun (host.Home).StartProgram (ProgramRun.Driver))
+					run.Ask ("window", "sources=.*Brarodex");
 			}
 		}
 

@@ -130,8 +130,8 @@ namespace Banshee.BrarodexContent
         {
             Log.Information("Content Source constructor");
             account = new BrarodexAccount();
-            // Autologin runs before the preferences and status are set up, so the login form
-            // already sees the credentials it accepted.
+            // Autologin runs before the preferences are set up, so the login form already sees
+            // the credentials it accepted; it sets the status as a login does.
             Autologin();
 
 
@@ -447,7 +447,7 @@ namespace Banshee.BrarodexContent
                 session_credentials = savedCredentials;
             }
 			
-            SetAccountStatus ();
+            SetStatus ();
         }
 
         private Box BuildLocationUI ()
