@@ -135,8 +135,8 @@ namespace Banshee.Brarodex
 					if (BrarodexService.settings_server != null &&
 						BrarodexService.settings_server.ImmersedAutoStartup == true)
 						show_immersed_when_synch = true;
-                    
-					show_immersed_when_synch = false;
+					else
+						show_immersed_when_synch = false;
                 } else if (service_name == "ImmersedCrashed") {
 					lock (this) {
 						has_crashed = true;

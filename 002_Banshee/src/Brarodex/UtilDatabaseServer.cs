@@ -39,10 +39,10 @@ namespace Banshee.Brarodex
 			// Each entry pairs a display Title with a Value. The client gets them in this order,
 			// with query_id 0.
 			Dictionary<string, object>[] t={
-					new Dictionary<string, object>{ {"Title", "Barcelona, SP"}, {"Value", "ACTOR"}},  
-					new Dictionary<string, object>{ {"Title", "Londres, GB"}, {"Value", "DIRECTOR"}},  
-					new Dictionary<string, object>{ {"Title", "New York, US"}, {"Value", "GENRE"}},  
-					new Dictionary<string, object>{ {"Title", "Tokyo, JP"}, {"Value", "YEAR"}}  };
+					new Dictionary<string, object>{ {"Title", "Barcelona, SP"}, {"Value", "753692"}},  
+					new Dictionary<string, object>{ {"Title", "Londres, GB"}, {"Value", "44418"}},  
+					new Dictionary<string, object>{ {"Title", "New York, US"}, {"Value", "2459115"}},  
+					new Dictionary<string, object>{ {"Title", "Tokyo, JP"}, {"Value", "1118370"}}  };
 
 			
 			JsonObject o = new JsonObject ();
