@@ -1,5 +1,5 @@
 // Stand-in for the CookComputing.XmlRpc library (XML-RPC.NET), which no registry serves, written
-// from the project's callers: the base of the RPC service classes that 002_Banshee's XmlRpcServer
+// from the project's callers: the base of the RPC service classes that the Brarodex extension's XmlRpcServer
 // hands each HttpListenerContext to. It reads the XML-RPC methodCall from the request body, calls
 // the public method whose [XmlRpcMethod] names it, and writes the methodResponse or a fault.
 //

@@ -1,6 +1,6 @@
 // Stand-in for the CookComputing.XmlRpc library (XML-RPC.NET), which no registry serves, written
 // from the project's callers: the struct type, the method attribute and the fault exception that
-// 002_Banshee's RPC services use.
+// the Brarodex extension's RPC services (src/Banshee/Brarodex) use.
 using System;
 using System.Collections;
 
