@@ -1,5 +1,5 @@
 /* Stand-in for the native DVD library libfludvdbackup, which no registry serves: the calls that
- * 005_BansheeDVD makes (BackupJob.cs, GetIdJob.cs), on a disc given as the folder it is mounted at
+ * the DVD sources (src/Banshee/DVD) make (BackupJob.cs, GetIdJob.cs), on a disc given as the folder it is mounted at
  * (the one holding VIDEO_TS).
  *
  *   dvdbackup_new, dvdbackup_destroy            a context; the callbacks get it back as context
