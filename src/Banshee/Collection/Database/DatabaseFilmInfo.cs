@@ -88,9 +88,9 @@ namespace Banshee.Collection.Database
 			return Provider.FetchFirstMatching ("Films.ImdbID = ?", imdb);
 		}
 
-		public static DatabaseFilmInfo FindByTrackId (int film_id)
+		public static DatabaseFilmInfo FindByTrackId (int track_id)
 		{
-			return Provider.FetchFirstMatching ("Films.TrackID = ?", film_id);
+			return Provider.FetchFirstMatching ("Films.TrackID = ?", track_id);
 		}
 
 		public static DatabaseFilmInfo FindOrCreate (string title, string title_sort)
