@@ -113,9 +113,8 @@ namespace Banshee.Collection
                 return "";
 
             string first_char = FilterString (title.Substring(0, 1)).ToUpper();
-            string converted_title = first_char + title.Substring(1);
 
-            return converted_title;
+            return first_char + title.Substring(1);
         }
 
         /// <summary>
