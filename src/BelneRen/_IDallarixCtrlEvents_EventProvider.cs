@@ -43,7 +43,7 @@ namespace BelneRen
 			global::System.Runtime.InteropServices.ComTypes.IConnectionPoint pCP = null;
 			global::System.Guid strGuid = new global::System.Guid(new byte[] {0xdc, 0x24, 0x5c, 0x92, 0x0b, 0x0c, 0xe7, 0x4a, 0x98, 0xf5, 0x18, 0x25, 0x28, 0x22, 0xc8, 0x9c});
 			m_ConnectionPointContainer.FindConnectionPoint(ref strGuid, out pCP);
-			m_ConnectionPoint = (global::System.Runtime.InteropServices.ComTypes.IConnectionPoint)pCP;
+			m_ConnectionPoint = pCP;
 			m_aEventSinkHelpers = new global::System.Collections.ArrayList();
 		}
 
