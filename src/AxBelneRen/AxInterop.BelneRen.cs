@@ -196,18 +196,15 @@ namespace AxBelneRen {
         /// AxDallarixCtrl.
         /// </summary>
         public virtual void OnOfferNotFound(int reason) {
-            _IDallarixCtrlEvents_OnOfferNotFoundEvent e = new _IDallarixCtrlEvents_OnOfferNotFoundEvent(reason);
-            parent.RaiseOnOnOfferNotFound(parent, e);
+            parent.RaiseOnOnOfferNotFound(parent, new _IDallarixCtrlEvents_OnOfferNotFoundEvent(reason));
         }
         
         public virtual void OnOfferChanged() {
-            System.EventArgs e = new System.EventArgs();
-            parent.RaiseOnOnOfferChanged(parent, e);
+            parent.RaiseOnOnOfferChanged(parent, new System.EventArgs());
         }
         
         public virtual void OnOfferClicked() {
-            System.EventArgs e = new System.EventArgs();
-            parent.RaiseOnOnOfferClicked(parent, e);
+            parent.RaiseOnOnOfferClicked(parent, new System.EventArgs());
         }
     }
 
