@@ -67,10 +67,10 @@ namespace Banshee.DVD
 				view = new DVDView();
 
 				// Map the optical drives already present.
-				foreach (ICdromDevice volume in ServiceManager.HardwareManager.GetAllCdromDevices ()) {
+				foreach (ICdromDevice device in ServiceManager.HardwareManager.GetAllCdromDevices ()) {
 					// Drives present before the handlers below are hooked are mapped here. Drives
 					// that appear later come in through DeviceAdded.
-					MapCdromDevice (volume);
+					MapCdromDevice (device);
 				}
 
 				// Watch for new devices

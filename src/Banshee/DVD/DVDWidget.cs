@@ -59,20 +59,20 @@ public class DVDWidget : VBox
         /// Zero-based index into video_infos, shown to the user one-based, e.g. index 1 of 5 reads
         /// "2 / 5".
         /// </summary>
-        uint current_video_id;
+        uint current_video_index;
         /// <summary>
         /// Out-of-range values are ignored. Stepping back from 0 wraps the uint to 4294967295,
         /// which fails the range check, so the index stays 0.
         /// </summary>
-        uint CurrentVideoID {
-            get { return current_video_id; }
+        uint CurrentVideoIndex {
+            get { return current_video_index; }
             set
             {
                 if (video_infos != null) {
                     lock (video_infos) {
                         if (video_infos != null && video_infos.Count > value) {
-                            current_video_id = value;
-                            navigate_label.Text = String.Format ("{0} / {1}", current_video_id + 1, video_infos.Count);
+                            current_video_index = value;
+                            navigate_label.Text = String.Format ("{0} / {1}", current_video_index + 1, video_infos.Count);
                             UpdateVideoInfo ();
                         }
 
@@ -80,11 +80,11 @@ public class DVDWidget : VBox
                         // Forward at the last index.
                         previous_button.Sensitive = true;
                         forward_button.Sensitive = true;
-                        if (current_video_id == 0)
+                        if (current_video_index == 0)
                             previous_button.Sensitive = false;
                         // The comparison is done as long, so with an empty list 0 >= -1 holds and
                         // Forward is disabled.
-                        if (current_video_id >= video_infos.Count -1)
+                        if (current_video_index >= video_infos.Count -1)
                             forward_button.Sensitive = false;
                     }
                 }
@@ -98,7 +98,7 @@ public class DVDWidget : VBox
             // A new list resets the index to 0. The navigation controls are shown only when there
             // is more than one match. Null leaves the controls and the display as they are.
             set {
-                current_video_id = 0;
+                current_video_index = 0;
                 video_infos = value;
                 if (video_infos != null) {
                     if (video_infos.Count > 1) {
@@ -106,7 +106,7 @@ public class DVDWidget : VBox
                         forward_button.Visible = true;
                         forward_button.Sensitive = true;
                         previous_button.Sensitive = false;
-                        navigate_label.Text = String.Format ("{0} / {1}", current_video_id + 1, video_infos.Count);
+                        navigate_label.Text = String.Format ("{0} / {1}", current_video_index + 1, video_infos.Count);
                         navigate_label.Visible = true;
                     } else {
                         previous_button.Visible = false;
@@ -124,8 +124,8 @@ public class DVDWidget : VBox
             get {
                 if (video_infos != null) {
                     lock (video_infos) {
-                        if (video_infos != null && video_infos.Count > current_video_id)
-                            return video_infos[(int)current_video_id];
+                        if (video_infos != null && video_infos.Count > current_video_index)
+                            return video_infos[(int)current_video_index];
                         else
                             return null;
                     }
@@ -253,12 +253,12 @@ public class DVDWidget : VBox
         
         void OnForwardButtonClicked (object o, EventArgs args)
         {
-            CurrentVideoID++;
+            CurrentVideoIndex++;
         }
 
         void OnPreviousButtonClicked (object o, EventArgs args)
         {
-            CurrentVideoID--;
+            CurrentVideoIndex--;
         }
 
         /// <summary>
@@ -398,10 +398,10 @@ public class DVDWidget : VBox
                 video_info_widget.Synopsis = video_info.serie.Synopsis;
                 video_info_widget.VideoID = video_info.TheTVDBID.ToString ();
 
-                double duration;
+                double rating;
                 // The rating is parsed as a double and truncated, e.g. "7.8" gives 7.
-                if (Double.TryParse (video_info.serie.Rating, out duration))
-                    video_info_widget.Rating = (int)duration;
+                if (Double.TryParse (video_info.serie.Rating, out rating))
+                    video_info_widget.Rating = (int)rating;
 
                 DateTime date;
                 if (DateTime.TryParse (video_info.serie.ReleaseDate, out date))
