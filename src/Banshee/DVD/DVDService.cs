@@ -157,7 +157,7 @@ namespace Banshee.DVD
 				if (sources.ContainsKey(uuid)) {
 					// If the shared view is showing this source, it is cleared first so it stops
 					// drawing the cover of a source that is about to be disposed.
-					DVDSource source = sources[uuid] as DVDSource;
+					DVDSource source = sources[uuid];
 
 					//stop drawing cover
 					if (((DVDView)view).Source == source) {
