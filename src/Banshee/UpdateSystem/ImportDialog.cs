@@ -47,10 +47,10 @@ namespace Banshee.UpdateSystem {
                                            GLib.Markup.EscapeText (Catalog.GetString ("Brarodex detected you have no media files in your library.")));
             intro_label.Xalign = 0.0f; 
 			
-			Label intro_label1 = new Label();
-            intro_label1.Markup = String.Format ("<big><b>{0}</b></big>",
+			Label spacer_label = new Label();
+            spacer_label.Markup = String.Format ("<big><b>{0}</b></big>",
                                            GLib.Markup.EscapeText (""));
-            intro_label1.Xalign = 0.0f; 
+            spacer_label.Xalign = 0.0f; 
 			
 			Label explanation_label = new Label();
             explanation_label.Text = Catalog.GetString ("To start importing video and audio files into your Library press 'Import'.");
@@ -67,7 +67,7 @@ namespace Banshee.UpdateSystem {
 			
 			content_vbox.PackStart (intro_label, false, false, 0);
 			content_vbox.PackStart (frame, false, false, 0);
-			content_vbox.PackStart (intro_label1, false, false, 0);
+			content_vbox.PackStart (spacer_label, false, false, 0);
 			content_vbox.PackStart (explanation_label, false, false, 0);
 			content_vbox.PackStart (check, false, false, 0);
             VBox.PackStart (content_vbox, true, true, 0);

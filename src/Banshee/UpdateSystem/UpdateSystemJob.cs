@@ -101,15 +101,15 @@ namespace Banshee.UpdateSystem
 				string url = update_url.Get();
 				
 				string url_version = url + "/" + update_definition;
-				SimpleXmlParser v = new SimpleXmlParser ();
+				SimpleXmlParser new_version = new SimpleXmlParser ();
 				
-				if (v.Read(url_version, "brarodex") >= 0) {
-					int dw_result = DownloadPatch(v, url, module);
-					if (dw_result > 0) {
+				if (new_version.Read(url_version, "brarodex") >= 0) {
+					int download_result = DownloadPatch(new_version, url, module);
+					if (download_result > 0) {
 						Status = Catalog.GetString ("Downloaded file ready");
 						
 						System.Threading.Thread.Sleep (1500);
-						return dw_result;
+						return download_result;
 					}
 				}
 			} catch (Exception e) {
@@ -130,10 +130,10 @@ namespace Banshee.UpdateSystem
 			for (int x=0; x < 2; x++) {
 				string new_version_value = x == 0 ? new_version.Get("version") : new_version.Get("patch_version");
 				string new_version_file =  x == 0 ? new_version.Get("base_patch") : new_version.Get("patch");
-				string current_version = module + "_patch.version";
+				string current_version_filename = module + "_patch.version";
 				
 				
-				result = DownloadIfNewer(url, module, new_version_file, current_version, new_version_value);
+				result = DownloadIfNewer(url, module, new_version_file, current_version_filename, new_version_value);
 				if (result > 0) {
 					downloaded_files.Add(new DownloadedFile(downloaded_file, true, new_version_value.ToString(), GetCurrentVersionFilename(module + "_patch.version")));
 				} else if (result < 0) {
@@ -163,13 +163,13 @@ namespace Banshee.UpdateSystem
 			filename = version_type + "_" + version_languages + "_" + filename;
 			String download_url = url + "/" + filename;			
 
-			String destination_url = System.IO.Path.Combine(System.IO.Path.GetTempPath(), filename);
-			return CopyUrl (download_url, destination_url, filename);
+			String destination_path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), filename);
+			return CopyUrl (download_url, destination_path, filename);
 		}
 		
-		protected int CopyUrl (string url, string destination_url, string filename) {
+		protected int CopyUrl (string url, string destination_path, string filename) {
 			int result = -1;
-			SafeUri destination_uri = new SafeUri(destination_url);
+			SafeUri destination_uri = new SafeUri(destination_path);
 			try {
 				Status = Catalog.GetString ("Retrieving information") + ": " + url;
 				
@@ -181,14 +181,14 @@ namespace Banshee.UpdateSystem
 					if (request.Response != null) {
 						if (Banshee.IO.File.Exists(destination_uri) && Banshee.IO.File.GetSize(destination_uri) == request.Response.ContentLength) {
 							request.Response.Close ();
-							downloaded_file = destination_url;
+							downloaded_file = destination_path;
 							result = 1;
 						} else {
 							Status = Catalog.GetString ("Downloading") + ": " + filename;
 							System.IO.Stream from = request.GetResponseStream ();
 							if (from != null && SaveStream(from, Banshee.IO.File.OpenWrite(destination_uri,true), (int)request.Response.ContentLength) >= 0) {
 								from.Close();
-								downloaded_file = destination_url;
+								downloaded_file = destination_path;
 								result = 2;
 								Progress = 0;
 							}
