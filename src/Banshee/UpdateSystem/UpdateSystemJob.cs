@@ -135,7 +135,7 @@ namespace Banshee.UpdateSystem
 				
 				result = DownloadIfNewer(url, module, new_version_file, current_version_filename, new_version_value);
 				if (result > 0) {
-					downloaded_files.Add(new DownloadedFile(downloaded_file, true, new_version_value.ToString(), GetCurrentVersionFilename(module + "_patch.version")));
+					downloaded_files.Add(new DownloadedFile(downloaded_file, true, new_version_value, GetCurrentVersionFilename(module + "_patch.version")));
 				} else if (result < 0) {
 					downloaded_files = null;
 					return result;
@@ -148,9 +148,9 @@ namespace Banshee.UpdateSystem
 			if (file_to_download == null || new_version == null) {
 				return 0;
 			}
-			Version current_version = new Version (GetCurrentVersion(current_version_filename).ToString());
+			Version current_version = new Version (GetCurrentVersion(current_version_filename));
 			
-			if (current_version.CompareTo(new Version (new_version.ToString())) < 0) {
+			if (current_version.CompareTo(new Version (new_version)) < 0) {
 				return DownloadFile(file_to_download, url);
 			} else {
 				return 0;
@@ -173,7 +173,7 @@ namespace Banshee.UpdateSystem
 			try {
 				Status = Catalog.GetString ("Retrieving information") + ": " + url;
 				
-				HttpRequest request = new HttpRequest (url.ToString());
+				HttpRequest request = new HttpRequest (url);
 				
 				if (request != null) {
 					request.GetResponse ();
