@@ -83,8 +83,7 @@ namespace Banshee.UpdateSystem
 			System.Diagnostics.ProcessStartInfo startInfo = new System.Diagnostics.ProcessStartInfo(dialog.file_to_install, "");
 			dialog.Destroy();
 			System.Diagnostics.Process.Start(startInfo);
-			System.Diagnostics.Process process = System.Diagnostics.Process.GetCurrentProcess();
-			process.Kill();
+			System.Diagnostics.Process.GetCurrentProcess().Kill();
 		}
 		
 		private void OnLaterClicked() {

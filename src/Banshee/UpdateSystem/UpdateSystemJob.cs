@@ -45,8 +45,7 @@ namespace Banshee.UpdateSystem
 				UpdateModule("immersed", "immersed_win32.xml");
 			}
 			InstallDownloadedFiles();
-			BrarodexService brarodexservice = ServiceManager.Get<BrarodexService> ();
-			if (brarodexservice != null)
+			if (ServiceManager.Get<BrarodexService> () != null)
 		    	BrarodexService.Immersed.UpdateButton (ServiceManager.SourceManager.ActiveSource);
 			OnFinished ();
 		}

@@ -126,9 +126,7 @@ namespace Banshee.UpdateSystem
 
 			Log.Information ("Automatic Update system started.");
 			
-			UpdateSystemJob job = new UpdateSystemJob();
-		
-			ServiceManager.JobScheduler.Add (job);
+			ServiceManager.JobScheduler.Add (new UpdateSystemJob());
 		}
 		
 		string IService.ServiceName {
