@@ -183,8 +183,7 @@ namespace Banshee.DVD
 			if(PlatformDetection.IsWindows)
 				device = "\\\\.\\" + device;
 			
-			GetIdJob get_id_job = new GetIdJob(device, new OnIDRetrievedCallback(OnDiscIDRetrieved));
-			ServiceManager.JobScheduler.Add(get_id_job);
+			ServiceManager.JobScheduler.Add(new GetIdJob(device, new OnIDRetrievedCallback(OnDiscIDRetrieved)));
 
 		}
 		
