@@ -13,10 +13,10 @@ internal sealed class ConsiderFileSizeWhenIdentifyingAttribute : Attribute
 	}
 
 	/// <summary>
-	/// The argument is stored unchanged despite its name.
+	/// The argument is stored unchanged.
 	/// </summary>
-	public ConsiderFileSizeWhenIdentifyingAttribute (bool ignore)
+	public ConsiderFileSizeWhenIdentifyingAttribute (bool consider)
 	{
-		consider_file_size_when_identifying = ignore;
+		consider_file_size_when_identifying = consider;
 	}
 }

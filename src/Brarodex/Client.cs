@@ -77,11 +77,11 @@ namespace Brarodex
 		[STAThread]
 		public static void Main(string [] args)
 		{
-			bool createNew_out;
+			bool created_new;
 			// The named mutex is owned by the first process for its whole life; a second launch
-			// sees createNew_out false and only forwards its arguments.
-			instance_mutex = new Mutex(true, "brarodex", out createNew_out);
-			if(createNew_out == false) {
+			// sees created_new false and only forwards its arguments.
+			instance_mutex = new Mutex(true, "brarodex", out created_new);
+			if(created_new == false) {
 				// case when another instance of the application already exists
 				SendPlayMessageToRunningWindow(args);
 						

@@ -198,7 +198,7 @@ namespace Brarodex
 		                
 		                if(video_info is DatabaseFilmInfo) {
 		                    DatabaseFilmInfo film_info = video_info as DatabaseFilmInfo;
-		                    double rt = 0;
+		                    double runtime = 0;
 		                    
 		                    display.Title = film_info.Title;
                             display.Synopsis = film_info.Synopsis;
@@ -214,8 +214,8 @@ namespace Brarodex
 				                display.ReleaseDate = release_date;
                             }
                             // Runtime is a count of minutes. For example, "95" becomes 1:35:00.
-                            if(Double.TryParse(film_info.Runtime, out rt)) {
-						        display.Duration = TimeSpan.FromMinutes(rt);
+                            if(Double.TryParse(film_info.Runtime, out runtime)) {
+						        display.Duration = TimeSpan.FromMinutes(runtime);
 						    }
 						    
 						    if(film_info.persons != null)
@@ -265,12 +265,12 @@ namespace Brarodex
 			                display.Synopsis = serie_info.serie.Synopsis;
 			                display.VideoID = serie_info.TheTVDBID.ToString();
 			                
-			                double rat = 0;
+			                double rating = 0;
 			                // The series rating is a text number, and the cast drops the fraction.
 			                // For example, "7.8" shows as 7.
-			                if(Double.TryParse(serie_info.serie.Rating, out rat)) {
+			                if(Double.TryParse(serie_info.serie.Rating, out rating)) {
 			                    if(track_info != null && track_info.Rating == 0)
-				                    display.Rating = (int) rat;
+				                    display.Rating = (int) rating;
 				            }
 			                
 			                DateTime release_date;
@@ -443,10 +443,10 @@ namespace Brarodex
 					// Only films can have a trailer. Failure to resolve the stream is ignored, and
 					// the trailer button then gets no URI.
 					if(v_info is DatabaseFilmInfo) {
-					    DatabaseFilmInfo m_info = (DatabaseFilmInfo) v_info;
-					    if(m_info.Trailer != null) {
+					    DatabaseFilmInfo film_info = (DatabaseFilmInfo) v_info;
+					    if(film_info.Trailer != null) {
 					        try {
-						        string trailer_stream = DatabaseFilmInfo.GetTrailerStream(m_info.Trailer.AbsoluteUri);
+						        string trailer_stream = DatabaseFilmInfo.GetTrailerStream(film_info.Trailer.AbsoluteUri);
 						        if(!String.IsNullOrEmpty(trailer_stream)) {
 						            lock(this){
 							            if(t_info.TrackId == track_id)
