@@ -293,7 +293,7 @@ namespace Brarodex
 					
 					if(time_diff.TotalMilliseconds > 1000) {
 						if(ServiceManager.SourceManager.ActiveSource != play_queue)
-							ServiceManager.SourceManager.SetActiveSource ((Source)play_queue);
+							ServiceManager.SourceManager.SetActiveSource (play_queue);
 						
 						// I start playing the last elemnt added
 						if(play_queue.TrackModel.Count > 0)
