@@ -67,10 +67,10 @@ namespace Banshee.DVD
 				view = new DVDView();
 
 				// Map the optical drives already present.
-				foreach (ICdromDevice volume in ServiceManager.HardwareManager.GetAllCdromDevices ()) {
+				foreach (ICdromDevice device in ServiceManager.HardwareManager.GetAllCdromDevices ()) {
 					// Drives present before the handlers below are hooked are mapped here. Drives
 					// that appear later come in through DeviceAdded.
-					MapCdromDevice (volume);
+					MapCdromDevice (device);
 				}
 
 				// Watch for new devices
@@ -157,7 +157,7 @@ namespace Banshee.DVD
 				if (sources.ContainsKey(uuid)) {
 					// If the shared view is showing this source, it is cleared first so it stops
 					// drawing the cover of a source that is about to be disposed.
-					DVDSource source = sources[uuid] as DVDSource;
+					DVDSource source = sources[uuid];
 
 					//stop drawing cover
 					if (((DVDView)view).Source == source) {

@@ -45,8 +45,7 @@ namespace Banshee.UpdateSystem
 				UpdateModule("immersed", "immersed_win32.xml");
 			}
 			InstallDownloadedFiles();
-			BrarodexService brarodexservice = ServiceManager.Get<BrarodexService> ();
-			if (brarodexservice != null)
+			if (ServiceManager.Get<BrarodexService> () != null)
 		    	BrarodexService.Immersed.UpdateButton (ServiceManager.SourceManager.ActiveSource);
 			OnFinished ();
 		}
@@ -101,15 +100,15 @@ namespace Banshee.UpdateSystem
 				string url = update_url.Get();
 				
 				string url_version = url + "/" + update_definition;
-				SimpleXmlParser v = new SimpleXmlParser ();
+				SimpleXmlParser new_version = new SimpleXmlParser ();
 				
-				if (v.Read(url_version, "brarodex") >= 0) {
-					int dw_result = DownloadPatch(v, url, module);
-					if (dw_result > 0) {
+				if (new_version.Read(url_version, "brarodex") >= 0) {
+					int download_result = DownloadPatch(new_version, url, module);
+					if (download_result > 0) {
 						Status = Catalog.GetString ("Downloaded file ready");
 						
 						System.Threading.Thread.Sleep (1500);
-						return dw_result;
+						return download_result;
 					}
 				}
 			} catch (Exception e) {
@@ -130,12 +129,12 @@ namespace Banshee.UpdateSystem
 			for (int x=0; x < 2; x++) {
 				string new_version_value = x == 0 ? new_version.Get("version") : new_version.Get("patch_version");
 				string new_version_file =  x == 0 ? new_version.Get("base_patch") : new_version.Get("patch");
-				string current_version = module + "_patch.version";
+				string current_version_filename = module + "_patch.version";
 				
 				
-				result = DownloadIfNewer(url, module, new_version_file, current_version, new_version_value);
+				result = DownloadIfNewer(url, module, new_version_file, current_version_filename, new_version_value);
 				if (result > 0) {
-					downloaded_files.Add(new DownloadedFile(downloaded_file, true, new_version_value.ToString(), GetCurrentVersionFilename(module + "_patch.version")));
+					downloaded_files.Add(new DownloadedFile(downloaded_file, true, new_version_value, GetCurrentVersionFilename(module + "_patch.version")));
 				} else if (result < 0) {
 					downloaded_files = null;
 					return result;
@@ -148,9 +147,9 @@ namespace Banshee.UpdateSystem
 			if (file_to_download == null || new_version == null) {
 				return 0;
 			}
-			Version current_version = new Version (GetCurrentVersion(current_version_filename).ToString());
+			Version current_version = new Version (GetCurrentVersion(current_version_filename));
 			
-			if (current_version.CompareTo(new Version (new_version.ToString())) < 0) {
+			if (current_version.CompareTo(new Version (new_version)) < 0) {
 				return DownloadFile(file_to_download, url);
 			} else {
 				return 0;
@@ -163,17 +162,17 @@ namespace Banshee.UpdateSystem
 			filename = version_type + "_" + version_languages + "_" + filename;
 			String download_url = url + "/" + filename;			
 
-			String destination_url = System.IO.Path.Combine(System.IO.Path.GetTempPath(), filename);
-			return CopyUrl (download_url, destination_url, filename);
+			String destination_path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), filename);
+			return CopyUrl (download_url, destination_path, filename);
 		}
 		
-		protected int CopyUrl (string url, string destination_url, string filename) {
+		protected int CopyUrl (string url, string destination_path, string filename) {
 			int result = -1;
-			SafeUri destination_uri = new SafeUri(destination_url);
+			SafeUri destination_uri = new SafeUri(destination_path);
 			try {
 				Status = Catalog.GetString ("Retrieving information") + ": " + url;
 				
-				HttpRequest request = new HttpRequest (url.ToString());
+				HttpRequest request = new HttpRequest (url);
 				
 				if (request != null) {
 					request.GetResponse ();
@@ -181,14 +180,14 @@ namespace Banshee.UpdateSystem
 					if (request.Response != null) {
 						if (Banshee.IO.File.Exists(destination_uri) && Banshee.IO.File.GetSize(destination_uri) == request.Response.ContentLength) {
 							request.Response.Close ();
-							downloaded_file = destination_url;
+							downloaded_file = destination_path;
 							result = 1;
 						} else {
 							Status = Catalog.GetString ("Downloading") + ": " + filename;
 							System.IO.Stream from = request.GetResponseStream ();
 							if (from != null && SaveStream(from, Banshee.IO.File.OpenWrite(destination_uri,true), (int)request.Response.ContentLength) >= 0) {
 								from.Close();
-								downloaded_file = destination_url;
+								downloaded_file = destination_path;
 								result = 2;
 								Progress = 0;
 							}
