@@ -32,7 +32,7 @@ namespace Banshee.Brarodex {
 			Pixbuf pixbuf;
 			using (web_response)
 				pixbuf = new Pixbuf(uri_data);
-			if (resize && ((int)pixbuf.Width > max_width)) {
+			if (resize && (pixbuf.Width > max_width)) {
 				float ratio = (float)pixbuf.Height/(float)pixbuf.Width;
 				Pixbuf scaled_pixbuf = pixbuf.ScaleSimple(max_width, (int)(max_width*ratio), InterpType.Bilinear);
 				data = new MemoryStream(scaled_pixbuf.SaveToBuffer("jpeg"));

@@ -143,7 +143,7 @@ namespace Banshee.Brarodex {
         // downloads cover from internet in background
 		public void AddDownload(JsonObject element) {
 			lock(this) {
-				if ((bool)element.ContainsKey("priority"))	{
+				if (element.ContainsKey("priority"))	{
 					pending_covers.Insert(0, element);
 				} else {
 					pending_covers.Add(element);
