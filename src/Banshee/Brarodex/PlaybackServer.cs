@@ -53,10 +53,10 @@ namespace Banshee.Brarodex {
 				return false;
 			}
 
-			((PrimarySource)ServiceManager.SourceManager.MusicLibrary).TracksAdded += OnMusicTrackAdded;
-			((PrimarySource)ServiceManager.SourceManager.MusicLibrary).TracksDeleted += OnMusicTrackDeleted;
+			ServiceManager.SourceManager.MusicLibrary.TracksAdded += OnMusicTrackAdded;
+			ServiceManager.SourceManager.MusicLibrary.TracksDeleted += OnMusicTrackDeleted;
 
-			((PrimarySource)ServiceManager.SourceManager.VideoLibrary).TracksDeleted += OnVideoDeleted;
+			ServiceManager.SourceManager.VideoLibrary.TracksDeleted += OnVideoDeleted;
 
 			// we're searching in the existing list of playlists
 			// and we'll be noticed of all the new created playlists
@@ -84,9 +84,9 @@ namespace Banshee.Brarodex {
 			ServiceManager.PlayerEngine.DisconnectEvent(OnNextTrack);
 			ServiceManager.PlayerEngine.DisconnectEvent(OnPlaybackError);
 			ServiceManager.PlayerEngine.DisconnectEvent(OnVolumeChanged);
-			((PrimarySource)ServiceManager.SourceManager.MusicLibrary).TracksAdded -= OnMusicTrackAdded;
-			((PrimarySource)ServiceManager.SourceManager.MusicLibrary).TracksDeleted -= OnMusicTrackDeleted;
-			((PrimarySource)ServiceManager.SourceManager.VideoLibrary).TracksDeleted -= OnVideoDeleted;
+			ServiceManager.SourceManager.MusicLibrary.TracksAdded -= OnMusicTrackAdded;
+			ServiceManager.SourceManager.MusicLibrary.TracksDeleted -= OnMusicTrackDeleted;
+			ServiceManager.SourceManager.VideoLibrary.TracksDeleted -= OnVideoDeleted;
 			ServiceManager.SourceManager.MusicLibrary.ChildSourceAdded -= OnMusicSourcesAdded;
 		}
 		
