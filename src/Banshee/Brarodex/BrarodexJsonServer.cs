@@ -71,8 +71,7 @@ namespace Banshee.Brarodex
 			Hyena.Json.JsonObject json_data = new Hyena.Json.JsonObject();
 			json_data.Add ("service_name", service_name);
 			json_data.Add ("args", data);
-			string str_obj = json_data.ToString ();
-			SendString (str_obj);
+			SendString (json_data.ToString ());
 		}
 	
 		public bool IsSyncronized ()

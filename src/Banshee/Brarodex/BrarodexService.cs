@@ -140,8 +140,7 @@ namespace Banshee.Brarodex
 
         private bool OnShutdownRequested()
         {
-			string command = "Quit";
-			Stats.RegisterNavigationEvent(command, 
+			Stats.RegisterNavigationEvent("Quit", 
 					Banshee.Brarodex.Stats.StatEventValue.start, DateTime.Now);
 			OnPlaybackFinished(new TrackInfo (), 0);
 			return true;

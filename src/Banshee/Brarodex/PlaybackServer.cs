@@ -344,8 +344,7 @@ namespace Banshee.Brarodex {
 		}
 
 		public int SetCurrentVolume(string service_name, int volume) {
-			ushort vol = (ushort)volume;
-			ServiceManager.PlayerEngine.Volume = vol;
+			ServiceManager.PlayerEngine.Volume = (ushort)volume;
 
 			// sending back an event
 			JsonObject response = new JsonObject();
