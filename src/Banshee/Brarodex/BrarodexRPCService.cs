@@ -20,7 +20,7 @@ namespace Banshee.Brarodex {
 		}
 		
 		[XmlRpcMethod("brarodex")]
-		public int TestMethod (XmlRpcStruct message)
+		public int HandleMessage (XmlRpcStruct message)
 		{
 
 			lock(this) {
