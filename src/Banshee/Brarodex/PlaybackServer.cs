@@ -141,9 +141,9 @@ namespace Banshee.Brarodex {
 
 					AbstractPlaylistSource apl = ServiceManager.SourceManager.ActiveSource as AbstractPlaylistSource;
 					int curIndex = apl.TrackModel.IndexOf(ServiceManager.PlayerEngine.CurrentTrack);
-					TrackInfo curTrack = apl.TrackModel.GetItem(curIndex + 1) as TrackInfo;
+					TrackInfo nextTrack = apl.TrackModel.GetItem(curIndex + 1) as TrackInfo;
 
-					Dictionary<string, object> track = GetTrackInfo(curTrack);					
+					Dictionary<string, object> track = GetTrackInfo(nextTrack);					
 					track.Add("player_state", "NEXT");
 
 					JsonObject response = toJsonObject(track);
