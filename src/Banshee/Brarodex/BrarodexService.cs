@@ -156,8 +156,8 @@ namespace Banshee.Brarodex
 			{
 				if (args.Event == PlayerEvent.Iterate)
 				{
-					double timecurrent = (DateTime.Now-last_timer).TotalMilliseconds;
-					if (timecurrent < 1000) duration += timecurrent;
+					double elapsed = (DateTime.Now-last_timer).TotalMilliseconds;
+					if (elapsed < 1000) duration += elapsed;
 					last_timer = DateTime.Now;
 				}
 				if (args.Event == PlayerEvent.StateChange)
@@ -180,8 +180,8 @@ namespace Banshee.Brarodex
 		public void OnPlaybackFinished (TrackInfo track, 
                                         double percentCompleted)
 		{
-			int percTime = (int)(duration/1000);
-			if(percTime > 0) RegisterTrack(last_track, percTime);
+			int seconds = (int)(duration/1000);
+			if(seconds > 0) RegisterTrack(last_track, seconds);
 			last_track = null;
 			last_timer = DateTime.Now;
 			duration = 0;
