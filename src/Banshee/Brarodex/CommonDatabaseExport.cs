@@ -52,15 +52,15 @@ namespace Banshee.Brarodex
 						try {
 								using (HyenaDataReader reader = new HyenaDataReader (ServiceManager.DbConnection.Query (query, bindings.ToArray ()))) {
 										while (reader.Read ()) {
-												Type provider_type = typeof (T);
-												Type generic_type = typeof (P);
+												Type info_type = typeof (T);
+												Type provider_type = typeof (P);
 
-												PropertyInfo prop = provider_type.GetProperty ("Provider", BindingFlags.Public | BindingFlags.Static);
+												PropertyInfo prop = info_type.GetProperty ("Provider", BindingFlags.Public | BindingFlags.Static);
 												P provider = (P) prop.GetValue (null, null);
 
 												object[] args = new object[1] { reader.Reader };
 												Type[] types = new Type[1] { typeof (IDataReader) };
-												MethodInfo mi = generic_type.GetMethod ("Load", types);
+												MethodInfo mi = provider_type.GetMethod ("Load", types);
 												T info = (T) mi.Invoke (provider, args);
 
 												Dictionary<string, string> filmInfo = serializeDBInfo<T> (info);
