@@ -161,14 +161,14 @@ public class CommonDatabaseExportJson : DataSender
 	public void AddRowToList<T,P>(HyenaDataReader reader, ArrayList elements, string[] columns)
 	{
 		Type type = typeof(T);
-		Type type2 = typeof(P);
+		Type provider_type = typeof(P);
 
 		PropertyInfo pyInfo = type.GetProperty("Provider", BindingFlags.Public | BindingFlags.Static); 
 		P provider_instance = (P) pyInfo.GetValue(null, null);
 
 		object[] inputParameters = new object[] { reader.Reader };
 		Type[] inputParametersTypes = new Type[] { typeof(IDataReader) };
-		MethodInfo loadMethodInfo = type2.GetMethod("Load", inputParametersTypes);
+		MethodInfo loadMethodInfo = provider_type.GetMethod("Load", inputParametersTypes);
 		T iDBRow = (T) loadMethodInfo.Invoke(provider_instance, inputParameters);
 
 		Dictionary<string, object> serialized_db_info = serializeDBInfo<T>(iDBRow);
