@@ -36,10 +36,10 @@ namespace Banshee.Brarodex
 			{
                   var info = new GetCoversResponse (url);
                   try {
-                        var icqj = new ImageCacheQueryJob (url, base_path, resize, max_width);
-                        icqj.Run ();
-                        info.data = icqj.filename;
-                        if (!icqj.result) {
+                        var job = new ImageCacheQueryJob (url, base_path, resize, max_width);
+                        job.Run ();
+                        info.data = job.filename;
+                        if (!job.result) {
                               info.error = true;
                         }
                   } catch (Exception e) {
