@@ -32,8 +32,8 @@ namespace Banshee.Brarodex
 						var image_frame = new Frame ();
 						image_frame.Shadow = ShadowType.Out;
 
-						Image ima = Image.NewFromIconName ("gtk-print-error", IconSize.Button);
-						image_frame.Child = ima;
+						Image image = Image.NewFromIconName ("gtk-print-error", IconSize.Button);
+						image_frame.Child = image;
 						main_frame.PackStart (image_frame, false, false, 0);
 						VBox.PackStart (main_frame);
 						VBox.ShowAll ();
