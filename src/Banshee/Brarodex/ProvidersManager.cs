@@ -9,9 +9,9 @@ namespace Banshee.Brarodex
 		{
 			// The name must hold at least one dot, as in "Group.Class"; the split is only a check,
 			// and the whole name is used below.
-			string[] @classes = name.Split(".".ToCharArray(), 2);
+			string[] classes = name.Split(".".ToCharArray(), 2);
 
-			if (@classes.Length != 2) {
+			if (classes.Length != 2) {
 				throw new InvalidNameException();
 			}
 
