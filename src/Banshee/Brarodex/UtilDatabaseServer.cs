@@ -38,32 +38,32 @@ namespace Banshee.Brarodex
 		{
 			// Each entry pairs a display Title with a Value. The client gets them in this order,
 			// with query_id 0.
-			Dictionary<string, object>[] t={
+			Dictionary<string, object>[] locations={
 					new Dictionary<string, object>{ {"Title", "Barcelona, SP"}, {"Value", "753692"}},  
 					new Dictionary<string, object>{ {"Title", "Londres, GB"}, {"Value", "44418"}},  
 					new Dictionary<string, object>{ {"Title", "New York, US"}, {"Value", "2459115"}},  
 					new Dictionary<string, object>{ {"Title", "Tokyo, JP"}, {"Value", "1118370"}}  };
 
 			
-			JsonObject o = new JsonObject ();
-			o.Add ("elements", toJsonObject(t));
-			o.Add ("query_id", 0);
-			return SendData (service_name, o);
+			JsonObject response = new JsonObject ();
+			response.Add ("elements", toJsonObject(locations));
+			response.Add ("query_id", 0);
+			return SendData (service_name, response);
 		}
 
 		public int SendFilmFilters (string service_name)
 		{
-			Dictionary<string, object>[] t={
+			Dictionary<string, object>[] filters={
 					new Dictionary<string, object>{ {"id", "0"}, {"label", "ACTOR"}},  
 					new Dictionary<string, object>{ {"id", "1"}, {"label", "DIRECTOR"}},  
 					new Dictionary<string, object>{ {"id", "2"}, {"label", "GENRE"}},  
 					new Dictionary<string, object>{ {"id", "3"}, {"label", "YEAR"}}  };
 
 			
-			JsonObject o = new JsonObject ();
-			o.Add ("elements", toJsonObject(t));
-			o.Add ("query_id", 0);
-			return SendData (service_name, o);
+			JsonObject response = new JsonObject ();
+			response.Add ("elements", toJsonObject(filters));
+			response.Add ("query_id", 0);
+			return SendData (service_name, response);
 		}	
 		
 		//MEDIA ART
