@@ -88,7 +88,7 @@ namespace Banshee.Brarodex
 				{
 					external_ip = reader.ReadToEnd();
 				}
-				return ProcessResponseIP(external_ip.ToString());
+				return ProcessResponseIP(external_ip);
 			}
 			catch(Exception e)
 			{
@@ -127,7 +127,7 @@ namespace Banshee.Brarodex
 				return null;
 			}
 			string ApiUrl = "http://api.ipinfodb.com/v3/ip-city/?key=YOUR_IPINFODB_API_KEY"
-				+"&format=xml&ip=" + external_ip.ToString();
+				+"&format=xml&ip=" + external_ip;
 			var api = WebRequest.Create(ApiUrl) as HttpWebRequest;
 			try
 			{
@@ -195,7 +195,7 @@ namespace Banshee.Brarodex
 				{
 					external_weather = reader.ReadToEnd();
 				}
-				return WeatherResponse(external_weather.ToString());
+				return WeatherResponse(external_weather);
 			}
 			catch(Exception e)
 			{
