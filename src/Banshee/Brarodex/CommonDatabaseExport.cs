@@ -63,15 +63,15 @@ namespace Banshee.Brarodex
 												MethodInfo mi = provider_type.GetMethod ("Load", types);
 												T info = (T) mi.Invoke (provider, args);
 
-												Dictionary<string, string> filmInfo = serializeDBInfo<T> (info);
+												Dictionary<string, string> row_info = serializeDBInfo<T> (info);
 												if (filter_fields != null) {
-														Dictionary<string, string> filters_films_info = new Dictionary<string, string>();
+														Dictionary<string, string> filtered_row_info = new Dictionary<string, string>();
 														for (int i = 0; i < filter_fields.Length; i++) {
-					                                        filters_films_info.Add(filter_fields[i], filmInfo[filter_fields[i]]);
+					                                        filtered_row_info.Add(filter_fields[i], row_info[filter_fields[i]]);
 														}
-														filmInfo = filters_films_info;
+														row_info = filtered_row_info;
 												}
-												results.Add(filmInfo);
+												results.Add(row_info);
 										}
 								}
 
