@@ -163,13 +163,13 @@ namespace Banshee.Brarodex {
 	 
 	   }
 
-	   internal void SendString(string p)
+	   internal void SendString(string text)
 	   {
-		p = p.Replace(",", ",\n");
-	        p = p.Replace("}", "\n}");
-            	p = p.Replace("{", "{\n");
+		text = text.Replace(",", ",\n");
+	        text = text.Replace("}", "\n}");
+            	text = text.Replace("{", "{\n");
 	        
-		Hyena.Log.Information (p);
+		Hyena.Log.Information (text);
 	   }
        }
 }
