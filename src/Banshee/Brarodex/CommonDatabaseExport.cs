@@ -52,26 +52,26 @@ namespace Banshee.Brarodex
 						try {
 								using (HyenaDataReader reader = new HyenaDataReader (ServiceManager.DbConnection.Query (query, bindings.ToArray ()))) {
 										while (reader.Read ()) {
-												Type provider_type = typeof (T);
-												Type generic_type = typeof (P);
+												Type info_type = typeof (T);
+												Type provider_type = typeof (P);
 
-												PropertyInfo prop = provider_type.GetProperty ("Provider", BindingFlags.Public | BindingFlags.Static);
+												PropertyInfo prop = info_type.GetProperty ("Provider", BindingFlags.Public | BindingFlags.Static);
 												P provider = (P) prop.GetValue (null, null);
 
 												object[] args = new object[1] { reader.Reader };
 												Type[] types = new Type[1] { typeof (IDataReader) };
-												MethodInfo mi = generic_type.GetMethod ("Load", types);
+												MethodInfo mi = provider_type.GetMethod ("Load", types);
 												T info = (T) mi.Invoke (provider, args);
 
-												Dictionary<string, string> filmInfo = serializeDBInfo<T> (info);
+												Dictionary<string, string> row_info = serializeDBInfo<T> (info);
 												if (filter_fields != null) {
-														Dictionary<string, string> filters_films_info = new Dictionary<string, string>();
+														Dictionary<string, string> filtered_row_info = new Dictionary<string, string>();
 														for (int i = 0; i < filter_fields.Length; i++) {
-					                                        filters_films_info.Add(filter_fields[i], filmInfo[filter_fields[i]]);
+					                                        filtered_row_info.Add(filter_fields[i], row_info[filter_fields[i]]);
 														}
-														filmInfo = filters_films_info;
+														row_info = filtered_row_info;
 												}
-												results.Add(filmInfo);
+												results.Add(row_info);
 										}
 								}
 

@@ -53,10 +53,10 @@ namespace Banshee.Brarodex {
 				return false;
 			}
 
-			((PrimarySource)ServiceManager.SourceManager.MusicLibrary).TracksAdded += OnMusicTrackAdded;
-			((PrimarySource)ServiceManager.SourceManager.MusicLibrary).TracksDeleted += OnMusicTrackDeleted;
+			ServiceManager.SourceManager.MusicLibrary.TracksAdded += OnMusicTrackAdded;
+			ServiceManager.SourceManager.MusicLibrary.TracksDeleted += OnMusicTrackDeleted;
 
-			((PrimarySource)ServiceManager.SourceManager.VideoLibrary).TracksDeleted += OnVideoDeleted;
+			ServiceManager.SourceManager.VideoLibrary.TracksDeleted += OnVideoDeleted;
 
 			// we're searching in the existing list of playlists
 			// and we'll be noticed of all the new created playlists
@@ -84,9 +84,9 @@ namespace Banshee.Brarodex {
 			ServiceManager.PlayerEngine.DisconnectEvent(OnNextTrack);
 			ServiceManager.PlayerEngine.DisconnectEvent(OnPlaybackError);
 			ServiceManager.PlayerEngine.DisconnectEvent(OnVolumeChanged);
-			((PrimarySource)ServiceManager.SourceManager.MusicLibrary).TracksAdded -= OnMusicTrackAdded;
-			((PrimarySource)ServiceManager.SourceManager.MusicLibrary).TracksDeleted -= OnMusicTrackDeleted;
-			((PrimarySource)ServiceManager.SourceManager.VideoLibrary).TracksDeleted -= OnVideoDeleted;
+			ServiceManager.SourceManager.MusicLibrary.TracksAdded -= OnMusicTrackAdded;
+			ServiceManager.SourceManager.MusicLibrary.TracksDeleted -= OnMusicTrackDeleted;
+			ServiceManager.SourceManager.VideoLibrary.TracksDeleted -= OnVideoDeleted;
 			ServiceManager.SourceManager.MusicLibrary.ChildSourceAdded -= OnMusicSourcesAdded;
 		}
 		
@@ -141,9 +141,9 @@ namespace Banshee.Brarodex {
 
 					AbstractPlaylistSource apl = ServiceManager.SourceManager.ActiveSource as AbstractPlaylistSource;
 					int curIndex = apl.TrackModel.IndexOf(ServiceManager.PlayerEngine.CurrentTrack);
-					TrackInfo curTrack = apl.TrackModel.GetItem(curIndex + 1) as TrackInfo;
+					TrackInfo nextTrack = apl.TrackModel.GetItem(curIndex + 1) as TrackInfo;
 
-					Dictionary<string, object> track = GetTrackInfo(curTrack);					
+					Dictionary<string, object> track = GetTrackInfo(nextTrack);					
 					track.Add("player_state", "NEXT");
 
 					JsonObject response = toJsonObject(track);
@@ -344,8 +344,7 @@ namespace Banshee.Brarodex {
 		}
 
 		public int SetCurrentVolume(string service_name, int volume) {
-			ushort vol = (ushort)volume;
-			ServiceManager.PlayerEngine.Volume = vol;
+			ServiceManager.PlayerEngine.Volume = (ushort)volume;
 
 			// sending back an event
 			JsonObject response = new JsonObject();
