@@ -119,8 +119,7 @@ namespace Banshee.Brarodex.Stats
             // by getActivities stay in the list.
             foreach(Simple_Activity act in nav_acts)
             {
-                int act_id = act.id;
-                if(act_id.Equals(current_activity_id) == true)
+                if(act.id.Equals(current_activity_id) == true)
                     continue;
                 pending_acts.Add(act);
             }
@@ -131,8 +130,7 @@ namespace Banshee.Brarodex.Stats
             tmp.AddRange(video_identification_acts);
             foreach(Simple_Activity act in tmp)
             {
-                int act_id = act.id;
-                if(act_id.Equals(current_activity_id) == true)
+                if(act.id.Equals(current_activity_id) == true)
                     continue;
 
                 // Linear search over both id and timestamp; cost grows with the number of pending
@@ -140,12 +138,10 @@ namespace Banshee.Brarodex.Stats
                 bool already_found = false;
                 foreach(Simple_Activity pend in pending_acts)
                 {
-                    int pend_id = pend.id;
-                    if(pend_id.Equals(act.id) == false)
+                    if(pend.id.Equals(act.id) == false)
                         continue;
 
-                    DateTime pend__ts = pend.timestamp;
-                    if(pend__ts.Equals(act.timestamp) == false)
+                    if(pend.timestamp.Equals(act.timestamp) == false)
                         continue;
 
                     already_found = true;
@@ -225,8 +221,7 @@ namespace Banshee.Brarodex.Stats
                 closing_time = DateTime.Now;
 
             JsonArray cases = new JsonArray();
-            JsonArray ncases = ProcessNavigationEvents(closing_time);
-            cases.AddRange(ncases);
+            cases.AddRange(ProcessNavigationEvents(closing_time));
             return CreateJsonNavigationStatistics(cases, activity_id, activity_timestamp, closing_time);
         }
 
