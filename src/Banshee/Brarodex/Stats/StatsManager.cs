@@ -124,11 +124,11 @@ namespace Banshee.Brarodex.Stats
                 pending_acts.Add(act);
             }
 
-            // tmp is the same list object as playback_acts, so AddRange appends the
+            // other_acts is the same list object as playback_acts, so AddRange appends the
             // video-identification activities to that returned list.
-            ArrayList tmp = playback_acts;
-            tmp.AddRange(video_identification_acts);
-            foreach(Simple_Activity act in tmp)
+            ArrayList other_acts = playback_acts;
+            other_acts.AddRange(video_identification_acts);
+            foreach(Simple_Activity act in other_acts)
             {
                 if(act.id.Equals(current_activity_id) == true)
                     continue;
@@ -482,14 +482,14 @@ namespace Banshee.Brarodex.Stats
             }
 
             try {
-            DBVideoIdentificationEvent donwload_event = new DBVideoIdentificationEvent();
-            donwload_event.Success = success;
-            donwload_event.FileUrl = url;
-            donwload_event.Title = String.IsNullOrEmpty(title) == true ? "N/A" : title;
-            donwload_event.FormerTitle = String.IsNullOrEmpty(former_title) == true ? "N/A" : former_title;
-            donwload_event.ActivityID = BrarodexService.Activity.CurrentActivity;
-            donwload_event.ActivityTimestamp = BrarodexService.Activity.ActivityLocalTimestamp;
-            donwload_event.Save();
+            DBVideoIdentificationEvent identification_event = new DBVideoIdentificationEvent();
+            identification_event.Success = success;
+            identification_event.FileUrl = url;
+            identification_event.Title = String.IsNullOrEmpty(title) == true ? "N/A" : title;
+            identification_event.FormerTitle = String.IsNullOrEmpty(former_title) == true ? "N/A" : former_title;
+            identification_event.ActivityID = BrarodexService.Activity.CurrentActivity;
+            identification_event.ActivityTimestamp = BrarodexService.Activity.ActivityLocalTimestamp;
+            identification_event.Save();
             } catch(Exception e) { Hyena.Log.InformationFormat("Cannot save VideoIdentification event in database: {0}", e.Message); }
         }
 
