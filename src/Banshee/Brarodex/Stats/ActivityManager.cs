@@ -62,9 +62,9 @@ namespace Banshee.Brarodex.Stats
         {
         	current_instance.iid = BrarodexConfigurationClient.InstanceSchema.Get();
             TimerCallback callback = ResetTimestamp;
-            DateTime import_time = DateTime.Now;
-            DateTime nextTick = import_time.Date.AddDays(1);
-            TimeSpan wait_time = nextTick - import_time;
+            DateTime now = DateTime.Now;
+            DateTime nextTick = now.Date.AddDays(1);
+            TimeSpan wait_time = nextTick - now;
             if (wait_time.TotalSeconds < 1)
                 wait_time.Add (TimeSpan.FromDays (1));
             timer = new System.Threading.Timer (callback, null, wait_time, TimeSpan.FromDays (1));

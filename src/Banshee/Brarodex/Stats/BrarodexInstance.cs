@@ -50,54 +50,54 @@ namespace Banshee.Brarodex.Stats
 
   	private void UpdateHardwareParams()
   	{
-  	  object obj = GetHWInfo("Win32_OperatingSystem", "Name");
+  	  object hw_info = GetHWInfo("Win32_OperatingSystem", "Name");
   	  
-  	  if (obj != null)
-  	    os = ((string)obj).Split('|')[0];
+  	  if (hw_info != null)
+  	    os = ((string)hw_info).Split('|')[0];
   	  else
   	    os = "";
   	    
-  	  obj = GetHWInfo("Win32_OperatingSystem", "Version");
+  	  hw_info = GetHWInfo("Win32_OperatingSystem", "Version");
   	  
-  	  if (obj != null)
-  	    os_version = (string)obj;
+  	  if (hw_info != null)
+  	    os_version = (string)hw_info;
   	  else
   	    os_version = "";
   	  
-  	  obj = GetHWInfo("Win32_Processor", "Name");
+  	  hw_info = GetHWInfo("Win32_Processor", "Name");
   	  
-  	  if (obj != null)
-  	    cpu = (string)obj;
+  	  if (hw_info != null)
+  	    cpu = (string)hw_info;
   	   else
   	     cpu = "";
   	   
   	
-  	  obj = GetHWInfo("Win32_ComputerSystem", "TotalPhysicalMemory");
+  	  hw_info = GetHWInfo("Win32_ComputerSystem", "TotalPhysicalMemory");
   	  
-  	  if (obj != null)
-  	    memory = (int)((UInt64)obj / 1048576); //1024 * 1024
+  	  if (hw_info != null)
+  	    memory = (int)((UInt64)hw_info / 1048576); //1024 * 1024
   	  else
   	    memory = 0;
   	  
-  	  obj = GetHWInfo("Win32_VideoController", "Name");
+  	  hw_info = GetHWInfo("Win32_VideoController", "Name");
   	  
-  	  if (obj != null)
-  	    gpu = (string)obj; 
+  	  if (hw_info != null)
+  	    gpu = (string)hw_info; 
   	  else
   	    gpu = "";
   	   
   	  	
-  	  obj = GetHWInfo("Win32_VideoController", "AdapterRAM");
+  	  hw_info = GetHWInfo("Win32_VideoController", "AdapterRAM");
   	  
-  	  if (obj != null)
-  	      gpu_memory = (int)((UInt32)obj / 1048576);
+  	  if (hw_info != null)
+  	      gpu_memory = (int)((UInt32)hw_info / 1048576);
   	  else
   	      gpu_memory = 0;
   	  
-  	  obj = GetHWInfo("Win32_SoundDevice", "Name");
+  	  hw_info = GetHWInfo("Win32_SoundDevice", "Name");
   	  
-  	  if (obj != null)
-  	    sfx = (string)obj;
+  	  if (hw_info != null)
+  	    sfx = (string)hw_info;
   	  else
   	    sfx = "";
 
@@ -124,10 +124,10 @@ namespace Banshee.Brarodex.Stats
   public static string SignupVersion()
   {  
       string version_signup      = GetVersion("brarodexcore.version");
-      string version_signup_path = GetVersion("brarodexcore_patch.version"); 
+      string version_signup_patch = GetVersion("brarodexcore_patch.version"); 
       
-      if (new Version (version_signup_path).CompareTo (new Version (version_signup)) > 0)
-	      return version_signup_path;
+      if (new Version (version_signup_patch).CompareTo (new Version (version_signup)) > 0)
+	      return version_signup_patch;
       
       return version_signup;
   }
@@ -164,8 +164,8 @@ namespace Banshee.Brarodex.Stats
               return queryObj.GetPropertyValue(property);
           }
       }
-      catch (Exception _) {
-          Hyena.Log.Warning ("Getting hardware info failed: {0}", _.Message);
+      catch (Exception e) {
+          Hyena.Log.Warning ("Getting hardware info failed: {0}", e.Message);
       }
 
       return null;  

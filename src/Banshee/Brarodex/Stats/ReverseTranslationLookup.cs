@@ -72,14 +72,14 @@ namespace Banshee.Brarodex.Stats
         /// </summary>
         public static string getSourceNameOrType(Source source)
         {  
-           string tmp=ReverseTranslationLookup.getOriginalString(source.Name);
-           if (tmp.Equals(ReverseTranslationLookup.default_unknown_controller))
+           string original_name=ReverseTranslationLookup.getOriginalString(source.Name);
+           if (original_name.Equals(ReverseTranslationLookup.default_unknown_controller))
            {
                return source.TypeName;
            }
            else
            {
-               return tmp;
+               return original_name;
            }
            
         }
