@@ -459,7 +459,7 @@ namespace Banshee.BrarodexContent
                 LocationConfigDialog config_dialog = new LocationConfigDialog (UserLocationsNamesSchema.Get(),
                                                                                UserLocationsSchema.Get(), 
                                                                                UserHomeLocationSchema.Get());
-                Gtk.ResponseType responce = (ResponseType)config_dialog.Run();
+                Gtk.ResponseType responce = config_dialog.Run();
                 config_dialog.Destroy();
 				
                 // Anything but OK, including closing the window, leaves all stored locations
@@ -554,7 +554,7 @@ namespace Banshee.BrarodexContent
                 {
                     ValidatePasswordDialog validate_dialog = new ValidatePasswordDialog(parental_control_pref.Value);
                     validate_dialog.Info = "<b>Parental Control is Enabled.</b>\nTo change the settings enter password.";
-                    ResponseType responce = (ResponseType)validate_dialog.Run();
+                    ResponseType responce = validate_dialog.Run();
                     validate_dialog.Destroy();
                     if(responce != ResponseType.Ok)
                         return ;
@@ -581,7 +581,7 @@ namespace Banshee.BrarodexContent
         private void OpenParentalControlDialog()
         {
             ParentalControlDialog parental_control_dialog = new ParentalControlDialog(ParentalSchema.Get(), DefaultParentalSchema.Get());
-            Gtk.ResponseType responce = (ResponseType)parental_control_dialog.Run();
+            Gtk.ResponseType responce = parental_control_dialog.Run();
             parental_control_dialog.Destroy();
 				
             if(responce != ResponseType.Ok)
