@@ -54,8 +54,7 @@ namespace Banshee.BrarodexContent
 		
 		public Type ContentView {
 			set {
-				Type t = value;
-				ISourceContents source_content = Activator.CreateInstance(t, this) as ISourceContents;
+				ISourceContents source_content = Activator.CreateInstance(value, this) as ISourceContents;
 				this.Properties.Set<ISourceContents>("Nereid.SourceContents", source_content);
 			}
 		}

@@ -127,8 +127,7 @@ namespace Banshee.Collection.Database
             ArrayList result = new ArrayList();
             using(IDataReader reader = DBVideoIdentificationEvent.findEvents(activity_id, timestamp)) {
                 while (reader.Read()) {
-                    DBVideoIdentificationEvent obj = DBVideoIdentificationEvent.provider.Load(reader);
-                    result.Add(obj);
+                    result.Add(DBVideoIdentificationEvent.provider.Load(reader));
                 }
             }
             return result;
