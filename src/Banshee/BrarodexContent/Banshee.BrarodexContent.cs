@@ -459,12 +459,12 @@ namespace Banshee.BrarodexContent
                 LocationConfigDialog config_dialog = new LocationConfigDialog (UserLocationsNamesSchema.Get(),
                                                                                UserLocationsSchema.Get(), 
                                                                                UserHomeLocationSchema.Get());
-                Gtk.ResponseType responce = config_dialog.Run();
+                Gtk.ResponseType response = config_dialog.Run();
                 config_dialog.Destroy();
 				
                 // Anything but OK, including closing the window, leaves all stored locations
                 // unchanged.
-                if(responce != ResponseType.Ok)
+                if(response != ResponseType.Ok)
                     return;
 
                 // Only the name goes through the preference, so its ValueChanged updates the
@@ -554,9 +554,9 @@ namespace Banshee.BrarodexContent
                 {
                     ValidatePasswordDialog validate_dialog = new ValidatePasswordDialog(parental_control_pref.Value);
                     validate_dialog.Info = "<b>Parental Control is Enabled.</b>\nTo change the settings enter password.";
-                    ResponseType responce = validate_dialog.Run();
+                    ResponseType response = validate_dialog.Run();
                     validate_dialog.Destroy();
-                    if(responce != ResponseType.Ok)
+                    if(response != ResponseType.Ok)
                         return ;
                 }
 
@@ -581,10 +581,10 @@ namespace Banshee.BrarodexContent
         private void OpenParentalControlDialog()
         {
             ParentalControlDialog parental_control_dialog = new ParentalControlDialog(ParentalSchema.Get(), DefaultParentalSchema.Get());
-            Gtk.ResponseType responce = parental_control_dialog.Run();
+            Gtk.ResponseType response = parental_control_dialog.Run();
             parental_control_dialog.Destroy();
 				
-            if(responce != ResponseType.Ok)
+            if(response != ResponseType.Ok)
                     return;
             // Assigning the preference fires ValueChanged, which refreshes the ON/OFF label built
             // in BuildParentalUI.
