@@ -23,21 +23,21 @@ namespace Banshee.BrarodexContent
             : base(title)
         {
             BuildContent();
-            Button button = new Button(Stock.Cancel);
-            button.Show();
+            Button cancel_button = new Button(Stock.Cancel);
+            cancel_button.Show();
             // Cancel is added before Ok so the buttons appear in that order.
-            this.AddActionWidget(button, ResponseType.Cancel);
+            this.AddActionWidget(cancel_button, ResponseType.Cancel);
 
-            Button button2 = new Button(Stock.Ok);
-            button2.Show();
-            this.AddActionWidget(button2, ResponseType.Ok);
+            Button ok_button = new Button(Stock.Ok);
+            ok_button.Show();
+            this.AddActionWidget(ok_button, ResponseType.Ok);
         }
 
         private void BuildContent()
         {
-            Label ok = new Label();
-            ok.Text = "bla bla";
-            VBox.PackStart(ok, false, false, 0);
+            Label message = new Label();
+            message.Text = "bla bla";
+            VBox.PackStart(message, false, false, 0);
             VBox.ShowAll();
         }
     }
