@@ -72,7 +72,7 @@ namespace Banshee.BrarodexContent
 			remember_settings.TooltipText = "The settings will be applied on Brarodex startup";
 			remember_settings.Active = remember;
 			// Flips the field instead of reading Active, so it stays correct only while remember
-			// and the checkbox start equal, which line 669 ensures.
+			// and the checkbox start equal, which the line above ensures.
 			remember_settings.Toggled += delegate {
 				remember = !remember;
 			};
