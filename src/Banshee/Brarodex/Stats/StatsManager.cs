@@ -119,20 +119,18 @@ namespace Banshee.Brarodex.Stats
             // by getActivities stay in the list.
             foreach(Simple_Activity act in nav_acts)
             {
-                int act_id = act.id;
-                if(act_id.Equals(current_activity_id) == true)
+                if(act.id.Equals(current_activity_id) == true)
                     continue;
                 pending_acts.Add(act);
             }
 
-            // tmp is the same list object as playback_acts, so AddRange appends the
+            // other_acts is the same list object as playback_acts, so AddRange appends the
             // video-identification activities to that returned list.
-            ArrayList tmp = playback_acts;
-            tmp.AddRange(video_identification_acts);
-            foreach(Simple_Activity act in tmp)
+            ArrayList other_acts = playback_acts;
+            other_acts.AddRange(video_identification_acts);
+            foreach(Simple_Activity act in other_acts)
             {
-                int act_id = act.id;
-                if(act_id.Equals(current_activity_id) == true)
+                if(act.id.Equals(current_activity_id) == true)
                     continue;
 
                 // Linear search over both id and timestamp; cost grows with the number of pending
@@ -140,12 +138,10 @@ namespace Banshee.Brarodex.Stats
                 bool already_found = false;
                 foreach(Simple_Activity pend in pending_acts)
                 {
-                    int pend_id = pend.id;
-                    if(pend_id.Equals(act.id) == false)
+                    if(pend.id.Equals(act.id) == false)
                         continue;
 
-                    DateTime pend__ts = pend.timestamp;
-                    if(pend__ts.Equals(act.timestamp) == false)
+                    if(pend.timestamp.Equals(act.timestamp) == false)
                         continue;
 
                     already_found = true;
@@ -225,8 +221,7 @@ namespace Banshee.Brarodex.Stats
                 closing_time = DateTime.Now;
 
             JsonArray cases = new JsonArray();
-            JsonArray ncases = ProcessNavigationEvents(closing_time);
-            cases.AddRange(ncases);
+            cases.AddRange(ProcessNavigationEvents(closing_time));
             return CreateJsonNavigationStatistics(cases, activity_id, activity_timestamp, closing_time);
         }
 
@@ -487,14 +482,14 @@ namespace Banshee.Brarodex.Stats
             }
 
             try {
-            DBVideoIdentificationEvent donwload_event = new DBVideoIdentificationEvent();
-            donwload_event.Success = success;
-            donwload_event.FileUrl = url;
-            donwload_event.Title = String.IsNullOrEmpty(title) == true ? "N/A" : title;
-            donwload_event.FormerTitle = String.IsNullOrEmpty(former_title) == true ? "N/A" : former_title;
-            donwload_event.ActivityID = BrarodexService.Activity.CurrentActivity;
-            donwload_event.ActivityTimestamp = BrarodexService.Activity.ActivityLocalTimestamp;
-            donwload_event.Save();
+            DBVideoIdentificationEvent identification_event = new DBVideoIdentificationEvent();
+            identification_event.Success = success;
+            identification_event.FileUrl = url;
+            identification_event.Title = String.IsNullOrEmpty(title) == true ? "N/A" : title;
+            identification_event.FormerTitle = String.IsNullOrEmpty(former_title) == true ? "N/A" : former_title;
+            identification_event.ActivityID = BrarodexService.Activity.CurrentActivity;
+            identification_event.ActivityTimestamp = BrarodexService.Activity.ActivityLocalTimestamp;
+            identification_event.Save();
             } catch(Exception e) { Hyena.Log.InformationFormat("Cannot save VideoIdentification event in database: {0}", e.Message); }
         }
 
