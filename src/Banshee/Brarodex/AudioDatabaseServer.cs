@@ -29,28 +29,28 @@ namespace Banshee.Brarodex
 		
 		public int SendAlbumFilters (string service_name)
 		{
-			Dictionary<string, object> a = new Dictionary<string, object > {
+			Dictionary<string, object> artist_filter = new Dictionary<string, object > {
 				{"id", "0"},
 				{"label", "ARTIST"}
 			};
 			 
-			Dictionary<string, object> b = new Dictionary<string, object > {
+			Dictionary<string, object> genre_filter = new Dictionary<string, object > {
 				{"id", "1"},
 				{"label", "GENRE"}
 			};
 			
-			Dictionary<string, object> c = new Dictionary<string, object > {
+			Dictionary<string, object> name_filter = new Dictionary<string, object > {
 				{"id", "2"},
 				{"label", "NAME"}
 			};
 			
-			Dictionary<string, object> d = new Dictionary<string, object > {
+			Dictionary<string, object> year_filter = new Dictionary<string, object > {
 				{"id", "3"},
 				{"label", "YEAR"}
 			};
 			
 			JsonObject json = new JsonObject ();
-			json.Add ("elements", toJsonObject (new Dictionary<string, object>[] {a, b, c, d}));
+			json.Add ("elements", toJsonObject (new Dictionary<string, object>[] {artist_filter, genre_filter, name_filter, year_filter}));
 			json.Add ("query_id", 0);
 			
 			return SendData (service_name, json);
