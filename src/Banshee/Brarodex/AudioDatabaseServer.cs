@@ -107,7 +107,7 @@ namespace Banshee.Brarodex
 			}
 			
 			qryGetCategories = String.Format (qryGetCategories,
-				((PrimarySource)ServiceManager.SourceManager.MusicLibrary).DbId, 1);
+				ServiceManager.SourceManager.MusicLibrary.DbId, 1);
 			
 			var unknown_elements = new ArrayList ();
 			var categories = new ArrayList ();
@@ -190,7 +190,7 @@ namespace Banshee.Brarodex
                   AND CoreTracks.LastStreamError <> {2} {3}
                   GROUP BY CoreAlbums.AlbumID",
 		      columns,
-		      ((PrimarySource)ServiceManager.SourceManager.MusicLibrary).DbId, 
+		      ServiceManager.SourceManager.MusicLibrary.DbId, 
 		      1,
 		      category_sql
 	    );
@@ -478,7 +478,7 @@ namespace Banshee.Brarodex
 							
 				//Add table again
 				int i = 0;
-				foreach (int id in (List<Object>)tracks) {
+				foreach (int id in tracks) {
 					ServiceManager.DbConnection.Execute (
 						@"INSERT INTO CorePlaylistEntries 
                           (EntryID, PlaylistID, TrackID, ViewOrder)
@@ -585,7 +585,7 @@ namespace Banshee.Brarodex
 				
 				//Remove the entries
 				foreach (DatabasePlaylistEntryInfo playlist_entry in playlist_entries) {
-					if (((List<Object>)track_positions).Contains (playlist_entry.ViewOrder)) {
+					if (track_positions.Contains (playlist_entry.ViewOrder)) {
 						//Remove this entry...
 						DatabasePlaylistEntryInfo.Provider.Delete (playlist_entry);
 					} else {
@@ -657,7 +657,7 @@ namespace Banshee.Brarodex
 				playlistName = "New Playlist" + highestPlaylistNum.ToString () + " ";
 			}
 			//Create new playlist
-			var pl = new PlaylistSource (playlistName, (PrimarySource)ServiceManager.SourceManager.MusicLibrary);
+			var pl = new PlaylistSource (playlistName, ServiceManager.SourceManager.MusicLibrary);
 			pl.Save ();
 			
 			ServiceManager.SourceManager.MusicLibrary.AddChildSource (pl);
