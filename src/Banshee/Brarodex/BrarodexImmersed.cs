@@ -241,11 +241,11 @@ public class BrarodexImmersed
 		}
 		
 		// The category is taken from the source here. The category that GetAlbumId finds lands in
-		// album_artist and is not used.
+		// found_category and is not used.
 		BansheSourcesServer.GetSourceCategory (source, out album_category);
-		string album_artist = "";
+		string found_category = "";
 		
-		album_id = GetAlbumId (track_id, out album_artist);
+		album_id = GetAlbumId (track_id, out found_category);
 	}
 	
 	private int GetAlbumId (int track_id, out string album_category)
