@@ -62,9 +62,9 @@ namespace Banshee.Brarodex
                 if(res.type.Equals("Share"))
                 {
 				    XmlRpcStruct retval = new XmlRpcStruct();
-                    string x = uri + "/" + res.name;
+                    string share_uri = uri + "/" + res.name;
                     retval.Add("label", res.name);
-                    retval.Add("Uri", x);
+                    retval.Add("Uri", share_uri);
                     shares.Add(retval);
                 }
 			}
