@@ -144,20 +144,20 @@ namespace Banshee.Brarodex {
 		/// and location. Any other shape throws a cast or key exception.
 		/// </summary>
 		public JsonObject ProcessConditions(JsonObject weather) {
-			JsonObject obj = new JsonObject ();
+			JsonObject result = new JsonObject ();
 			weather= (JsonObject) ((JsonObject) weather["rss"])["channel"];
 			ArrayList conditions = new ArrayList();
 			JsonArray forecasts = (JsonArray) ((JsonObject)weather["item"])["forecast"];
 			foreach (JsonObject forecast in forecasts) {
 				conditions.Add(GetCondition(forecast));
 			}
-			obj.Add("conditions", conditions);
-			obj.Add("current_condition", GetCondition((JsonObject) ((JsonObject)weather["item"])["condition"]));
-			((JsonObject)obj["current_condition"]).Add ("wind_speed", ((JsonObject)weather["wind"])["speed"]);
-			obj.Add("sunrise", ((JsonObject)weather["astronomy"])["sunrise"]);
-			obj.Add("sunset", ((JsonObject)weather["astronomy"])["sunset"]);
-			obj.Add("city", ((JsonObject)weather["location"])["city"]);
-			return obj;
+			result.Add("conditions", conditions);
+			result.Add("current_condition", GetCondition((JsonObject) ((JsonObject)weather["item"])["condition"]));
+			((JsonObject)result["current_condition"]).Add ("wind_speed", ((JsonObject)weather["wind"])["speed"]);
+			result.Add("sunrise", ((JsonObject)weather["astronomy"])["sunrise"]);
+			result.Add("sunset", ((JsonObject)weather["astronomy"])["sunset"]);
+			result.Add("city", ((JsonObject)weather["location"])["city"]);
+			return result;
 		}
 
 		/// <summary>
