@@ -53,9 +53,9 @@ namespace Banshee.Brarodex
                 var match_string = String.Format("{0} {1}([0-9])", current_table, current_table);
                 var tmatch = System.Text.RegularExpressions.Regex.Match(table, match_string);
                 if(tmatch.Success){
-                    var c = Convert.ToInt32(tmatch.Groups[1].Value);
-                    if ( c > last){
-                        last = c;
+                    var index = Convert.ToInt32(tmatch.Groups[1].Value);
+                    if ( index > last){
+                        last = index;
                     }
                 }
             }
@@ -277,7 +277,7 @@ namespace Banshee.Brarodex
         
         
          private JsonObject GetJsonFromReader(HyenaDataReader reader){
-            var addtoContinuePlay = new JsonObject();
+            var json_row = new JsonObject();
             for(var i=0; i < reader.Reader.FieldCount; i++){
                  var key = reader.Reader.GetName(i); 
                  var value = reader.Get<string>(i);
@@ -286,9 +286,9 @@ namespace Banshee.Brarodex
                  if(value == null || value == ""){
                      continue;
                  }
-                 addtoContinuePlay.Add(key,value);
+                 json_row.Add(key,value);
             }
-            return addtoContinuePlay;
+            return json_row;
         }
         
 
@@ -369,9 +369,9 @@ namespace Banshee.Brarodex
         
         public string UpFirstCharWords(string LowerString)
         {
-            System.Globalization.TextInfo UsaTaTi = (new System.Globalization.CultureInfo("en-US",false)).TextInfo;
+            System.Globalization.TextInfo usTextInfo = (new System.Globalization.CultureInfo("en-US",false)).TextInfo;
     
-            string nextString = UsaTaTi.ToTitleCase(LowerString);
+            string nextString = usTextInfo.ToTitleCase(LowerString);
             // After title-casing, slashes, backslashes, brackets, parentheses, line breaks, dots,
             // commas, dashes, underscores, colons, spaces and plus signs each turn into a single
             // space.
