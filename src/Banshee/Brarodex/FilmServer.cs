@@ -276,22 +276,22 @@ namespace Banshee.Brarodex
 		{
 			for (int i = 0; i < cache.Length; i++)
 			{
-				XmlRpcStruct x = cache[i];
+				XmlRpcStruct film = cache[i];
 				// The local cover file is named by the MD5 of the poster URL plus that URL's
 				// extension.
-				object CoverStructure = x["PosterField"];
+				object CoverStructure = film["PosterField"];
 				if (CoverStructure != null)
 				{
 					string resource = GetCoverUri(CoverStructure.ToString());
 					if (resource != null)
-						((Hashtable)x).Add("CoverUri", resource);
+						((Hashtable)film).Add("CoverUri", resource);
 				}
-				CoverStructure = x["PosterBigField"];
+				CoverStructure = film["PosterBigField"];
 				if (CoverStructure != null)
 				{
 					string resource = GetCoverUri(CoverStructure.ToString());
 					if (resource != null)
-						((Hashtable)x).Add("BigCoverUri", resource);
+						((Hashtable)film).Add("BigCoverUri", resource);
 				}
 			}
 		}
@@ -341,7 +341,7 @@ namespace Banshee.Brarodex
 			if (track.Length > 0)//film was found
 			{
 				//film was found get the trianers..
-				string trailer = track[0]["UriField"].ToString();
+				string track_uri = track[0]["UriField"].ToString();
 				
 				query = string.Format(@"SELECT {0} 
                       FROM Films
@@ -349,8 +349,8 @@ namespace Banshee.Brarodex
 				var films = CommonDatabaseExport.toXmlRpcStruct(CommonDatabaseExport.getFromDB<DatabaseFilmInfo, BansheeModelProvider<DatabaseFilmInfo>>(query, values));
 				if (films.Length > 0)
 				{
-					((Hashtable)films[0]).Add("Uri", trailer);
-					string query2 = @"SELECT 
+					((Hashtable)films[0]).Add("Uri", track_uri);
+					string query_actors = @"SELECT 
                            Persons.Name, Film2Person.Character 
                       FROM Persons, Film2Person, Films
                       WHERE Film2Person.FilmID = ? AND
@@ -362,7 +362,7 @@ namespace Banshee.Brarodex
 					ArrayList actors = new ArrayList();
 					// Actors come ordered by PersonID, one row per person even if that person has
 					// several Actor rows.
-					using (var reader = new HyenaDataReader(ServiceManager.DbConnection.Query(query2, films[0]["FilmID"])))
+					using (var reader = new HyenaDataReader(ServiceManager.DbConnection.Query(query_actors, films[0]["FilmID"])))
                         while (reader.Read ()) {
                             var actor = new XmlRpcStruct();
                             actor.Add("Name", reader.Get<string>(0));
@@ -371,7 +371,7 @@ namespace Banshee.Brarodex
                         }
 					((Hashtable)films[0]).Add("Actors", actors.ToArray());
 				   // add directors
-					string query3 = @"SELECT 
+					string query_directors = @"SELECT 
                            Persons.Name
                       FROM Persons, Film2Person, Films
                       WHERE Film2Person.FilmID = ? AND
@@ -380,20 +380,20 @@ namespace Banshee.Brarodex
                       GROUP BY Film2Person.PersonID";
 
 					// Only the first director found is given; with none, "Unknown" is set.
-					string director = ServiceManager.DbConnection.Query<string>(query3, films[0]["FilmID"]);
+					string director = ServiceManager.DbConnection.Query<string>(query_directors, films[0]["FilmID"]);
 					if (director == null)
 						((Hashtable)films[0]).Add("Director", "Unknown");
 					else
                     	((Hashtable)films[0]).Add("Director", director);
                     //add genres
-                    string query4 = @"SELECT 
+                    string query_genres = @"SELECT 
                            Genres.Name
                       FROM Genres, Film2Genre, Films
                       WHERE Film2Genre.FilmID = ? AND
                             Film2Genre.GenreID = Genres.GenreID
                       GROUP BY Film2Genre.GenreID";
 					ArrayList genres = new ArrayList();
-					using (var reader = new HyenaDataReader(ServiceManager.DbConnection.Query(query4, films[0]["FilmID"])))
+					using (var reader = new HyenaDataReader(ServiceManager.DbConnection.Query(query_genres, films[0]["FilmID"])))
 						while (reader.Read ()) {
 							genres.Add(reader.Get<string>(0));
 						}
