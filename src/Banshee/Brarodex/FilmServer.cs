@@ -262,9 +262,9 @@ namespace Banshee.Brarodex
 				}
 				XmlRpcStruct res = movies_cache.GetCacheElements(offset, limit);
 				// Cover paths are added to the returned page only, not to the whole cached result.
-				if (((Hashtable)res)["elements"] != null)
+				if (res["elements"] != null)
 				{
-					XmlRpcStruct[] cache = (XmlRpcStruct[])((Hashtable)res)["elements"];
+					XmlRpcStruct[] cache = (XmlRpcStruct[])res["elements"];
 					//add covers
 					AddCoversToCache(cache);
 				};
@@ -284,14 +284,14 @@ namespace Banshee.Brarodex
 				{
 					string resource = GetCoverUri(CoverStructure.ToString());
 					if (resource != null)
-						((Hashtable)film).Add("CoverUri", resource);
+						film.Add("CoverUri", resource);
 				}
 				CoverStructure = film["PosterBigField"];
 				if (CoverStructure != null)
 				{
 					string resource = GetCoverUri(CoverStructure.ToString());
 					if (resource != null)
-						((Hashtable)film).Add("BigCoverUri", resource);
+						film.Add("BigCoverUri", resource);
 				}
 			}
 		}
@@ -349,7 +349,7 @@ namespace Banshee.Brarodex
 				var films = CommonDatabaseExport.toXmlRpcStruct(CommonDatabaseExport.getFromDB<DatabaseFilmInfo, BansheeModelProvider<DatabaseFilmInfo>>(query, values));
 				if (films.Length > 0)
 				{
-					((Hashtable)films[0]).Add("Uri", track_uri);
+					films[0].Add("Uri", track_uri);
 					string query_actors = @"SELECT 
                            Persons.Name, Film2Person.Character 
                       FROM Persons, Film2Person, Films
@@ -369,7 +369,7 @@ namespace Banshee.Brarodex
                             actor.Add("Character", reader.Get<string>(1));
                             actors.Add(actor);
                         }
-					((Hashtable)films[0]).Add("Actors", actors.ToArray());
+					films[0].Add("Actors", actors.ToArray());
 				   // add directors
 					string query_directors = @"SELECT 
                            Persons.Name
@@ -382,9 +382,9 @@ namespace Banshee.Brarodex
 					// Only the first director found is given; with none, "Unknown" is set.
 					string director = ServiceManager.DbConnection.Query<string>(query_directors, films[0]["FilmID"]);
 					if (director == null)
-						((Hashtable)films[0]).Add("Director", "Unknown");
+						films[0].Add("Director", "Unknown");
 					else
-                    	((Hashtable)films[0]).Add("Director", director);
+                    	films[0].Add("Director", director);
                     //add genres
                     string query_genres = @"SELECT 
                            Genres.Name
@@ -397,19 +397,19 @@ namespace Banshee.Brarodex
 						while (reader.Read ()) {
 							genres.Add(reader.Get<string>(0));
 						}
-                    ((Hashtable)films[0]).Add("Genres", genres.ToArray());
+                    films[0].Add("Genres", genres.ToArray());
 
                     //translate from brarodex id to real uri of the trailer
 					string realUri = null;
-                    if (((Hashtable)films[0]).Contains("TrailerField") 
-						&& ((Hashtable)films[0])["TrailerField"] != null 
-						&& !((Hashtable)films[0])["TrailerField"].Equals(""))
+                    if (films[0].Contains("TrailerField") 
+						&& films[0]["TrailerField"] != null 
+						&& !films[0]["TrailerField"].Equals(""))
                     {
                         // Empty or missing trailer ids are skipped, and every path that yields
                         // null is sent as "None".
-                        realUri = TrailerToPlayable(((Hashtable)films[0])["TrailerField"].ToString());
+                        realUri = TrailerToPlayable(films[0]["TrailerField"].ToString());
                     }
-                    ((Hashtable)films[0])["TrailerField"] = (realUri == null) ? "None" : realUri;
+                    films[0]["TrailerField"] = (realUri == null) ? "None" : realUri;
 					
 					res = films[0];
                 }
