@@ -234,7 +234,7 @@ namespace Banshee.Brarodex
 						string table_instance;
 
 						if (filters != null)
-								foreach (JsonObject filter in (List<object>) (filters)) {
+								foreach (JsonObject filter in filters) {
 										switch (filter ["id"].ToString ()) {
 										case "0":
 												base_filter += " AND TVSeries.id = TVEpisodes.SeriesID\r\n" +
