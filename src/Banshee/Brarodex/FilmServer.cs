@@ -32,7 +32,7 @@ namespace Banshee.Brarodex
 		#region filter categories
 		internal XmlRpcStruct[] GetFilmsFilterCategories()
 		{
-			var res = CommonDatabaseExport.toXmlRpcStruct(new Dictionary<string, string>[]{ new Dictionary<string, string>{ { "id", "0" }, //ID
+			return CommonDatabaseExport.toXmlRpcStruct(new Dictionary<string, string>[]{ new Dictionary<string, string>{ { "id", "0" }, //ID
 				                                { "label", "ACTOR" } },  //label
 				new Dictionary<string, string>{ { "id", "1" }, 
 					{ "label", "DIRECTOR" } }, 
@@ -40,7 +40,6 @@ namespace Banshee.Brarodex
 					{ "label", "GENRE" } },
 				new Dictionary<string, string>{ { "id", "3" },
 					{ "label", "YEAR" } }});
-			return res;
 		}
 		#endregion
 

@@ -428,8 +428,7 @@ namespace Banshee.Brarodex
 				   // Gets the TextInfo instance for the en-US culture.
 				   System.Globalization.TextInfo MyTextInfo = MyCultureInfo.TextInfo;
 				   // Changes a string to title case
-				   string UpCaseString = MyTextInfo.ToTitleCase(LowerString);
-				   return UpCaseString;
+				   return MyTextInfo.ToTitleCase(LowerString);
 				}
 				/// <summary>
 				/// Falls back to ".cache" under the home directory when XDG_CACHE_HOME is not set.
