@@ -65,10 +65,10 @@ namespace Banshee.Brarodex {
 				position = bookmark.Position;
 			}
 
-			JsonObject o = new JsonObject ();
-			o.Add ("TrackID", track_id);
-			o.Add ("Position", position);
-			return SendData ("Bookmark", o);
+			JsonObject response = new JsonObject ();
+			response.Add ("TrackID", track_id);
+			response.Add ("Position", position);
+			return SendData ("Bookmark", response);
 		}
 		
 		/// <summary>
@@ -96,9 +96,9 @@ namespace Banshee.Brarodex {
                 Banshee.Bookmarks.BookmarkUI.Instance.AddBookmark(bookmark_temp);
             });
 			
-			JsonObject o = new JsonObject ();
-			o.Add ("TrackID", track_id);
-			o.Add ("Position", position);
+			JsonObject response = new JsonObject ();
+			response.Add ("TrackID", track_id);
+			response.Add ("Position", position);
 		}		
 	}
 

@@ -481,11 +481,11 @@ namespace Banshee.Brarodex
         internal int GetLastPositionForTrack(string service_name, int track_id)
         {
             CreateTable();
-            JsonObject o = new JsonObject ();
-            o.Add ("TrackID", track_id);
-            o.Add ("Position", ServiceManager.DbConnection.Query<int> (
+            JsonObject response = new JsonObject ();
+            response.Add ("TrackID", track_id);
+            response.Add ("Position", ServiceManager.DbConnection.Query<int> (
                 "SELECT Position FROM LastPositionMarks WHERE TrackID = ?", track_id));
-            return SendData (service_name, o);
+            return SendData (service_name, response);
         }
         
         public static void CreateTable ()
