@@ -29,28 +29,28 @@ namespace Banshee.Brarodex
 		
 		public int SendAlbumFilters (string service_name)
 		{
-			Dictionary<string, object> a = new Dictionary<string, object > {
+			Dictionary<string, object> artist_filter = new Dictionary<string, object > {
 				{"id", "0"},
 				{"label", "ARTIST"}
 			};
 			 
-			Dictionary<string, object> b = new Dictionary<string, object > {
+			Dictionary<string, object> genre_filter = new Dictionary<string, object > {
 				{"id", "1"},
 				{"label", "GENRE"}
 			};
 			
-			Dictionary<string, object> c = new Dictionary<string, object > {
+			Dictionary<string, object> name_filter = new Dictionary<string, object > {
 				{"id", "2"},
 				{"label", "NAME"}
 			};
 			
-			Dictionary<string, object> d = new Dictionary<string, object > {
+			Dictionary<string, object> year_filter = new Dictionary<string, object > {
 				{"id", "3"},
 				{"label", "YEAR"}
 			};
 			
 			JsonObject json = new JsonObject ();
-			json.Add ("elements", toJsonObject (new Dictionary<string, object>[] {a, b, c, d}));
+			json.Add ("elements", toJsonObject (new Dictionary<string, object>[] {artist_filter, genre_filter, name_filter, year_filter}));
 			json.Add ("query_id", 0);
 			
 			return SendData (service_name, json);
@@ -107,7 +107,7 @@ namespace Banshee.Brarodex
 			}
 			
 			qryGetCategories = String.Format (qryGetCategories,
-				((PrimarySource)ServiceManager.SourceManager.MusicLibrary).DbId, 1);
+				ServiceManager.SourceManager.MusicLibrary.DbId, 1);
 			
 			var unknown_elements = new ArrayList ();
 			var categories = new ArrayList ();
@@ -190,7 +190,7 @@ namespace Banshee.Brarodex
                   AND CoreTracks.LastStreamError <> {2} {3}
                   GROUP BY CoreAlbums.AlbumID",
 		      columns,
-		      ((PrimarySource)ServiceManager.SourceManager.MusicLibrary).DbId, 
+		      ServiceManager.SourceManager.MusicLibrary.DbId, 
 		      1,
 		      category_sql
 	    );
@@ -478,7 +478,7 @@ namespace Banshee.Brarodex
 							
 				//Add table again
 				int i = 0;
-				foreach (int id in (List<Object>)tracks) {
+				foreach (int id in tracks) {
 					ServiceManager.DbConnection.Execute (
 						@"INSERT INTO CorePlaylistEntries 
                           (EntryID, PlaylistID, TrackID, ViewOrder)
@@ -585,7 +585,7 @@ namespace Banshee.Brarodex
 				
 				//Remove the entries
 				foreach (DatabasePlaylistEntryInfo playlist_entry in playlist_entries) {
-					if (((List<Object>)track_positions).Contains (playlist_entry.ViewOrder)) {
+					if (track_positions.Contains (playlist_entry.ViewOrder)) {
 						//Remove this entry...
 						DatabasePlaylistEntryInfo.Provider.Delete (playlist_entry);
 					} else {
@@ -657,7 +657,7 @@ namespace Banshee.Brarodex
 				playlistName = "New Playlist" + highestPlaylistNum.ToString () + " ";
 			}
 			//Create new playlist
-			var pl = new PlaylistSource (playlistName, (PrimarySource)ServiceManager.SourceManager.MusicLibrary);
+			var pl = new PlaylistSource (playlistName, ServiceManager.SourceManager.MusicLibrary);
 			pl.Save ();
 			
 			ServiceManager.SourceManager.MusicLibrary.AddChildSource (pl);
