@@ -14,7 +14,7 @@ namespace ObvaTo
     /// </summary>
     public class ErrorDialog : BansheeDialog
     {
-        string aplication_name = System.Reflection.Assembly.GetEntryAssembly().GetName().Name;
+        string application_name = System.Reflection.Assembly.GetEntryAssembly().GetName().Name;
 
         public ErrorDialog(string question_str, string text_str, string text2_str, string link, string link_text)
         {
@@ -22,7 +22,7 @@ namespace ObvaTo
 
             // question_str is a format string; {0} is replaced with the entry assembly name after
             // the translation lookup.
-            Label question_label = new Label(String.Format(Catalog.GetString(question_str), aplication_name));
+            Label question_label = new Label(String.Format(Catalog.GetString(question_str), application_name));
             Label text_label = new Label(Catalog.GetString(text_str));
 
             Label text2_label = new Label (Catalog.GetString(text2_str));
