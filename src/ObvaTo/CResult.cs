@@ -53,10 +53,10 @@ namespace ObvaTo
 
 			// internal_score comes from SelectBestAka, so both results should have run it before
 			// this comparison.
-			int inter = result2.internal_score - result1.internal_score;
-			if (inter > 0) {
+			int internal_diff = result2.internal_score - result1.internal_score;
+			if (internal_diff > 0) {
 				return result2;
-			} else if (inter < 0) {
+			} else if (internal_diff < 0) {
 				return result1;
 			}
 			/* same is the closest one to the result_year */
@@ -156,28 +156,28 @@ namespace ObvaTo
 		{
 			int v1 = 1;
 			int v2 = 1;
-			Match q;
+			Match match;
 			// Trailing numbers above 10 are treated as years, not sequel tags. If one name
 			// contains the other whole, they count as the same version.
-			q = System.Text.RegularExpressions.Regex.Match (name1, "[0-9]+$");
-			if (q.Success) {
+			match = System.Text.RegularExpressions.Regex.Match (name1, "[0-9]+$");
+			if (match.Success) {
 				/* extra check in case its like seven 7 => its the same */
 				if (name2.ToLower ().IndexOf (name1.ToLower ()) >= 0) {
 					return true;
 				}
-				v1 = System.Convert.ToInt32 (q.ToString ());
+				v1 = System.Convert.ToInt32 (match.ToString ());
 				if (v1 > 10) {
 					/* tags can not be greater than 10 => its probably the year => reset tag */
 					v1 = 1;
 				}
 			}
-			q = System.Text.RegularExpressions.Regex.Match (name2, "[0-9]+$");
-			if (q.Success) {
+			match = System.Text.RegularExpressions.Regex.Match (name2, "[0-9]+$");
+			if (match.Success) {
 				/* extra check in case its like seven 7 => its the same */
 				if (name1.ToLower ().IndexOf (name2.ToLower ()) >= 0) {
 					return true;
 				}
-				v2 = System.Convert.ToInt32 (q.ToString ());
+				v2 = System.Convert.ToInt32 (match.ToString ());
 				if (v2 > 10) {
 					/* tags can not be greater than 10 => its probably the year => reset tag */
 					v2 = 1;
