@@ -23,8 +23,8 @@ namespace ObvaTo
         {
             if (this.HasLabel(key))
             {
-                foreach (string ops in labels[key])
-                    return ops;
+                foreach (string value in labels[key])
+                    return value;
             }
             return null;
         }
