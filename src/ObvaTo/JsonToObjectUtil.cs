@@ -8,13 +8,13 @@ namespace ObvaTo {
     /// Copies values onto public fields of T whose names exactly match a JSON key. A field whose
     /// type is not serializable keeps its current value.
     /// </summary>
-    public static T deserializeObject<T>(JsonObject obj, T result_model) {
+    public static T deserializeObject<T>(JsonObject json, T result_model) {
       foreach (FieldInfo field in typeof(T).GetFields()) {
-        foreach(var val in obj) {
-          if (val.Key.Equals(field.Name)) {
+        foreach(var entry in json) {
+          if (entry.Key.Equals(field.Name)) {
             if (field.FieldType.IsSerializable == false)
               break;
-            field.SetValue(result_model, val.Value);
+            field.SetValue(result_model, entry.Value);
             break;
           }
         }
