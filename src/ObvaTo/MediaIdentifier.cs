@@ -19,8 +19,8 @@ namespace ObvaTo
 		/// Each cache is an array of two dictionaries indexed by 0 for searches without akas and 1
 		/// for searches with akas, so the same text is cached separately for each mode.
 		/// </summary>
-		protected Dictionary<string, bool>[] unsuccesfull_searches;
-        protected Dictionary<string, CResult>[] succesfull_searches;
+		protected Dictionary<string, bool>[] unsuccessful_searches;
+        protected Dictionary<string, CResult>[] successful_searches;
 		/// <summary>
 		/// Marks queries currently being sent to the data sources so another thread asking the same
 		/// thing waits instead of querying again.
@@ -31,17 +31,17 @@ namespace ObvaTo
         {
 			data_sources=new List<IdentifierDataSource>();
 			
-			unsuccesfull_searches = new Dictionary<string, bool>[2];
-			unsuccesfull_searches[0]=new Dictionary<string, bool>();
-			unsuccesfull_searches[1]=new Dictionary<string, bool>();
+			unsuccessful_searches = new Dictionary<string, bool>[2];
+			unsuccessful_searches[0]=new Dictionary<string, bool>();
+			unsuccessful_searches[1]=new Dictionary<string, bool>();
 			
 			searches_in_progress = new Dictionary<string, bool>[2];
 			searches_in_progress[0]=new Dictionary<string, bool>();
 			searches_in_progress[1]=new Dictionary<string, bool>();
 			
-			succesfull_searches = new Dictionary<string, CResult>[2];
-			succesfull_searches[0]=new Dictionary<string, CResult>();
-			succesfull_searches[1]=new Dictionary<string, CResult>();
+			successful_searches = new Dictionary<string, CResult>[2];
+			successful_searches[0]=new Dictionary<string, CResult>();
+			successful_searches[1]=new Dictionary<string, CResult>();
         }
 		
 		/// <summary>
@@ -70,10 +70,10 @@ namespace ObvaTo
 			// sees a half-cleared cache.
 			lock(this)
 			{
-		        succesfull_searches[0].Clear();
-		        succesfull_searches[1].Clear();
-				unsuccesfull_searches[0].Clear();
-				unsuccesfull_searches[1].Clear();
+		        successful_searches[0].Clear();
+		        successful_searches[1].Clear();
+				unsuccessful_searches[0].Clear();
+				unsuccessful_searches[1].Clear();
 				searches_in_progress[0].Clear();
 				searches_in_progress[1].Clear();
 			}
@@ -544,11 +544,11 @@ namespace ObvaTo
 			// Comprobar si ya se ha realizado esta busqueda
 			lock(this)
 			{
-				if (this.unsuccesfull_searches[akas_index].ContainsKey(stored_query_string))
+				if (this.unsuccessful_searches[akas_index].ContainsKey(stored_query_string))
 					return null;
 					
-				if (this.succesfull_searches[akas_index].ContainsKey(stored_query_string))
-					return this.succesfull_searches[akas_index][stored_query_string];
+				if (this.successful_searches[akas_index].ContainsKey(stored_query_string))
+					return this.successful_searches[akas_index][stored_query_string];
 			
 				// Realizar la consulta
 				if (!this.searches_in_progress[akas_index].ContainsKey(stored_query_string))
@@ -559,9 +559,9 @@ namespace ObvaTo
 			// Data sources are called outside the lock so slow queries do not block other
 			// searches.
 			try {
-				foreach(IdentifierDataSource int_data_source in data_sources)
+				foreach(IdentifierDataSource data_source in data_sources)
 				{
-					int_data_source.QueryDataSource(current_results, search_string, filename);
+					data_source.QueryDataSource(current_results, search_string, filename);
 				}
 			} catch {
 				// A failed query is not marked in progress any longer, so later ones don't wait on it.
@@ -578,13 +578,13 @@ namespace ObvaTo
 				{
 					if (best_match_result!=null)
 					{
-						if (!this.succesfull_searches[akas_index].ContainsKey(stored_query_string))
-							this.succesfull_searches[akas_index].Add(stored_query_string, best_match_result);
+						if (!this.successful_searches[akas_index].ContainsKey(stored_query_string))
+							this.successful_searches[akas_index].Add(stored_query_string, best_match_result);
 					}
 					else
 					{
-						if (!this.unsuccesfull_searches[akas_index].ContainsKey(stored_query_string))
-							this.unsuccesfull_searches[akas_index].Add(stored_query_string, true);
+						if (!this.unsuccessful_searches[akas_index].ContainsKey(stored_query_string))
+							this.unsuccessful_searches[akas_index].Add(stored_query_string, true);
 					}
 					// Always cleared, success or not, so waiters stop waiting.
 					this.searches_in_progress[akas_index].Remove(stored_query_string);
@@ -610,15 +610,15 @@ namespace ObvaTo
 			text=Regex.Replace(text, @"(\.|\,|-|_|:| |\+)", " ").Trim();
 			
 			// Cortames las palabras sobrantes finales
-			string cut_expresions="";
+			string cut_expressions="";
 			if (cut_languages)
-				cut_expresions="FRENCH|SPANISH|ITALIAN|ENGLISH|GERMAN|FRAN.AIS|DUTCH|SWEDISH|HEBREW|ESPA.OL|";
-			cut_expresions+=@"(\s|^|SUB)(ITA|ENG|FRA|HEB|FR|SP)(SUB|\s|$)|(\s|^)(DIR[E]?[C]?[T]?[O]?[R]?[']?[S]?([ ]*CUT)|EXCLUSIVE|EXTENDED|([A-Z]*SPE|EXT|COL|EDI)[^\s]*[\s]+([^\s]*SPE|EXT|COL|EDI))|(\s|^)(BD|BRAY|UNRATED)|AC3[ ]+[0-9][ ]*[0-9]|AC3|720P|1080P|720|1080|B.RAY|BLURAY|BLUE.RAY|BLU.RAY|HDTV|HDRIP|HDDVD|BRRIP|BDRIP|VTS|FULLDVD|H264|X264|DIVX|XVID|DVD.RIP|DVD[A-Z]*|DIVX|DVIX|DSR|DSRIP|DVD|DVDRIP|DVDSCR|DVDSCREENER|BRSCR|SUBTIT|TELESYNC|TELECINE|AAC|BDRIP|HDDVD|VCR|DVX|RERIP|SVCD|PSP|NFOFIX|SCREENER|2CH|DTS+VO|AC3+STFR|HDTV|MULTISUBS|PDTV|(\s|^)(UTORRENT|BITTORRENT|TORRENTZ|INCOMING|EMULE|HR|HD|DC|BD|VF|WS|R3|WWW|NFO|SUBS|R5|PROPER|FS|VO|VOSTFR|CAM|HQ|TS|NTSC|OGG|OGM|DRM|VOB|FHD|HLS|DD|MP3|REPACK|RIP|MULTI)(\s|$)|(\s|^)(AVI|MPEG|MPG|ORIGINAL|MKV)(\s|$)|(\s|^)(TRAILER|TEASER|CUSTOM|DUAL|INTERNAL|VOS[AEIOU]|PROPER|RETAIL|FRAGMENT|UNRATED)(\s|$)|(\s|^)(XXX|KLAXXON|AXXO|STEALTHMASTER|NIKONXP|ROCK&BLUELADYRG|KELTZ|FXG|BINLADEN100|PHRAX|DXO|EKOLB|SAAIS|WOLVISH|WAL|HEADCNA|ZEKTORM|FXM|LARCENY|MOH|GREENBUD1969|WESTY1983|BIGBRO|WESTY1983|IMACRUEL1|KOOKOO|H33T)(\s|$)";
+				cut_expressions="FRENCH|SPANISH|ITALIAN|ENGLISH|GERMAN|FRAN.AIS|DUTCH|SWEDISH|HEBREW|ESPA.OL|";
+			cut_expressions+=@"(\s|^|SUB)(ITA|ENG|FRA|HEB|FR|SP)(SUB|\s|$)|(\s|^)(DIR[E]?[C]?[T]?[O]?[R]?[']?[S]?([ ]*CUT)|EXCLUSIVE|EXTENDED|([A-Z]*SPE|EXT|COL|EDI)[^\s]*[\s]+([^\s]*SPE|EXT|COL|EDI))|(\s|^)(BD|BRAY|UNRATED)|AC3[ ]+[0-9][ ]*[0-9]|AC3|720P|1080P|720|1080|B.RAY|BLURAY|BLUE.RAY|BLU.RAY|HDTV|HDRIP|HDDVD|BRRIP|BDRIP|VTS|FULLDVD|H264|X264|DIVX|XVID|DVD.RIP|DVD[A-Z]*|DIVX|DVIX|DSR|DSRIP|DVD|DVDRIP|DVDSCR|DVDSCREENER|BRSCR|SUBTIT|TELESYNC|TELECINE|AAC|BDRIP|HDDVD|VCR|DVX|RERIP|SVCD|PSP|NFOFIX|SCREENER|2CH|DTS+VO|AC3+STFR|HDTV|MULTISUBS|PDTV|(\s|^)(UTORRENT|BITTORRENT|TORRENTZ|INCOMING|EMULE|HR|HD|DC|BD|VF|WS|R3|WWW|NFO|SUBS|R5|PROPER|FS|VO|VOSTFR|CAM|HQ|TS|NTSC|OGG|OGM|DRM|VOB|FHD|HLS|DD|MP3|REPACK|RIP|MULTI)(\s|$)|(\s|^)(AVI|MPEG|MPG|ORIGINAL|MKV)(\s|$)|(\s|^)(TRAILER|TEASER|CUSTOM|DUAL|INTERNAL|VOS[AEIOU]|PROPER|RETAIL|FRAGMENT|UNRATED)(\s|$)|(\s|^)(XXX|KLAXXON|AXXO|STEALTHMASTER|NIKONXP|ROCK&BLUELADYRG|KELTZ|FXG|BINLADEN100|PHRAX|DXO|EKOLB|SAAIS|WOLVISH|WAL|HEADCNA|ZEKTORM|FXM|LARCENY|MOH|GREENBUD1969|WESTY1983|BIGBRO|WESTY1983|IMACRUEL1|KOOKOO|H33T)(\s|$)";
 			if (!is_tv_show)
-				cut_expresions+=@"|[0-9][0-9][0-9]+X[0-9][0-9][0-9]+|[0-9][0-9][0-9]+P|(CD|DISK|DISC)([ ][0-9]+|[0-9]+)|[1-9][ ]*TEMPO|[0-9]+[\s]*(DE|OF)[\s]*[0-9]+";
-			cut_expresions+=@"|\[|\(|\{";
+				cut_expressions+=@"|[0-9][0-9][0-9]+X[0-9][0-9][0-9]+|[0-9][0-9][0-9]+P|(CD|DISK|DISC)([ ][0-9]+|[0-9]+)|[1-9][ ]*TEMPO|[0-9]+[\s]*(DE|OF)[\s]*[0-9]+";
+			cut_expressions+=@"|\[|\(|\{";
 			// Matching is done on the upper-cased text, so the patterns need only capitals.
-			Match match=Regex.Match(text.ToUpper(), cut_expresions); // [0-9]X[0-9] o [0-9x]P
+			Match match=Regex.Match(text.ToUpper(), cut_expressions); // [0-9]X[0-9] o [0-9x]P
 			if (match.Success)
 			{
 				if (match.Index>0)
@@ -633,12 +633,12 @@ namespace ObvaTo
 					while (text.Length>0 && match.Success && match.Index<=1)
 					{
 						text=text.Substring(match.Index+match.Length);
-						match=Regex.Match(text.ToUpper(), cut_expresions);
+						match=Regex.Match(text.ToUpper(), cut_expressions);
 					}
 					if (text.Length<=1)
 						return "";
 					
-					match=Regex.Match(text.ToUpper(), cut_expresions); // [0-9]X[0-9] o [0-9x]P
+					match=Regex.Match(text.ToUpper(), cut_expressions); // [0-9]X[0-9] o [0-9x]P
 					if (match.Success && match.Index>0)
 						text=text.Substring(0, match.Index);				
 				}
