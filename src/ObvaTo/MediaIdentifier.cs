@@ -95,8 +95,8 @@ namespace ObvaTo
 				Type type=attr.GetType();
 				if (type.Name=="ConsiderFileSizeWhenIdentifyingAttribute")
 				{
-		        	System.Reflection.PropertyInfo fi = type.GetProperty("ConsiderFileSizeWhenIdentifying");
-					System.Object fi_value = fi.GetValue(attr, null);  
+		        	System.Reflection.PropertyInfo property = type.GetProperty("ConsiderFileSizeWhenIdentifying");
+					System.Object fi_value = property.GetValue(attr, null);  
 					consider_file_size = (bool)fi_value;
 				}
 	        }
