@@ -96,8 +96,7 @@ namespace ObvaTo
 				if (type.Name=="ConsiderFileSizeWhenIdentifyingAttribute")
 				{
 		        	System.Reflection.PropertyInfo property = type.GetProperty("ConsiderFileSizeWhenIdentifying");
-					System.Object fi_value = property.GetValue(attr, null);  
-					consider_file_size = (bool)fi_value;
+					consider_file_size = (bool)property.GetValue(attr, null);
 				}
 	        }
 
