@@ -49,14 +49,14 @@ namespace ObvaTo
 			
 			// TheMovieDB gets a separate object holding only the two ids, so each source fills its
 			// own copy and the two can be merged field by field afterwards.
-			DatabaseFilmInfo search2 = new DatabaseFilmInfo();
-			search2.ImdbId = search.ImdbId;
-			search2.TheMovieDbId = search.TheMovieDbId;
+			DatabaseFilmInfo themoviedb_search = new DatabaseFilmInfo();
+			themoviedb_search.ImdbId = search.ImdbId;
+			themoviedb_search.TheMovieDbId = search.TheMovieDbId;
 
-			object ext_info2 = data_sources[1].GetMoreInfo(search);
-			object ext_info1 = data_sources[0].GetMoreInfo(search2);
+			object brarodexdb_info = data_sources[1].GetMoreInfo(search);
+			object themoviedb_info = data_sources[0].GetMoreInfo(themoviedb_search);
 				
-			return MergeExtendedInfo(ext_info2 as DatabaseFilmInfo,ext_info1 as DatabaseFilmInfo);
+			return MergeExtendedInfo(brarodexdb_info as DatabaseFilmInfo,themoviedb_info as DatabaseFilmInfo);
 		}
 		
 		/// <summary>
@@ -123,16 +123,16 @@ namespace ObvaTo
 				{
 					// Union of both poster lists, keeping the BrarodexDB order first and skipping
 					// exact duplicate strings. For example {a,b} merged with {b,c} gives {a,b,c}.
-					List<string> move_posters = new List<String>();
+					List<string> merged_posters = new List<String>();
 					
 					for(int i=0;i<finfo.Posters.Length;i++)
-						move_posters.Add(finfo.Posters[i]);
+						merged_posters.Add(finfo.Posters[i]);
 										
 					for(int i=0;i<themovieDB_Info.Posters.Length;i++)
-						if(!move_posters.Contains(themovieDB_Info.Posters[i]))
-							move_posters.Add(themovieDB_Info.Posters[i]);
+						if(!merged_posters.Contains(themovieDB_Info.Posters[i]))
+							merged_posters.Add(themovieDB_Info.Posters[i]);
 					
-					finfo.Posters = move_posters.ToArray();					
+					finfo.Posters = merged_posters.ToArray();					
 				} 
 			
 			//backdrops Merge
@@ -146,9 +146,9 @@ namespace ObvaTo
 
 		public override string GetImdb (object result)
 		{
-			DatabaseFilmInfo move = result as DatabaseFilmInfo;
-			if(move != null)
-				return move.ImdbId;
+			DatabaseFilmInfo film = result as DatabaseFilmInfo;
+			if(film != null)
+				return film.ImdbId;
 			    
 			return null;
 		}
@@ -297,18 +297,18 @@ namespace ObvaTo
 			if(search == "")
 				return new ArrayList();
 
-			List<CResult> cpp_results = new List<CResult>();
+			List<CResult> results = new List<CResult>();
 			
 			foreach(IdentifierDataSource db_source in data_sources) {
 				// Each source appends its matches to the same list. The search string is passed
 				// both as the query and as the clean name.
-				db_source.QueryDataSource(cpp_results, search, search);
+				db_source.QueryDataSource(results, search, search);
 			}
 		
 			
 			ArrayList all_results = new ArrayList();
 			//from list CResult to ArrayList of objects
-			foreach(CResult res in cpp_results) {				
+			foreach(CResult res in results) {				
 				DatabaseFilmInfo info = new DatabaseFilmInfo();
 				
 				// Picks the alternative title that best fits the search, so that title is the one
@@ -440,10 +440,10 @@ namespace ObvaTo
 			foreach(DatabaseGenreInfo genre in film.genres) {
 				DatabaseGenreInfo db_genre = DatabaseGenreInfo.FindOrCreate(genre);
 				
-				DatabaseFilm2GenreInfo AB = new DatabaseFilm2GenreInfo();
-				AB.FilmId = film.DbId;
-				AB.GenreId = db_genre.DbId;
-				AB.Save();
+				DatabaseFilm2GenreInfo film_genre = new DatabaseFilm2GenreInfo();
+				film_genre.FilmId = film.DbId;
+				film_genre.GenreId = db_genre.DbId;
+				film_genre.Save();
 				
 			}
 			
@@ -458,12 +458,12 @@ namespace ObvaTo
 					db_person.Save();
 				}
 				
-				DatabaseFilm2PersonInfo AB = new DatabaseFilm2PersonInfo();
-				AB.FilmId = film.DbId;
-				AB.PersonId = db_person.DbId;
-				AB.Role = person.Role;
-				AB.Character = person.Character;
-				AB.Save();
+				DatabaseFilm2PersonInfo film_person = new DatabaseFilm2PersonInfo();
+				film_person.FilmId = film.DbId;
+				film_person.PersonId = db_person.DbId;
+				film_person.Role = person.Role;
+				film_person.Character = person.Character;
+				film_person.Save();
 			}			
 		}
 		
