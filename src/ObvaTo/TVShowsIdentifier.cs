@@ -51,10 +51,10 @@ namespace ObvaTo
         /// </summary>
         protected override long MinFileSize { get { return 25000000; } }
 
-        public static int IsTVShow (string file_name, out string posible_name)
+        public static int IsTVShow (string file_name, out string possible_name)
         {
             VideoDetails details;
-            return IsTVShow(file_name, out details, out posible_name);
+            return IsTVShow(file_name, out details, out possible_name);
         }
 
         public static string CutSpecialNamesTV (string filename)
@@ -77,10 +77,10 @@ namespace ObvaTo
 
         //Search for Name, if filename contain an episode_number with format name s01e01 it will corresponde to a TVSerie
         //Otherwise it is a generic video o possible a movie
-        public static int IsTVShow (string filename, out VideoDetails details, out string posible_name)
+        public static int IsTVShow (string filename, out VideoDetails details, out string possible_name)
         {
             details = new VideoDetails ();
-            posible_name = "";
+            possible_name = "";
 
             filename = CutSpecialNamesTV(filename);
         
@@ -89,11 +89,11 @@ namespace ObvaTo
             for (int subsearch=1;subsearch<=2;subsearch++)
             {
                 //Split path in folders
-                string[] passedtocheck = filename.Split(new char[]{'/','\\'});
+                string[] path_parts = filename.Split(new char[]{'/','\\'});
                 int ret_value = 0;
-                for (int j= 0; j<passedtocheck.Length;j++)
+                for (int j= 0; j<path_parts.Length;j++)
                 {
-                    string[] parts = passedtocheck[j].Split (new char[]{'(', ')', '[', ']', '{', '}', '#'});
+                    string[] parts = path_parts[j].Split (new char[]{'(', ')', '[', ']', '{', '}', '#'});
                     for (int i = 0; i < parts.Length; i++) {
                         string roman_conv = MediaIdentifier.ConvertRomanicNumbers(parts[i]);
                         //ignore short names
@@ -129,7 +129,7 @@ namespace ObvaTo
                             }
                         }
                     }
-                    passedtocheck[j] = string.Join("[]", parts);
+                    path_parts[j] = string.Join("[]", parts);
                 }
 
                 if (ret_value > 0)
@@ -138,8 +138,8 @@ namespace ObvaTo
                     if (details.SeasonNo == "" && details.EpisodeNo != "") {
                         details.SeasonNo = "1";
                     }
-                    //Rejoin the path. The Serie Name go to posible_name
-                    posible_name = string.Join("\\",passedtocheck);
+                    //Rejoin the path. The Serie Name go to possible_name
+                    possible_name = string.Join("\\",path_parts);
                     return ret_value;
                 }
 
@@ -201,11 +201,11 @@ namespace ObvaTo
                 @"[-]([0-9][0-9])[-]"};
         
             // Parallel tables per pattern in reg: season and episode give the capture group to
-            // read, -1 meaning none, and return_him picks strong (1) over weak (2). The tables
+            // read, -1 meaning none, and strong returns 1 (strong) rather than 2 (weak). The tables
             // have 13 entries and reg has 14, so the last pattern is never tried in the loop.
             int[] season = new int[] {1,1,3,3,1,1,-1,2,2,2,2,-1,-1};
             int[] episode = new int[] {2,2,4,-1,2,-1,-1,-1,-1,3,3,2,-1};
-            bool[] return_him = new bool[] {true,true,true,true,true,false,true,true,false,false,false,false,false};
+            bool[] strong = new bool[] {true,true,true,true,true,false,true,true,false,false,false,false,false};
         
             //Search a Serie name and details
             for (int i = 0;i<season.Length;i++)
@@ -230,7 +230,7 @@ namespace ObvaTo
                     if (episode[i] >= 0)
                         details.EpisodeNo = match.Groups[episode[i]].Value;
         
-                    if (return_him[i])
+                    if (strong[i])
                         return 1;
                     return 2;
                 }
@@ -278,8 +278,8 @@ namespace ObvaTo
             video_identification.Type = VideoNature.TVShow;
 
             VideoDetails details;
-            string posible_name;
-            int is_tvshow = IsTVShow(filename, out details, out posible_name);
+            string possible_name;
+            int is_tvshow = IsTVShow(filename, out details, out possible_name);
             if (is_tvshow >= 1) {
                 int number;
 
@@ -425,7 +425,7 @@ namespace ObvaTo
             foreach(IdentifierDataSource source in data_sources)
                 source.QueryDataSource (all_results, search, search);
 
-            ArrayList databseidentifiedresults = new ArrayList();
+            ArrayList identified_results = new ArrayList();
             foreach (CResult res in all_results) {
                 DatabaseTVSerieInfo serie_info = new DatabaseTVSerieInfo();
                 res.SelectBestAka (search, true);
@@ -443,9 +443,9 @@ namespace ObvaTo
                 DatabaseTVEpisodeInfo episode_info = new DatabaseTVEpisodeInfo();
                 episode_info.serie = serie_info;
 
-                databseidentifiedresults.Add(episode_info);
+                identified_results.Add(episode_info);
             }
-            return databseidentifiedresults;
+            return identified_results;
         }
 
         //Episode should contain Serie ID to search
