@@ -253,18 +253,18 @@ namespace ObvaTo {
                 return GetObjectFromResult (tv_result, clean_tv_path, get_extended_information, VideoNature.TVShow);
             }
 
-            CResult film_result_nf = tvshows_identifier.Search (clean_tv_path, file_size);
-            CResult tv_result_nf = null;
+            CResult tv_result_nf = tvshows_identifier.Search (clean_tv_path, file_size);
+            CResult film_result_nf = null;
 
             int year_possible = MediaIdentifier.FindYearInFilename(filename);
             
-            if (tv_result_nf == null) {
-                tv_result_nf = film_identifier.Search (path, file_size);
+            if (film_result_nf == null) {
+                film_result_nf = film_identifier.Search (path, file_size);
             }
 
-            CResult result = CResult.GetBestResult (tv_result_nf, film_result_nf, year_possible);
+            CResult result = CResult.GetBestResult (film_result_nf, tv_result_nf, year_possible);
         
-            if (result == tv_result_nf)
+            if (result == film_result_nf)
                 return GetObjectFromResult (result, path, get_extended_information, VideoNature.Movie);
             else
                 return GetObjectFromResult (result, clean_tv_path, get_extended_information, VideoNature.TVShow);
