@@ -66,13 +66,13 @@ namespace ObvaTo {
                     dbfi = film_identifier.SearchExtendedInformation(dbfi) as DatabaseFilmInfo;
                     return dbfi;
                 } else if (media_type == 1 && internal_id > 0) {
-                    DatabaseTVSerieInfo db = new DatabaseTVSerieInfo ();
+                    DatabaseTVSerieInfo db_serie = new DatabaseTVSerieInfo ();
 
-                    db.imdb_id = imdb;
-                    db.thetvdb_id = internal_id;
+                    db_serie.imdb_id = imdb;
+                    db_serie.thetvdb_id = internal_id;
 
-                    db = tvshows_identifier.SearchExtendedInformation (db) as DatabaseTVSerieInfo;
-                    return db;
+                    db_serie = tvshows_identifier.SearchExtendedInformation (db_serie) as DatabaseTVSerieInfo;
+                    return db_serie;
                 }
             }
 
@@ -271,11 +271,11 @@ namespace ObvaTo {
 
         }
 
-        public object SearchExtendedInformation (object undef)
+        public object SearchExtendedInformation (object identified_element)
         {
-            if (undef is DatabaseFilmInfo) {
+            if (identified_element is DatabaseFilmInfo) {
                 //If there is a database id, we will load by id that film
-                DatabaseFilmInfo dbfilm = (undef as DatabaseFilmInfo);
+                DatabaseFilmInfo dbfilm = (identified_element as DatabaseFilmInfo);
                 if (dbfilm.DbId > 0) {
                     dbfilm = DatabaseFilmInfo.FindById (dbfilm.DbId);
                 
@@ -283,9 +283,9 @@ namespace ObvaTo {
                         return dbfilm;
                 }
                 //even in case of id not found, try to search by imdb
-                return film_identifier.SearchExtendedInformation (undef);
-            } else if (undef is DatabaseTVSeasonInfo) {
-                var season = undef as DatabaseTVSeasonInfo;
+                return film_identifier.SearchExtendedInformation (identified_element);
+            } else if (identified_element is DatabaseTVSeasonInfo) {
+                var season = identified_element as DatabaseTVSeasonInfo;
 
                 if (season.serie == null) {
                     season.serie = DatabaseTVSerieInfo.FindById (season.SeriesID);
@@ -293,26 +293,26 @@ namespace ObvaTo {
                 }
                 return season;
             }
-            return undef;
+            return identified_element;
         }
 
-        public bool SearchExtendedInformationFromDB (object undef)
+        public bool SearchExtendedInformationFromDB (object identified_element)
         {
-            if (undef is DatabaseFilmInfo)
-                return film_identifier.SearchExtendedInformationFromDB (undef);
-            if (undef is DatabaseTVSeasonInfo)
-                return tvshows_identifier.SearchExtendedInformationFromDB (undef);
+            if (identified_element is DatabaseFilmInfo)
+                return film_identifier.SearchExtendedInformationFromDB (identified_element);
+            if (identified_element is DatabaseTVSeasonInfo)
+                return tvshows_identifier.SearchExtendedInformationFromDB (identified_element);
 
             return false;
         }
 
         public string CleanVideoName (string path, bool displayable)
         {
-            VideoDetails d = GetVideoDetailsFromFilename (path);
+            VideoDetails details = GetVideoDetailsFromFilename (path);
             
             string ret = System.IO.Path.GetFileNameWithoutExtension (path);
 
-            if (d.IsTVEpisode) {
+            if (details.IsTVEpisode) {
                 ret = tvshows_identifier.CleanVideoName (path);
             } else {
                 ret = film_identifier.CleanVideoName (path, displayable);
@@ -321,8 +321,8 @@ namespace ObvaTo {
             if (displayable) {
                 //Now, capitalize and decapitalize so it looks better
                 ret = Regex.Replace (ret.ToLower (), @"\b[a-z]\w+", match => {
-                                         var v = match.ToString ();
-                                         return char.ToUpper (v [0]) + v.Substring (1);
+                                         var word = match.ToString ();
+                                         return char.ToUpper (word [0]) + word.Substring (1);
                                      });
             }
 
@@ -374,32 +374,32 @@ namespace ObvaTo {
             tvshows_identifier.ClearCache ();
         }
 
-        public string GetImdb (object undef)
+        public string GetImdb (object identified_element)
         {
-            if (undef is DatabaseFilmInfo)
-                return film_identifier.GetImdb (undef);
-            if (undef is DatabaseTVSerieInfo)
-                return tvshows_identifier.GetImdb (undef);
+            if (identified_element is DatabaseFilmInfo)
+                return film_identifier.GetImdb (identified_element);
+            if (identified_element is DatabaseTVSerieInfo)
+                return tvshows_identifier.GetImdb (identified_element);
 
             return null;
         }
 
-        public VideoNature GetNature (object undef)
+        public VideoNature GetNature (object identified_element)
         {
-            if (undef is DatabaseFilmInfo)
+            if (identified_element is DatabaseFilmInfo)
                 return VideoNature.Movie;
-            if (undef is DatabaseTVSerieInfo)
+            if (identified_element is DatabaseTVSerieInfo)
                 return VideoNature.TVShow;
 
             return VideoNature.Unknown;
         }
 
-        public int GetInternalId (object undef)
+        public int GetInternalId (object identified_element)
         {
-            if (undef is DatabaseFilmInfo)
-                return film_identifier.GetInternalId (undef);
-            if (undef is DatabaseTVSerieInfo)
-                return tvshows_identifier.GetInternalId (undef);
+            if (identified_element is DatabaseFilmInfo)
+                return film_identifier.GetInternalId (identified_element);
+            if (identified_element is DatabaseTVSerieInfo)
+                return tvshows_identifier.GetInternalId (identified_element);
         
             return 0;
         }
