@@ -109,7 +109,7 @@ namespace ObvaTo {
                 HttpWebRequest myRequest = System.Net.WebRequest.Create(uristring) as HttpWebRequest;
                 myRequest.KeepAlive = false;
                 //Prepare the data to be posted
-                byte[] data = System.Text.Encoding.ASCII.GetBytes(poststring.ToString ());
+                byte[] data = System.Text.Encoding.ASCII.GetBytes(poststring);
                 //Define the method
                 myRequest.Method = "POST";
                 myRequest.ContentLength = data.Length;
@@ -145,7 +145,7 @@ namespace ObvaTo {
                 }
 
                 var document = new System.Xml.XmlDocument ();
-                document.LoadXml (responseText.ToString ());
+                document.LoadXml (responseText);
 
                 imdb = document["imdb"].InnerText;
                 int.TryParse (document["imdb"].Attributes ["media"].Value, out media_type);
@@ -168,7 +168,7 @@ namespace ObvaTo {
 
         public object SearchByUri (SafeUri uri, bool get_extended_information, long file_size)
         {
-            string path = uri.AbsolutePath.ToString ();
+            string path = uri.AbsolutePath;
             var valid_path = GetValidPath (path);
             if (valid_path == null)
                 return null;
@@ -185,7 +185,7 @@ namespace ObvaTo {
             if (identified_element == null)
                 return false;
 
-            var path = uri.AbsolutePath.ToString ();
+            var path = uri.AbsolutePath;
 
             string valid_path = GetValidPath (path);
             if (valid_path == null)
