@@ -20,8 +20,6 @@ using Banshee.Configuration.Schema;
 using Banshee.PlaybackController;
 using Banshee.Playlist;
 using Banshee.Query;
-using Banshee.Widgets;
-using Banshee.ServiceStack;
 using Banshee.Preferences;
 
 namespace ObvaTo
