@@ -66,13 +66,13 @@ namespace ObvaTo {
                     dbfi = film_identifier.SearchExtendedInformation(dbfi) as DatabaseFilmInfo;
                     return dbfi;
                 } else if (media_type == 1 && internal_id > 0) {
-                    DatabaseTVSerieInfo db = new DatabaseTVSerieInfo ();
+                    DatabaseTVSerieInfo db_serie = new DatabaseTVSerieInfo ();
 
-                    db.imdb_id = imdb;
-                    db.thetvdb_id = internal_id;
+                    db_serie.imdb_id = imdb;
+                    db_serie.thetvdb_id = internal_id;
 
-                    db = tvshows_identifier.SearchExtendedInformation (db) as DatabaseTVSerieInfo;
-                    return db;
+                    db_serie = tvshows_identifier.SearchExtendedInformation (db_serie) as DatabaseTVSerieInfo;
+                    return db_serie;
                 }
             }
 
@@ -109,7 +109,7 @@ namespace ObvaTo {
                 HttpWebRequest myRequest = System.Net.WebRequest.Create(uristring) as HttpWebRequest;
                 myRequest.KeepAlive = false;
                 //Prepare the data to be posted
-                byte[] data = System.Text.Encoding.ASCII.GetBytes(poststring.ToString ());
+                byte[] data = System.Text.Encoding.ASCII.GetBytes(poststring);
                 //Define the method
                 myRequest.Method = "POST";
                 myRequest.ContentLength = data.Length;
@@ -145,7 +145,7 @@ namespace ObvaTo {
                 }
 
                 var document = new System.Xml.XmlDocument ();
-                document.LoadXml (responseText.ToString ());
+                document.LoadXml (responseText);
 
                 imdb = document["imdb"].InnerText;
                 int.TryParse (document["imdb"].Attributes ["media"].Value, out media_type);
@@ -168,7 +168,7 @@ namespace ObvaTo {
 
         public object SearchByUri (SafeUri uri, bool get_extended_information, long file_size)
         {
-            string path = uri.AbsolutePath.ToString ();
+            string path = uri.AbsolutePath;
             var valid_path = GetValidPath (path);
             if (valid_path == null)
                 return null;
@@ -185,7 +185,7 @@ namespace ObvaTo {
             if (identified_element == null)
                 return false;
 
-            var path = uri.AbsolutePath.ToString ();
+            var path = uri.AbsolutePath;
 
             string valid_path = GetValidPath (path);
             if (valid_path == null)
@@ -253,29 +253,29 @@ namespace ObvaTo {
                 return GetObjectFromResult (tv_result, clean_tv_path, get_extended_information, VideoNature.TVShow);
             }
 
-            CResult film_result_nf = tvshows_identifier.Search (clean_tv_path, file_size);
-            CResult tv_result_nf = null;
+            CResult tv_result_nf = tvshows_identifier.Search (clean_tv_path, file_size);
+            CResult film_result_nf = null;
 
             int year_possible = MediaIdentifier.FindYearInFilename(filename);
             
-            if (tv_result_nf == null) {
-                tv_result_nf = film_identifier.Search (path, file_size);
+            if (film_result_nf == null) {
+                film_result_nf = film_identifier.Search (path, file_size);
             }
 
-            CResult result = CResult.GetBestResult (tv_result_nf, film_result_nf, year_possible);
+            CResult result = CResult.GetBestResult (film_result_nf, tv_result_nf, year_possible);
         
-            if (result == tv_result_nf)
+            if (result == film_result_nf)
                 return GetObjectFromResult (result, path, get_extended_information, VideoNature.Movie);
             else
                 return GetObjectFromResult (result, clean_tv_path, get_extended_information, VideoNature.TVShow);
 
         }
 
-        public object SearchExtendedInformation (object undef)
+        public object SearchExtendedInformation (object identified_element)
         {
-            if (undef is DatabaseFilmInfo) {
+            if (identified_element is DatabaseFilmInfo) {
                 //If there is a database id, we will load by id that film
-                DatabaseFilmInfo dbfilm = (undef as DatabaseFilmInfo);
+                DatabaseFilmInfo dbfilm = (identified_element as DatabaseFilmInfo);
                 if (dbfilm.DbId > 0) {
                     dbfilm = DatabaseFilmInfo.FindById (dbfilm.DbId);
                 
@@ -283,9 +283,9 @@ namespace ObvaTo {
                         return dbfilm;
                 }
                 //even in case of id not found, try to search by imdb
-                return film_identifier.SearchExtendedInformation (undef);
-            } else if (undef is DatabaseTVSeasonInfo) {
-                var season = undef as DatabaseTVSeasonInfo;
+                return film_identifier.SearchExtendedInformation (identified_element);
+            } else if (identified_element is DatabaseTVSeasonInfo) {
+                var season = identified_element as DatabaseTVSeasonInfo;
 
                 if (season.serie == null) {
                     season.serie = DatabaseTVSerieInfo.FindById (season.SeriesID);
@@ -293,26 +293,26 @@ namespace ObvaTo {
                 }
                 return season;
             }
-            return undef;
+            return identified_element;
         }
 
-        public bool SearchExtendedInformationFromDB (object undef)
+        public bool SearchExtendedInformationFromDB (object identified_element)
         {
-            if (undef is DatabaseFilmInfo)
-                return film_identifier.SearchExtendedInformationFromDB (undef);
-            if (undef is DatabaseTVSeasonInfo)
-                return tvshows_identifier.SearchExtendedInformationFromDB (undef);
+            if (identified_element is DatabaseFilmInfo)
+                return film_identifier.SearchExtendedInformationFromDB (identified_element);
+            if (identified_element is DatabaseTVSeasonInfo)
+                return tvshows_identifier.SearchExtendedInformationFromDB (identified_element);
 
             return false;
         }
 
         public string CleanVideoName (string path, bool displayable)
         {
-            VideoDetails d = GetVideoDetailsFromFilename (path);
+            VideoDetails details = GetVideoDetailsFromFilename (path);
             
             string ret = System.IO.Path.GetFileNameWithoutExtension (path);
 
-            if (d.IsTVEpisode) {
+            if (details.IsTVEpisode) {
                 ret = tvshows_identifier.CleanVideoName (path);
             } else {
                 ret = film_identifier.CleanVideoName (path, displayable);
@@ -321,8 +321,8 @@ namespace ObvaTo {
             if (displayable) {
                 //Now, capitalize and decapitalize so it looks better
                 ret = Regex.Replace (ret.ToLower (), @"\b[a-z]\w+", match => {
-                                         var v = match.ToString ();
-                                         return char.ToUpper (v [0]) + v.Substring (1);
+                                         var word = match.ToString ();
+                                         return char.ToUpper (word [0]) + word.Substring (1);
                                      });
             }
 
@@ -374,32 +374,32 @@ namespace ObvaTo {
             tvshows_identifier.ClearCache ();
         }
 
-        public string GetImdb (object undef)
+        public string GetImdb (object identified_element)
         {
-            if (undef is DatabaseFilmInfo)
-                return film_identifier.GetImdb (undef);
-            if (undef is DatabaseTVSerieInfo)
-                return tvshows_identifier.GetImdb (undef);
+            if (identified_element is DatabaseFilmInfo)
+                return film_identifier.GetImdb (identified_element);
+            if (identified_element is DatabaseTVSerieInfo)
+                return tvshows_identifier.GetImdb (identified_element);
 
             return null;
         }
 
-        public VideoNature GetNature (object undef)
+        public VideoNature GetNature (object identified_element)
         {
-            if (undef is DatabaseFilmInfo)
+            if (identified_element is DatabaseFilmInfo)
                 return VideoNature.Movie;
-            if (undef is DatabaseTVSerieInfo)
+            if (identified_element is DatabaseTVSerieInfo)
                 return VideoNature.TVShow;
 
             return VideoNature.Unknown;
         }
 
-        public int GetInternalId (object undef)
+        public int GetInternalId (object identified_element)
         {
-            if (undef is DatabaseFilmInfo)
-                return film_identifier.GetInternalId (undef);
-            if (undef is DatabaseTVSerieInfo)
-                return tvshows_identifier.GetInternalId (undef);
+            if (identified_element is DatabaseFilmInfo)
+                return film_identifier.GetInternalId (identified_element);
+            if (identified_element is DatabaseTVSerieInfo)
+                return tvshows_identifier.GetInternalId (identified_element);
         
             return 0;
         }
