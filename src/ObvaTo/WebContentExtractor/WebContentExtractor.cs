@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Text.RegularExpressions;
 
 using HtmlAgilityPack;
-using IHtmlBaseNode = HtmlAgilityPack.HtmlNode;
 
 
 namespace ObvaTo.WebContentExtractor
@@ -37,7 +36,7 @@ namespace ObvaTo.WebContentExtractor
 			string attr_path, attr_leaf;
 			if (IsAttribute (expression, out attr_path, out attr_leaf)) {
 				Hyena.Log.DebugFormat ("XPath attr. Expr:{0} Path:{1} Leaf:{2}", expression, attr_path, attr_leaf);
-				IList<IHtmlBaseNode> nodes;
+				IList<HtmlNode> nodes;
 				if (attr_path != null) {
 					nodes = node.SelectNodes (attr_path);
 					if (nodes == null || nodes.Count == 0) {
@@ -83,12 +82,12 @@ namespace ObvaTo.WebContentExtractor
 	
 	internal class HtmlExtractorSelection : ISelection
 	{
-		private System.Collections.Generic.IEnumerator<IHtmlBaseNode> data;
+		private System.Collections.Generic.IEnumerator<HtmlNode> data;
 		private int count;
-		public HtmlExtractorSelection (IList<IHtmlBaseNode> d)
+		public HtmlExtractorSelection (IList<HtmlNode> d)
 		{
 			// A null node list yields an empty selection: Count is 0 and MoveNext returns false.
-			data = d == null ? null : (System.Collections.Generic.IEnumerator<IHtmlBaseNode>)d.GetEnumerator ();
+			data = d == null ? null : (System.Collections.Generic.IEnumerator<HtmlNode>)d.GetEnumerator ();
 			count = d == null ? 0 : d.Count;
 		}
 		
