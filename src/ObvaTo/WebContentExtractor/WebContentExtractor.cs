@@ -45,7 +45,7 @@ namespace ObvaTo.WebContentExtractor
 						return new HtmlExtractorTextSelection (null);
 					}
 					// Only the first matching node is read for the attribute.
-					node = (HtmlNode) nodes[0];
+					node = nodes[0];
 				}
 				HtmlAgilityPack.HtmlAttribute attr = node.Attributes[attr_leaf.Substring (1)];
 				return new HtmlExtractorTextSelection (attr == null ? null : attr.Value);
@@ -87,14 +87,14 @@ namespace ObvaTo.WebContentExtractor
 		public HtmlExtractorSelection (IList<HtmlNode> d)
 		{
 			// A null node list yields an empty selection: Count is 0 and MoveNext returns false.
-			data = d == null ? null : (System.Collections.Generic.IEnumerator<HtmlNode>)d.GetEnumerator ();
+			data = d == null ? null : d.GetEnumerator ();
 			count = d == null ? 0 : d.Count;
 		}
 		
 		public INode Current {
 			get { return data.Current is HtmlTextNode
 						? (INode) new HtmlExtractorTextNode (data == null ? null : ((HtmlTextNode) data.Current).Text)
-						: (INode) new HtmlExtractorNode (data == null ? null : (HtmlNode) data.Current);
+						: (INode) new HtmlExtractorNode (data == null ? null : data.Current);
 			}
 		}
 		
