@@ -126,7 +126,7 @@ namespace ObvaTo.Widgets
                 gradient.AddColorStop (1, FillStopColor);
             }
             
-            cr.Pattern = gradient as Cairo.Pattern;
+            cr.Pattern = gradient;
             // Keeps the path so the border stroke below uses the same triangle.
             cr.FillPreserve ();
             gradient.Destroy ();

@@ -718,8 +718,8 @@ namespace ObvaTo.Widgets
 			double backdrop_y = Allocation.Y;
 			double backdrop_width_after_scale = Allocation.Width + Allocation.X - backdrop_x;
 			double backdrop_height_after_scale  = Allocation.Height;
-			double ratio_allocation = (double) backdrop_width_after_scale / backdrop_height_after_scale;
-			double ratio_pixbuf = (double) backdrop_width / backdrop_height;
+			double ratio_allocation = backdrop_width_after_scale / backdrop_height_after_scale;
+			double ratio_pixbuf = backdrop_width / backdrop_height;
 			double scale = 1.0;
 			double translate_x=0;
 			double translate_y=0;
@@ -945,8 +945,8 @@ namespace ObvaTo.Widgets
                 middle_layout.GetPixelSize (out w, out h);
                 int rect_x = (int) x;
                 int rect_y = (int) (y - Padding/2);
-                int rect_width = (int) (w + 2 * Padding);
-                int rect_height = (int) (h + Padding);
+                int rect_width = w + 2 * Padding;
+                int rect_height = h + Padding;
                 
                 CairoExtensions.RoundedRectangle (cr, rect_x, rect_y, rect_width, rect_height, 10, CairoCorners.All);
                 Cairo.Color c = new Cairo.Color (0, 0, 0);
