@@ -57,7 +57,7 @@ namespace ObvaTo.IMDB
      public static float ScoreOne (DatabaseFilmInfo film)
         {
             if (film.Score != 0)
-                return (float) film.Score ;
+                return film.Score ;
 
             if (film.Count == 1)
                 return 5 ;
