@@ -48,7 +48,7 @@ namespace ObvaTo.BrarodexDB
                     using (StreamReader objReader = new StreamReader(response.GetResponseStream())) 
                         strResp = objReader.ReadToEnd (); 
                 } 
-                GetResponseMDB(results, strResp.ToString(), filename);
+                GetResponseMDB(results, strResp, filename);
             }
             catch (Exception ex)
             {
@@ -213,10 +213,10 @@ namespace ObvaTo.BrarodexDB
                     using (StreamReader objReader = new StreamReader(response.GetResponseStream())) 
                         strResp = objReader.ReadToEnd (); 
                 } 
-                if (strResp.ToString() != "")
+                if (strResp != "")
                 {
                     ObvaTo.TheMovieDB.XMLFilmExtendedResult resp;
-                    resp = GetResMoreInfoMDB(strResp.ToString (),userLang);
+                    resp = GetResMoreInfoMDB(strResp,userLang);
                     if (resp != null)
                         return resp;
                 }
