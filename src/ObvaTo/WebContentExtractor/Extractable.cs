@@ -26,8 +26,7 @@ namespace ObvaTo.WebContentExtractor
         
         public ExtractArguments Arg(string name, string val)
         {
-            ExtractArguments e_args=new ExtractArguments(name, val);
-            return e_args;
+            return new ExtractArguments(name, val);
         }
 
         #endregion
