@@ -53,12 +53,12 @@ namespace ObvaTo.Widgets
             set { border_color = value; QueueDraw (); }
         }
         
-        public Cairo.Color HOverStartColor {
+        public Cairo.Color HoverStartColor {
             get { return hover_start_color; }
             set { hover_start_color = value; QueueDraw (); }
         }
         
-        public Cairo.Color HOverStopColor {
+        public Cairo.Color HoverStopColor {
             get { return hover_stop_color; }
             set { hover_stop_color = value; QueueDraw (); } 
         }        
@@ -119,8 +119,8 @@ namespace ObvaTo.Widgets
             // The gradient runs top to bottom over the arrow's full height.
             Cairo.LinearGradient gradient = new Cairo.LinearGradient (x, y, x, y + Size);
             if (hover) {
-                gradient.AddColorStop (0, HOverStartColor);
-                gradient.AddColorStop (1, HOverStopColor);
+                gradient.AddColorStop (0, HoverStartColor);
+                gradient.AddColorStop (1, HoverStopColor);
             } else {
                 gradient.AddColorStop (0, FillStartColor);
                 gradient.AddColorStop (1, FillStopColor);
