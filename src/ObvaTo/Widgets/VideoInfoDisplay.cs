@@ -160,7 +160,7 @@ namespace ObvaTo.Widgets
             set { track_id = value; }
         }
         
-        public int CovertWidth {
+        public int CoverWidth {
             get { return cover_width; }
             set { 
                 cover_width = value;
