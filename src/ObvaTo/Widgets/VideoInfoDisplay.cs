@@ -1082,8 +1082,8 @@ namespace ObvaTo.Widgets
                     rating_layout.FontDescription.Size = (int) (size * Pango.Scale.XLarge);
                     
                     // set to layout
-                    string layout = String.Format ("<span size=\"large\" weight=\"bold\">{0}</span>", Catalog.GetString("Rating"));
-                    rating_layout.SetMarkup (layout);
+                    string markup = String.Format ("<span size=\"large\" weight=\"bold\">{0}</span>", Catalog.GetString("Rating"));
+                    rating_layout.SetMarkup (markup);
                 }
 
                 // change cover
@@ -1096,8 +1096,8 @@ namespace ObvaTo.Widgets
                     change_cover_layout.FontDescription.Size = (int) (size * Pango.Scale.XLarge);
 
                     // set to layout
-                    string layout = String.Format ("<span size=\"x-small\" weight=\"normal\" style=\"italic\">{0}</span>", Catalog.GetString("Choose New Cover Art..."));
-                    change_cover_layout.SetMarkup (layout);
+                    string markup = String.Format ("<span size=\"x-small\" weight=\"normal\" style=\"italic\">{0}</span>", Catalog.GetString("Choose New Cover Art..."));
+                    change_cover_layout.SetMarkup (markup);
                 }
             }
         }
