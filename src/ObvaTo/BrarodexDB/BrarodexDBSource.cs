@@ -145,7 +145,7 @@ namespace ObvaTo.BrarodexDB
             doc.LoadXml (strResp);
             XmlNodeList list = doc.SelectNodes ("/movies/movie");
                      
-            ArrayList test = new ArrayList ();
+            ArrayList films = new ArrayList ();
             
             foreach (XmlNode node in list) {
                 ObvaTo.TheMovieDB.ExtractorDBFilmInfo film = 
@@ -160,10 +160,10 @@ namespace ObvaTo.BrarodexDB
                 if (Convert.ToInt32 (node ["levenshtein"].InnerText) >0 )
                     film.Score = float.Parse (node ["levenshtein"].InnerText) / 100.0f;
                 
-                test.Add (film);
+                films.Add (film);
                                 
             }
-            return test;
+            return films;
         }
 
 
@@ -258,15 +258,15 @@ namespace ObvaTo.BrarodexDB
                 return null;
 
                 //release_date
-                XmlNode node2 = doc.SelectSingleNode ("/movie/release_date");
+                XmlNode dateNode = doc.SelectSingleNode ("/movie/release_date");
                 // release_date is preferred, and year is only used when it is absent.
-                if (node2 != null)
-                    film.ReleaseDate = node2.InnerText;
+                if (dateNode != null)
+                    film.ReleaseDate = dateNode.InnerText;
                 else
                 {
-                    node2 = doc.SelectSingleNode ("/movie/year");
-                    if (node2 != null)
-                        film.ReleaseDate =node2.InnerText;
+                    dateNode = doc.SelectSingleNode ("/movie/year");
+                    if (dateNode != null)
+                        film.ReleaseDate =dateNode.InnerText;
                 }
 
                 //Genres
@@ -298,7 +298,7 @@ namespace ObvaTo.BrarodexDB
                 film.Posters = posters.ToArray ();
 
                 //Get AKAs
-                string ukrAka = "";
+                string userAka = "";
                 string enAka = "";
                 list = doc.SelectNodes ("/movie/akas/aka");
                 foreach (XmlNode akaNode in list) {
@@ -308,22 +308,22 @@ namespace ObvaTo.BrarodexDB
                     // For the user's language the longest aka wins. On equal length, the earlier
                     // one stays.
                     if (akaNode.Attributes["lang"].Value == Userlang) {
-                        if (ukrAka == "")
-                        ukrAka = akaNode.InnerText;
+                        if (userAka == "")
+                        userAka = akaNode.InnerText;
 
-                        if (ukrAka.Length < akaNode.InnerText.Length)
-                        ukrAka = akaNode.InnerText;
+                        if (userAka.Length < akaNode.InnerText.Length)
+                        userAka = akaNode.InnerText;
                     }
                 }
                     // The English aka is used only when no user-language aka exists. Otherwise Aka
                     // is the user-language one, which may be empty.
-                    if (ukrAka == "" && enAka != "") {
+                    if (userAka == "" && enAka != "") {
                         film.Aka = enAka;
                     }
                     else if (Userlang == "es") {
-                        film.Aka = ukrAka;
+                        film.Aka = userAka;
                     } else {
-                        film.Aka = ukrAka;
+                        film.Aka = userAka;
                     }
                     //Original Title
                     film.Title = node.InnerText;
