@@ -166,14 +166,14 @@ namespace ObvaTo.NameCleanerAlgos
 
             // The pattern captures the separators, so they come back as atoms of their own and
             // isAtomNonStopper skips them.
-            string[] filters = System.Text.RegularExpressions.Regex.Split(dirty_string, pattern);
+            string[] atoms = System.Text.RegularExpressions.Regex.Split(dirty_string, pattern);
 
             if (reverse)
-                Array.Reverse(filters);
+                Array.Reverse(atoms);
 
             string the_name = "";
 
-            foreach (string atom in filters)
+            foreach (string atom in atoms)
             {
                 // Only atoms before the first stopper are kept. In reverse mode these are the
                 // atoms after the last stopper.
@@ -230,26 +230,26 @@ namespace ObvaTo.NameCleanerAlgos
         /// </summary>
         private bool isAtomStopper(string atom)
         {
-            bool maybe_stopper = true;
+            bool not_stopper = true;
 
             string atom_stopper_pattern = "[" + CommonRegexps.atom_stopper_splitters + "]";
             Match atom_stopper_match = Regex.Match(atom, atom_stopper_pattern);
 
             if (atom_stopper_match.Success)
-                maybe_stopper = false;
+                not_stopper = false;
 
 
             foreach (string rubbish in CommonRegexps.strict_rubbish_atoms)
             {
                 if (atom.Equals(rubbish))
-                    maybe_stopper = false;
+                    not_stopper = false;
             }
 
             foreach (string rubbish in CommonRegexps.loose_rubbish_atoms)
             {
 
                 if (atom.Equals(rubbish))
-                    maybe_stopper = false;
+                    not_stopper = false;
             }
 
             foreach (string tvshow_regexp in CommonRegexps.tvshows_stopper)
@@ -258,7 +258,7 @@ namespace ObvaTo.NameCleanerAlgos
                 if (tv_shows.Success)
                 {
 
-                    maybe_stopper = false;
+                    not_stopper = false;
                 }
 
             }
@@ -269,9 +269,9 @@ namespace ObvaTo.NameCleanerAlgos
 
             if (year.Success)
             {
-                maybe_stopper = false;
+                not_stopper = false;
             }
-            return !maybe_stopper;
+            return !not_stopper;
         }
 
     }
