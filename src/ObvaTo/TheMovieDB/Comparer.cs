@@ -14,10 +14,10 @@ namespace ObvaTo.TheMovieDB
     
         public int Compare (object x, object y)
         {
-            DatabaseFilmInfo bend_x = x as DatabaseFilmInfo;
-            DatabaseFilmInfo bend_y = y as DatabaseFilmInfo;
+            DatabaseFilmInfo film_x = x as DatabaseFilmInfo;
+            DatabaseFilmInfo film_y = y as DatabaseFilmInfo;
         
-            return Compare(bend_x,bend_y);
+            return Compare(film_x,film_y);
         }
 
         public static float ScoreOne(FilmInfo film)
