@@ -24,11 +24,11 @@ namespace ObvaTo.IMDB
     {
         public int Compare(object x, object y)
         {
-            DatabaseFilmInfo x_track = x as DatabaseFilmInfo;
-            DatabaseFilmInfo y_track = y as DatabaseFilmInfo;
+            DatabaseFilmInfo x_film = x as DatabaseFilmInfo;
+            DatabaseFilmInfo y_film = y as DatabaseFilmInfo;
 
             // Negated so that a higher score sorts first.
-            return -1 * Compare(x_track, y_track);
+            return -1 * Compare(x_film, y_film);
         }
 
         public int Compare(DatabaseFilmInfo x, DatabaseFilmInfo y)
