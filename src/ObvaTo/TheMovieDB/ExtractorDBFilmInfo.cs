@@ -59,15 +59,15 @@ namespace ObvaTo.TheMovieDB
 		[XPath("images/image[@type=\"poster\"]")]
 		public ExtractorDBPosterInfo[] X_Posters {
 			set {
-				List<string> aka_images = new List<string>();
+				List<string> image_urls = new List<string>();
 				// Throws if no poster nodes were matched and value is null.
 				for (int i=0;i<value.Length;i++) {
 				
 					if (value[i].size == "mid") {
-						aka_images.Add(value[i].url);
+						image_urls.Add(value[i].url);
 					}
 				}
-				this.Posters = aka_images.ToArray();
+				this.Posters = image_urls.ToArray();
 				// PosterBig keeps the first "mid" image, while Poster comes from "thumb" and stays
 				// unset when there is none.
 				for (int i=0;i<value.Length;i++) {
@@ -88,15 +88,15 @@ namespace ObvaTo.TheMovieDB
 		[XPath("images/image[@type=\"backdrop\"]")]
 		public ExtractorDBPosterInfo[] X_Backdrops {
 			set {
-				List<string> aka_images = new List<string>();
+				List<string> image_urls = new List<string>();
 				for (int i=0;i<value.Length;i++) {
 				
 					// Only "original" size backdrops are kept; Backdrop is the first of them.
 					if (value[i].size == "original") {
-						aka_images.Add(value[i].url);
+						image_urls.Add(value[i].url);
 					}
 				}
-				this.Backdrops = aka_images.ToArray();
+				this.Backdrops = image_urls.ToArray();
 				for (int i=0;i<value.Length;i++) {
 					if (value[i].size == "original") {
                         Backdrop = new SafeUri(value[i].url);
