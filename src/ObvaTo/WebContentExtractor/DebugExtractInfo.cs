@@ -49,18 +49,18 @@ namespace ObvaTo.WebContentExtractor
 
         public static string MemberListToString (MemberInfo[] members, object instance)
         {
-            var engine = new StringBuilder ();
+            var result = new StringBuilder ();
             bool has_elements = false;
             foreach (MemberInfo member in members) {
-                string acu = MemberToString (member, instance);
-                if (acu.Length>0) {
+                string member_text = MemberToString (member, instance);
+                if (member_text.Length>0) {
                     if (has_elements)
-                        engine.Append (", ");
-                    engine.Append (acu);
+                        result.Append (", ");
+                    result.Append (member_text);
                     has_elements = true;
                 }
             }
-            return engine.ToString ();
+            return result.ToString ();
         }
 
         public static string ToString (object info)
