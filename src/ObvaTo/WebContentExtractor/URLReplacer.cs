@@ -43,8 +43,8 @@ namespace ObvaTo.WebContentExtractor {
 
             if (args != null && args.Count > 0) {
                 StringBuilder builder = new StringBuilder ();
-                foreach (string keys in args.Keys) {
-                    builder.AppendFormat ("{0}{1}", builder.Length > 0 ? ", " : "", keys);
+                foreach (string key in args.Keys) {
+                    builder.AppendFormat ("{0}{1}", builder.Length > 0 ? ", " : "", key);
                 }
 
                 Log.WarningFormat ("The following arguments were not matched in URL: {0}", builder);
