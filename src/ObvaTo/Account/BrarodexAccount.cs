@@ -107,8 +107,8 @@ namespace ObvaTo.Account
         {
             byte[] decodedString = Convert.FromBase64String (basic_auth);
             Encoding encoder = Encoding.Default;
-            string[] userNameParts = encoder.GetString (decodedString).Split (new char[]{ ':' }, 2);
-            return userNameParts[userNameParts.Length - 1];
+            string[] credentialParts = encoder.GetString (decodedString).Split (new char[]{ ':' }, 2);
+            return credentialParts[credentialParts.Length - 1];
         }
 
         /// <summary>
@@ -118,10 +118,10 @@ namespace ObvaTo.Account
         {
             byte[] decodedString = Convert.FromBase64String (basic_auth);
             Encoding encoder = Encoding.Default;
-            string[] userNameParts = encoder.GetString (decodedString).Split (new char[]{ ':' }, 2);
+            string[] credentialParts = encoder.GetString (decodedString).Split (new char[]{ ':' }, 2);
             StringBuilder username = new StringBuilder ();
-            for (int i = 0; i < userNameParts.Length - 1; i++) {
-                username.Append (userNameParts[i]);     
+            for (int i = 0; i < credentialParts.Length - 1; i++) {
+                username.Append (credentialParts[i]);     
             }
             return username.ToString ();
         }
@@ -133,11 +133,11 @@ namespace ObvaTo.Account
         {
             byte[] decodedString = Convert.FromBase64String (basic_auth);
             Encoding encoder = Encoding.Default;
-            string[] userNameParts = encoder.GetString (decodedString).Split (new char[]{ ':' }, 2);
-            string password = userNameParts[userNameParts.Length - 1];
+            string[] credentialParts = encoder.GetString (decodedString).Split (new char[]{ ':' }, 2);
+            string password = credentialParts[credentialParts.Length - 1];
             StringBuilder username = new StringBuilder ();
-            for (int i = 0; i < userNameParts.Length - 1; i++) {
-                username.Append (userNameParts[i]);     
+            for (int i = 0; i < credentialParts.Length - 1; i++) {
+                username.Append (credentialParts[i]);     
             }
             return new NetworkCredential (username.ToString (), password);
         }
