@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Text.RegularExpressions;
 
 using HtmlAgilityPack;
-using IHtmlBaseNode = HtmlAgilityPack.HtmlNode;
 
 
 namespace ObvaTo.WebContentExtractor
@@ -37,7 +36,7 @@ namespace ObvaTo.WebContentExtractor
 			string attr_path, attr_leaf;
 			if (IsAttribute (expression, out attr_path, out attr_leaf)) {
 				Hyena.Log.DebugFormat ("XPath attr. Expr:{0} Path:{1} Leaf:{2}", expression, attr_path, attr_leaf);
-				IList<IHtmlBaseNode> nodes;
+				IList<HtmlNode> nodes;
 				if (attr_path != null) {
 					nodes = node.SelectNodes (attr_path);
 					if (nodes == null || nodes.Count == 0) {
@@ -46,7 +45,7 @@ namespace ObvaTo.WebContentExtractor
 						return new HtmlExtractorTextSelection (null);
 					}
 					// Only the first matching node is read for the attribute.
-					node = (HtmlNode) nodes[0];
+					node = nodes[0];
 				}
 				HtmlAgilityPack.HtmlAttribute attr = node.Attributes[attr_leaf.Substring (1)];
 				return new HtmlExtractorTextSelection (attr == null ? null : attr.Value);
@@ -83,19 +82,19 @@ namespace ObvaTo.WebContentExtractor
 	
 	internal class HtmlExtractorSelection : ISelection
 	{
-		private System.Collections.Generic.IEnumerator<IHtmlBaseNode> data;
+		private System.Collections.Generic.IEnumerator<HtmlNode> data;
 		private int count;
-		public HtmlExtractorSelection (IList<IHtmlBaseNode> d)
+		public HtmlExtractorSelection (IList<HtmlNode> d)
 		{
 			// A null node list yields an empty selection: Count is 0 and MoveNext returns false.
-			data = d == null ? null : (System.Collections.Generic.IEnumerator<IHtmlBaseNode>)d.GetEnumerator ();
+			data = d == null ? null : d.GetEnumerator ();
 			count = d == null ? 0 : d.Count;
 		}
 		
 		public INode Current {
 			get { return data.Current is HtmlTextNode
 						? (INode) new HtmlExtractorTextNode (data == null ? null : ((HtmlTextNode) data.Current).Text)
-						: (INode) new HtmlExtractorNode (data == null ? null : (HtmlNode) data.Current);
+						: (INode) new HtmlExtractorNode (data == null ? null : data.Current);
 			}
 		}
 		
