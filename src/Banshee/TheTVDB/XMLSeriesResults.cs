@@ -27,11 +27,11 @@ namespace Banshee.TheTVDB
             }
             
             if (results.Count == 0)
-                return results as ArrayList;
+                return results;
                         
             // Best match first, so GetBestMatch can take index 0.
             results.Sort (new SeriesComparer ());
-            return results as ArrayList;
+            return results;
         }
         
         public DatabaseTVSerieInfo GetBestMatch (DatabaseVideosIdentified video)

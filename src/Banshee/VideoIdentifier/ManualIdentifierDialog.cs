@@ -474,7 +474,7 @@ namespace Banshee.VideoIdentifier {
             // Index 1 of the type combo is the TV show entry.
             if (actions.VideoIdentified.Type == VideoNature.TV_SHOW) {
                 type_combo_box.Active = 1;
-                actions.SetCurrentVideoNature ((int)type_combo_box.Active);
+                actions.SetCurrentVideoNature (type_combo_box.Active);
             }
                 
             OnSearchButtonClicked (null, null);            
