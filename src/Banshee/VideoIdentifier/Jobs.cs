@@ -200,14 +200,14 @@ namespace Banshee.VideoIdentifier
 			// Each element is {file name, expected value}; expected values start with "/", and
 			// Substring(1) strips it before comparing with the IMDb id, ignoring case.
 			string[] e = element as string[];
-            string uri = e[0].ToString();
-            string expectedsearch = e[1].ToString();
+            string uri = e[0];
+            string expectedsearch = e[1];
             
 			try {
                 DatabaseVideosIdentified video_id = new DatabaseVideosIdentified();
                 // The file name is placed under a fixed root so that SearchByUri sees a full path;
                 // only the name itself matters to the search.
-                video_id.Uri = new Hyena.SafeUri("H:/" + uri.ToString());
+                video_id.Uri = new Hyena.SafeUri("H:/" + uri);
                 
                 object r = VideoSearch.Instance.SearchByUri(video_id.Uri, false, -1L);
                 
@@ -243,26 +243,26 @@ namespace Banshee.VideoIdentifier
                     {
                         not_found = not_found + 1;
                         
-                        PrintResult(tw, uri.ToString() + "||| Not Found");
+                        PrintResult(tw, uri + "||| Not Found");
                     }
                     else if (expectedsearch == "/0")
                     {
                         found = found + 1;
                         
-                        PrintResult(tw,uri.ToString() + "|" + searchtitle + "|" + imdbid + "|Found");
+                        PrintResult(tw,uri + "|" + searchtitle + "|" + imdbid + "|Found");
                     }
                     else if (imdbid.ToUpper() == expectedsearch.Substring(1).ToUpper())
                     {
                         found = found + 1;
                         perfect_math  = perfect_math + 1;
                         
-                        PrintResult(tw, uri.ToString() + "|" + searchtitle + "|" + imdbid + "|Perfect Match");
+                        PrintResult(tw, uri + "|" + searchtitle + "|" + imdbid + "|Perfect Match");
                     }
                     else
                     {
                         false_positives = false_positives + 1;
                         
-                        PrintResult(tw, uri.ToString() + "|" + searchtitle + "|" + imdbid + "|False Positive");
+                        PrintResult(tw, uri + "|" + searchtitle + "|" + imdbid + "|False Positive");
                     }
                 }
                 
@@ -370,7 +370,7 @@ namespace Banshee.VideoIdentifier
                         unit_test[2] = parsed_line[2];
                         unit_test[3] = parsed_line[3];
 
-                        results.Add(unit_test[0].ToString() + "|" + unit_test[3]);
+                        results.Add(unit_test[0] + "|" + unit_test[3]);
                     }
     			}
                 
