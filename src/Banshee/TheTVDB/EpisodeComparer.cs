@@ -27,10 +27,7 @@ namespace Banshee.TheTVDB
 
         private int Compare (DatabaseTVEpisodeInfo x, DatabaseTVEpisodeInfo y)
         {
-            string x_date = x.ReleaseDate;
-            string y_date = y.ReleaseDate;
-                
-            return CompareDates (x_date, y_date);
+            return CompareDates (x.ReleaseDate, y.ReleaseDate);
         }
 
         public int Compare (object x, object y)

@@ -42,8 +42,7 @@ namespace Banshee.TheTVDB
             if (s == null || s.Count == 0)
                 return null;
             
-            DatabaseTVSerieInfo result = s [0] as DatabaseTVSerieInfo;
-            return result;
+            return s [0] as DatabaseTVSerieInfo;
         }
     }
 }

@@ -124,14 +124,12 @@ namespace Banshee.VideoIdentifier
         
         public static DatabaseFilmInfo FindForTrack (Banshee.Collection.TrackInfo track)
         {
-            var id = DatabaseTrackInfo.GetTrackIdForUri (track.Uri.AbsoluteUri);
-            return FindForTrack (id);
+            return FindForTrack (DatabaseTrackInfo.GetTrackIdForUri (track.Uri.AbsoluteUri));
         }
 
         public static DatabaseFilmInfo FindForTrack (int track_id)
         {
-            DatabaseFilmInfo film = Provider.FetchFirstMatching ("Films.TrackID = ?", track_id);
-            return film;
+            return Provider.FetchFirstMatching ("Films.TrackID = ?", track_id);
         }
 
         public static DatabaseFilmInfo FindOrCreate (string title, string title_sort)

@@ -134,8 +134,7 @@ namespace Banshee.VideoIdentifier {
 
         private static IDataReader FindWithId (int id)
         {
-            HyenaSqliteConnection connection = ServiceManager.DbConnection;		
-            return connection.Query (default_select_command, id);
+            return ServiceManager.DbConnection.Query (default_select_command, id);
         }
 
  

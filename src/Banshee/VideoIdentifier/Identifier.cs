@@ -90,9 +90,7 @@ namespace Banshee.VideoIdentifier
         private bool IsOrphanAlbum (DatabaseAlbumInfo input)
         {
             if (!string.IsNullOrEmpty (input.Title)) {
-                string where=  "CoreTracks.AlbumID = ?";
-                int number = DatabaseTrackInfo.Provider.Count (where, input.DbId);
-                return number < 2;
+                return DatabaseTrackInfo.Provider.Count ("CoreTracks.AlbumID = ?", input.DbId) < 2;
             } else
                 return false;
         }
@@ -104,9 +102,7 @@ namespace Banshee.VideoIdentifier
         private bool IsOrphanArtist (DatabaseArtistInfo input)
         {
             if (!string.IsNullOrEmpty (input.Name)) {
-                string where=  "CoreTracks.ArtistID = ?";
-                int number = DatabaseTrackInfo.Provider.Count (where, input.DbId);
-                return number < 2;
+                return DatabaseTrackInfo.Provider.Count ("CoreTracks.ArtistID = ?", input.DbId) < 2;
             } else
                 return false;
         }

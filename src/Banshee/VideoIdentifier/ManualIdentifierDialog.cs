@@ -665,10 +665,9 @@ namespace Banshee.VideoIdentifier {
         protected void OnMoreInformationButtonClicked (object o, EventArgs args)
         {
             if (actions.SelectedItem != null) {
-                object obj = actions.SelectedItem;
                 // For a TV episode, the information dialog is shown for its season rather than for
                 // the episode.
-                DatabaseTVEpisodeInfo tvEpisode = obj as DatabaseTVEpisodeInfo;
+                DatabaseTVEpisodeInfo tvEpisode = actions.SelectedItem as DatabaseTVEpisodeInfo;
                 if (tvEpisode != null)
                     VideoMoreInfoDialog.Run (tvEpisode.season);
                 else
