@@ -137,9 +137,9 @@ namespace Banshee.VideoIdentifier
             return base.PerformExtendedAction (selected_item);
         }
 
-        internal override void OnSelected (TreePath [] pathes)
+        internal override void OnSelected (TreePath [] paths)
         {
-            base.OnSelected (pathes);
+            base.OnSelected (paths);
             // Accepting is enabled only once the user has selected a row.
             Page.SetAcceptCategorizationOn ();
         }

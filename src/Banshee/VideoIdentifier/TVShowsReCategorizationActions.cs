@@ -89,9 +89,9 @@ namespace Banshee.VideoIdentifier
         /// The series' seasons and episodes are looked up and offered; accepting waits for an
         /// episode to be chosen.
         /// </summary>
-        internal override void OnSelected (TreePath [] pathes)
+        internal override void OnSelected (TreePath [] paths)
         {
-            base.OnSelected (pathes);
+            base.OnSelected (paths);
             DatabaseTVEpisodeInfo episode = SelectedItem as DatabaseTVEpisodeInfo;
             if (episode == null) {
                 return;

@@ -111,10 +111,10 @@ namespace Banshee.VideoIdentifier
             return true;
         }
 
-        internal virtual void OnSelected (TreePath [] pathes)
+        internal virtual void OnSelected (TreePath [] paths)
         {
             TreeIter iter;
-            if (list_store.GetIter (out iter, pathes [0])) {
+            if (list_store.GetIter (out iter, paths [0])) {
                 selected_item = list_store.GetValue (iter, 0);
                 Page.SetMoreInformationOn ();
             }
