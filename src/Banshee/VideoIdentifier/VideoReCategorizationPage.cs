@@ -262,16 +262,16 @@ namespace Banshee.VideoIdentifier
 		
 		protected void OnSelectedTreeView (object o, EventArgs args)
 		{
-			TreePath []array = this.tree_view.Selection.GetSelectedRows ();
+			TreePath []paths = this.tree_view.Selection.GetSelectedRows ();
 			// An empty selection clears the selected item and disables the actions. A non-empty
 			// one is passed to the current action.
-			if (array.Length == 0) {
+			if (paths.Length == 0) {
 				actions.SelectedItem = null;
 				more_information_button.Sensitive = false;
 				accept_selection_button.Sensitive = false;
 				InactivateSeasonEpisode ();
 			} else { 
-				actions.OnSelected (array);
+				actions.OnSelected (paths);
 			}
 		}
 		
@@ -401,9 +401,9 @@ namespace Banshee.VideoIdentifier
 			
 		}
 		
-		internal void SetTitleLabel (string p)
+		internal void SetTitleLabel (string title)
 		{
-			item_title_label.Text = p;
+			item_title_label.Text = title;
 		}
 		
 		internal void SetMoreInformationOn ()
