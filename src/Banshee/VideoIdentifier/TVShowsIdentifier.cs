@@ -82,15 +82,15 @@ namespace Banshee.VideoIdentifier
 		
 		public override bool RemoveResultFromDB (DatabaseTrackInfo track, object result)
 		{
-			bool uno = true;
+			bool ret = true;
 			if (result == null)
-				return uno;
+				return ret;
 				
 			DatabaseTVEpisodeInfo episode = result as DatabaseTVEpisodeInfo;			
 			// The season, series, genres and persons must be loaded before RemoveOrphans can count
 			// and delete them. The return value is ignored; true is always returned.
-			uno &= ConstructResultFromDB (episode);
-			uno &= RemoveOrphans (episode);
+			ret &= ConstructResultFromDB (episode);
+			ret &= RemoveOrphans (episode);
 
 			// Link rows are deleted after the orphan checks, because those checks count this
 			// episode's own links as the expected single one.
@@ -169,19 +169,19 @@ namespace Banshee.VideoIdentifier
 		
 		public override ArrayList GetAllResults (DatabaseVideosIdentified video)
 		{
-			ArrayList arrayList = null;
+			ArrayList search_results = null;
 			// Only the last source's list survives. If there are no sources the list stays null
 			// and the foreach below throws.
 			foreach (IVideoDataSource data_source in data_sources) {
-				arrayList = data_source.GetSearchResults (video);
+				search_results = data_source.GetSearchResults (video);
 			}
 			
 			ArrayList result = new ArrayList();
 			
-			foreach (DatabaseTVSerieInfo serie in arrayList) {
-			    DatabaseTVEpisodeInfo n = new DatabaseTVEpisodeInfo();
-			    n.serie = serie;
-				result.Add(n);
+			foreach (DatabaseTVSerieInfo serie in search_results) {
+			    DatabaseTVEpisodeInfo episode = new DatabaseTVEpisodeInfo();
+			    episode.serie = serie;
+				result.Add(episode);
 			}
 			
 			return result;			
