@@ -175,7 +175,7 @@ namespace Banshee.VideoIdentifier
     {
         public int found;
         public int false_positives;
-        public int perfect_math;
+        public int perfect_matches;
         public int count;
         public int start;
         public int not_found;
@@ -199,9 +199,9 @@ namespace Banshee.VideoIdentifier
 		{
 			// Each element is {file name, expected value}; expected values start with "/", and
 			// Substring(1) strips it before comparing with the IMDb id, ignoring case.
-			string[] e = element as string[];
-            string uri = e[0];
-            string expectedsearch = e[1];
+			string[] fields = element as string[];
+            string uri = fields[0];
+            string expectedsearch = fields[1];
             
 			try {
                 DatabaseVideosIdentified video_id = new DatabaseVideosIdentified();
@@ -209,10 +209,10 @@ namespace Banshee.VideoIdentifier
                 // only the name itself matters to the search.
                 video_id.Uri = new Hyena.SafeUri("H:/" + uri);
                 
-                object r = VideoSearch.Instance.SearchByUri(video_id.Uri, false, -1L);
+                object result = VideoSearch.Instance.SearchByUri(video_id.Uri, false, -1L);
                 
-                DatabaseFilmInfo film = r as DatabaseFilmInfo;
-                DatabaseTVSerieInfo serie = r as DatabaseTVSerieInfo;
+                DatabaseFilmInfo film = result as DatabaseFilmInfo;
+                DatabaseTVSerieInfo serie = result as DatabaseTVSerieInfo;
                 
                 string searchtitle = "";
                 string imdbid = "";
@@ -254,7 +254,7 @@ namespace Banshee.VideoIdentifier
                     else if (imdbid.ToUpper() == expectedsearch.Substring(1).ToUpper())
                     {
                         found = found + 1;
-                        perfect_math  = perfect_math + 1;
+                        perfect_matches  = perfect_matches + 1;
                         
                         PrintResult(tw, uri + "|" + searchtitle + "|" + imdbid + "|Perfect Match");
                     }
@@ -289,18 +289,18 @@ namespace Banshee.VideoIdentifier
             ArrayList problems = new ArrayList();
             problems = LoadUnitTestFile(filename);
             
-            List<object> sp = new List<object>();
+            List<object> elements = new List<object>();
             
             for(int i =0;i<problems.Count;i++)
             {
-                string[] stockfiles = problems[i].ToString().Split(new char[]{'|'});
-                sp.Add(stockfiles);
+                string[] fields = problems[i].ToString().Split(new char[]{'|'});
+                elements.Add(fields);
             }
             
             DateTime before_unit_test = DateTime.Now;
             
             // The running service, which OnJobFinished in the base class calls.
-            VideoIdentifierJobUnitTest job = new VideoIdentifierJobUnitTest (sp, ServiceManager.Get<VideoIdentifierService> ());
+            VideoIdentifierJobUnitTest job = new VideoIdentifierJobUnitTest (elements, ServiceManager.Get<VideoIdentifierService> ());
             
             job.count = problems.Count;
             
@@ -329,7 +329,7 @@ namespace Banshee.VideoIdentifier
             // 78%. An empty test file (count zero) has no percentages.
             if (job.count > 0) {
                 PrintResult(tw,  "Found: "  + job.found.ToString() + " ("+ ((job.found*100 + job.count/2)/job.count)  + "%)");
-                PrintResult(tw,  "Perfect: "  + job.perfect_math.ToString() + " ("+ ((job.perfect_math*100 + job.count/2)/job.count)  + "%)");
+                PrintResult(tw,  "Perfect: "  + job.perfect_matches.ToString() + " ("+ ((job.perfect_matches*100 + job.count/2)/job.count)  + "%)");
                 PrintResult(tw,  "Not Found: "  + job.not_found.ToString() + " ("+ ((job.not_found*100 + job.count/2)/job.count)  + "%)");
             
                 PrintResult(tw, "False:" + job.false_positives.ToString() + " ("+ ((job.false_positives*100 + job.count/2)/job.count)  + "%)");
