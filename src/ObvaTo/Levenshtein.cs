@@ -57,10 +57,10 @@ namespace ObvaTo
             int m = s2.Length;
 
             float distance = Distance(s1, s2, n, m);
-            float longestStringLength = n + m;
-            if (longestStringLength == 0)
+            float totalLength = n + m;
+            if (totalLength == 0)
                 return 1;
-            return (longestStringLength - distance) / longestStringLength;
+            return (totalLength - distance) / totalLength;
 
         }
     }
