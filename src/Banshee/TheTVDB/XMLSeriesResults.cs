@@ -36,13 +36,13 @@ namespace Banshee.TheTVDB
         
         public DatabaseTVSerieInfo GetBestMatch (DatabaseVideosIdentified video)
         {            
-            ArrayList s = GetMatches (video);
+            ArrayList matches = GetMatches (video);
             
             // Null means the service returned no series.
-            if (s == null || s.Count == 0)
+            if (matches == null || matches.Count == 0)
                 return null;
             
-            return s [0] as DatabaseTVSerieInfo;
+            return matches [0] as DatabaseTVSerieInfo;
         }
     }
 }
