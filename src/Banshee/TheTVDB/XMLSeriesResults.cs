@@ -27,23 +27,22 @@ namespace Banshee.TheTVDB
             }
             
             if (results.Count == 0)
-                return results as ArrayList;
+                return results;
                         
             // Best match first, so GetBestMatch can take index 0.
             results.Sort (new SeriesComparer ());
-            return results as ArrayList;
+            return results;
         }
         
         public DatabaseTVSerieInfo GetBestMatch (DatabaseVideosIdentified video)
         {            
-            ArrayList s = GetMatches (video);
+            ArrayList matches = GetMatches (video);
             
             // Null means the service returned no series.
-            if (s == null || s.Count == 0)
+            if (matches == null || matches.Count == 0)
                 return null;
             
-            DatabaseTVSerieInfo result = s [0] as DatabaseTVSerieInfo;
-            return result;
+            return matches [0] as DatabaseTVSerieInfo;
         }
     }
 }

@@ -474,7 +474,7 @@ namespace Banshee.VideoIdentifier {
             // Index 1 of the type combo is the TV show entry.
             if (actions.VideoIdentified.Type == VideoNature.TV_SHOW) {
                 type_combo_box.Active = 1;
-                actions.SetCurrentVideoNature ((int)type_combo_box.Active);
+                actions.SetCurrentVideoNature (type_combo_box.Active);
             }
                 
             OnSearchButtonClicked (null, null);            
@@ -665,10 +665,9 @@ namespace Banshee.VideoIdentifier {
         protected void OnMoreInformationButtonClicked (object o, EventArgs args)
         {
             if (actions.SelectedItem != null) {
-                object obj = actions.SelectedItem;
                 // For a TV episode, the information dialog is shown for its season rather than for
                 // the episode.
-                DatabaseTVEpisodeInfo tvEpisode = obj as DatabaseTVEpisodeInfo;
+                DatabaseTVEpisodeInfo tvEpisode = actions.SelectedItem as DatabaseTVEpisodeInfo;
                 if (tvEpisode != null)
                     VideoMoreInfoDialog.Run (tvEpisode.season);
                 else
