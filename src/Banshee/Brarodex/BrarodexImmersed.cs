@@ -30,7 +30,6 @@ using Banshee.PlaybackController;
 using Banshee.MediaEngine;
 using Banshee.Preferences;
 using Banshee.Collection.Database;
-using Hyena.Json;
 using Hyena.Collections;
 using ObvaTo;
 using Banshee.Database;
